@@ -1,0 +1,754 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace Galnevan
+{
+    public class CheckRun : Watched
+    {
+        public readonly CheckKind Kind;
+        public readonly Disk Target;
+        public readonly bool Whole;
+        public volatile bool CancelRequested, Finished_;
+        // Speed test details.
+        public bool ReadOnly;
+        // The media facts to open the stick with; the disk's own when not set.
+        public string ExpectedMedia;
+        // Measured speeds, written to the stick's record.
+        public double WriteBps, ReadBps;
+        public DateTime Started, Finished;
+        public int Level;
+        public bool Stopped;
+        public string ReportPath;
+        public string Error;
+
+        Tracked trk;
+        const int Block = 4194304;
+        const double SeqCap = 30;
+        const double IopsSecs = 5;
+        const string TempName = "DiskSweep speed test.tmp";
+        static readonly string[] LeftoverNames = { "DiskSweep speed test.tmp", "MemSweep speed test.tmp" };
+
+        public CheckRun(CheckKind kind, Disk target, bool whole = false)
+        {
+            Kind = kind; Target = target; Whole = whole;
+            if (kind == CheckKind.Speed) ReadOnly = WriteTestRisky(target);
+        }
+
+        // Writing a test file to a stick whose real size was never checked could overwrite the owner's files.
+        public static bool WriteTestRisky(Disk d)
+        {
+            StickRecord Rec = null;
+            try { Rec = History.VerdictFor(d); } catch (Exception) { return true; }
+            return WriteTestRisky(d, Rec);
+        }
+        // The decision itself, for callers that already hold a verdict.
+        public static bool WriteTestRisky(Disk d, StickRecord rec)
+        {
+            if (d == null) return true;
+            if (rec != null && !rec.Uncertain && (rec.Capacity == "verified" || rec.Capacity == "probed")) return false;
+            if (rec != null && (rec.Capacity == "fake"
+                || rec.Capacity == "suspected")) return true;
+            return d.Data.Any(p => p.FileSystem != "" && (p.Content == null || !p.Content.Empty));
+        }
+
+        public double Fraction;
+        public long Done, Total;
+        public double Bps;
+        // Kept by the worker so the window can ask how long is left at any moment.
+        readonly Stopwatch spClock = new Stopwatch();
+        // 0 nothing running, 1 sequential write, 2 sequential read, 3 small reads, 4 small writes, 5 direct read.
+        volatile int spPhase;
+        long spSize;
+
+        // The volume with the most free space for the test file, or null when none has room; size is how much to test.
+        public static Part SpeedVolume(Disk d, out long size)
+        {
+            var One = d.Data.Where(p => p.Root != null && p.Vol != null && p.FileSystem != "" && p.Vol.Free >= 96UL << 20)
+                .OrderByDescending(p => p.Vol.Free).FirstOrDefault();
+            size = One == null ? (long)Math.Min(d.Size, 1UL << 30) / Block * Block : Math.Min(512L << 20, (long)One.Vol.Free - (32L << 20)) / Block * Block;
+            return One;
+        }
+
+        // Roughly how many seconds a check will take from the stick's known speeds; max is the most the speed test can take.
+        public static double Estimate(CheckKind kind, Disk d, Speeds sp, bool usb2, out double max, bool whole = true, bool readOnly = false)
+        {
+            double W = sp.Write, R = sp.Read;
+            if (!sp.Measured && usb2) { W = Math.Min(W, 8e6); R = Math.Min(R, 22e6); }
+            W = Math.Max(W, 100000); R = Math.Max(R, 100000);
+            max = 0;
+            switch (kind)
+            {
+                case CheckKind.Speed:
+                    long size;
+                    if (readOnly || SpeedVolume(d, out size) == null)
+                    {
+                        size = (long)Math.Min(d.Size, 1UL << 30) / Block * Block;
+                        max = 32;
+                        return Math.Min(SeqCap, size / R) + 2;
+                    }
+                    double Writing = Math.Min(SeqCap, size / W);
+                    double Reading = Math.Min(SeqCap, Math.Min((double)size, W * Writing) / R);
+                    max = 73;
+                    return Writing + Reading + 10 + 3;
+                case CheckKind.Surface:
+                    return d.Size / R;
+                case CheckKind.Fingerprint:
+                    double Used = d.Data.Where(p => p.Vol != null).Sum(p => (double)(p.Vol.Size - p.Vol.Free));
+                    return (whole ? d.Size / R : 0) + Used / R + 2;
+                default:
+                    return 60;
+            }
+        }
+
+        public double SecondsLeft()
+        {
+            if (Finished_) return 0;
+            double Elapsed = spClock.Elapsed.TotalSeconds, r = Bps;
+            switch (Kind)
+            {
+                case CheckKind.Speed:
+                switch (spPhase)
+                {
+                    // Phase 1 runs for at most SeqCap seconds; the read back takes at most as long as the write.
+                    case 1: if (r <= 0) return -1;
+                        var More = Math.Max(0, Math.Min(SeqCap - Elapsed, (spSize - Done) / r));
+                        var E = Math.Min(spSize, Done + More * r);
+
+                        return More + Math.Min(SeqCap, E / (r * 2.5)) + 10 + 1;
+                    // Phase 2 is bounded by the same SeqCap seconds.
+                    case 2: return (r > 0 ? Math.Max(0, Math.Min(SeqCap - Elapsed, (Total - Done) / r)) : Math.Max(0, SeqCap - Elapsed)) + 10 + 1;
+                    // Phases 3-4 hold at most 5 seconds of work each.
+                    case 3: return Math.Max(0, 5 - Elapsed) + 5 + 1;
+                    case 4: return Math.Max(0, 5 - Elapsed) + 1;
+                    case 5: return r > 0 ? Math.Max(0, Math.Min(SeqCap - Elapsed, (Total - Done) / r)) : Math.Max(0, SeqCap - Elapsed);
+                    default: return -1;
+                }
+                case CheckKind.Surface:
+                case CheckKind.Fingerprint: if (r <= 0 || Total <= Done) return -1; return (Total - Done) / r;
+            }
+
+            return -1;
+        }
+
+        public static string Name(CheckKind k)
+        {
+            switch (k) { case CheckKind.FileSystem: return "File system check"; case CheckKind.Surface: return "Surface scan"; case CheckKind.Speed: return "Speed test"; default: return "Fingerprint"; }
+        }
+        public string Phase = "", Verdict = "";
+        public List<CheckRow> Rows = new List<CheckRow>();
+        public List<string> Details = new List<string>();
+
+        public double Elapsed { get { return ((Finished_ ? Finished : DateTime.Now) - Started).TotalSeconds; } }
+
+        readonly List<string> log = new List<string>();
+        void Log(string s) { lock (log) log.Add(DateTime.Now.ToString("HH:mm:ss") + "  " + s); }
+        void Row(string k, string v, int level = 0, string copy = null) { Rows.Add(new CheckRow { Key = k, Value = v, Level = level, Copy = copy }); }
+        protected override void OnAbandon() { CancelRequested = true; Log("abandoned by the user"); }
+
+        public void Run()
+        {
+            Started = DateTime.Now; Bind();
+            Log("DiskSweep " + Name(Kind) + (Whole ? " (whole stick)" : "") + (Kind == CheckKind.Speed && ReadOnly ? " (read only)" : "") + " -> disk " + Target.Number + " " + Target.Name + " " + Sizes.Stick(Target.Size) + " SN " + Target.Serial);
+            Native.SetThreadExecutionState(Native.ES_CONTINUOUS | Native.ES_SYSTEM_REQUIRED);
+            Disks.SetBusy(Target.Number, true);
+            try
+            {
+                trk = Tracked.Open(Target, ExpectedMedia ?? Target.MediaFacts, false, Log);
+                switch (Kind)
+                {
+                    case CheckKind.Speed: Speed(); break;
+                    case CheckKind.Surface: Surface(); break;
+                    case CheckKind.FileSystem: FileSystem(); break;
+                    case CheckKind.Fingerprint: Fingerprint(); break;
+                }
+            }
+            catch (Exception e) { Error = e is SwError ? e.Message : e.GetType().Name + ": " + e.Message; Verdict = "Could not finish: " + Error; Level = 3; Log("ERROR: " + Error); }
+            finally
+            {
+                Unbind();
+                trk?.Dispose();
+                Disks.SetBusy(Target.Number, false);
+                Native.SetThreadExecutionState(Native.ES_CONTINUOUS);
+                Finished = DateTime.Now;
+                Record();
+                Finished_ = true;
+            }
+        }
+
+        void Record()
+        {
+            try
+            {
+                Log("result: " + Verdict);
+                foreach (var R in Rows) Log("  " + R.Key + ": " + (R.Copy ?? R.Value));
+                var file = DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-disk" + Target.Number + "-" + Kind.ToString().ToLowerInvariant() + ".log";
+                lock (log) History.WriteLog(file, log.Concat(Details.Select(x => "  | " + x)).ToList());
+                History.AddJob(new JobRecord { When = Started, Key = Target.Key, Name = Target.Name, Size = Target.Size,
+                    Profile = "Memory check: " + Name(Kind), Result = Verdict, Seconds = Elapsed, Ok = Error == null && Level < 3, Log = file });
+                bool Ok = Error == null && !Stopped && !Abandoned;
+                History.Update(Target, r => { r.LastAction = Name(Kind) + ": " + Verdict; r.LastActionAt = DateTime.Now;
+                    if (Ok && WriteBps > 100000) r.WriteBps = WriteBps;
+                    if (Ok && ReadBps > 100000) r.ReadBps = ReadBps; });
+            }
+            catch (Exception) { }
+        }
+
+        void Progress(long done, long total, string phase) { Done = done; Total = total; Phase = phase; Fraction = total > 0 ? Math.Min(1.0, (double)done / total) : 0; Touch(); }
+
+        void Tick() { Touch(); ThrowIfAbandoned(); trk.CheckSoon(); }
+
+        Exception IoFail(string doing, long at, int err, string plain)
+        {
+            if (Abandoned) return new AbandonedError();
+            string W = trk.Problem();
+            return W != null || IoError.Gone(err) ? StickGoneError.From(err, W, doing, at) : (Exception)new SwError(plain + " at " + Sizes.Short(at) + ": " + Native.ErrorText(err));
+        }
+
+        public static string SpeedClass(double writeBps)
+        {
+            var MB = writeBps / 1e6;
+            if (MB >= 90) return "V90 level (90 MB/s write)";
+            if (MB >= 60) return "V60 level (60 MB/s write)";
+            if (MB >= 30) return "U3 / V30 level (30 MB/s write)";
+            if (MB >= 10) return "Class 10 / U1 level (10 MB/s write)";
+            return "Below Class 10: slow for video";
+        }
+
+        public static string AppClass(double readIops, double writeIops)
+        {
+            if (readIops >= 4000 && writeIops >= 2000) return "A2 level";
+            if (readIops >= 1500 && writeIops >= 500) return "A1 level";
+            return "Below A1";
+        }
+
+        // Test files left behind by an earlier run that did not finish.
+        void CleanLeftovers()
+        {
+            foreach (var P in Target.Data.Where(x => x.Root != null && x.FileSystem != ""))
+            {
+                string root = P.Root;
+                try
+                {
+                    if (trk.VolumeIsOnDisk(root, ulong.MaxValue) == false) continue;
+                    var paths = LeftoverNames.Select(n => root.TrimEnd('\\') + "\\" + n).ToList();
+                    Timed.Run(() =>
+                    {
+                        foreach (var f in paths)
+                            if (File.Exists(f)) { File.SetAttributes(f, FileAttributes.Normal); File.Delete(f); Log("removed a leftover " + f); }
+                    }, 5000, "removing an old test file", null);
+                }
+                catch (Exception e) when (!(e is AbandonedError)) { Log("leftover test file not removed: " + e.Message); }
+            }
+        }
+
+        void Speed()
+        {
+            if (ReadOnly) { Log("read-only speed test (writing could be risky on this stick)"); RawReadSpeed(true); return; }
+            CleanLeftovers();
+            long size;
+            var Vol = SpeedVolume(Target, out size);
+            // With no volume that has room for a test file, the stick is read directly instead (up to 1 GB).
+            if (Vol == null) { RawReadSpeed(false); return; }
+            bool tamper = trk.VolumeIsOnDisk(Vol.Root, ulong.MaxValue) == false;
+            if (tamper) throw new GuardError("Drive " + Vol.Root + " is no longer on this stick. Nothing was written. Select the stick again.");
+            spSize = size;
+            var path = Vol.Root.TrimEnd('\\') + "\\" + TempName;
+            Log("temporary file " + path + " (" + size + " bytes)");
+            using (var h = Native.CreateFile(path, Native.GENERIC_READ | Native.GENERIC_WRITE, 0, IntPtr.Zero, Native.CREATE_ALWAYS, Native.FILE_FLAG_WRITE_THROUGH | Native.FILE_FLAG_NO_BUFFERING | Native.FILE_FLAG_DELETE_ON_CLOSE | Native.FILE_ATTRIBUTE_HIDDEN, IntPtr.Zero))
+            using (var buf = new Native.AlignedBuffer(Block))
+            {
+                if (h.IsInvalid) throw new SwError("Could not create a test file on the stick (" + Native.LastError() + "). Is it write-protected?");
+                // A random pattern, so the stick cannot compress it.
+                var rnd = new Random(); var pat = new byte[Block]; rnd.NextBytes(pat);
+                System.Runtime.InteropServices.Marshal.Copy(pat, 0, buf.Ptr, Block);
+                var Clock = Stopwatch.StartNew();
+                spPhase = 1; spClock.Restart();
+                long pos = 0;
+                while (pos < size && Clock.Elapsed.TotalSeconds < SeqCap)
+                {
+                    Tick();
+                    if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
+                    uint Wrote;
+                    bool ok = Native.WriteFilePtr(h, buf.Ptr, (uint)Block, out Wrote, IntPtr.Zero);
+                    if (!ok || Wrote != Block)
+                        throw IoFail("writing the test file", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Write failed");
+                    pos += Block; Progress(pos, size * 2, "Writing a " + Sizes.Short(size) + " test file"); Bps = (double)pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                }
+                Native.FlushFileBuffers(h);
+                long written = pos;
+                WriteBps = written / Math.Max(0.001, Clock.Elapsed.TotalSeconds); // kept to write down on the stick's card
+                Native.Seek(h, 0);
+                Clock.Restart(); spPhase = 2; spClock.Restart();
+                pos = 0;
+                while (pos < written && Clock.Elapsed.TotalSeconds < SeqCap)
+                {
+                    Tick();
+                    if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
+                    uint Got;
+                    bool ok = Native.ReadFilePtr(h, buf.Ptr, (uint)Block, out Got, IntPtr.Zero);
+                    if (!ok || Got != Block)
+                        throw IoFail("reading the test file", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Read failed");
+                    pos += Block; Progress(written + pos, written * 2, "Reading it back"); Bps = (double)pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                }
+                ReadBps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                int Io = (int)Math.Max(4096u, Target.LogicalSector);
+                long Slots = written / Io;
+                // 5 seconds each.
+                spPhase = 3; spClock.Restart();
+                double ReadIops = Iops(h, buf, Io, Slots, false, rnd);
+                spPhase = 4; spClock.Restart();
+                double WriteIops = CancelRequested ? 0 : Iops(h, buf, Io, Slots, true, rnd);
+                if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
+                Verdict = Sizes.Speed(WriteBps).Replace(" MB/s", "") + " / " + Sizes.Speed(ReadBps) + " write / read";
+                Level = WriteBps >= 10e6 ? 1 : 2;
+                Row("Write", Sizes.Speed(WriteBps), WriteBps >= 10e6 ? 1 : 2);
+                Row("Read", Sizes.Speed(ReadBps));
+                Row("Video class", SpeedClass(WriteBps), WriteBps >= 10e6 ? 1 : 2);
+                Row("Small files (4 KB)", Math.Round(ReadIops) + " read / " + Math.Round(WriteIops) + " write per second · " + AppClass(ReadIops, WriteIops));
+                Row("Tested with", Sizes.Short(written) + " temporary file, deleted afterwards");
+            }
+        }
+
+        double Iops(Microsoft.Win32.SafeHandles.SafeFileHandle h, Native.AlignedBuffer buf, int io, long slots, bool write, Random rnd)
+        {
+            if (slots <= 0) return 0;
+            var Clock = Stopwatch.StartNew();
+            int Done = 0;
+            while (Clock.Elapsed.TotalSeconds < 5)
+            {
+                if (Done % 16 == 0) Tick();
+                if (CancelRequested) return 0;
+                long at = (long)(rnd.NextDouble() * slots) * io;
+                Native.Seek(h, at);
+                uint Moved;
+                if (!(write ? Native.WriteFilePtr(h, buf.Ptr, (uint)io, out Moved, IntPtr.Zero) : Native.ReadFilePtr(h, buf.Ptr, (uint)io, out Moved, IntPtr.Zero)))
+                {
+                    var E = IoFail(write ? "writing" : "reading", at, System.Runtime.InteropServices.Marshal.GetLastWin32Error(), (write ? "Small write" : "Small read") + " failed");
+                    if (E.GetType() != typeof(SwError)) throw E; break;
+                }
+                Done++;
+                if (Done % 50 == 0) Progress((long)(Clock.Elapsed.TotalSeconds * 10), 50, write ? "Small random writes" : "Small random reads");
+            }
+
+            return Done / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+        }
+
+        // The read-only branch of the speed test: up to 1 GB read directly from the stick, nothing written.
+        void RawReadSpeed(bool chosen)
+        {
+            long take = (long)(Math.Min(Target.Size, 1UL << 30) / Block) * Block;
+            Microsoft.Win32.SafeHandles.SafeFileHandle h;
+            try { h = trk.OpenRaw(false, true); }
+            catch (SwError e) when (!(e is GuardError) && !(e is AbandonedError) && !(e is NoAnswerError))
+            {
+                Verdict = "Not measured: reading the stick directly needs administrator rights"; Level = 2;
+                Row("Read", "Not measured: " + e.Message + ". Start DiskSweep as administrator.", 2);
+                Row("Write", chosen ? "Not measured: writing a test file could overwrite files on a stick whose real size was never checked." : "Not measured: the stick has no file system with free space.", 2);
+                return;
+            }
+            using (h)
+            using (var buf = new Native.AlignedBuffer(Block))
+            {
+                var Clock = Stopwatch.StartNew();
+                spPhase = 5; spSize = take; spClock.Restart();
+                long pos = 0;
+                while (pos < take && Clock.Elapsed.TotalSeconds < SeqCap)
+                {
+                    Tick();
+                    if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
+                    uint n;
+                    bool ok = Native.ReadFilePtr(h, buf.Ptr, (uint)Block, out n, IntPtr.Zero);
+                    if (!ok || n != Block)
+                        throw IoFail("reading", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Read failed");
+                    pos += Block; Progress(pos, take, "Reading from the stick"); Bps = (double)pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                }
+                ReadBps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                Verdict = Sizes.Speed(ReadBps) + " read"; Level = 0;
+                Row("Read", Sizes.Speed(ReadBps));
+                Row("Write", chosen ? "Not measured: writing a test file could overwrite files on a stick whose real size was never checked. Run the quick real size check first, or allow the write test." : "Not measured: the stick has no file system with free space. Format it first, or run the full real size check (it measures both).", 2);
+            }
+        }
+
+        void Surface()
+        {
+            var Sector = Target.LogicalSector;
+            long whole = (long)(Target.Size / Sector) * Sector;
+            long bad = 0, slow = 0;
+            var badAt = new List<long>(); var slowAt = new List<long>();
+            double avg = 0;
+            using (var h = trk.OpenRaw(false, true))
+            using (var buf = new Native.AlignedBuffer(Block))
+            {
+                var Clock = Stopwatch.StartNew();
+                var each = new Stopwatch();
+                long pos = 0;
+                while (pos < whole)
+                {
+                    Tick();
+                    if (CancelRequested) { Stopped = true; break; }
+                    uint n = (uint)Math.Min(Block, whole - pos);
+                    each.Restart();
+                    Native.Seek(h, pos);
+                    uint got;
+                    bool ok = Native.ReadFilePtr(h, buf.Ptr, n, out got, IntPtr.Zero);
+                    int err = ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                    bool good = ok && got == n;
+                    double ms = each.Elapsed.TotalSeconds;
+                    if (!good)
+                    {
+                        var E = IoFail("reading", pos, err, "Read failed");
+                        if (E.GetType() != typeof(SwError)) throw E;
+                        // The block is unreadable as a whole: read it in 64 KB pieces to count individual sectors.
+                        for (long p2 = 0; p2 < n; p2 += 65536)
+                        {
+                            Tick();
+                            if (CancelRequested) { Stopped = true; break; }
+                            uint m = (uint)Math.Min(65536, n - p2);
+                            Native.Seek(h, pos + p2);
+                            uint got2;
+                            bool sok = Native.ReadFilePtr(h, buf.Ptr, m, out got2, IntPtr.Zero);
+                            int serr = sok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                            if (!sok || got2 != m)
+                            {
+                                var S = IoFail("reading", pos + p2, serr, "Read failed");
+                                if (S.GetType() != typeof(SwError)) throw S; bad += m / Sector; if (badAt.Count < 20) badAt.Add(pos + p2);
+                            }
+                        }
+                        Log("unreadable area in " + pos + "-" + (pos + n) + " (" + Native.ErrorText(err) + ")");
+                        if (Stopped) break;
+                    }
+                    else
+                    {
+                        if (avg > 0 && ms > Math.Max(1.0, avg * 8)) { slow++; if (slowAt.Count < 20) slowAt.Add(pos); }
+                        else avg = avg == 0 ? ms : avg * 0.95 + ms * 0.05;
+                    }
+                    pos += n;
+                    Progress(pos, whole, "Reading every sector");
+                    Bps = (double)pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                }
+                ReadBps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                Row("Read", Sizes.Short(pos) + " of " + Sizes.Short(whole) + (Stopped ? " (stopped)" : ""), 0);
+                Row("Unreadable sectors", bad == 0 ? "None" : Sizes.Count(bad) + " (first at " + string.Join(", ", badAt.Take(5).Select(x => Sizes.Short(x))) + ")", bad == 0 ? 1 : 3);
+                Row("Slow spots", slow == 0 ? "None" : slow + " (at " + string.Join(", ", slowAt.Take(5).Select(x => Sizes.Short(x))) + ")", slow == 0 ? 1 : 2);
+                Row("Average read speed", Sizes.Speed(ReadBps));
+            }
+            Verdict = bad > 0 ? Sizes.Count(bad) + " unreadable sectors" + (Stopped ? " (stopped)" : "") : Stopped ? "No problems in the first " + Sizes.Short(Done) : slow > 0 ? "Readable, " + slow + " slow spots" : "Every sector readable";
+            Level = bad > 0 ? 3 : slow > 0 || Stopped ? 2 : 1;
+        }
+
+        public static (string Text, int Level) ChkdskResult(int code)
+        {
+            switch (code)
+            {
+                case 0: return ("No errors found", 1);
+                case 2: return ("No errors (some cleanup possible)", 1);
+                case 3: return ("Errors found, or the check could not run", 3);
+                default: return ("Unexpected result (" + code + ")", 2);
+            }
+        }
+
+        static readonly string[] CouldNotRun = { "access denied", "cannot open volume", "cannot run", "not available for raw",
+            "sufficient privileges", "type of the file system is raw", "invalid drive", "cannot be checked",
+            "is in use by another process", "the parameter is incorrect", "cannot find the",
+            "åtkomst nekad", "går inte att öppna", "kan inte köras", "inte tillgängligt för raw",
+            "filsystemstypen är raw", "ogiltig enhet", "används av en annan process" };
+        static readonly string[] FoundProblems = { "found problems", "errors found", "found errors", "corrupt", "hittade problem", "fel hittades", "hittade fel", "skadad" };
+        static readonly string[] FoundNone = { "found no problems", "no further action is required", "hittade inga problem", "ingen ytterligare åtgärd" };
+        // chkdsk exits with 3 both when it found errors and when it could not run; its output says which.
+        public static (string Text, int Level) ChkdskResult(int code, string output)
+        {
+            string o = output ?? "";
+            if (code == 0 || code == 2) return ChkdskResult(code);
+            if (code != 3) return ChkdskResult(code);
+            bool Gave = CouldNotRun.Any(k => o.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
+            bool Ran = FoundProblems.Any(k => o.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
+            bool None = FoundNone.Any(k => o.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
+            // "..KB in bad sectors" is chkdsk describing what it found, not what it could not reach.
+            bool Details = Regex.IsMatch(o, @"\d\s*[kK]B\b") || Ran || None;
+            if (Ran && !Gave) return ("Errors found", 3);
+            if (None && !Gave) return ("No errors found", 1);
+            if (Details && !Gave) return ("Errors found", 3);
+            string Last = (o.Split('\n').Select(x => x.Trim()).LastOrDefault(x => x != "") ?? "");
+            if (Last.Length > 140) Last = Last.Substring(0, 140) + "…";
+            return ("Could not run" + (Last != "" ? ": " + Last : ""), 2);
+        }
+
+        void FileSystem()
+        {
+            var Fs = Target.Data.Where(p => p.Root != null && (p.FileSystem == "FAT32" || p.FileSystem == "exFAT" || p.FileSystem == "NTFS" || p.FileSystem == "FAT")).ToList();
+            if (Fs.Count == 0) { Verdict = "No file system Windows can check"; Level = 2; Row("File systems", "None that Windows can read", 2); return; }
+            int level = 1, done = 0;
+            foreach (var p in Fs)
+            {
+                Tick();
+                if (CancelRequested) { Stopped = true; break; }
+                var root = p.Letter != 0 ? p.Letter + ":" : p.Root.TrimEnd('\\') + "\\";
+                if (trk.VolumeIsOnDisk(p.Root, ulong.MaxValue) == false) { Row(root + " " + p.FileSystem, "Not checked: the volume is no longer on this stick", 2); level = Math.Max(level, 2); continue; }
+                Progress(done++, Fs.Count, "Checking " + root + " (" + p.FileSystem + ")");
+                var Info = new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "chkdsk.exe"), "\"" + root + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
+                  // chkdsk prints in the OEM code page.
+                  StandardOutputEncoding = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage) };
+                var Output = new StringBuilder();
+                using (var P = new System.Diagnostics.Process { StartInfo = Info })
+                {
+                    P.OutputDataReceived += (s, e) => { if (e.Data != null) { lock (Output) Output.AppendLine(e.Data); Touch(); } };
+                    P.ErrorDataReceived += (s, e) => { if (e.Data != null) { lock (Output) Output.AppendLine(e.Data); Touch(); } };
+                    P.Start();
+                    P.BeginOutputReadLine(); P.BeginErrorReadLine();
+                    while (!P.WaitForExit(250))
+                        if (CancelRequested || Abandoned) { try { P.Kill(); } catch (Exception) { } Stopped = true; break; }
+                    if (Stopped) break;
+                    P.WaitForExit();
+                    string text; lock (Output) text = Output.ToString();
+                    var K = ChkdskResult(P.ExitCode, text);
+                    level = Math.Max(level, K.Level);
+                    Row(root + " " + p.FileSystem, K.Text, K.Level);
+                    Details.Add("chkdsk " + root + " (exit " + P.ExitCode + ")");
+                    foreach (var L in text.Split('\n').Select(x => x.Split('\r').Last().TrimEnd()).Where(x => x.Trim() != "").Reverse().Take(30).Reverse())
+                        Details.Add(L);
+                }
+            }
+            Progress(Fs.Count, Fs.Count, "");
+            Level = Stopped ? 2 : level;
+            bool Unchecked = Rows.Any(r => r.Value.StartsWith("Could not run") || r.Value.StartsWith("Not checked"));
+            Verdict = Stopped ? "Stopped" : level >= 3 ? "Errors found" : Unchecked ? "Could not check everything" : level == 2 ? "Check the details" : "No errors found";
+            if (level >= 3) Row("Repair", "Windows can repair it: right-click the drive in Explorer, Properties, Tools, Check. Copy anything important first.", 2);
+            if (Unchecked) Row("Could not run", "chkdsk needs administrator rights, and a file system Windows can open. Start DiskSweep as administrator and close programs using the stick.", 2);
+        }
+
+        static string Hex(byte[] h) => BitConverter.ToString(h).Replace("-", "").ToLowerInvariant();
+        static string SerialText(uint? s) => s != null ? s.Value.ToString("X8").Insert(4, "-") : "unknown";
+
+        sealed class Collected
+        {
+            public int Skipped;
+            public bool Capped;
+            public bool SystemVolumeInformation;
+            public readonly List<string> SkippedNames = new List<string>();
+        }
+
+        public const long FingerprintMaxFiles = 1000000;
+
+        // Writes a report with the SHA-256 of every file (and, when asked, of every sector), and notes what was left out
+        // or what changed during the run.
+        void Fingerprint()
+        {
+            var report = new StringBuilder();
+            report.AppendLine("DiskSweep fingerprint");
+            report.AppendLine("Made:        " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + " on " + Environment.MachineName);
+            report.AppendLine("Stick:       " + Target.Name + " · " + Sizes.Exact(Target.Size) + " (" + Target.Size + " bytes, " + Target.Size / Target.LogicalSector + " sectors of " + Target.LogicalSector + " B)");
+            report.AppendLine("Serial:      " + (Target.Serial != "" ? Target.Serial : "-") + (Target.Vid != "" ? " · VID " + Target.Vid + " / PID " + Target.Pid : ""));
+            report.AppendLine("Algorithm:   SHA-256");
+            report.AppendLine();
+
+            // Volumes the fingerprint can include: every partition Windows can read that is still on this stick.
+            var Vol = new List<Part>();
+            var Excluded = new List<string>();
+            foreach (var P in Target.Data)
+            {
+                string what = "Partition " + P.Number + " (" + P.Kind + ", " + Sizes.Short((long)P.Size) + ")";
+                if (P.Root == null || P.FileSystem == "") { Excluded.Add(what + ": Windows cannot read its files"); continue; }
+                if (trk.VolumeIsOnDisk(P.Root, ulong.MaxValue) == false) { Excluded.Add(what + ": no longer on this stick"); continue; }
+                Vol.Add(P);
+            }
+
+            // Serial of every included volume, up front, so that a swap during the run is visible afterwards.
+            var Serials = new Dictionary<Part, uint?>();
+            foreach (var p in Vol) Serials[p] = SerialOf(p.Root);
+
+            // What is to be hashed: every regular file, in path order, plus everything the reading skipped and why.
+            var files = new List<(Part P, FileInfo F)>();
+            int SkippedFolders = 0;
+            bool Capped = false;
+            var SkippedFolderNames = new List<string>();
+            var SkippedVolumeInfo = new List<string>();
+            foreach (var P in Vol)
+            {
+                if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
+                var Got = Collect(P, files, FingerprintMaxFiles - files.Count);
+                SkippedFolders += Got.Skipped;
+                Capped |= Got.Capped;
+                SkippedFolderNames.AddRange(Got.SkippedNames.Select(x => (P.Letter != 0 ? P.Letter + ":" : "Partition " + P.Number) + "\\" + x));
+                if (Got.SystemVolumeInformation) SkippedVolumeInfo.Add("System Volume Information on " + (P.Letter != 0 ? P.Letter + ":" : "partition " + P.Number) + " (Windows' own files there: restore points, search index, settings; Windows changes them by itself)");
+                if (Stopped) { Verdict = "Stopped"; return; }
+            }
+            long FileBytes = files.Sum(x => { try { return x.F.Length; } catch (Exception) { return 0L; } });
+
+            long wholeBytes = Whole ? (long)(Target.Size / Target.LogicalSector) * Target.LogicalSector : 0;
+            long total = wholeBytes + FileBytes, hashed = 0, badFiles = 0;
+            var clock = Stopwatch.StartNew();
+            // Hashing every sector takes long on a large stick, so it is only done when asked for.
+            if (Whole)
+                using (var FullHash = SHA256.Create())
+                using (var h = trk.OpenRaw(false, true))
+                using (var buf = new Native.AlignedBuffer(Block))
+                {
+                    var data = new byte[Block];
+                    long at = 0;
+                    while (at < wholeBytes)
+                    {
+                        Tick();
+                        if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
+                        uint n = (uint)Math.Min(Block, wholeBytes - at);
+                        uint got;
+                        bool ok = Native.ReadFilePtr(h, buf.Ptr, n, out got, IntPtr.Zero);
+                        if (!ok || got != n)
+                        {
+                            var E = IoFail("reading", at, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Unreadable");
+                            if (E.GetType() != typeof(SwError)) throw E;
+                            throw new SwError("Unreadable at " + Sizes.Short(at) + ": the whole-stick fingerprint can't be made. Run the surface scan.");
+                        }
+                        System.Runtime.InteropServices.Marshal.Copy(buf.Ptr, data, 0, (int)n);
+                        FullHash.TransformBlock(data, 0, (int)n, null, 0);
+                        at += n; hashed += n; Progress(hashed, total, "Reading every sector"); Bps = (double)hashed / Math.Max(0.001, clock.Elapsed.TotalSeconds);
+                    }
+                    FullHash.TransformFinalBlock(new byte[0], 0, 0);
+                    string whole = Hex(FullHash.Hash);
+                    report.AppendLine("Whole stick: " + whole);
+                    report.AppendLine();
+                    Row("Whole stick", whole.Substring(0, 16) + "…", 1, whole);
+                }
+
+            // Every file that has to be hashed: error-isolated per file, progress bounded.
+            int unreadable = 0;
+            using (var h = SHA256.Create())
+            {
+                var data = new byte[1048576];
+                foreach (var P in Vol)
+                {
+                    string top = P.Root.TrimEnd('\\') + "\\";
+                    report.AppendLine("Volume " + (P.Letter != 0 ? P.Letter + ": " : "") + (P.Label != "" ? "\"" + P.Label + "\" " : "") + P.FileSystem + " · serial " + SerialText(Serials[P]));
+                    report.AppendLine("sha256	bytes	modified (UTC)	path");
+                    foreach (var (P2, F) in files.Where(x => x.P == P))
+                    {
+                        Tick();
+                        if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
+                        string rel = F.FullName.StartsWith(top, StringComparison.OrdinalIgnoreCase) ? F.FullName.Substring(top.Length) : F.FullName;
+                        long len = 0;
+                        try
+                        {
+                            len = F.Length;
+                            h.Initialize();
+                            using (var f = new FileStream(F.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan))
+                            { int got;
+                                while ((got = f.Read(data, 0, data.Length)) > 0) { Tick(); if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; } h.TransformBlock(data, 0, got, null, 0); hashed += got; Progress(hashed, total, "Hashing files"); Bps = (double)hashed / Math.Max(0.001, clock.Elapsed.TotalSeconds); } }
+                            h.TransformFinalBlock(new byte[0], 0, 0);
+                            report.AppendLine(Hex(h.Hash) + "\t" + len + "\t" + F.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + rel);
+                        }
+                        catch (Exception e) when (!(e is SwError))
+                        {
+                            unreadable++; report.AppendLine("UNREADABLE (" + e.GetType().Name + ")\t" + len + "\t\t" + rel);
+                        }
+                    }
+                    report.AppendLine();
+                }
+            }
+
+            // Compare the same volume serials again.
+            var Changed = new List<string>();
+            foreach (var p in Vol)
+            {
+                var Now = SerialOf(p.Root);
+                if (Now != Serials[p]) Changed.Add((p.Letter != 0 ? p.Letter + ":" : "Partition " + p.Number) + " serial " + SerialText(Serials[p]) + " -> " + SerialText(Now));
+            }
+            trk.Check();
+
+            bool NotComplete = Excluded.Count > 0 || SkippedFolders > 0 || Capped || Changed.Count > 0;
+            if (NotComplete)
+            {
+                report.AppendLine("NOT COMPLETE");
+                foreach (var x in Excluded) report.AppendLine("Not included: " + x);
+                if (SkippedFolders > 0)
+                {
+                    report.AppendLine("Not included: " + SkippedFolders + " folders that could not be listed");
+                    foreach (var x in SkippedFolderNames.Take(20)) report.AppendLine("  " + x);
+                    if (SkippedFolderNames.Count > 20) report.AppendLine("  and " + (SkippedFolderNames.Count - 20) + " more");
+                }
+                if (Capped) report.AppendLine("Not included: files after the first " + Sizes.Count(FingerprintMaxFiles));
+                foreach (var x in Changed) report.AppendLine("CHANGED DURING THE RUN: " + x);
+            }
+            foreach (var x in SkippedVolumeInfo) report.AppendLine("Not included: " + x);
+            report.AppendLine("Included: $RECYCLE.BIN (deleted files), where it could be read.");
+            Directory.CreateDirectory(Reports);
+            ReportPath = Path.Combine(Reports, DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Safe(Target.Serial != "" ? Target.Serial : "disk" + Target.Number) + "-fingerprint.txt");
+            File.WriteAllText(ReportPath, report.ToString(), new UTF8Encoding(false));
+            Row("Files", Sizes.Count(files.Count) + " files · " + Sizes.Short(FileBytes) + (unreadable > 0 ? " · " + unreadable + " unreadable" : ""), unreadable > 0 ? 3 : 1);
+            foreach (var x in Excluded) Row("Not included", x + (Whole ? " (its sectors are in the whole-stick hash)" : ""), 2);
+            if (SkippedFolders > 0) Row("Not included", SkippedFolders + " folders could not be listed" + (SkippedFolderNames.Count > 0 ? " (" + string.Join(", ", SkippedFolderNames.Take(3)) + (SkippedFolderNames.Count > 3 ? ", …" : "") + ")" : ""), 2);
+            foreach (var x in SkippedVolumeInfo) Row("Not included", x + (Whole ? " (its sectors are in the whole-stick hash)" : ""));
+            if (Capped) Row("Not included", "Files after the first " + Sizes.Count(FingerprintMaxFiles), 2);
+            foreach (var x in Changed) Row("Changed during the run", x + ": the stick was swapped or written to. Make the fingerprint again.", 3);
+            if (!Whole) Row("Whole stick", "Not hashed (choose \"Whole stick + files\" for a sector-level fingerprint)");
+            Row("Report", ReportPath, 0, ReportPath);
+            bool Incomplete = Excluded.Count > 0 || SkippedFolders > 0 || Capped;
+            Verdict = Changed.Count > 0 ? "The stick changed during the run: not a valid fingerprint" : (Whole ? "Whole stick + " : "") + Sizes.Count(files.Count) + " files hashed" + (unreadable > 0 ? ", " + unreadable + " unreadable" : "") + (Incomplete ? ", not complete" : "");
+            Level = Changed.Count > 0 || unreadable > 0 ? 3 : Incomplete ? 2 : 1;
+        }
+
+        // The volume's own serial number, or null when Windows cannot say within 5 seconds, so the report still gets written.
+        static uint? SerialOf(string root)
+        {
+            try { return Timed.Run(() => Native.VolumeSerial(root), 5000, "the volume serial", null); }
+            catch (AbandonedError) { throw; } catch (Exception) { return null; }
+        }
+
+        public static string Reports { get { return Path.Combine(History.Folder, "reports"); } }
+        static string Safe(string s) { return new string(s.Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '_').ToArray()); }
+
+        // Every regular file under the volume, found iteratively so a deep tree cannot run out of stack. Directories that
+        // cannot be listed are named; reparse points are not followed, and System Volume Information is left out and noted.
+        Collected Collect(Part p, List<(Part, FileInfo)> files, long max)
+        {
+            var got = new Collected();
+            var found = new List<(Part, FileInfo)>();
+            var folders = new Stack<string>();
+            var top = p.Root.TrimEnd('\\') + "\\";
+            folders.Push(top);
+            long seen = 0;
+            while (folders.Count > 0 && !got.Capped)
+            {
+                string dir = folders.Pop();
+                try
+                {
+                    foreach (var e in new DirectoryInfo(dir).EnumerateFileSystemInfos())
+                    {
+                        if (++seen % 256 == 0)
+                        {
+                            Tick();
+                            if (CancelRequested) { Stopped = true; return got; }
+                            Progress(0, 0, "Listing files: " + Sizes.Count(files.Count + found.Count));
+                        }
+                        if (e is DirectoryInfo d)
+                        {
+                            if ((d.Attributes & FileAttributes.ReparsePoint) != 0) continue;
+                            if (dir == top && d.Name.Equals("System Volume Information", StringComparison.OrdinalIgnoreCase)) { got.SystemVolumeInformation = true; continue; }
+                            folders.Push(d.FullName);
+                        }
+                        else if (e is FileInfo fi)
+                        {
+                            if (found.Count >= max) { got.Capped = true; break; }
+                            found.Add((p, fi));
+                        }
+                    }
+                }
+                catch (SwError) { throw; }
+                catch (Exception e)
+                {
+                    got.Skipped++;
+                    got.SkippedNames.Add(dir.StartsWith(top, StringComparison.OrdinalIgnoreCase) ? dir.Substring(top.Length) : dir);
+                    Log("folder not listed: " + dir + " (" + e.GetType().Name + ")");
+                }
+            }
+            found.Sort((a, b) => string.Compare(a.Item2.FullName, b.Item2.FullName, StringComparison.OrdinalIgnoreCase));
+            files.AddRange(found);
+            return got;
+        }
+    }
+}
