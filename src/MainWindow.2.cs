@@ -67,11 +67,11 @@ namespace Galnevan
 
         ////////////////////////////////////////////////////////////////////
 
-        internal void Notice(string text, bool bad = false)
+        internal void Notice(string text, bool warn = false)
         {
             notice = text;
-            noticeBad = bad;
-            noticeUntil = DateTime.Now.AddSeconds(bad ? 10 : 7);
+            noticeBad = warn;
+            noticeUntil = DateTime.Now.AddSeconds(warn ? 10 : 7);
         }
 
         // ---- state ----

@@ -26,7 +26,7 @@ namespace Galnevan
             // The file system accent appears only for a usable drive outside one-click mode.
             bool normal = d != null && problem == null && !Settings.OneClick;
 
-            UIElement text;
+            FrameworkElement text;
             if (d == null)
                 text = Ui.Col(2, Ui.T(removed != null ? StickName(removed) + " was removed" : "Choose a drive", 14, Ui.Text, FontWeights.SemiBold),
                     Ui.T(sticks.Count + (sticks.Count == 1 ? " drive" : " drives") + " found", 12, Ui.Text2));
@@ -57,7 +57,7 @@ namespace Galnevan
             // For a "I sure want that drive" accent, we put the bar in the
             // same area as the card (Grid: card + bar).
             Border bordered = card;
-            UIElement accent = bordered;
+            FrameworkElement accent = bordered;
             // The 5-pixel bar overlays the card's left edge. Its corner radius matches the card's
             // left corners.
             if (normal) accent = new Grid{Children = { bordered, new Border{Width=5, Background=FsBrush(nFs), CornerRadius = new CornerRadius(8,0,0,8), HorizontalAlignment = HorizontalAlignment.Left} }};
@@ -219,10 +219,11 @@ namespace Galnevan
             if (!nSize.ContainsKey(id)) Dispatcher.BeginInvoke(new Action(() => {
                 // By the time this runs, another drive may be selected.
                 if (Selected?.Id != id) return;
-                string meant = PlannedSize(Selected, nFs).ToString();
+                // In GB as the box takes it, rounded up so that reading it back gives the whole planned size.
+                string meant = (Math.Ceiling(PlannedSize(Selected, nFs) / 1e7) / 100).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
                 // If the user has already typed something, it isn't overwritten.
                 if (!string.IsNullOrEmpty(box.Text)) return;
-                box.Text = Sizes.Beautify(meant, false).Trim(); box.CaretIndex = box.Text.Length;
+                box.Text = meant; box.CaretIndex = box.Text.Length;
             }), DispatcherPriority.Background);
             return box;
         }

@@ -12,18 +12,11 @@ namespace Galnevan
     {
         // ---- format tab ----
         internal FormatState fmt = new FormatState();
-        internal readonly bool demo;
-        internal UIElement fmtFooter;
-        internal CheckRun check;
-        MapPanel fmtMap;
-        TextBlock fmtClock, fmtTotal;
-        List<Profile> profiles;
-        internal bool starting;
         readonly List<(Border, TextBlock, PartSpec)> fmtSegs = new List<(Border, TextBlock, PartSpec)>();
 
         // window narrower than 1400 device-independent px: partition cards drop below the map
         internal bool Narrow => ActualWidth != double.NaN && ActualWidth < 1400;
-        internal Disk Selected => Devices.All.FirstOrDefault(d => d.Id == fmt.TargetId);
+        internal Disk Selected => disks.FirstOrDefault(d => d.Id == selId);
 
         // Adapts a profile to the target stick; a stick known to be fake is kept inside its real capacity.
         void AdaptTo(Profile src, Disk d)
@@ -55,7 +48,7 @@ namespace Galnevan
             fmt.Source = src;
             // The adaptation banner is shown only when a stick is present and the layout had to
             // change; an exact fit leaves it empty.
-            fmt.Adapt = d == null || r.Kind == Layout.Adaptation.Fit ? null : r;
+            fmt.Adapt = d == null || r.Kind == Layout.AdaptKind.Same ? null : r;
             fmt.NoFit = "proportions";
             fmt.Prof = r.Result; fmt.Total = total;
             // Keeps the selected partition in range after the layout may have lost partitions; an
@@ -142,7 +135,7 @@ namespace Galnevan
             var speeds = d == null ? new Speeds() : demo ? new Speeds { Write = 47_600_000, Read = 412_000_000, Measured = true } : History.SpeedsFor(d);
             // With no stick, the plan is built for the profile total plus 2 MiB, so there is room
             // beyond the partitions for the size estimate.
-            ulong size = (ulong)(d?.Size ?? fmt.Total + 2 * 1024 * 1024);
+            ulong size = d?.Size ?? (ulong)(fmt.Total + 2 * 1024 * 1024);
             var plan = Plan.Build(p, (uint)(d?.Number ?? 0), size, speeds, 0);
 
             // header: battery + edit switch + profiles
@@ -175,7 +168,7 @@ namespace Galnevan
                 var curPill = new Border { Child = curChip, Padding = new Thickness(12, 5, 12, 6), CornerRadius = new CornerRadius(14),
                     BorderBrush = cur ? Ui.Accent : Ui.InputBorder, BorderThickness = new Thickness(1),
                     Background = cur ? Ui.AccentA(0.25) : Brushes.Transparent, Margin = new Thickness(0, 2, 8, 2) };
-                hr.Children.Add(Ui.Flat(curPill, () => { EnsureFormat(d); if (LoadCurrent(d, d.Data.Count != 1)) Render(); },
+                hr.Children.Add(Ui.Flat(curPill, () => { EnsureFormat(d); if (LoadCurrent(d, d.Data.Count() != 1)) Render(); },
                     "Start from " + StickName(d) + " as it is now: its partitions, sizes and file systems"));
             }
 
@@ -212,11 +205,9 @@ namespace Galnevan
             if (d != null && d.Data.Any())
                 hr.Children.Add(Ui.M(Ui.VA(Ui.Btn("↺ Reset", () =>
                 {
-                    // Reset first drops edits. Without edits it reloads the stick's own layout:
-                    // the one recorded in Prov when Prov targets this stick, else the current one.
+                    // Reset first drops edits. Without edits it reloads the stick's current layout.
                     if (fmt.Modified) { ResetEdits(d); return; }
-                    if (fmt.Prov is { } pv0 && pv0.Target == d.Id) LoadCurrent(d, pv0.Profile == "Personal", first: true);
-                    else if (d.Data.Any()) LoadCurrent(d);
+                    if (d.Data.Any()) LoadCurrent(d);
                     else LoadPreset(Profiles().Last().Name, d);
                     Render();
                 }, "", "Back to how " + StickName(d) + " is laid out now"), VerticalAlignment.Center), 4, 0, 0, 0));
@@ -241,7 +232,7 @@ namespace Galnevan
             var scheme = Ui.Row(6,
                 Chip("GPT", p.Scheme == "GPT", () => SetScheme("GPT"), limited, limited ? "This stick is fake: only MBR inside its real capacity is safe" : null),
                 Chip("MBR", p.Scheme == "MBR", () => SetScheme("MBR"), p.Parts.Count > 4 && !p.Superfloppy, "MBR allows at most 4 partitions"),
-                Chip("Superfloppy", p.Superfloppy, () => SetScheme("SF"), limited,
+                Chip("Superfloppy", p.Superfloppy, () => SetScheme("Superfloppy"), limited,
                     limited ? "This stick is fake: only MBR inside its real capacity is safe" : "No partition table: one FAT32 file system over the whole stick. Some PCs and devices don't accept it."));
             var erase = Ui.Row(6,
                 Chip("Quick", p.Erase == "Quick", () => { p.Erase = "Quick"; Edited(); },
@@ -352,7 +343,7 @@ namespace Galnevan
                 var d = Selected;
                 if (fmt.Prof == null) return;
                 var sp = d != null ? History.SpeedsFor(d) : new Speeds();
-                est = Plan.Build(fmt.Prof, (uint)(d?.Number ?? 0), (ulong)(d?.Size ?? fmt.Total), sp, 0).Est;
+                est = Plan.Build(fmt.Prof, (uint)(d?.Number ?? 0), d?.Size ?? (ulong)fmt.Total, sp, 0).Est;
             }
             fmtClock.Text = "Now " + DateTime.Now.ToString("HH:mm") + " → done ~" + Ui.ClockIn(est);
         }

@@ -64,10 +64,10 @@ namespace Galnevan
                 for (int i = 0; i < plan.Steps.Count; i++)
                 {
                     var s = plan.Steps[i];
-                    // DiskSweep steps are done by the program itself rather than by a Windows
+                    // DriveSweep steps are done by the program itself rather than by a Windows
                     // tool, so they get the warning colour and a tooltip that gives the step's
                     // reason.
-                    var internalStep = s.Tool == "DiskSweep";
+                    var internalStep = s.Tool == "DriveSweep";
                     list.Children.Add(Ui.M(Ui.Row(12,
                         Ui.T((i + 1).ToString("00"), 12, Ui.LabelFg, mono: true),
                         Ui.Badge(s.Tool, internalStep ? Ui.A("#DA9E3F", 0.2) : Ui.A("#FFFFFF", 0.08),

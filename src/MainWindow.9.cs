@@ -145,7 +145,7 @@ namespace Galnevan {
     static string UsbKind(Disk d) { if (d.BusType != 7) return ""; return "VID " + d.Vid; }
     static string ShortGuid(string g) => string.IsNullOrEmpty(g) ? "-" : (g.Length <= 12 ? g.ToUpperInvariant() : g.Substring(0, 4).ToUpperInvariant() + "…" + g.Substring(g.Length - 4).ToUpperInvariant());
 
-    FrameworkElement Hero(ulong size, StickRecord rec, bool sub = true) {
+    FrameworkElement Hero(ulong size, StickRecord rec = null, bool sub = true) {
       // Hero shows the rounded size it was sold as, followed by the exact size in brackets.
       long sold = Sizes.SoldAsGb(size);
       var num = new TextBlock { FontFamily = Ui.Display, HorizontalAlignment = HorizontalAlignment.Right };

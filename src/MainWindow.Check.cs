@@ -133,7 +133,7 @@ namespace Galnevan
                 if (!b.IsEnabled) { b.Background = Ui.BtnBg; b.Foreground = Ui.Disabled; }
             }
             var buttons = Ui.Row(8, files, whole);
-            var est = EstLabel(CheckRun.Estimate(CheckKind.Fingerprint, d, sp, usb2, out _, removable: true), 0, "Whole stick ");
+            var est = EstLabel(CheckRun.Estimate(CheckKind.Fingerprint, d, sp, usb2, out _, whole: true), 0, "Whole stick ");
             return Card(d, CheckKind.Fingerprint, "Fingerprint",
                 "SHA-256 of every file (and of the whole stick, sector by sector), saved as a report. Shows later that nothing has changed.",
                 est, null, buttons);
@@ -518,13 +518,13 @@ namespace Galnevan
         }
 
         /// <summary>The stick's own setup, so a portable one edits what it shipped with.</summary>
-        bool LoadCurrent(Disk d, bool quiet = false)
+        bool LoadCurrent(Disk d, bool quiet = false, bool first = false)
         {
             string why;
             var p = Profile.FromDisk(d, out why);
             if (p == null)
             {
-                if (!quiet) { Notice(why ?? "The drive's layout could not be read.", true); }
+                if (!quiet && !first) { Notice(why ?? "The drive's layout could not be read.", true); }
                 return false;
             }
             fmt.Preset = "Current layout"; fmt.Modified = false; fmt.Sel = 0;

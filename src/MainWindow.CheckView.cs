@@ -389,7 +389,7 @@ namespace Galnevan
                 : writeOff ? "Reads straight from the stick for up to 30 seconds and writes nothing. The write test is off: the stick's real size was never checked and it holds files (or what it holds is not fully known). On a fake stick, a test file can overwrite them."
                 : "Writes a temporary file in free space, reads it back and deletes it. Measures write, read and small files, and which speed class the stick reaches." + (writeRisky ? " You allowed the write test on this stick." : "");
             string speedReason = writeOff && !admin ? (hasFs ? "Read-only test needs administrator" : "Needs administrator without a file system") : null;
-            UIElement speedExtra = null;
+            FrameworkElement speedExtra = null;
             if (hasFs && writeRisky && d.Protected == null && !demo)
                 speedExtra = allowed ? Ui.Flat(Ui.T("Back to the read-only test", 12.5, Ui.B("#86C5FA")), () => { writeAllowed.Remove(dev); Render(); })
                                      : Ui.Flat(Ui.T("Allow the write test…", 12.5, Ui.B("#86C5FA")), () => AllowWriteTest(d));

@@ -27,7 +27,6 @@ public partial class MainWindow : Window {
     bool loading;
     internal Job job;
     internal Disk jobDisk;
-    internal FormatState fmt;
     string notice;
     bool noticeBad;
     DateTime noticeUntil;

@@ -33,6 +33,8 @@ static class Ui {
     public static readonly Brush Divider = B("#0FFFFFFF");
     public static readonly Brush InputBorder = B("#24FFFFFF");
     public static readonly Brush CardBorder = B("#14FFFFFF");
+    public static readonly Brush Surface = B("#26282C");
+    public static readonly Brush Line = A("#FFFFFF", 0.14);
 
     // The ONE accent. Swapped at runtime by SetTheme() — the named variants below (AccentTint,
     // OnTint, …) are theme-derived too.
@@ -141,11 +143,11 @@ static class Ui {
 
     // ----- atoms ---------------------------------------------------------------------------
     public static TextBlock T(string text, double size = 13, Brush fg = null,
-                              FontWeight? w = null, bool mono = false) {
+                              FontWeight? w = null, bool mono = false, bool upper = false) {
         // A null text becomes empty. Single lines trim with an ellipsis by default; Wrap and Label
         // turn this off.
         return new TextBlock {
-            Text = text ?? "", FontSize = size, Foreground = fg ?? Text,
+            Text = upper ? (text ?? "").ToUpperInvariant() : text ?? "", FontSize = size, Foreground = fg ?? Text,
             FontWeight = w ?? FontWeights.Normal,
             FontFamily = mono ? Mono : Font,
             TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center
@@ -190,7 +192,7 @@ static class Ui {
     /// These extension methods return the same element so calls can be chained inside builder
     /// expressions.
     /// </summary>
-    public static T M<T>(this T e, double l, double t, double r, double b) where T : FrameworkElement { e.Margin = new Thickness(l, t, r, b); return e; }
+    public static T M<T>(this T e, double left = 0, double top = 0, double right = 0, double bottom = 0) where T : FrameworkElement { e.Margin = new Thickness(left, top, right, bottom); return e; }
     /// <summary>
     /// Uid is used here as a string key; null is stored as empty.
     /// </summary>
@@ -236,7 +238,8 @@ static class Ui {
     }
     public static Border HLine() { return new Border { Height = 1, Background = Divider, SnapsToDevicePixels = true }; }
 
-    public static Button Btn(string text, Action click, string kind = "", string tip = null) {
+    public static Button Btn(string text, Action click, string kind = "", string tip = null, string variant = null, string paint = null) {
+        kind = variant ?? paint ?? kind;
         // Requires a running Application with a "Btn" style resource; FindResource throws if it is
         // missing.
         var b = new Button { Content = text, Style = (Style)Application.Current.FindResource("Btn"), FontFamily = Font };
@@ -303,8 +306,8 @@ static class Ui {
             Padding = new Thickness(8, 3, 8, 3), HorizontalAlignment = HorizontalAlignment.Left };
     }
     // .num — a small square number tag, 18px unless sized otherwise.
-    public static Border Num(string n, Brush bg, Brush fg = null, double size = 18) {
-        return new Border { Width = size, Height = size, CornerRadius = new CornerRadius(3),
+    public static Border Num(string n, Brush bg, Brush fg = null, double small = 18) {
+        return new Border { Width = small, Height = small, CornerRadius = new CornerRadius(3),
             Background = bg,
             Child = T(n, 11, fg ?? OnPart, FontWeights.Bold).HA(HorizontalAlignment.Center) };
     }
@@ -328,7 +331,7 @@ static class Ui {
     }
 
     // ----- .alert / .ok : the one banner each module has ------------------------------------
-    public static Border Alert(string text, bool red, UIElement extra = null) {
+    public static Border Alert(string text, bool red = true, UIElement extra = null) {
         var icon = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9),
             Background = red ? RedIcon : Warn, VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 1, 0, 0),
