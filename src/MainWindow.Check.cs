@@ -397,7 +397,7 @@ namespace Galnevan
 
             // The facts. Each included only when it is data rather than a placeholder.
             var rows = new StackPanel { Margin = new Thickness(0, 14, 0, 0) };
-            void fact(string k, string v) => rows.Children.Add(TestSummary.Row(k, v));
+            void fact(string k, string v) => rows.Children.Add(Ui.KV(k, v));
             fact("Check", j.Plan.CheckName + " · took " + Ui.Dur(j.Elapsed));
             // The tested-up-to figure is only meaningful when a full test stops partway through.
             if (stopped && !quick && j.TestedUpTo > 0) { fact("Read back without problems", "the first " + Sizes.Short(j.TestedUpTo)); }
