@@ -347,9 +347,9 @@ namespace Galnevan
             {
                 string t = item.txt; long v = item.v; string say = item.say;
                 // A chip is dimmed when it conflicts with the file system. Outside FAT, FAT12 and
-                // FAT32, a file system not made by this program accepts only Default (0). FAT32
+                // FAT32, a file system Windows doesn't make accepts only Default (0). FAT32
                 // accepts up to 64 KB, FAT and FAT12 up to 32 KB, and exFAT up to 32 MB.
-                bool clash = (filesystem.Maker != FsMaker.OurCode && sp.Fs != "FAT" && sp.Fs != "FAT12" && v != 0)
+                bool clash = (filesystem.Maker != FsMaker.Windows && sp.Fs != "FAT" && sp.Fs != "FAT12" && v != 0)
                              || (sp.Fs == "FAT32" && v > 65536) || ((sp.Fs == "FAT" || sp.Fs == "FAT12") && v > 32768)
                              || (sp.Fs == "exFAT" && v > (32L << 20));
                 bool dim = clash;

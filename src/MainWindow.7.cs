@@ -38,9 +38,9 @@ namespace Galnevan
             // exactly 65536.
             if ((f == "FAT" || f == "FAT12") && part.Cluster > 32768L &&
                 (f != "FAT" || part.Cluster != 65536L)) part.Cluster = 0;
-            // Any other file system whose Maker is not Fat drops its cluster setting. FAT and
+            // Any other file system whose Maker is not Windows drops its cluster setting. FAT and
             // FAT12 are exempted by name, so their checks above decide.
-            if (FsKinds.Get(f).Maker != Maker.Fat && f != "FAT" && f != "FAT12") part.Cluster = 0;
+            if (FsKinds.Get(f).Maker != FsMaker.Windows && f != "FAT" && f != "FAT12") part.Cluster = 0;
             var newFacts = FsKinds.Get(f);
             if (!newFacts.WindowsMounts && f != "Raw") part.Hidden = true;
             else if (wasRaw) part.Hidden = false;
