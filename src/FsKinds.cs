@@ -99,7 +99,7 @@ namespace Galnevan
             // The largest whole-MiB size FatFs takes as FAT12 at every sector size.
             new FsKind { Id = "FAT12", Mbr = 0x01, Maker = FsMaker.Own, WindowsMounts = true, WindowsName = "FAT",
                 LabelAnyCase = false, LabelMax = 11, Max = 127L << 20,
-                Long = "For very small media and the oldest devices. At most 127 MB." },
+                Long = "For very small media and the oldest devices." },
             new FsKind { Id = "ext2", Mbr = 0x83, Gpt = Linux, Maker = FsMaker.Own, LabelMax = 16,
                 Max = ExtFs.MaxBytes(ExtKind.Ext2), Long = "Linux without a journal, so fewer writes to the flash. Windows cannot read it." },
             new FsKind { Id = "ext3", Mbr = 0x83, Gpt = Linux, Maker = FsMaker.Own, LabelMax = 16,
