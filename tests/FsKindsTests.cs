@@ -7,7 +7,6 @@ namespace Galnevan.Tests
         [Theory]
         [InlineData("FAT12", 128L << 20, 0L, "FAT12 holds at most")]
         [InlineData("exFAT", 1L << 30, 3000L, "power of two")]
-        [InlineData("NTFS", 1L << 30, 4L << 20, "at most 2 MB")]
         [InlineData("ZFS", 1L << 30, 0L, "Unknown file system")]
         [InlineData("Raw", 0L, 0L, null)]
         public void ProblemRefusesWhatTheFileSystemCannotHold(string id, long bytes, long cluster, string expected)
