@@ -71,5 +71,26 @@ namespace Galnevan
             }
             catch (Exception) { return null; }
         }
+
+        /// <summary>The map reduced (or stretched) to n cells; a cell is in use when any part of the volume it stands for is.</summary>
+        public static byte[] Group(byte[] map, int n)
+        {
+            var units = new byte[n];
+            for (int i = 0; i < n; i++)
+            {
+                int from = (int)((long)i * map.Length / n), to = Math.Max(from + 1, (int)((long)(i + 1) * map.Length / n));
+                for (int k = from; k < to; k++) units[i] = Math.Max(units[i], map[k]);
+            }
+            return units;
+        }
+
+        /// <summary>Without a map: the used share of n cells, lit from the start; any use lights at least one.</summary>
+        public static byte[] Approx(ulong used, ulong size, int n)
+        {
+            var units = new byte[n];
+            int lit = size == 0 ? 0 : (int)Math.Min(n, Math.Ceiling((double)used / size * n));
+            for (int i = 0; i < lit; i++) units[i] = 255;
+            return units;
+        }
     }
 }
