@@ -122,7 +122,7 @@ namespace Galnevan
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 int ci = Array.IndexOf(args, "--cancel-at");
                 double cancelAt = ci >= 0 ? double.Parse(args[ci + 1], CultureInfo.InvariantCulture) : 0.0;
-                CancelMode cancel = args.Contains("--blank") ? CancelMode.Blank : CancelMode.KeepFile;
+                CancelMode cancel = args.Contains("--blank") ? CancelMode.LeaveBlank : CancelMode.QuickFormat;
                 int sf = Array.IndexOf(args, "--simulate-fake");
                 if (sf >= 0)
                     Job.SimulateFakeAt = (long)(double.Parse(args[sf + 1], CultureInfo.InvariantCulture) * 1000000) / 4194304L * 4194304L;

@@ -137,7 +137,7 @@ namespace Galnevan
                 return;
             }
             var mode = Dialogs.CancelFormat(this, j, step);
-            if (mode == CancelMode.Continue) return;
+            if (mode == CancelMode.None) return;
             // The long step or the whole job may have finished while the dialog
             // was open: a stop now would come too late.
             var cur = j.Current >= 0 && j.Current < j.Plan.Steps.Count ? j.Plan.Steps[j.Current] : null;
