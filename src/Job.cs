@@ -443,9 +443,9 @@ namespace Galnevan
         {
             var p = Plan.Profile;
             if (d == null) return "The stick could not be listed again";
-            string style = p.Superfloppy ? "None" : p.Scheme;
-            if (d.StyleName != style) return "The partition table is " + d.StyleName + ", not " + style;
-            if (p.Superfloppy) return null;
+            // Windows shows a superfloppy as one partition of its own making, so only its file system is compared.
+            if (p.Superfloppy) return d.Data.Any(x => x.FileSystem == "FAT32") ? null : "Windows finds no FAT32 file system on the stick";
+            if (d.StyleName != p.Scheme) return "The partition table is " + d.StyleName + ", not " + p.Scheme;
             var parts = d.Data.OrderBy(x => x.Offset).ToList();
             if (parts.Count != p.Parts.Count) return "The stick has " + parts.Count + " partitions, the profile " + p.Parts.Count;
             for (int i = 0; i < parts.Count; i++)
