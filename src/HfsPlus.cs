@@ -110,7 +110,7 @@ namespace Galnevan {
       int bs = L.BlockSize, sec = L.Sector;
       long vol = L.Bytes;
 
-      // --- the whole stick made empty first: the first and last meg ---
+      // --- no old file system left to be found: the first and the last meg zeroed first ---
       long head = Math.Min(vol, MiB);
       w.Add((0, head, null));
       long tail = Math.Min(MiB, vol - head);
