@@ -26,5 +26,7 @@ namespace Galnevan
         public string ConfirmId;
         public string ConfirmFacts;
         public bool ConfirmEmpty;
+        /// <summary>Where the stick's own layout was recorded: its Disk.Id and the profile.</summary>
+        public (string Target, string Profile)? Prov;
     }
 }

@@ -213,7 +213,7 @@ namespace Galnevan
             char drive = after != null ? after.Letter : '\0';
             var buttons = Ui.Row(10, Ui.Btn("Inspect " + (drive != '\0' ? drive + ":" : "the stick"), () => SelectSection(1)),
                 Ui.Btn("Format another stick with this profile", () => StartFormat(Profiles().FirstOrDefault(p => string.Equals(p.Name, j.Plan.Profile.Name, StringComparison.OrdinalIgnoreCase)) ?? j.Plan.Profile)),
-                Ui.Btn("Eject", () => Eject(disks.FirstOrDefault(x => SameDevice(x, jobDisk)) ?? jobDisk), variant: "primary"));
+                Ui.Btn("Eject", () => { if (fmt.TargetId != "") Eject(disks.FirstOrDefault(x => SameDevice(x, jobDisk)) ?? jobDisk); }, variant: "primary"));
             buttons.HorizontalAlignment = HorizontalAlignment.Right;
             pane.Children.Add(Ui.M(buttons, 0, top: 20));
             return pane;

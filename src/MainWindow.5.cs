@@ -205,9 +205,11 @@ namespace Galnevan
             if (d != null && d.Data.Any())
                 hr.Children.Add(Ui.M(Ui.VA(Ui.Btn("↺ Reset", () =>
                 {
-                    // Reset first drops edits. Without edits it reloads the stick's current layout.
+                    // Reset first drops edits. Without edits it reloads the stick's own layout:
+                    // the one recorded in Prov when Prov targets this stick, else the current one.
                     if (fmt.Modified) { ResetEdits(d); return; }
-                    if (d.Data.Any()) LoadCurrent(d);
+                    if (fmt.Prov is { } pv0 && pv0.Target == d.Id) LoadCurrent(d, pv0.Profile == "Personal", first: true);
+                    else if (d.Data.Any()) LoadCurrent(d);
                     else LoadPreset(Profiles().Last().Name, d);
                     Render();
                 }, "", "Back to how " + StickName(d) + " is laid out now"), VerticalAlignment.Center), 4, 0, 0, 0));
