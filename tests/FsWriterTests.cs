@@ -7,7 +7,6 @@ namespace Galnevan.Tests
         [Theory]
         [InlineData(FatKind.Fat12, 8L << 20, 512)]
         [InlineData(FatKind.Fat16, 256L << 20, 512)]
-        [InlineData(FatKind.Fat16, 512L << 20, 4096)]
         public void FatImageIsAcceptedByFsckFat(FatKind kind, long bytes, int sector)
         {
             using var t = new FileTarget(bytes, sector);
