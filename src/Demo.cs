@@ -371,6 +371,7 @@ namespace Galnevan {
         public static void RealShots(string dir) {
             Directory.CreateDirectory(dir);
             var w = new MainWindow(demo: false);
+            w.normalMode = false;
             // Each disk gives two files named by disk number, so disks with the same number would
             // overwrite each other.
             w.disks = Galnevan.Disks.List(true, true, 8000);

@@ -17,6 +17,7 @@ namespace Galnevan
             if (d != null) { selId = d.Id; removed = null; }
             workspace = "Inspect";
             // The new partitions show once the list is read again.
+            Render();
             Load();
         }
 
@@ -26,6 +27,7 @@ namespace Galnevan
             jobDismissed = true; workspace = "Format"; removed = null;
             fmt = new FormatState { Preset = p.Name };
             AdaptTo(p.Clone(), Selected);
+            Render();
             Load();
         }
 

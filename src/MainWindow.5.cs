@@ -191,9 +191,9 @@ namespace Galnevan
                     var x = new Button { Content = Ui.T("✕", 10.5, on ? Ui.OnTint : Ui.Text2), Style = (Style)FindResource("Flat"),
                         Padding = new Thickness(5, 1, 3, 1), VerticalAlignment = VerticalAlignment.Center };
                     Ui.Tip(x, "Delete \"" + name + "\"");
-                    x.Click += (s, e) => ConfirmDelete(name, build: () =>
+                    x.Click += (s, e) => { e.Handled = true; ConfirmDelete(name, build: () =>
                     { EnsureFormat(d); LoadPreset(name, d); Render(); },
-                        rebuild: null, doDelete: () => DeleteProfile(name));
+                        rebuild: null, doDelete: () => DeleteProfile(name)); };
                     pill.Padding = new Thickness(12, 5, 6, 6);
                     // The chip is detached before it is placed in the new row; otherwise WPF
                     // rejects it because it still has a logical parent.

@@ -27,6 +27,7 @@ static class SelfTest {
             Directory.CreateDirectory(dir);
             Disks.Lab = true;
             var w = new MainWindow(false);
+            w.normalMode = false;
             // The list is taken once here, and the target is looked up by its disk number within
             // it.
             w.disks = Disks.List(true, true, 8000);
