@@ -219,7 +219,7 @@ namespace Galnevan
             if (ContinueOnBattery || (DateTime.Now - powerAt).TotalSeconds < 5) return;
             powerAt = DateTime.Now;
             var pw = Power.Now();
-            if (!pw.OnBattery || (pw.SecondsLeft >= 0 ? pw.SecondsLeft >= Remaining * 1.2 : pw.Percent > 20)) return;
+            if (!pw.OnBattery || (pw.SecondsLeft >= 0 ? pw.SecondsLeft >= Remaining * 1.2 : pw.Percent < 0 || pw.Percent > 20)) return;
             PauseText = "Paused: the PC is on battery (" + pw.Percent + " %).";
             Log(PauseText); Paused = true;
             try { while (!ContinueOnBattery && !CancelRequested && !Abandoned && Power.Now().OnBattery) Thread.Sleep(1000); }
@@ -395,6 +395,9 @@ namespace Galnevan
             }
             else if (s.Kind == StepKind.Assign && last.Length == 1 && char.IsLetter(last[0])) s.Note = last + ":";
             else if (s.Kind == StepKind.Clear && last == "already blank") s.Note = last;
+            // A new table or partition changes the media facts that a reset is judged by.
+            if (trk != null && (s.Kind == StepKind.Clear || s.Kind == StepKind.Initialize || s.Kind == StepKind.CreatePartition))
+                trk.KnownFacts = Disks.ListOne(Plan.DiskNumber)?.MediaFacts ?? trk.KnownFacts;
         }
 
         // Windows PowerShell, non-interactive; its error text becomes the SwError's message.
@@ -548,7 +551,7 @@ namespace Galnevan
             {
                 if (offset < 0 || offset + count > Length || offset % SectorSize != 0 || count % SectorSize != 0)
                     throw new FsError("A write at " + offset + " (" + count + " bytes) does not fit the partition.");
-                job.ThrowIfAbandoned();
+                job.Touch(); job.ThrowIfAbandoned();
                 job.trk.Check();
                 for (int k = 0; k < count; k += Block)
                 {
