@@ -109,7 +109,7 @@ public static class FsGlue
 
     /// <summary>Cut to whole characters so a filesystem label never lands in
     /// the middle of a UTF-8 sequence.</summary>
-    static string Utf8Max(string s, int max)
+    internal static string Utf8Max(string s, int max)
     {
         // Drops one character per pass until the UTF-8 length fits, e.g. a 20-byte label loses
         // chars until at most 16 bytes.

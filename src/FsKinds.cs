@@ -40,9 +40,9 @@ namespace Galnevan
             {
                 case "FAT32": case "FAT": case "FAT12": return FatFs.Label11(s).TrimEnd();
                 // ext counts the label in UTF-8 bytes.
-                case "ext2": case "ext3": case "ext4": return Utf8Max(Plain(s, ""), LabelMax);
+                case "ext2": case "ext3": case "ext4": return FsGlue.Utf8Max(Plain(s, ""), LabelMax);
                 case "exFAT": return Cut(Plain(s, "*/:<>?\\|"), LabelMax);
-                case "HFS+": return Cut(Plain(s, ":"), LabelMax);
+                case "HFS+": return HfsPlus.Label(s);
                 default: return Cut(Plain(s, ""), LabelMax);
             }
         }
@@ -60,13 +60,6 @@ namespace Galnevan
         {
             if (s.Length <= max) return s;
             return s.Substring(0, char.IsHighSurrogate(s[max - 1]) ? max - 1 : max);
-        }
-
-        static string Utf8Max(string s, int max)
-        {
-            while (Encoding.UTF8.GetByteCount(s) > max)
-                s = s.Substring(0, s.Length - (char.IsLowSurrogate(s[s.Length - 1]) && s.Length > 1 ? 2 : 1));
-            return s;
         }
     }
 
