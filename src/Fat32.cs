@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using static Galnevan.FatFs;
 
 namespace Galnevan {
   // FAT32 written by this program: for partitions above 32 GiB, which Format-Volume refuses, and
@@ -139,9 +140,6 @@ namespace Galnevan {
       t.Flush();
       return L;
     }
-
-    static void W16(byte[] b, int i, ushort v) { b[i] = (byte)v; b[i + 1] = (byte)(v >> 8); }
-    static void W32(byte[] b, int i, uint v)   { b[i] = (byte)v; b[i + 1] = (byte)(v >> 8); b[i + 2] = (byte)(v >> 16); b[i + 3] = (byte)(v >> 24); }
 
     public sealed class Layout {
       public uint Sector, Spc, FatSectors, TotalSectors, DataStart, Clusters;

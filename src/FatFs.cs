@@ -190,8 +190,8 @@ namespace Galnevan {
     /// <summary>
     /// FAT fields are little-endian.
     /// </summary>
-    static void W16(byte[] b, int i, ushort v) { b[i] = (byte)v; b[i + 1] = (byte)(v >> 8); }
-    static void W32(byte[] b, int i, uint v)   { b[i] = (byte)v; b[i + 1] = (byte)(v >> 8); b[i + 2] = (byte)(v >> 16); b[i + 3] = (byte)(v >> 24); }
+    internal static void W16(byte[] b, int i, ushort v) { b[i] = (byte)v; b[i + 1] = (byte)(v >> 8); }
+    internal static void W32(byte[] b, int i, uint v)   { b[i] = (byte)v; b[i + 1] = (byte)(v >> 8); b[i + 2] = (byte)(v >> 16); b[i + 3] = (byte)(v >> 24); }
 
     public sealed class Layout {
       public FatKind Kind;
