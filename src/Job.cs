@@ -222,7 +222,8 @@ namespace Galnevan
             if (!pw.OnBattery || (pw.SecondsLeft >= 0 ? pw.SecondsLeft >= Remaining * 1.2 : pw.Percent < 0 || pw.Percent > 20)) return;
             PauseText = "Paused: the PC is on battery (" + pw.Percent + " %).";
             Log(PauseText); Paused = true;
-            try { while (!ContinueOnBattery && !CancelRequested && !Abandoned && Power.Now().OnBattery) Thread.Sleep(1000); }
+            // The watchdog is fed while the job waits for power, so a pause never reads as Windows not answering.
+            try { while (!ContinueOnBattery && !CancelRequested && !Abandoned && Power.Now().OnBattery) { Touch(); Thread.Sleep(1000); } }
             finally { Paused = false; Touch(); }
             ThrowIfAbandoned();
         }
@@ -345,6 +346,9 @@ namespace Galnevan
             finally { (t as IDisposable)?.Dispose(); trk?.UpdateProperties(); }
         }
 
+        // The MBR types New-Partition's -MbrType takes: FAT12, FAT16, Extended, Huge, IFS and FAT32.
+        static readonly string[] NewPartitionTypes = { "0x01", "0x04", "0x05", "0x06", "0x07", "0x0C" };
+
         // The Command that Plan shows, made to run: aimed at this disk and at the partition New-Partition made,
         // with every quoted text single-quoted so that PowerShell expands nothing in it.
         string Line(Step s)
@@ -354,7 +358,13 @@ namespace Galnevan
             switch (s.Kind)
             {
                 case StepKind.Clear: return "if ((Get-Disk -Number " + Plan.DiskNumber + ").PartitionStyle -ne 'RAW') { " + cmd + " -Confirm:$false } else { 'already blank' }";
-                case StepKind.CreatePartition: return "$p = " + cmd + "; \"$($p.PartitionNumber)|$($p.Offset)|$($p.Size)\"";
+                case StepKind.CreatePartition:
+                    // New-Partition's -MbrType takes only the MbrType enumeration; any other type is made as IFS, then set by Set-Partition.
+                    var t = Regex.Match(cmd, " -MbrType (0x[0-9A-F]{2})");
+                    string retype = "";
+                    if (t.Success && Array.IndexOf(NewPartitionTypes, t.Groups[1].Value) < 0)
+                    { cmd = cmd.Replace(t.Value, " -MbrType 0x07"); retype = "; Set-Partition -DiskNumber " + Plan.DiskNumber + " -PartitionNumber $p.PartitionNumber -MbrType " + t.Groups[1].Value; }
+                    return "$p = " + cmd + retype + "; \"$($p.PartitionNumber)|$($p.Offset)|$($p.Size)\"";
                 case StepKind.Format: return "Get-Partition" + p + " | " + cmd + " -Force -Confirm:$false | Out-Null";
                 case StepKind.FormatUdf: return "$v = (Get-Partition" + p + " | Get-Volume).Path; 'Y' | & " + cmd.Replace("format.com", "format.com $v") + "; if ($LASTEXITCODE) { throw \"format.com ended with $LASTEXITCODE\" }";
                 case StepKind.Hide: return cmd.Replace("Set-Partition", "Set-Partition" + p) + "; $q = Get-Partition" + p + "; if ($q.DriveLetter -match '[A-Z]') { $q | Remove-PartitionAccessPath -AccessPath ($q.DriveLetter + ':\\') }";
@@ -463,7 +473,7 @@ namespace Galnevan
             return null;
         }
 
-        void Record()
+        internal void Record()
         {
             try
             {
@@ -477,20 +487,20 @@ namespace Galnevan
                     Profile = Plan.CheckOnly ? "Memory check: " + Plan.CheckName : ProfileName, Result = result, Seconds = Elapsed,
                     Ok = Error == null && !FakeDetected && !Abandoned, Log = file });
                 bool ok = Error == null && StoppedText == null && !Abandoned;
-                // A stopped test records no verdict, only a wrap it had already seen.
-                string cap = FakeDetected ? "fake" : FakeSuspected ? "suspected" : !ok ? null
+                // A stopped full check records the part it reached as "partial"; any other stopped test no verdict, only a wrap it had already seen.
+                string cap = FakeDetected ? "fake" : FakeSuspected ? "suspected" : Full != null && Full.Stopped && TestedUpTo > 0 ? "partial" : !ok ? null
                     : Full != null && !Full.Stopped ? "verified" : Probe != null && !Probe.Stopped && !Probe.Unreliable ? "probed" : null;
                 string action = Plan.CheckOnly ? Plan.CheckName + ": " + CheckOutcome : FakeDetected ? "Real size check failed" : ok ? "Formatted with " + ProfileName : result;
                 string start = ExpectedMedia ?? Target.MediaFacts, end = After?.MediaFacts;
-                long real = RealCapacity; double w = MeasuredWrite, rd = MeasuredRead;
+                long real = cap == "partial" ? TestedUpTo : RealCapacity; double w = MeasuredWrite, rd = MeasuredRead;
                 var now = DateTime.Now;
                 History.Update(Target, r =>
                 {
                     r.LastAction = action; r.LastActionAt = now;
-                    if (cap != null) { r.Capacity = cap; r.RealCapacity = cap == "fake" ? Math.Max(1, real) : cap == "verified" ? (long)Target.Size : 0; r.MediaFacts = end ?? r.MediaFacts; }
+                    if (cap != null) { r.Capacity = cap; r.RealCapacity = cap == "fake" ? Math.Max(1, real) : cap == "verified" ? (long)Target.Size : cap == "partial" ? real : 0; r.MediaFacts = end ?? r.MediaFacts; }
                     if (ok && w > 100000) r.WriteBps = w;
                     if (ok && rd > 100000) r.ReadBps = rd;
-                    History.CardsAfterJob(r, cap, real, Target.Size, start, end, now);
+                    History.CardsAfterJob(r, cap == "partial" ? null : cap, real, Target.Size, start, end, now);
                 });
             }
             catch (Exception) { }

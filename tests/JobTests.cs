@@ -1,20 +1,22 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Galnevan.Tests
 {
+    [Collection("History folder")]
     public class JobTests
     {
         const long MiB = 1048576;
 
-        // A job on disk 3 for a one-partition NTFS profile, whose raw steps run on disk and whose
+        // A job on disk 3 for a one-partition profile (NTFS on GPT unless told), whose raw steps run on disk and whose
         // PowerShell lines are collected; New-Partition answers with partition 2.
-        static Job On(IRawDisk disk, long size, string erase, string verify, List<string> lines)
+        static Job On(IRawDisk disk, long size, string erase, string verify, List<string> lines, string fs = "NTFS", string scheme = "GPT")
         {
-            var prof = new Profile { Erase = erase, Verify = verify, Parts = { new PartSpec { Fs = "NTFS", Name = "Bob's $HOME", Size = size - 2 * MiB } } };
+            var prof = new Profile { Scheme = scheme, Erase = erase, Verify = verify, Parts = { new PartSpec { Fs = fs, Name = "Bob's $HOME", Size = size - 2 * MiB } } };
             var plan = Plan.Build(prof, 3, (ulong)size, new Speeds());
             return new Job(plan, new Disk { Number = 3, Size = (ulong)size }, "test")
             {
@@ -64,12 +66,13 @@ namespace Galnevan.Tests
             Assert.Equal(j.Plan.Steps.Count - 1, j.Current);
         }
 
-        // Asks for a stop after a few writes, as the window does while a long step runs.
+        // Asks for a stop after a few writes (or reads), as the window does while a long step runs.
         sealed class StopAfter : IRawDisk
         {
-            public SimDisk D; public Job J; public CancelMode Mode; public int Left = 3;
-            public bool Write(long offset, byte[] buf, int n) { if (--Left == 0) { J.Mode = Mode; J.CancelRequested = true; } return D.Write(offset, buf, n); }
-            public bool Read(long offset, byte[] buf, int n) { return D.Read(offset, buf, n); }
+            public SimDisk D; public Job J; public CancelMode Mode; public int Left = 3; public bool Reads;
+            void Count() { if (--Left == 0) { J.Mode = Mode; J.CancelRequested = true; } }
+            public bool Write(long offset, byte[] buf, int n) { if (!Reads) Count(); return D.Write(offset, buf, n); }
+            public bool Read(long offset, byte[] buf, int n) { if (Reads) Count(); return D.Read(offset, buf, n); }
             public void Flush() { }
             public int LastError { get { return D.LastError; } }
             public string Gone() { return D.Gone(); }
@@ -119,6 +122,46 @@ namespace Galnevan.Tests
             Assert.True(label.Success);
             Assert.Equal("Bob's $HOME", label.Groups[1].Value.Replace("''", "'"));
             Assert.DoesNotContain("\"", format);
+        }
+
+        [Fact]
+        public void AFullCheckStoppedInItsReadBackRecordsThePartItReachedAsPartial()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ds-history-" + Guid.NewGuid().ToString("N"));
+            History.UseFolder(dir);
+            try
+            {
+                var disk = new StopAfter { D = new SimDisk { Size = 64 * MiB }, Reads = true };
+                var j = On(disk, 64 * MiB, "Quick", Profile.RealSize, new List<string>());
+                disk.J = j;
+
+                j.Steps();
+                j.Record();
+
+                Assert.Equal("stopped", State(j, StepKind.CapacityTest));
+                Assert.True(History.Flush(5000), History.LastProblem);
+                History.UseFolder(dir);
+                var v = History.VerdictFor(j.Target);
+                Assert.Equal("partial", v.Capacity);
+                Assert.Equal(12 * MiB, v.RealCapacity);
+            }
+            finally { History.UseFolder(null); try { Directory.Delete(dir, true); } catch (IOException) { } }
+        }
+
+        [Fact]
+        public void AnExt4PartitionOnMbrIsMadeWithATypeNewPartitionTakesThenGivenItsOwn()
+        {
+            var lines = new List<string>();
+            var j = On(new SimDisk { Size = 64 * MiB }, 64 * MiB, "Quick", "None", lines, "ext4", "MBR");
+            j.OpenPart = (offset, length) => new FileTarget(length);
+
+            j.Steps();
+
+            Assert.Null(j.Error);
+            Assert.Equal("New-Partition -DiskNumber 3 -UseMaximumSize -MbrType 0x83", j.Plan.Steps.First(s => s.Kind == StepKind.CreatePartition).Command);
+            string create = lines.Single(l => l.Contains("New-Partition"));
+            Assert.StartsWith("$p = New-Partition -DiskNumber 3 -UseMaximumSize -MbrType 0x07; Set-Partition -DiskNumber 3 -PartitionNumber $p.PartitionNumber -MbrType 0x83;", create);
+            Assert.Equal("done", State(j, StepKind.FormatOwn));
         }
     }
 }
