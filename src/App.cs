@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -87,6 +88,8 @@ namespace Galnevan
             base.OnStartup(e);
             Plan.Brand = "DriveSweep";
             FsGlue.Register();
+            // chkdsk's output is read in the OEM code page, which .NET has only with this provider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             string[] args = e.Args;
             // The modes below run before the single-instance check, so they never take the mutex
             // or raise a running window.

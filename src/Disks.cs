@@ -175,6 +175,8 @@ namespace Galnevan
                             Size = Wmi.U64(Wmi.Prop(o, "Size")),
                             Free = Wmi.U64(Wmi.Prop(o, "SizeRemaining")),
                             Cluster = Wmi.U32(Wmi.Prop(o, "AllocationUnitSize")),
+                            // In the words used for the disk's health; no status leaves it empty.
+                            HealthStatus = Wmi.Prop(o, "HealthStatus") is object hs ? Facts.HealthWord(Wmi.U16(hs)) : "",
                         };
                         // The path is the key that partitions' AccessPaths are later looked up by,
                         // so a volume without a path cannot be attached and is dropped. One bad

@@ -181,8 +181,11 @@ namespace Galnevan
             }
             if (hs == 1 || hs == 2) h.Reported = true;   // a verdict is still an answer
             // Any other status code leaves Status empty, and Text then shows "Reported".
-            if (h.Reported) h.Status = hs == 2 ? "Unhealthy" : hs == 1 ? "Warning" : hs == 0 ? "Healthy" : "";
+            if (h.Reported) h.Status = HealthWord(hs);
             return h;
         }
+
+        // A HealthStatus of MSFT_PhysicalDisk or MSFT_Volume in words; any other code is empty.
+        internal static string HealthWord(ushort hs) { return hs == 2 ? "Unhealthy" : hs == 1 ? "Warning" : hs == 0 ? "Healthy" : ""; }
     }
 }

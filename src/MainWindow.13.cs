@@ -36,7 +36,9 @@ namespace Galnevan
         /// <summary>Drops the edits: the profile, or the stick's own layout, comes back as loaded.</summary>
         void ResetEdits(Disk d)
         {
-            if (fmt.Preset != "Current layout" || d == null || !LoadCurrent(d)) LoadPreset(fmt.Preset, d);
+            // Edit mode blanks Preset; the profile that was loaded keeps its name in Source.
+            string name = fmt.Preset != "" ? fmt.Preset : fmt.Source?.Name ?? "";
+            if (name != "Current layout" || d == null || !LoadCurrent(d)) LoadPreset(name, d);
             Render();
         }
 
