@@ -124,11 +124,11 @@ static class Dialogs {
             ? "The test has already overwritten part of the stick, and the old data can't be recovered. Stopping now leaves no partition table."
             : "Old data is already partly destroyed and can't be recovered. Stopping now leaves no partition table.", 14, Ui.Muted));
         // A test that stops early has scanned a part of the stick and found nothing, and the tool
-        // records a result only when it runs to the end. Saying so here is what stops a partly
+        // records it only as partly tested; a result needs a run to the end. Saying so here is what stops a partly
         // tested stick being complained about later as though it had been checked and passed.
         if (longStep && j.Phase.StartsWith("Phase 2") && j.StepDone > 0)
             body.Children.Add(Ui.M(Ui.Wrap((j.BadSectors == 0 ? "No problems found in the first " : "Problems found in the first ") + Sizes.Short(j.StepDone)
-                + ". Nothing is recorded from a stopped test: only a test that runs to the end gives the stick a result.", 13.5,
+                + ". A stopped test is recorded only as partly tested: only a test that runs to the end gives the stick a result.", 13.5,
                 j.BadSectors == 0 ? Ui.GreenText : Ui.WarnText), 0, 10, 0, 0));
         var opts = new StackPanel { Margin = new Thickness(0, 14, 0, 0) };
         // Clamped at zero, so a StepDone beyond the reported size cannot give a negative
