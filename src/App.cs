@@ -124,10 +124,10 @@ namespace Galnevan
             {
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 int ci = Array.IndexOf(args, "--cancel-at");
-                double cancelAt = ci >= 0 ? double.Parse(args[ci + 1], CultureInfo.InvariantCulture) : 0.0;
+                double cancelAt = ci >= 0 && ci + 1 < args.Length ? double.Parse(args[ci + 1], CultureInfo.InvariantCulture) : 0.0;
                 CancelMode cancel = args.Contains("--blank") ? CancelMode.LeaveBlank : CancelMode.QuickFormat;
                 int sf = Array.IndexOf(args, "--simulate-fake");
-                if (sf >= 0)
+                if (sf >= 0 && sf + 1 < args.Length)
                     Job.SimulateFakeAt = (long)(double.Parse(args[sf + 1], CultureInfo.InvariantCulture) * 1000000) / 4194304L * 4194304L;
                 SelfTest.Run(args[i + 1], uint.Parse(args[i + 2]), args[i + 3],
                     i + 4 < args.Length && !args[i + 4].StartsWith("--") ? args[i + 4] : "Quick",

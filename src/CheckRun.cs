@@ -330,7 +330,7 @@ namespace Galnevan
                 if (!(write ? Native.WriteFilePtr(h, buf.Ptr, (uint)io, out Moved, IntPtr.Zero) : Native.ReadFilePtr(h, buf.Ptr, (uint)io, out Moved, IntPtr.Zero)))
                 {
                     var E = IoFail(write ? "writing" : "reading", at, System.Runtime.InteropServices.Marshal.GetLastWin32Error(), (write ? "Small write" : "Small read") + " failed");
-                    if (E.GetType() != typeof(SwError)) throw E; break;
+                    if (E.GetType() != typeof(SwError)) throw E; Log(E.Message + "; the rate counts the accesses before it"); break;
                 }
                 Done++;
                 if (Done % 50 == 0) Progress((long)(Clock.Elapsed.TotalSeconds * 10), 50, write ? "Small random writes" : "Small random reads");

@@ -681,7 +681,7 @@ namespace Galnevan
             {
                 // Only partitions at the same offset are compared. Unknown serials and all-zero
                 // serials such as "00000000" carry no identity and are skipped.
-                if (x[0] != y[0] || x[4] == "?" || y[4] == "?" || x[4].Trim('0') == "") continue;
+                if (x[0] != y[0] || x[4] == "?" || y[4] == "?" || x[4].Trim('0') == "" || y[4].Trim('0') == "") continue;
                 // One known nonzero serial that differs at the same offset rules out the same
                 // card, even when the disk ids agree.
                 if (x[4] != y[4]) return false;

@@ -227,7 +227,8 @@ namespace Galnevan
                     ipgTry = (int)Math.Min(ib, maxTable);
                     ibpgTry = (ipgTry * InodeSize + bs - 1) / bs;
                     ipgTry = ibpgTry * bs / InodeSize;
-                    if (ipgTry < 8) ipgTry = 8;
+                    // Group 0 holds the reserved inodes 1 to 11, so a group has at least 16.
+                    if (ipgTry < 16) ipgTry = 16;
                     ipgTry &= ~7;
                     ibpgTry = (ipgTry * InodeSize + bs - 1) / bs;
                     if (ipgTry * groups > 0xffffffffL)

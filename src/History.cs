@@ -10,9 +10,9 @@ namespace Galnevan
         static string folder; public static string LastProblem;
         public static string Folder { get {
             if (folder != null) return folder; var ap = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData); var dir = Path.Combine(ap, "DiskSweep"); // One-time move from an earlier folder name, so history is not lost on rename (same machine).
-            // Only the first old folder found is copied, and only when the new folder does not
-            // exist yet.
-            try { if (!Directory.Exists(dir)) foreach (string old in new[]{"MemSweep","Galnevan"}) // from the first name to the most recent
+            // Only the most recent old folder found is copied, and only when the new folder does
+            // not exist yet.
+            try { if (!Directory.Exists(dir)) foreach (string old in new[]{"Galnevan","MemSweep"}) // from the most recent name to the first
                     { var o = Path.Combine(ap, old); if (!Directory.Exists(o)) continue; CopyOver(o, dir); break; } }
             catch (Exception) { } return folder = dir;
         } }
@@ -181,13 +181,14 @@ namespace Galnevan
         {
             // Flushing first means the cleared list is on disk before logs go, so a crash cannot
             // leave a history that points to deleted logs.
-            Change(h => { h.Sticks.Clear(); h.Jobs.Clear(); return 0; }); Flush(); // Cleared, then written out before the logs below are deleted.
+            Change(h => { h.Sticks.Clear(); h.Jobs.Clear(); return 0; }); bool saved = Flush(); // Cleared, then written out before the logs below are deleted.
             var left = new List<string>();
             try
             {
                 if (Directory.Exists(Folder)) foreach (var f in Directory.GetFiles(Folder, "history.json.*")) // .lock and .tmp belong to saving and are left alone.
                     { if (f.EndsWith(".lock", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) continue; try { File.Delete(f); } catch (Exception) { left.Add(Path.GetFileName(f)); } }
-                if (Directory.Exists(Logs)) foreach (var f in Directory.GetFiles(Logs)) { try { File.Delete(f); } catch (Exception) { left.Add("logs\\" + Path.GetFileName(f)); } }
+                if (!saved) left.Add("the logs (the cleared list is not saved yet)");
+                else if (Directory.Exists(Logs)) foreach (var f in Directory.GetFiles(Logs)) { try { File.Delete(f); } catch (Exception) { left.Add("logs\\" + Path.GetFileName(f)); } }
             }
             catch (Exception e) { left.Add(e.Message); }
             // A save failure is put first in the message, because the list itself is then still on

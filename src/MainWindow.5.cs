@@ -150,9 +150,10 @@ namespace Galnevan
             FrameworkElement sw = Ui.Switch(editing, () =>
             {
                 fmt.ProfileMode = !editing;
-                // Leaving edit mode re-adapts the profile to the selected stick; entering it
-                // clears the preset so no profile chip shows as active.
-                if (fmt.ProfileMode) fmt.Preset = ""; else EnsureFormat(Selected);
+                // Leaving edit mode re-adapts the profile to the selected stick (a cleared
+                // TargetId makes EnsureFormat adapt); entering it clears the preset so no profile
+                // chip shows as active.
+                if (fmt.ProfileMode) fmt.Preset = ""; else { fmt.TargetId = null; EnsureFormat(Selected); }
                 Edited();
             }, disabled: d == null || starting,
                tip: d == null ? "No stick: only profiles can be edited"
@@ -329,8 +330,8 @@ namespace Galnevan
         /// Durations are rounded for chips, e.g. 42.4 gives "42 s", 150 gives "3 min", 5400 gives
         /// "1 h 30 min"; below one second it still shows "1 s".
         /// </summary>
-        static string Short(double sec) => sec < 60 ? Math.Max(1, Math.Round(sec)) + " s" :
-            sec < 3600 ? Math.Round(sec / 60) + " min" : Math.Floor(sec / 3600) + " h " + Math.Round(sec % 3600 / 60) + " min";
+        static string Short(double sec) => sec < 59.5 ? Math.Max(1, Math.Round(sec)) + " s" :
+            Math.Round(sec / 60) < 60 ? Math.Round(sec / 60) + " min" : Math.Floor(Math.Round(sec / 60) / 60) + " h " + Math.Round(sec / 60) % 60 + " min";
 
         FrameworkElement Chip(string text, bool on, Action click, bool disabled = false, string tip = null, string note = null)
             => Ui.Chip(text, on, click, disabled, tip, note);

@@ -160,7 +160,11 @@ namespace Galnevan
                 {
                     long? b = Sizes.Parse(v);
                     if (b.HasValue && b.Value != fmt.Prof.Parts[idx].Size)
-                    { fmt.Sel = idx; Layout.SetSize(fmt.Prof, idx, b.Value); Edited(); }
+                    {
+                        // Capped like the settings field, with 512-byte sectors when there is no target.
+                        int sector = fmt.TargetId == "none" || Selected == null ? 512 : (int)Selected.LogicalSector;
+                        fmt.Sel = idx; Layout.SetSize(fmt.Prof, idx, Clamp(s.Fs, b.Value, sector, s.Cluster)); Edited();
+                    }
                 }, 96, true);
                 // Superfloppy has one partition covering the stick: not split or resized.
                 size.IsEnabled = !p.Superfloppy;

@@ -128,7 +128,7 @@ namespace Galnevan
                 // Once the user confirms "Start anyway", a short battery no longer blocks and no
                 // battery alert is shown.
                 if (BatteryShort(plan.Est, pw) && !fmt.StartAnyway) { blocked = true; a.Add(BatteryPanel(plan, pw, d)); }
-                else if (plan.Est > 600) a.Add(Ui.Alert("This PC is running on battery (" + pw.Percent + "%, lasts ~" + Ui.Dur(pw.SecondsLeft) + "). Enough for this format, but connect the charger to be safe.", false));
+                else if (plan.Est > 600 && !BatteryShort(plan.Est, pw)) a.Add(Ui.Alert("This PC is running on battery (" + pw.Percent + "%, lasts ~" + Ui.Dur(pw.SecondsLeft) + "). Enough for this format, but connect the charger to be safe.", false));
             }
             return a;
         }

@@ -298,9 +298,9 @@ namespace Galnevan
 
 		private UIElement CountdownView(Job j)
 		{
-			// Math.Max shows the full count on the first frame, before the job has begun counting
-			// down.
-			jvCount = new TextBlock { Text = Math.Max(j.CountdownLeft, j.CountdownSeconds).ToString(), FontFamily = Ui.Display, FontSize = 140, FontWeight = FontWeights.Light, Foreground = Ui.Text, HorizontalAlignment = HorizontalAlignment.Center };
+			// Nothing left yet shows the full count on the first frame, before the job has begun
+			// counting down.
+			jvCount = new TextBlock { Text = (j.CountdownLeft > 0 ? j.CountdownLeft : j.CountdownSeconds).ToString(), FontFamily = Ui.Display, FontSize = 140, FontWeight = FontWeights.Light, Foreground = Ui.Text, HorizontalAlignment = HorizontalAlignment.Center };
 			jvCountText = Ui.Wrap(CountdownText(j), 18, Ui.Text);
 			jvCount.Loaded += (s, e) => Glid(jvCount);
 			jvCountText.HorizontalAlignment = HorizontalAlignment.Center;

@@ -296,8 +296,8 @@ public class Profile {
         try {
             if (!Directory.Exists(Folder)) { Skipped = skipped; return list; }
             string[] files;
-            // An unreadable folder listing counts as no files rather than an error.
-            try { files = Directory.GetFiles(Folder, "*.json"); } catch (Exception) { files = new string[0]; }
+            // An unreadable folder listing counts as no files, and is reported in Skipped.
+            try { files = Directory.GetFiles(Folder, "*.json"); } catch (Exception e) { files = new string[0]; skipped.Add("profiles folder: " + e.Message); }
             // Files load oldest first, so when two share a name the later one replaces it in All.
             foreach (var f in files.OrderBy(x => {
                 try { return File.GetCreationTime(x); } catch (Exception) { return DateTime.MinValue; }

@@ -194,7 +194,7 @@ namespace Galnevan
 		}
 
 		// Judges a finished run. A write failure that does not reach the end,
-		// or starts in the first MiB, decides nothing. A repeated area sizes a
+		// or starts in the first MiB, sizes nothing. A repeated area sizes a
 		// wrap; mostly wrong sectors from the first mismatch on size a fake
 		// stick there; writes failing to the end size it where they start.
 		public static void Decide(FullResult r, uint sec)
@@ -208,10 +208,9 @@ namespace Galnevan
 
 			if (r.WriteFailFrom >= 0)
 			{
-				// A failure starting below 1 MiB, or one that doesn't reach the end, leaves the
-				// stick at full size.
-				if (!r.FailsToEnd || r.WriteFailFrom < MiB) return;
-				quit = r.WriteFailFrom;
+				// A failure starting below 1 MiB, or one that doesn't reach the end, doesn't size
+				// the stick; a wrap or wrong sectors found on read-back still do.
+				if (r.FailsToEnd && r.WriteFailFrom >= MiB) quit = r.WriteFailFrom;
 			}
 			if (r.WrapGcd > 0 && (long)(r.WrapGcd * sec) < span - span / 100)
 			{

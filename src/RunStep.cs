@@ -65,7 +65,7 @@ namespace Galnevan
 			// This is the last block-aligned start that still fits a whole block. A stick smaller
 			// than one block gives no spots.
 			long lastSpot = (size - BlockSize) / BlockSize * BlockSize;
-			if (lastSpot < 0) return new List<long>();
+			if (size < BlockSize) return new List<long>();
 
 			List<long> step = new List<long>();
 			for (int k = 1; k <= High; k++)

@@ -13,7 +13,7 @@ namespace Galnevan
     {
         private static readonly object gate = new object();
         /// <summary>
-        /// Null until the first Get, which fills it from the file; every access is under gate.
+        /// Null until a Get has read the file, which fills it; every access is under gate.
         /// </summary>
         private static System.Collections.Generic.Dictionary<string, string> vals;
 
@@ -41,7 +41,8 @@ namespace Galnevan
                                 if (eq > 0) vals[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                             }
                     }
-                    catch (Exception) { }
+                    // An unreadable file is read again at the next Get.
+                    catch (Exception) { vals = null; return def; }
                 }
                 string v;
                 return vals.TryGetValue(key, out v) ? v : def;
@@ -54,6 +55,8 @@ namespace Galnevan
             {
                 // Get fills vals, so the rewrite below keeps every other key.
                 Get(key, "");                 // load the file first so the other keys survive the rewrite
+                // A file that could not be read is not rewritten, which would erase its other keys.
+                if (vals == null) return;
                 vals[key] = value;
                 if (!Persist) return;
                 try

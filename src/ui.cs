@@ -320,9 +320,10 @@ static class Ui {
         if (commit != null) {
             // Enter fires LostKeyboardFocus right after the key press, so this flag makes that
             // blur commit once only. Escape also sets it, so a later blur does not commit the
-            // discarded text. Once set it stays set for the life of the box.
+            // discarded text. A new edit clears it, so that edit commits on blur again.
             bool done = false;  // Enter fires LostKeyboardFocus right after — commit exactly once
             tb.LostKeyboardFocus += (s, e) => { if (!done) commit(tb.Text); };
+            tb.TextChanged += (s, e) => done = false;
             // Handled stops Enter and Escape from reaching parent handlers such as default or
             // cancel buttons.
             tb.KeyDown += (s, e) => { if (e.Key == System.Windows.Input.Key.Return) { done = true; commit(tb.Text); e.Handled = true; } if (e.Key == System.Windows.Input.Key.Escape) { done = true; e.Handled = true; } };

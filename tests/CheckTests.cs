@@ -19,9 +19,10 @@ namespace Galnevan.Tests
         [InlineData(0L, false, false, 32 * MiB)]        // genuine
         [InlineData(8 * MiB, false, true, 8 * MiB)]     // wraps around past 8 MiB
         [InlineData(8 * MiB, true, false, 8 * MiB)]     // drops what is written past 8 MiB
-        public void FullCheckFindsTheRealSize(long real, bool drops, bool wraps, long found)
+        [InlineData(8 * MiB, false, true, 8 * MiB, 24 * MiB)]   // wraps, and locks itself where writes fail
+        public void FullCheckFindsTheRealSize(long real, bool drops, bool wraps, long found, long failWritesFrom = -1)
         {
-            var r = Full(new SimDisk { Size = 32 * MiB, Real = real, Drops = drops });
+            var r = Full(new SimDisk { Size = 32 * MiB, Real = real, Drops = drops, FailWritesFrom = failWritesFrom, LockOnWriteFail = failWritesFrom >= 0 });
             Assert.Equal(real != 0, r.Fake);
             Assert.Equal(wraps, r.Wraps);
             Assert.Equal(found, r.Real);

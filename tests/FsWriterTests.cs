@@ -21,10 +21,11 @@ namespace Galnevan.Tests
         [InlineData(ExtKind.Ext2, 64L << 20)]
         [InlineData(ExtKind.Ext3, 128L << 20)]
         [InlineData(ExtKind.Ext4, 1L << 30)]
-        public void ExtImageIsAcceptedByE2fsck(ExtKind kind, long bytes)
+        [InlineData(ExtKind.Ext4, 64L << 20, 1024, 64L << 20)]   // eight inodes a group by the ratio
+        public void ExtImageIsAcceptedByE2fsck(ExtKind kind, long bytes, int blockSize = 0, long inodeRatio = 0)
         {
             using var t = new FileTarget(bytes);
-            var r = ExtFs.Make(t, new ExtOptions { Kind = kind, Label = "data" });
+            var r = ExtFs.Make(t, new ExtOptions { Kind = kind, Label = "data", BlockSize = blockSize, InodeRatio = inodeRatio });
             Assert.True(r.BytesWritten > 0);
             var (code, output) = t.Run("e2fsck", "-fn");
             Assert.True(code == 0, output);

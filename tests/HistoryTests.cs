@@ -66,6 +66,24 @@ namespace Galnevan.Tests
         }
 
         [Fact]
+        public void TheMostRecentEarlierFolderIsCopiedToTheNewName()
+        {
+            var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            try
+            {
+                foreach (var (old, text) in new[] { ("MemSweep", "first"), ("Galnevan", "recent") })
+                {
+                    Directory.CreateDirectory(Path.Combine(dir, old));
+                    File.WriteAllText(Path.Combine(dir, old, "history.json"), text);
+                }
+                History.UseFolder(null);
+                Assert.Equal("recent", File.ReadAllText(Path.Combine(History.Folder, "history.json")));
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); }
+        }
+
+        [Fact]
         public void AHeldLockMakesTheNextWaitAndGiveUpWithoutThrowing()
         {
             string file = Path.Combine(dir, "x", "marker.txt");
