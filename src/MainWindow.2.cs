@@ -548,8 +548,9 @@ namespace Galnevan
                 // on every tick.
                 if (!ReferenceEquals(sub.Foreground, fg)) sub.Foreground = fg;
                 string why; bool can = CanEject(d, out why);
+                string tip = why ?? "Eject safely";
                 if (eject.IsEnabled != can) eject.IsEnabled = can;
-                if (!Equals(eject.ToolTip, why ?? "Eject safely")) eject.ToolTip = why ?? "Eject safely";
+                if (!Equals(eject.ToolTip, tip)) eject.ToolTip = tip;
 
             }
         }

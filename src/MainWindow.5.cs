@@ -330,8 +330,13 @@ namespace Galnevan
         /// Durations are rounded for chips, e.g. 42.4 gives "42 s", 150 gives "3 min", 5400 gives
         /// "1 h 30 min"; below one second it still shows "1 s".
         /// </summary>
-        static string Short(double sec) => sec < 59.5 ? Math.Max(1, Math.Round(sec)) + " s" :
-            Math.Round(sec / 60) < 60 ? Math.Round(sec / 60) + " min" : Math.Floor(Math.Round(sec / 60) / 60) + " h " + Math.Round(sec / 60) % 60 + " min";
+        static string Short(double sec)
+        {
+            // Rounded to whole minutes before the hours are split off, so 59.6 min is "1 h 0 min".
+            double min = Math.Round(sec / 60);
+            return sec < 59.5 ? Math.Max(1, Math.Round(sec)) + " s" :
+                min < 60 ? min + " min" : Math.Floor(min / 60) + " h " + min % 60 + " min";
+        }
 
         FrameworkElement Chip(string text, bool on, Action click, bool disabled = false, string tip = null, string note = null)
             => Ui.Chip(text, on, click, disabled, tip, note);

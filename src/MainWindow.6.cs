@@ -160,11 +160,8 @@ namespace Galnevan
                 {
                     long? b = Sizes.Parse(v);
                     if (b.HasValue && b.Value != fmt.Prof.Parts[idx].Size)
-                    {
-                        // Capped like the settings field, with 512-byte sectors when there is no target.
-                        int sector = fmt.TargetId == "none" || Selected == null ? 512 : (int)Selected.LogicalSector;
-                        fmt.Sel = idx; Layout.SetSize(fmt.Prof, idx, Clamp(s.Fs, b.Value, sector, s.Cluster)); Edited();
-                    }
+                    // Capped like the settings field.
+                    { fmt.Sel = idx; Layout.SetSize(fmt.Prof, idx, Clamp(s.Fs, b.Value, TargetSector(), s.Cluster)); Edited(); }
                 }, 96, true);
                 // Superfloppy has one partition covering the stick: not split or resized.
                 size.IsEnabled = !p.Superfloppy;
@@ -258,6 +255,14 @@ namespace Galnevan
                 Background = on ? Ui.AccentTint : Brushes.Transparent,
                 Child = Ui.T(text, 11.5, on ? Ui.OnTint : Ui.Text2, null, true) }, a);
 
+        /// <summary>The target's logical sector size, for every limit and default.</summary>
+        int TargetSector()
+        {
+            // With no target disk, 512-byte sectors are assumed for every limit and default.
+            Disk sd = fmt.TargetId == "none" ? null : Selected;
+            return sd != null ? (int)sd.LogicalSector : 512;
+        }
+
         /// <summary>Settings for the selected partition: name, file system, size, cluster size, visibility.</summary>
         FrameworkElement PartSettings(Profile p)
         {
@@ -265,9 +270,7 @@ namespace Galnevan
             // the last partition.
             PartSpec sp = p.Parts[Math.Min(fmt.Sel, p.Parts.Count - 1)];
             int k = p.Parts.IndexOf(sp);
-            // With no target disk, 512-byte sectors are assumed for every limit and default below.
-            Disk sd = fmt.TargetId == "none" ? null : Selected;
-            int sector = sd != null ? (int)sd.LogicalSector : 512;
+            int sector = TargetSector();
             Brush bd = Ui.Part(sp.Id);
 
             StackPanel panel = new StackPanel();
