@@ -21,8 +21,7 @@ namespace Galnevan
 
         public static int DefaultBlockSize(long bytes, int sectorSize = 512)
         {
-            var size = bytes < 512L * MiB ? 1024 : 4096;
-            return Math.Max(size, sectorSize);
+            return Math.Max(bytes < 512L * MiB ? 1024 : 4096, sectorSize);
         }
 
         public static string Check(long bytes, ExtOptions o, int sectorSize = 512)
@@ -259,7 +258,7 @@ namespace Galnevan
                 g.DescBlocks = descBlocks;
                 g.Ipg = ipgTry;
                 g.Ibpg = ibpgTry;
-                g.Inodes = (long)ipgTry * groups;
+                g.Inodes = ipgTry * groups;
                 g.Reserved = (long)(o.ReservedPercent * blocks / 100);
                 if (g.Reserved >= blocks)
                     throw new FsError("Too many reserved blocks.");
@@ -312,7 +311,7 @@ namespace Galnevan
                         var maxBlocks = 12 + p + p * p + (long)p * p * p;
                         if (j > maxBlocks)
                             throw new FsError("The journal is too large for " + kindName + " with " + bs
-                                + "-byte blocks (at most " + Sizes(maxBlocks * (long)bs) + ").");
+                                + "-byte blocks (at most " + Sizes(maxBlocks * bs) + ").");
                     }
                     g.JournalBlocks = j;
                 }
@@ -946,7 +945,7 @@ namespace Galnevan
                             P32(i, 8, now); P32(i, 12, now); P32(i, 16, now);
                             break;
                         case 2:
-                            i = NewInode(0x4000 | 0x1ed, (long)o.RootUid, (long)o.RootGid, g.Bs, 3, 1, g.Extents ? 0x80000u : 0, SmallMap(new[] { rootBlock }));
+                            i = NewInode(0x4000 | 0x1ed, o.RootUid, o.RootGid, g.Bs, 3, 1, g.Extents ? 0x80000u : 0, SmallMap(new[] { rootBlock }));
                             break;
                         case 8:
                             i = g.Journal ? JournalInode() : new byte[Geo.InodeSize];
@@ -1077,7 +1076,7 @@ namespace Galnevan
 
             public ExtResult Prepare(long length, int sec)
             {
-                if (length < g.Blocks * (long)g.Bs) throw new FsError("Internal error: the file system is larger than the partition.");
+                if (length < g.Blocks * g.Bs) throw new FsError("Internal error: the file system is larger than the partition.");
                 var usable = length - length % sec;
                 wipes = new List<long[]>();
 
@@ -1087,7 +1086,7 @@ namespace Galnevan
                 wipes.Add(new[] { 0L, Math.Min(MiB, usable) });
                 var tail = Math.Max(0, usable - MiB);
                 tail -= tail % sec;
-                wipes.Add(new[] { tail, (long)usable });
+                wipes.Add(new[] { tail, usable });
                 for (var bs = 1024; bs <= 64 * 1024; bs *= 2)
                 {
                     var end = (long)bs * (bs * 8 + (bs == 1024 ? 1 : 0));
@@ -1145,7 +1144,7 @@ namespace Galnevan
                         {
                             ib = new byte[g.Bs];
                             if (i == 0) for (var x = 0; x < 11; x++) ib[x >> 3] |= (byte)(1 << (x & 7));
-                            for (var x = g.Ipg; x < g.Bs * 8L; x++) ib[x >> 3] |= (byte)(1 << (int)(x & 7));
+                            for (var x = g.Ipg; x < g.Bs * 8L; x++) ib[x >> 3] |= (byte)(1 << (x & 7));
                             if (i != 0) emptyInodeBitmap = ib;
                         }
                         Put(ibm[i], ib);
@@ -1214,7 +1213,7 @@ namespace Galnevan
                 }
 
                 var sb = g.Bs == 1024 ? 2L : 1;
-                sbBytes = Math.Max(sb * g.Bs, (long)sec);
+                sbBytes = Math.Max(sb * g.Bs, sec);
 
                 total = sbBytes;
                 totalZeros = 0;
