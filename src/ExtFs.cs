@@ -1028,7 +1028,7 @@ namespace Galnevan
                 P32(b, 64, now);                                     // last check
                 P32(b, 76, 1);                                       // the dynamic revision
                 P32(b, 84, Geo.FirstIno);
-                P16(b, 88, 256);                                     // the inode size
+                P16(b, 88, Geo.InodeSize);                           // the inode size
                 P16(b, 90, Math.Min(grp, 0xffff));                   // this group's copy
                 P32(b, 92, g.Compat);
                 P32(b, 96, g.Incompat);
@@ -1143,7 +1143,7 @@ namespace Galnevan
                         if (ib == null)
                         {
                             ib = new byte[g.Bs];
-                            if (i == 0) for (var x = 0; x < 11; x++) ib[x >> 3] |= (byte)(1 << (x & 7));
+                            if (i == 0) for (var x = 0; x < Geo.FirstIno; x++) ib[x >> 3] |= (byte)(1 << (x & 7));
                             for (var x = g.Ipg; x < g.Bs * 8L; x++) ib[x >> 3] |= (byte)(1 << (x & 7));
                             if (i != 0) emptyInodeBitmap = ib;
                         }
