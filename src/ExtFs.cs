@@ -573,16 +573,16 @@ namespace Galnevan
             // element, then from the start of the disk; 0 if nothing is free.
             long FlexbgOffset(long grp, long startBlk, long remGrp, long elemSize)
             {
-                var fBg = 1L << g.LogFlex;
-                var flexBg = grp / fBg;
+                var flexbgSize = 1L << g.LogFlex;
+                var flexBg = grp / flexbgSize;
                 var count = remGrp * elemSize;
                 if (count > g.Bpg / 4) count = g.Bpg / 4;
                 long new_blk;
                 if (startBlk != 0 && startBlk < g.Blocks && (new_blk = GetFreeBlocks(startBlk, startBlk + count, elemSize)) >= 0)
                     return new_blk;
-                startBlk = g.GroupFirst(fBg * flexBg);
-                var groupBlk = Math.Min(grp | (fBg - 1), g.Groups - 1);
-                var end = g.GroupLast(groupBlk);
+                startBlk = g.GroupFirst(flexbgSize * flexBg);
+                var lastGrp = Math.Min(grp | (flexbgSize - 1), g.Groups - 1);
+                var end = g.GroupLast(lastGrp);
                 if ((new_blk = GetFreeBlocks(startBlk, end, count)) >= 0) return new_blk;
                 if ((new_blk = GetFreeBlocks(startBlk, end, elemSize)) >= 0) return new_blk;
                 if ((new_blk = GetFreeBlocks(0, end, elemSize)) >= 0) return new_blk;
@@ -593,27 +593,27 @@ namespace Galnevan
             {
                 var ofs = g.GroupFirst(grp);
                 var end = g.GroupLast(grp);
-                long fBg = 0, groupBlk = 0, numBlocks = 0, rem = 0;
+                long flexbgSize = 0, lastGrp = 0, remGrps = 0, tableOffset = 0;
                 if (g.Flex)                    // the flexbg boundaries
                 {
-                    fBg = 1L << g.LogFlex;
-                    groupBlk = Math.Min(grp | (fBg - 1), g.Groups - 1);
-                    numBlocks = groupBlk - grp + 1;
+                    flexbgSize = 1L << g.LogFlex;
+                    lastGrp = Math.Min(grp | (flexbgSize - 1), g.Groups - 1);
+                    remGrps = lastGrp - grp + 1;
                 }
                 var start = ofs;
                 long new_blk;
-                if (fBg != 0)                  // the block bitmaps of a flexbg go together
+                if (flexbgSize != 0)           // the block bitmaps of a flexbg go together
                 {
                     long gStart = 0;
-                    rem = fBg;
-                    if (grp % fBg != 0) gStart = bbm[grp - 1] + 1;
-                    else if (groupBlk == g.Groups - 1)
+                    tableOffset = flexbgSize;
+                    if (grp % flexbgSize != 0) gStart = bbm[grp - 1] + 1;
+                    else if (lastGrp == g.Groups - 1)
                     {
-                        rem = groupBlk & (fBg - 1);    // the leftover of a partial flexbg
-                        rem = rem == 0 ? fBg : rem + 1;
+                        tableOffset = lastGrp & (flexbgSize - 1);    // the leftover of a partial flexbg
+                        tableOffset = tableOffset == 0 ? flexbgSize : tableOffset + 1;
                     }
-                    start = FlexbgOffset(grp, gStart, numBlocks, 1);
-                    end = g.GroupLast(groupBlk);
+                    start = FlexbgOffset(grp, gStart, remGrps, 1);
+                    end = g.GroupLast(lastGrp);
                 }
                 new_blk = GetFreeBlocks(start, end, 1);
                 if (new_blk < 0) new_blk = GetFreeBlocks(ofs, end, 1);
@@ -621,11 +621,11 @@ namespace Galnevan
                 map.Mark(new_blk, 1);
                 bbm[grp] = new_blk;
 
-                if (fBg != 0)                      // let the inode bitmap go after the block bitmaps
+                if (flexbgSize != 0)               // let the inode bitmap go after the block bitmaps
                 {
-                    var iStart = grp % fBg != 0 ? ibm[grp - 1] + 1 : bbm[grp] + rem;
-                    start = FlexbgOffset(grp, iStart, numBlocks, 1);
-                    end = g.GroupLast(groupBlk);
+                    var iStart = grp % flexbgSize != 0 ? ibm[grp - 1] + 1 : bbm[grp] + tableOffset;
+                    start = FlexbgOffset(grp, iStart, remGrps, 1);
+                    end = g.GroupLast(lastGrp);
                 }
                 new_blk = GetFreeBlocks(start, end, 1);
                 if (new_blk < 0) new_blk = GetFreeBlocks(ofs, end, 1);
@@ -633,11 +633,11 @@ namespace Galnevan
                 map.Mark(new_blk, 1);
                 ibm[grp] = new_blk;
 
-                if (fBg != 0)                      // and the inode tables after all the bitmaps
+                if (flexbgSize != 0)               // and the inode tables after all the bitmaps
                 {
-                    var iStart = grp % fBg != 0 ? itab[grp - 1] + g.Ibpg : ibm[grp] + rem;
-                    start = FlexbgOffset(grp, iStart, numBlocks, g.Ibpg);
-                    end = g.GroupLast(groupBlk);
+                    var iStart = grp % flexbgSize != 0 ? itab[grp - 1] + g.Ibpg : ibm[grp] + tableOffset;
+                    start = FlexbgOffset(grp, iStart, remGrps, g.Ibpg);
+                    end = g.GroupLast(lastGrp);
                 }
                 new_blk = GetFreeBlocks(start, end, g.Ibpg);
                 if (new_blk < 0) throw new FsError("Internal error: no room for the inode table of group " + grp + ".");
@@ -665,18 +665,18 @@ namespace Galnevan
             {
                 var mid = g.GroupOf((g.Blocks - g.Fdb) / 2);
                 var flexSize = 1L << g.LogFlex;
-                long g1, g2;
+                long end, start;
                 if (g.LogFlex != 0 && mid > flexSize)
                 {
                     mid &= ~(flexSize - 1);
                     while (mid < g.Groups && map.Free(mid) == 0) mid++;      // skip groups with no free block
                     if (mid == g.Groups) mid = 0;
-                    g2 = mid;
+                    start = mid;
                 }
-                else g2 = mid > 0 ? mid - 1 : mid;
-                g1 = mid + 1 < g.Groups ? mid + 1 : mid;
-                mid = g2;
-                for (var grp = g2 + 1; grp <= g1; grp++) if (map.Free(grp) > map.Free(mid)) mid = grp;
+                else start = mid > 0 ? mid - 1 : mid;
+                end = mid + 1 < g.Groups ? mid + 1 : mid;
+                mid = start;
+                for (var grp = start + 1; grp <= end; grp++) if (map.Free(grp) > map.Free(mid)) mid = grp;
                 return g.GroupFirst(mid);
             }
 
