@@ -17,7 +17,7 @@ namespace Galnevan {
       // sectors; the root takes 512 entries of 32 bytes.
       long fatSectors = (65526L * 2 + sector - 1) / sector;
       long rootSectors = (16384L + sector - 1) / sector;
-      return (1L + 2 * fatSectors + rootSectors) * sector + 65524L * clusterBytes;
+      return (1L + 2 * fatSectors + rootSectors) * sector + (long)Fat16MaxClusters * clusterBytes;
     }
 
     // Why a size is refused, or null when it fits.
@@ -38,9 +38,8 @@ namespace Galnevan {
         default: throw new FsError("FAT needs 512, 1024, 2048 or 4096 byte sectors."); }
       long total = bytes / sector;
       if (total > uint.MaxValue) throw new FsError("The partition is too large for FAT.");
-      // Auto picks FAT12 below 16 MB and FAT16 from there; the casts rely on FatKind.Fat12 being 1
-      // and Fat16 being 2.
-      var kind = (FatKind)(o.Kind == FatKind.Auto ? (bytes < 16L << 20 ? 1 : 2) : (int)o.Kind);
+      // Auto picks FAT12 below 16 MB and FAT16 from there.
+      var kind = o.Kind == FatKind.Auto ? (bytes < 16L << 20 ? FatKind.Fat12 : FatKind.Fat16) : o.Kind;
       // With 64 KB clusters FAT16 can address no more, whatever the options say.
       if (kind == FatKind.Fat16 && bytes > Fat16Limit(sector, 65536))
         throw new FsError("FAT (FAT16) holds at most 4 GB. Make the partition smaller, or choose FAT32 or exFAT.");
