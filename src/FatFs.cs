@@ -87,7 +87,7 @@ namespace Galnevan {
           fatSectors = need;
         }
         if (clusters == 0) { problem = "The partition is too small for FAT."; continue; }
-        if (kind == FatKind.Fat12 && clusters > (ulong)Fat12MaxClusters) { problem = "The partition is too large for FAT12 (about 127 MB at most). Choose FAT (FAT16)."; continue; }
+        if (kind == FatKind.Fat12 && clusters > Fat12MaxClusters)        { problem = "The partition is too large for FAT12 (about 127 MB at most). Choose FAT (FAT16)."; continue; }
         if (kind == FatKind.Fat16 && clusters > Fat16MaxClusters)        { problem = "The partition is too large for FAT16 with this cluster size."; continue; }
         // This is a break, not a continue: larger clusters only give fewer clusters, so no later
         // size can reach the FAT16 minimum.
