@@ -205,25 +205,25 @@ namespace Galnevan
                 // Group sizes (as ext2fs_initialize() picks them); a last group too small for
                 // its meta-data plus 50 blocks is dropped.
                 var oldBlocks = blocks;
-                var bpsb = bs * 8;
+                var blocksPerGroup = bs * 8;
                 var inPerBlock = bs / InodeSize;
                 var maxTable = 65536 - inPerBlock;
                 long groups, descBlocks;
                 int ipgTry, ibpgTry;
                 for (; ; )
                 {
-                    groups = (blocks - g.Fdb + bpsb - 1) / bpsb;
+                    groups = (blocks - g.Fdb + blocksPerGroup - 1) / blocksPerGroup;
                     if (groups == 0) throw new FsError("The partition is too small for " + kindName + ".");
                     descBlocks = (groups + g.DescPerBlock - 1) / g.DescPerBlock;
 
                     var raw = Math.Max(numInodes, 12);
-                    var ib = (raw + groups - 1) / groups;
-                    if (ib > bs * 8)
+                    var ipg = (raw + groups - 1) / groups;
+                    if (ipg > bs * 8)
                     {
-                        if (bpsb >= InodeSize) { bpsb -= 8; blocks = oldBlocks; continue; }
+                        if (blocksPerGroup >= InodeSize) { blocksPerGroup -= 8; blocks = oldBlocks; continue; }
                         throw new FsError("Too many inodes for this size. Use a higher bytes-per-inode value.");
                     }
-                    ipgTry = (int)Math.Min(ib, maxTable);
+                    ipgTry = (int)Math.Min(ipg, maxTable);
                     ibpgTry = (ipgTry * InodeSize + bs - 1) / bs;
                     ipgTry = ibpgTry * bs / InodeSize;
                     // Group 0 holds the reserved inodes 1 to 11, so a group has at least 16.
@@ -235,17 +235,17 @@ namespace Galnevan
                         ipgTry = (int)((0xffffffffL / groups) & ~(Math.Max(inPerBlock, 8) - 1));
                         ibpgTry = ipgTry * InodeSize / bs;
                     }
-                    if (descBlocks > bpsb * 3 / 4)
+                    if (descBlocks > blocksPerGroup * 3 / 4)
                         throw new FsError("The partition is too large for " + kindName + " with " + bs
                             + "-byte blocks. Use 4096-byte blocks.");
-                    if (3 + ibpgTry + descBlocks > bpsb)
+                    if (3 + ibpgTry + descBlocks > blocksPerGroup)
                         throw new FsError("Too many inodes for this size. Use a higher bytes-per-inode value.");
 
-                    g.Bpg = bpsb;
+                    g.Bpg = blocksPerGroup;
                     g.Groups = groups;
                     g.DescBlocks = descBlocks;
                     var needed = 2 + ibpgTry + (g.HasSuper(groups - 1) ? 1 + descBlocks : 0);
-                    var rem = (blocks - g.Fdb) % bpsb;
+                    var rem = (blocks - g.Fdb) % blocksPerGroup;
                     if (groups == 1 && rem != 0 && rem < needed)
                         throw new FsError("The partition is too small for " + kindName + ".");
                     if (rem == 0 || rem >= needed + 50) break;
@@ -253,7 +253,7 @@ namespace Galnevan
                 }
 
                 g.Blocks = blocks;
-                g.Bpg = bpsb;
+                g.Bpg = blocksPerGroup;
                 g.Groups = groups;
                 g.DescBlocks = descBlocks;
                 g.Ipg = ipgTry;
@@ -692,11 +692,11 @@ namespace Galnevan
                 rootBlock = NewBlock(InodeGoal(2));
                 lpfBlocks.Add(NewBlock(InodeGoal(Geo.FirstIno)));
                 {
-                    var i = 0;
+                    var lpfSize = 0;
                     for (var f = 1; f < 12; f++)
                     {
-                        i += g.Bs;
-                        if (i >= 0x4000 && i >= 2 * g.Bs) break;
+                        lpfSize += g.Bs;
+                        if (lpfSize >= 0x4000 && lpfSize >= 2 * g.Bs) break;
                         lpfBlocks.Add(NewBlock(lpfBlocks[lpfBlocks.Count - 1]));
                     }
                 }
