@@ -90,7 +90,7 @@ namespace Galnevan
         static bool SameUsb(Disk a, Disk b) { return a != null && b != null && a.UsbId != "" && string.Equals(a.UsbId, b.UsbId, StringComparison.OrdinalIgnoreCase); }
 
         // A drive can be removed safely only when nothing is happening on any drive
-        // in the same card reader or USB device (0.2.8).
+        // in the same card reader or USB device.
         bool CanEject(Disk d, out string why)
         {
             why = null;
@@ -113,7 +113,7 @@ namespace Galnevan
             return true;
         }
 
-        // ---- safety: what is being read and written blocks ejection (0.2.1) ----
+        // ---- safety: what is being read and written blocks ejection ----
         void Mark(Watched w, uint number) { if (demo) return; Disks.SetBusy(number, true); marks.Add((w, number)); }
         /// <summary>
         /// Marks are released only once their job or check reports finished, walking backwards so
@@ -133,8 +133,8 @@ namespace Galnevan
             }
         }
 
-        // How long since there was anything worth reporting (0.2.1).
-        // Demo mode reports demoStale (0.2.10).
+        // How long since there was anything worth reporting.
+        // Demo mode reports demoStale.
         double Stale(Watched w)
         {
             if (w == null) return 0;
@@ -170,7 +170,7 @@ namespace Galnevan
             UpdateShutdownBlock();
 
             // After a drive was taken out from under a job, give the work a few seconds to
-            // notice (the stuck alert may take over the window), then close (0.2.4).
+            // notice (the stuck alert may take over the window), then close.
             if (closeWhenStopped != null)
             {
                 // Closing waits for both the job and the check to finish, but no longer than 5
@@ -210,11 +210,10 @@ namespace Galnevan
             else renderPending = true;
         }
 
-        // Do not rebuild the window under the mouse button or under a text box (0.2.15,
-        // 0.2.18).
+        // Do not rebuild the window under the mouse button or under a text box.
         bool CanRenderNow()
         {
-            // The mouse held down, or the keyboard in a text box (0.2.15, 0.2.18). The
+            // The mouse held down, or the keyboard in a text box. The
             // confirmation box is exempt: it is re-read on every press, so the panel must
             // be able to rebuild around it while it is being typed into.
             return Mouse.Captured == null && !(Keyboard.FocusedElement is TextBox tb && tb.Uid != "confirm");
@@ -223,7 +222,7 @@ namespace Galnevan
 
         internal void Render()
         {
-            // Re-entrancy is deferred, not dropped (0.2.18): a render triggered while one
+            // Re-entrancy is deferred, not dropped: a render triggered while one
             // is running (typing into a box replaces its focused element), and a render
             // that was held back because the mouse was down, must still happen — otherwise
             // the window keeps showing stale state until the next timer tick.
@@ -281,7 +280,7 @@ namespace Galnevan
             return null;
         }
 
-        // The window's outline, and the glow when it is focused (0.2.8, 0.2.16).
+        // The window's outline, and the glow when it is focused.
         void PaintFrame()
         {
             Color m = Brand.MintC;
@@ -486,7 +485,7 @@ namespace Galnevan
             // without rebuilding the sidebar.
             rowParts.Add((d, sub, eject));
             var inner = Ui.Grid("30,*,auto", num, Ui.M(info, 4, 0, 6, 0), Ui.VA(eject, VerticalAlignment.Center));
-            // Mint accent bar + tint + border for the selected drive (0.2.9).
+            // Mint accent bar + tint + border for the selected drive.
             var rowG = new Grid();
             rowG.Children.Add(new Border { Background = on ? Ui.AccentTint : System.Windows.Media.Brushes.Transparent, BorderBrush = on ? Ui.AccentA(0.65) : System.Windows.Media.Brushes.Transparent, BorderThickness = new System.Windows.Thickness(1), CornerRadius = new System.Windows.CornerRadius(6), Padding = new System.Windows.Thickness(10, 8, 7, 8), Child = inner });
             if (on) rowG.Children.Add(new Border { Width = 4, Background = Ui.Accent, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new System.Windows.CornerRadius(2), Margin = new System.Windows.Thickness(0, 7, 0, 7) });
