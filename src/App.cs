@@ -248,7 +248,7 @@ namespace Galnevan
                         catch (Exception) { }
                     }
                     System.IO.File.AppendAllText(log, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
-                        + " " + Brand.Name + " 0.2.20 " + e + Environment.NewLine);
+                        + " " + Brand.Name + " " + Galnevan.MainWindow.Version + " " + e + Environment.NewLine);
                 }
             }
             catch (Exception) { }

@@ -463,7 +463,7 @@ namespace Galnevan
             if (!admin) sidebar.Children.Add(Ui.M(Ui.Wrap("Not running as administrator: you can inspect sticks but not format them.", 11.5, Ui.WarnText), 10, 20, 10, 0));
             var hist = demo ? null : History.LastProblem;
             if (hist != null) sidebar.Children.Add(Ui.Tip(Ui.M(Ui.Wrap(hist, 11, Ui.WarnText), 10, 16, 10, 0), "History and logs are kept in " + History.Folder));
-            sidebar.Children.Add(Ui.M(Ui.HA(Ui.Flat(Ui.T("About DriveSweep 0.2.20", 11, Ui.Disabled), () => About.Show(this), "Version, contact and where your data is stored"), HorizontalAlignment.Left), 10, 24, 10, 0));
+            sidebar.Children.Add(Ui.M(Ui.HA(Ui.Flat(Ui.T("About DriveSweep " + Version, 11, Ui.Disabled), () => About.Show(this), "Version, contact and where your data is stored"), HorizontalAlignment.Left), 10, 24, 10, 0));
             sidebar.Children.Add(Ui.M(Ui.HA(Ui.Flat(Ui.T("Cymeren Productions AB", 10.5, Ui.Disabled), ShowCredits, "Credits"), HorizontalAlignment.Left), 10, 2, 10, 0));
         }
 

@@ -120,7 +120,7 @@ public partial class MainWindow : Window {
         word.HorizontalAlignment = HorizontalAlignment.Center;
         word.Margin = new Thickness(0, 14, 0, 0);
         body.Children.Add(word);
-        body.Children.Add(C("version " + MainWindow.Version, 12.5, Brand.Dim, 6, Ui.Mono));
+        body.Children.Add(C("version " + Version, 12.5, Brand.Dim, 6, Ui.Mono));
         body.Children.Add(C("A HARBORLIGHT STUDIO RELEASE", 12, Brand.Dim, 56, null, FontWeights.SemiBold, 1));
         body.Children.Add(C("Made at night by", 13.5, Brand.Dim, 70));
         body.Children.Add(C("Erik Lindqvist", 26, Brand.Text, 6, Brand.Display));
