@@ -90,8 +90,8 @@ static class Dialogs {
             go.IsEnabled = false;
             go.Background = Ui.BtnBg; go.Foreground = Ui.Disabled;
             var box = Ui.Input("", null, 70); box.TextChanged += (s, e) => {
-                // Both sides go through kd, so "e:", "E" and " E " all match a token of "E:".
-                bool ok = kd(box.Text) == kd(token);
+                // Both sides go through Norm, so "e:", "E" and " E " all match a token of "E:".
+                bool ok = Norm(box.Text) == Norm(token);
                 go.IsEnabled = ok;
                 go.Background = ok ? Ui.Danger : Ui.BtnBg;
                 go.Foreground = ok ? Brushes.White : Ui.Disabled;
@@ -165,7 +165,7 @@ static class Dialogs {
     }
 
     // Normalises what a person may reasonably type: spaces, a trailing colon, letter case.
-    internal static string kd(string x) => (x ?? "").Replace(" ", "").Trim().TrimEnd(':').ToUpperInvariant();
+    internal static string Norm(string x) => (x ?? "").Replace(" ", "").Trim().TrimEnd(':').ToUpperInvariant();
 
     public static string Ask(Window owner, string title, string prompt, string value) {
         Window w = null; string result = null;
