@@ -148,7 +148,7 @@ namespace Galnevan
                 bool sel = i == fmt.Sel;
                 int idx = i;
                 TextBlock handle = Ui.T("⋮⋮", 12, Ui.Disabled, null);
-                Border badge = Ui.Num((i + 1).ToString(), Ui.Part(s.Id), small: 18);
+                Border badge = Ui.Num((i + 1).ToString(), Ui.Part(s.Id), size: 18);
                 // The name, with a "grows" tag on the partition that takes the rest of the stick.
                 FrameworkElement nameCol = Ui.Row(8,
                     Ui.T(string.IsNullOrEmpty(s.Name) ? "(no name)" : s.Name, 13.5, Ui.Text, FontWeights.SemiBold),
@@ -276,7 +276,7 @@ namespace Galnevan
             StackPanel panel = new StackPanel();
             panel.Children.Add(new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = bd,
                 Margin = new Thickness(0, -4, 0, 12) });
-            panel.Children.Add(Ui.M(Ui.Row(10, Ui.Num((k + 1).ToString(), bd, small: 18),
+            panel.Children.Add(Ui.M(Ui.Row(10, Ui.Num((k + 1).ToString(), bd, size: 18),
                 Ui.Label("Partition " + (k + 1) + " settings")), bottom: 14));
 
             FsKind filesystem = FsKinds.Get(sp.Fs);

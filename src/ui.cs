@@ -306,8 +306,8 @@ static class Ui {
             Padding = new Thickness(8, 3, 8, 3), HorizontalAlignment = HorizontalAlignment.Left };
     }
     // .num — a small square number tag, 18px unless sized otherwise.
-    public static Border Num(string n, Brush bg, Brush fg = null, double small = 18) {
-        return new Border { Width = small, Height = small, CornerRadius = new CornerRadius(3),
+    public static Border Num(string n, Brush bg, Brush fg = null, double size = 18) {
+        return new Border { Width = size, Height = size, CornerRadius = new CornerRadius(3),
             Background = bg,
             Child = T(n, 11, fg ?? OnPart, FontWeights.Bold).HA(HorizontalAlignment.Center) };
     }
