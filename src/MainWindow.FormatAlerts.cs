@@ -26,7 +26,7 @@ namespace Galnevan
             // one Windows doesn't mount and was not "Raw". Line 38 uses it to clear Hidden only
             // when that file system caused it, so a partition the user hid on purpose stays
             // hidden.
-            bool wasRaw = !FsKinds.Get(part.Fs).WindowsMounts && part.Fs != "Raw";
+            bool wasForcedHidden = !FsKinds.Get(part.Fs).WindowsMounts && part.Fs != "Raw";
             part.Fs = f;
             // An automatic name is replaced by the new file system's default label, and "Raw" gets
             // no name at all. A name the user typed is kept but passed through the new file
@@ -43,7 +43,7 @@ namespace Galnevan
             if (FsKinds.Get(f).Maker != FsMaker.Windows && f != "FAT" && f != "FAT12") part.Cluster = 0;
             var newFacts = FsKinds.Get(f);
             if (!newFacts.WindowsMounts && f != "Raw") part.Hidden = true;
-            else if (wasRaw) part.Hidden = false;
+            else if (wasForcedHidden) part.Hidden = false;
             string note = null;
             // Clamp runs after the cluster changes above because it takes the cluster as input. If
             // the order were reversed, the size limit would be worked out for the old cluster.

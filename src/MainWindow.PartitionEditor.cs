@@ -362,11 +362,11 @@ namespace Galnevan
                 bool dim = clash;
                 // The value is copied into a local before the lambda captures it.
                 long cv = v;
-                string fs = sp.Fs == "FAT32" ? "FAT32 allows at most 64 KB clusters"
+                string clashTip = sp.Fs == "FAT32" ? "FAT32 allows at most 64 KB clusters"
                           : (sp.Fs == "FAT" || sp.Fs == "FAT12") ? "FAT allows at most 32 KB clusters on most devices"
                           : sp.Fs == "Raw" ? "No file system" : sp.Fs + ": the size is chosen for you";
                 csBox.Children.Add(PChip(t, sp.Cluster == v,
-                    () => { sp.Cluster = cv; Edited(); }, dim, dim ? fs : say, bd));
+                    () => { sp.Cluster = cv; Edited(); }, dim, dim ? clashTip : say, bd));
             }
             csBox.MaxWidth = 340;
             TextBlock csHint = Ui.Wrap("The smallest piece of the stick a file can take. Leave it on Default unless a device asks for a size.",
@@ -375,14 +375,14 @@ namespace Galnevan
             detailRow.Children.Add(Ui.M(Ui.Col(8, Ui.T("Cluster size", 13, Ui.Muted), csBox, csHint), right: 28));
 
             // A file system Windows cannot mount gets no drive letter, so the choice is fixed at Hidden.
-            bool sharesVol = !filesystem.WindowsMounts && sp.Fs != "Raw";
+            bool forcedHidden = !filesystem.WindowsMounts && sp.Fs != "Raw";
             string cant = "Windows cannot read " + sp.Fs + ": no drive letter on any Windows PC";
             detailRow.Children.Add(Ui.M(Ui.Col(8, Ui.T("Visible in Windows", 13, Ui.Muted),
                 Ui.Row(0,
-                    PChip("Visible", !sharesVol && !sp.Hidden, () => { sp.Hidden = false; Edited(); }, sharesVol,
-                          sharesVol ? cant : "Windows assigns the next free letter", bd),
-                    PChip("Hidden", sharesVol || sp.Hidden, () => { sp.Hidden = true; Edited(); }, sharesVol || p.Superfloppy,
-                          sharesVol ? cant : "Stored on the stick: no drive letter on any Windows PC", bd))), right: 28));
+                    PChip("Visible", !forcedHidden && !sp.Hidden, () => { sp.Hidden = false; Edited(); }, forcedHidden,
+                          forcedHidden ? cant : "Windows assigns the next free letter", bd),
+                    PChip("Hidden", forcedHidden || sp.Hidden, () => { sp.Hidden = true; Edited(); }, forcedHidden || p.Superfloppy,
+                          forcedHidden ? cant : "Stored on the stick: no drive letter on any Windows PC", bd))), right: 28));
             panel.Children.Add(detailRow);
             return panel;
         }
