@@ -23,7 +23,7 @@ namespace Galnevan
         {
             var part = p.Parts[k];
             // This is read before Fs is overwritten. It is true only when the old file system was
-            // one Windows doesn't mount and was not "Raw". Line 38 uses it to clear Hidden only
+            // one Windows doesn't mount and was not "Raw". The Hidden update below uses it to clear Hidden only
             // when that file system caused it, so a partition the user hid on purpose stays
             // hidden.
             bool wasForcedHidden = !FsKinds.Get(part.Fs).WindowsMounts && part.Fs != "Raw";
@@ -135,7 +135,7 @@ namespace Galnevan
 
         private static string StatusProblem(Disk d)
         {
-            // "Offline" is accepted here because line 64 reports it on its own.
+            // "Offline" is accepted here because Alerts reports it on its own.
             var ok = new[] { "", "OK", "Online", "Offline" };
             var bad = (d.Status ?? "").Split(',').Select(x => x.Trim()).Where(x => !ok.Contains(x)).ToList();
             return bad.Count == 0 ? null : "Windows reports " + StickName(d) + " as " + string.Join(", ", bad) + ".";

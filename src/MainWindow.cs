@@ -226,7 +226,7 @@ public partial class MainWindow : Window {
     bool creditsRolling;
     /// <summary>
     /// Keeps creditsRolling in step with the real subscription to CompositionTarget.Rendering. The
-    /// guard at 217 ensures the same handler is never added twice or removed when it was never
+    /// guard in the frame handler ensures the same handler is never added twice or removed when it was never
     /// added.
     /// </summary>
     void RollCredits(bool on) {
@@ -377,8 +377,8 @@ public partial class MainWindow : Window {
         };
         sc.BeginAnimation(ScaleTransform.ScaleXProperty, pop);
         sc.BeginAnimation(ScaleTransform.ScaleYProperty, pop);
-        // The overlay closes by itself after 2.4 s on success and 3.4 s otherwise. The check at
-        // 339 stops a late timer from closing a newer overlay.
+        // The overlay closes by itself after 2.4 s on success and 3.4 s otherwise. The overlay == pad
+        // check stops a late timer from closing a newer overlay.
         var close = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(level == 1 ? 2400 : 3400) };
         close.Tick += (s, e) => { close.Stop(); if (overlay == pad) HideOverlay(0.8); };
         close.Start();
