@@ -88,7 +88,7 @@ namespace Galnevan
                 var unsure = fmt.LimitUncertain ? " (uncertain: this reader can't tell cards apart, so this may be another card; a real size check tells)" : "";
                 // If less than 64 MiB really works, the stick blocks formatting. Above that it
                 // only warns, and the layout is kept inside the real capacity.
-                if (fmt.Limit < 64L * 1024 * 1024)
+                if (fmt.Limit < 64 * Sizes.MiB)
                 {
                     a.Add(Ui.Alert("This stick is fake and holds almost nothing (" + Sizes.Short(fmt.Limit) + " real)" + unsure + ". Don't use it for evidence.", true, null));
                     blocked = true;

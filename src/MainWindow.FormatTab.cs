@@ -135,7 +135,7 @@ namespace Galnevan
             var speeds = d == null ? new Speeds() : demo ? new Speeds { Write = 47_600_000, Read = 412_000_000, Measured = true } : History.SpeedsFor(d);
             // With no stick, the plan is built for the profile total plus 2 MiB, so there is room
             // beyond the partitions for the size estimate.
-            ulong size = d?.Size ?? (ulong)(fmt.Total + 2 * 1024 * 1024);
+            ulong size = d?.Size ?? (ulong)(fmt.Total + 2 * Sizes.MiB);
             var plan = Plan.Build(p, (uint)(d?.Number ?? 0), size, speeds, 0);
 
             // header: battery + edit switch + profiles

@@ -319,7 +319,7 @@ namespace Galnevan
                 Ui.Alert("Everything on " + StickName(d) + " will be erased and cannot be recovered.", true),
                 Ui.Col(0,
                     Ui.KV("Now", d.KnownEmpty ? "Empty" : ContentsLine(d), d.KnownEmpty ? null : Ui.WarnText),
-                    Ui.KV("Becomes", fs + " · " + (size >= whole - 1048576 ? "whole stick · " + Sizes.Short(whole) : Sizes.Short(size) + " of " + Sizes.Short(whole)), FsBrush(fs)),
+                    Ui.KV("Becomes", fs + " · " + (size >= whole - Sizes.MiB ? "whole stick · " + Sizes.Short(whole) : Sizes.Short(size) + " of " + Sizes.Short(whole)), FsBrush(fs)),
                     Ui.KV("Name", NormalLabel(fs) + " · MBR")),
                 buttons);
             // Focus lands on Back, so a stray Enter goes back instead of erasing. Background

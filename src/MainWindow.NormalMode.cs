@@ -237,7 +237,7 @@ public partial class MainWindow : Window
         var whole = Whole(d);
         // Within 1 MiB of the whole stick counts as the whole stick, because PlannedSize rounds
         // down to whole MiB.
-        return (size >= whole - 1048576
+        return (size >= whole - Sizes.MiB
             ? "Whole stick · " + Sizes.Short(whole)
             : Sizes.Short(size) + " of " + Sizes.Short(whole)) + " · MBR";
     }
@@ -284,7 +284,7 @@ public partial class MainWindow : Window
         if (fs == "FAT32") s = Math.Min(s, Layout.Fat32Max(d.LogicalSector));
         // Rounded down to whole MiB: 8,000,000,000 bytes becomes 7,999,586,304 (7629 MiB). Never
         // negative.
-        return Math.Max(0, (s / 1048576) * 1048576);
+        return Math.Max(0, (s / Sizes.MiB) * Sizes.MiB);
     }
     internal static Profile NormalProfile(Disk d, string fs, long size)
     {
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
         var ps = new PartSpec { Id = p.NextId++, Name = NormalLabel(fs), Fs = fs };
         // A near-whole size fills the stick; otherwise the rest is kept as a filling tail after
         // the partition.
-        if (size >= whole - 1048576) { ps.Size = whole; ps.Fill = true; }
+        if (size >= whole - Sizes.MiB) { ps.Size = whole; ps.Fill = true; }
         else { ps.Size = size; p.Tail = whole - size; p.TailFill = true; }
         // DesignTotal is taken after the part is added so it matches the final layout.
         p.Parts.Add(ps); p.DesignTotal = p.Total;

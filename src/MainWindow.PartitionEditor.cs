@@ -466,7 +466,7 @@ namespace Galnevan
             long max = MaxFor(fs, sector, cluster);
             // The cap is floored to a whole MiB. For example, a max of 2,147,483,647 bytes becomes
             // 2047 × 1,048,576 = 2,146,435,072, so the clamped size never goes over the limit.
-            return max <= 0 || size <= max ? size : max / 1048576 * 1048576;
+            return max <= 0 || size <= max ? size : max / Sizes.MiB * Sizes.MiB;
         }
 
         /// <summary>Whether a name is a default one (blank, USB, EXPORT, PARTn or a file system's name) that may be replaced.</summary>
