@@ -40,7 +40,7 @@ namespace Galnevan
             // An edited profile is kept as the user left it; only an untouched profile is rescaled
             // to this stick's size and logical sector size, with 512 used when there is no stick.
             if (!fmt.Modified)
-                src = Profile.ForDisk(src, (ulong)(d?.Size ?? 0), d?.LogicalSector ?? 512,
+                src = Profile.ForDisk(src, d?.Size ?? 0, d?.LogicalSector ?? 512,
                     x => TotalFor(d, x));
 
             long total = TotalFor(d, src);
@@ -136,7 +136,7 @@ namespace Galnevan
             // With no stick, the plan is built for the profile total plus 2 MiB, so there is room
             // beyond the partitions for the size estimate.
             ulong size = d?.Size ?? (ulong)(fmt.Total + 2 * Sizes.MiB);
-            var plan = Plan.Build(p, (uint)(d?.Number ?? 0), size, speeds, 0);
+            var plan = Plan.Build(p, d?.Number ?? 0, size, speeds, 0);
 
             // header: battery + edit switch + profiles
             var hr = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, MaxWidth = 900 };
@@ -351,7 +351,7 @@ namespace Galnevan
                 var d = Selected;
                 if (fmt.Prof == null) return;
                 var sp = d != null ? History.SpeedsFor(d) : new Speeds();
-                est = Plan.Build(fmt.Prof, (uint)(d?.Number ?? 0), d?.Size ?? (ulong)fmt.Total, sp, 0).Est;
+                est = Plan.Build(fmt.Prof, d?.Number ?? 0, d?.Size ?? (ulong)fmt.Total, sp, 0).Est;
             }
             fmtClock.Text = "Now " + DateTime.Now.ToString("HH:mm") + " → done ~" + Ui.ClockIn(est);
         }

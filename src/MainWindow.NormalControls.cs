@@ -52,7 +52,7 @@ namespace Galnevan
                 Background = Ui.A("#FFFFFF", 0.04),
                 BorderBrush = normal ? FsBrush(nFs) : Ui.A("#FFFFFF", 0.1),
                 BorderThickness = new Thickness(normal ? 1.5 : 1),
-                Child = Ui.Grid("auto,*,auto", d != null ? DeviceImage(DeviceKind(d), 56, 44) : (UIElement)new Border { Width = 0 },
+                Child = Ui.Grid("auto,*,auto", d != null ? DeviceImage(DeviceKind(d), 56, 44) : new Border { Width = 0 },
                                                 Ui.M(Ui.VA(text, VerticalAlignment.Center), d == null ? 0 : 10, 0, 8, 0), right) };
             // For a "I sure want that drive" accent, we put the bar in the
             // same area as the card (Grid: card + bar).
@@ -137,7 +137,7 @@ namespace Galnevan
             var lead = Ui.Wrap(NormalText[nFs], 12, Ui.Text2);
             var headLine = Ui.Grid("auto,*,auto", nFs == "FAT32" ? Ui.M(Ui.VA(Ui.Badge("Recommended", Ui.AccentTint, Ui.OnTint), VerticalAlignment.Top), 0, 0, 8, 0) : null,lead,
                        alreadyThere ? Ui.M(Ui.VA(Ui.T("Current", 11.5, Ui.GreenText, FontWeights.SemiBold), VerticalAlignment.Top), 8, 1, 0, 0) : null);
-            var panel = Ui.Col(6, headLine, bad != null ? Ui.Wrap(bad, 12.5, Ui.RedFg, FontWeights.SemiBold) : (UIElement)null);
+            var panel = Ui.Col(6, headLine, bad != null ? Ui.Wrap(bad, 12.5, Ui.RedFg, FontWeights.SemiBold) : null);
             panel.Margin = new Thickness(2, 10, 2, 0);
             panel.MinHeight = 34;
             return panel;
@@ -239,7 +239,7 @@ namespace Galnevan
             // Each partition is counted, since all of them go.
             if (d.Data.Count() > 1) line(StickName(d) + " has " + d.Data.Count() + " partitions. All of them will be erased.", false);
             if (oneClick) line("One-click is on: Format! erases " + StickName(d) + " at once, without asking.", false); 
-            return warn.Children.Count > 0 ? warn : (FrameworkElement)null;
+            return warn.Children.Count > 0 ? warn : null;
         }
 
         static Border Bottom(UIElement child)

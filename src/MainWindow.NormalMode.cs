@@ -318,7 +318,7 @@ public partial class MainWindow : Window
             var btn = Ui.Flat(new Border
             {
                 Background = on ? Ui.AccentTint : Brushes.Transparent, CornerRadius = new CornerRadius(5), Padding = new Thickness(12, 3, 12, 4),
-                Child = (UIElement)Ui.T(text, 12, on ? Ui.OnTint : Ui.Muted, on ? FontWeights.SemiBold : FontWeights.Normal, false)
+                Child = Ui.T(text, 12, on ? Ui.OnTint : Ui.Muted, on ? FontWeights.SemiBold : FontWeights.Normal, false)
             }, pick, tip);
             // Without this the title-bar chrome swallows the click.
             WindowChrome.SetIsHitTestVisibleInChrome(btn, true);
@@ -331,7 +331,7 @@ public partial class MainWindow : Window
         modeBox.Child = new Border
         {
             BorderBrush = Ui.A("#FFFFFF", 0.1), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Padding = new Thickness(2),
-            Child = (UIElement)a
+            Child = a
         };
         PlaceModeSwitch();
     }
@@ -480,7 +480,7 @@ public partial class MainWindow : Window
                 Background = Ui.Surface, BorderBrush = Ui.Line, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(6),
                 MinWidth = btn.ActualWidth + 2,
                 Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 22, ShadowDepth = 8, Opacity = 0.5, Color = Colors.Black },
-                Child = (UIElement)list(delegate { pop.IsOpen = false; nPopup = null; nMenu = null; RenderSoon(); })
+                Child = list(delegate { pop.IsOpen = false; nPopup = null; nMenu = null; RenderSoon(); })
             };
             pop.IsOpen = true;
         };
@@ -502,7 +502,7 @@ public partial class MainWindow : Window
         var check = Ui.T(on ? "✓" : "", 12, Ui.Accent, FontWeights.Bold);
         check.Width = 18;
         var box = new Border { Padding = new Thickness(8, 7, 10, 7), CornerRadius = new CornerRadius(6), Background = on ? Ui.AccentTintSoft : Brushes.Transparent,
-            Child = (UIElement)Ui.Grid("auto,*", Ui.M(Ui.VA(check, VerticalAlignment.Top), 0, 1, 0, 0), content) };
+            Child = Ui.Grid("auto,*", Ui.M(Ui.VA(check, VerticalAlignment.Top), 0, 1, 0, 0), content) };
         var row = Ui.Flat(box, pick, tip);
         row.FocusVisualStyle = null;   // no focus ring
         // Rows that are not chosen light up on hover and on keyboard focus.

@@ -152,7 +152,7 @@ namespace Galnevan
                 // The name, with a "grows" tag on the partition that takes the rest of the stick.
                 FrameworkElement nameCol = Ui.Row(8,
                     Ui.T(string.IsNullOrEmpty(s.Name) ? "(no name)" : s.Name, 13.5, Ui.Text, FontWeights.SemiBold),
-                    s.Fill && pm ? (FrameworkElement)new Border
+                    s.Fill && pm ? new Border
                     { Child = Ui.T("grows", 11, Ui.Text2, null, true), Background = Ui.A("#FFFFFF", 0.06),
                       CornerRadius = new CornerRadius(3), Padding = new Thickness(6, 1, 6, 2) } : null);
                 TextBlock fsCell = Ui.T(s.Fs, 13, Ui.Text);
@@ -220,7 +220,7 @@ namespace Galnevan
                     if (b.HasValue && b.Value != fmt.Prof.Tail) { Layout.SetTail(fmt.Prof, b.Value); Edited(); }
                 }, 96, true);
                 const string tg = "16,24,*,58,104,50,112";
-                Border tFill = p.TailFill && pm ? (Border)new Border
+                Border tFill = p.TailFill && pm ? new Border
                 { Child = Ui.T("grows", 11, Ui.Text2, null, true), Background = Ui.A("#FFFFFF", 0.06),
                   CornerRadius = new CornerRadius(3), Padding = new Thickness(6, 1, 6, 2),
                   HorizontalAlignment = HA.Left } : null;

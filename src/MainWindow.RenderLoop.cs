@@ -385,7 +385,7 @@ namespace Galnevan
             }
 
             titleText.Text = normalMode ? "DriveSweep" : "DriveSweep · " + (workspace == "Check" ? "Memory check" : workspace);
-            footer.Content = normalMode ? nFooter : (jobOn ? null : (workspace == "Format" ? (UIElement)fmtFooter : (workspace == "Inspect" ? (UIElement)inspFooter : null)));
+            footer.Content = normalMode ? nFooter : (jobOn ? null : (workspace == "Format" ? fmtFooter : (workspace == "Inspect" ? inspFooter : null)));
             header.Visibility = normalMode ? Visibility.Collapsed : Visibility.Visible;
             if (maxGlyph != null) maxGlyph.Visibility = normalMode ? Visibility.Collapsed : Visibility.Visible;
 
