@@ -142,10 +142,9 @@ static class Dialogs {
             "Stops now. The stick has no partition table until it is formatted again, and what was not erased yet is still on it.",
             CancelMode.LeaveBlank, false, m => mode = m));
         body.Children.Add(opts);
-        Button keep = null;
         // Keep formatting is both default and cancel, so Enter, Escape and closing all leave the
         // job running; result stays None.
-        keep = Ui.Btn("Keep formatting", () => w.Close(), paint: "primary"); keep.IsDefault = true; keep.IsCancel = true;
+        var keep = Ui.Btn("Keep formatting", () => w.Close(), paint: "primary"); keep.IsDefault = true; keep.IsCancel = true;
         var stop = Ui.Btn("Stop", () => { result = mode; w.Close(); }, paint: "danger-outline");
         body.Children.Add(Buttons(keep, stop));
         // The title names the bad-block scan only when the profile's Verify is exactly

@@ -33,8 +33,7 @@ namespace Galnevan
             else
             {
                 var nameLine = Ui.T(d.Name, 14, Ui.Text, FontWeights.SemiBold);
-                Grid titleRow;
-                titleRow = Ui.Grid("auto,*,auto", Ui.T(StickName(d), 14, Ui.Text, FontWeights.Bold, upper: true), Ui.M(nameLine, 8, 0, 0, 0),
+                Grid titleRow = Ui.Grid("auto,*,auto", Ui.T(StickName(d), 14, Ui.Text, FontWeights.Bold, upper: true), Ui.M(nameLine, 8, 0, 0, 0),
                     normal ? Ui.M(Ui.T("→  " + nFs, 12, FsBrush(nFs), FontWeights.Bold, false), 8, 0, 0, 0) : null);
                 var what = Ui.T(Sizes.SoldAs(d.Size) + " · " + (problem ?? (Reading(d) ? "reading…" : ContentShort(d))),
                     12, problem != null ? Ui.WarnText : Ui.Text2);
@@ -56,11 +55,10 @@ namespace Galnevan
                                                 Ui.M(Ui.VA(text, VerticalAlignment.Center), d == null ? 0 : 10, 0, 8, 0), right) };
             // For a "I sure want that drive" accent, we put the bar in the
             // same area as the card (Grid: card + bar).
-            Border bordered = card;
-            FrameworkElement accent = bordered;
+            FrameworkElement accent = card;
             // The 5-pixel bar overlays the card's left edge. Its corner radius matches the card's
             // left corners.
-            if (normal) accent = new Grid{Children = { bordered, new Border{Width=5, Background=FsBrush(nFs), CornerRadius = new CornerRadius(8,0,0,8), HorizontalAlignment = HorizontalAlignment.Left} }};
+            if (normal) accent = new Grid{Children = { card, new Border{Width=5, Background=FsBrush(nFs), CornerRadius = new CornerRadius(8,0,0,8), HorizontalAlignment = HorizontalAlignment.Left} }};
 
             if (!choose) return Ui.Key(accent, "ndrive");
 
@@ -426,8 +424,7 @@ namespace Galnevan
                 // meantime, so all are checked again before the job is created.
                 if (Selected?.Id != d.Id || !normalMode || Busy) { Render(); return; }
                 var reference = History.SpeedsFor(d);
-                long size = 0;
-                var p = Plan.Build(NormalProfile(d, fs, PlannedSize(d, fs)), d.Number, d.Size, reference, size);
+                var p = Plan.Build(NormalProfile(d, fs, PlannedSize(d, fs)), d.Number, d.Size, reference, 0);
                 // The job carries the facts the user confirmed, whichever path it came from.
                 job = new Job(p, d, fs) { Counting = false, ExpectedMedia = (facts ?? d.MediaFacts) };
                 jobDisk = d; jobDismissed = false; jobFinalRendered = false; jvMode = null;

@@ -359,14 +359,11 @@ namespace Galnevan
                 bool clash = (filesystem.Maker != FsMaker.Windows && sp.Fs != "FAT" && sp.Fs != "FAT12" && v != 0)
                              || (sp.Fs == "FAT32" && v > 65536) || ((sp.Fs == "FAT" || sp.Fs == "FAT12") && v > 32768)
                              || (sp.Fs == "exFAT" && v > (32L << 20));
-                bool dim = clash;
-                // The value is copied into a local before the lambda captures it.
-                long cv = v;
                 string clashTip = sp.Fs == "FAT32" ? "FAT32 allows at most 64 KB clusters"
                           : (sp.Fs == "FAT" || sp.Fs == "FAT12") ? "FAT allows at most 32 KB clusters on most devices"
                           : sp.Fs == "Raw" ? "No file system" : sp.Fs + ": the size is chosen for you";
                 csBox.Children.Add(PChip(t, sp.Cluster == v,
-                    () => { sp.Cluster = cv; Edited(); }, dim, dim ? clashTip : say, bd));
+                    () => { sp.Cluster = v; Edited(); }, clash, clash ? clashTip : say, bd));
             }
             csBox.MaxWidth = 340;
             TextBlock csHint = Ui.Wrap("The smallest piece of the stick a file can take. Leave it on Default unless a device asks for a size.",
