@@ -237,17 +237,17 @@ namespace Galnevan
                 // at the same time.
                 lock (logGate)
                 {
-                    var log = System.IO.Path.Combine(History.Folder, "crash.log");
-                    System.IO.Directory.CreateDirectory(History.Folder);
-                    var fi = new System.IO.FileInfo(log);
+                    var log = Path.Combine(History.Folder, "crash.log");
+                    Directory.CreateDirectory(History.Folder);
+                    var fi = new FileInfo(log);
                     // Past 4 MiB (4 << 20) the log moves to crash.log.1, overwriting the older
                     // copy, so at most two files are kept.
                     if (fi.Exists && fi.Length > 4 << 20)
                     {
-                        try { System.IO.File.Copy(log, log + ".1", true); System.IO.File.Delete(log); }
+                        try { File.Copy(log, log + ".1", true); File.Delete(log); }
                         catch (Exception) { }
                     }
-                    System.IO.File.AppendAllText(log, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
+                    File.AppendAllText(log, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
                         + " " + Brand.Name + " " + Galnevan.MainWindow.Version + " " + e + Environment.NewLine);
                 }
             }

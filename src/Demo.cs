@@ -189,7 +189,7 @@ namespace Galnevan {
             // Taking a fresh copy from Disks() lets the size change leave all[1] untouched.
             Shot("3e", () => {
                 // A smaller copy of the second stick, set up for a split layout.
-                var d = Demo.Disks()[1]; d.Size = 3_900_000_000; d.UniqueId = "demo-small";
+                var d = Disks()[1]; d.Size = 3_900_000_000; d.UniqueId = "demo-small";
                 w.disks = new List<Disk> { all[0], d }; w.selId = d.Id;
                 w.fmt = new FormatState(); w.fmtLoad("Split FAT32 + NTFS");
             });
@@ -216,7 +216,7 @@ namespace Galnevan {
                 job.CapacityTested = true;
                 job.RealCapacity = 62_700_000_000; job.MeasuredWrite = 47.6e6; job.MeasuredRead = 412e6;
                 // The disk as it looks after formatting.
-                var after = Demo.Disks()[0];
+                var after = Disks()[0];
                 // The offsets are 1, 96 and 216 MiB, each placed after the previous partition.
                 after.Parts = new List<Part> {
                     P(1, "TOOLS", "FAT32", 0.1, 0, 1, 'E', 1024, 0, 0, BasicData),
@@ -228,7 +228,7 @@ namespace Galnevan {
             });
             Shot("3c", () => {
                 // A fake drive: it holds far less than it claims.
-                var d = Demo.Disks()[0];
+                var d = Disks()[0];
                 d.Name = "Generic Flash Disk"; d.Vendor = "Generic"; d.Model = "Flash Disk";
                 d.UsbId = @"USB\VID_1234&PID_5678\0001";
                 var job = DemoJob(w, d, "Cross-platform", "Quick", "Real size check");
@@ -336,7 +336,7 @@ namespace Galnevan {
                 var j = NJob("FAT32");
                 foreach (var s in j.Plan.Steps) { s.State = "done"; s.Seconds = 1; }
                 j.Started = DateTime.Now.AddSeconds(-6); j.Finished = DateTime.Now; j.Finished_ = true;
-                var after = Demo.Disks()[1]; after.Parts = new List<Part> { P(1, "FAT32", "FAT32", 15.5, 0, 1, 'F', 32768, 0, 0, BasicData) };
+                var after = Disks()[1]; after.Parts = new List<Part> { P(1, "FAT32", "FAT32", 15.5, 0, 1, 'F', 32768, 0, 0, BasicData) };
                 j.After = after;
                 w.job = j; w.jobDisk = all[1]; w.jobDismissed = false; });
             Shot("n14-failed", () => {
@@ -397,8 +397,8 @@ namespace Galnevan {
                 + " min " + Math.Round(w.MinWidth) + "x" + Math.Round(w.MinHeight)
                 + " " + w.WindowState + " " + w.ResizeMode
                 + " at " + Math.Round(w.Left) + "," + Math.Round(w.Top)
-                + " work area " + System.Windows.SystemParameters.WorkArea.Width
-                + "x" + System.Windows.SystemParameters.WorkArea.Height);
+                + " work area " + SystemParameters.WorkArea.Width
+                + "x" + SystemParameters.WorkArea.Height);
             // Each step runs on its own timer tick. A mode switch and the note after it are
             // therefore 1.5 seconds apart, and the size is read after layout has run.
             var steps = new Queue<Action>(new Action[] {

@@ -377,13 +377,13 @@ namespace Galnevan
                 {
                     image = new BitmapImage();
                     image.BeginInit();
-                    image.UriSource = new System.Uri("pack://application:,,,/Images/" + kind + "@2x.png");
+                    image.UriSource = new Uri("pack://application:,,,/Images/" + kind + "@2x.png");
                     image.CacheOption = BitmapCacheOption.OnLoad;
                     image.EndInit();
                     // Frozen, the image can be shared by every device tile.
                     image.Freeze();
                 }
-                catch (System.Exception) { image = null; }
+                catch (Exception) { image = null; }
                 // A failed load is cached as null, so it isn't retried on each render. An empty
                 // box of the same size then takes its place.
                 deviceImages[kind] = image;
@@ -434,7 +434,7 @@ namespace Galnevan
                 new Thread(job.Run) { IsBackground = false, Name = "DriveSweep job" }.Start();
                 Render();
             }
-            catch (System.Exception fault)
+            catch (Exception fault)
             {
                 // starting is reset on failure too. Otherwise the format buttons would stay
                 // disabled for good.

@@ -290,8 +290,8 @@ namespace Galnevan
             frame.BorderBrush = new SolidColorBrush(Color.FromArgb(IsActive ? (byte)230 : (byte)110, rail.R, rail.G, rail.B));
             bool maxed = WindowState == WindowState.Maximized;
             // A maximized window has no border and no rounding.
-            frame.BorderThickness = new System.Windows.Thickness(maxed ? 0 : 2);
-            frame.CornerRadius = new System.Windows.CornerRadius(rounded && !maxed ? 8 : 0);
+            frame.BorderThickness = new Thickness(maxed ? 0 : 2);
+            frame.CornerRadius = new CornerRadius(rounded && !maxed ? 8 : 0);
             ClipRoot();
         }
 
@@ -303,7 +303,7 @@ namespace Galnevan
             // 6, inside the 8 radius frame less its 2 pixel border.
             if (!rounded || WindowState == WindowState.Maximized || root.ActualWidth <= 0)
             { root.Clip = null; return; }
-            root.Clip = new System.Windows.Media.RectangleGeometry(
+            root.Clip = new RectangleGeometry(
                 new Rect(0, 0, root.ActualWidth, root.ActualHeight), 6d, 6d);
         }
 
@@ -398,7 +398,7 @@ namespace Galnevan
                 FrameworkElement fe = (FrameworkElement)action;
                 fe.HorizontalAlignment = HorizontalAlignment.Right;
                 fe.VerticalAlignment = VerticalAlignment.Center;
-                fe.Margin = new System.Windows.Thickness(28, 0, 0, 0);
+                fe.Margin = new Thickness(28, 0, 0, 0);
                 Grid.SetColumn(fe, 1);
                 hg.Children.Add(fe);
             }
@@ -406,7 +406,7 @@ namespace Galnevan
 
 
             // The notice is stacked above the page content rather than taking its place.
-            if (notice != null) { var nb = new Border { Child = Ui.Wrap(notice, 13, noticeBad ? Ui.RedFg : Ui.GreenText), Background = noticeBad ? Ui.RedBg : Ui.GreenBg, CornerRadius = new System.Windows.CornerRadius(6), Padding = new System.Windows.Thickness(14, 8, 14, 8), Margin = normalMode ? new System.Windows.Thickness(20, 14, 20, 0) : new System.Windows.Thickness(24, 16, 24, 0) }; content = new StackPanel { Children = { nb, content } }; }
+            if (notice != null) { var nb = new Border { Child = Ui.Wrap(notice, 13, noticeBad ? Ui.RedFg : Ui.GreenText), Background = noticeBad ? Ui.RedBg : Ui.GreenBg, CornerRadius = new CornerRadius(6), Padding = new Thickness(14, 8, 14, 8), Margin = normalMode ? new Thickness(20, 14, 20, 0) : new Thickness(24, 16, 24, 0) }; content = new StackPanel { Children = { nb, content } }; }
 
             // The scroll offset is saved and put back, because replacing body.Content would
             // otherwise jump to the top.
@@ -417,7 +417,7 @@ namespace Galnevan
 
         UIElement RemovedView(Disk gone)
         {
-            var s = new StackPanel { Margin = new System.Windows.Thickness(32, 28, 32, 32) };
+            var s = new StackPanel { Margin = new Thickness(32, 28, 32, 32) };
             s.Children.Add(Ui.T(StickName(gone) + " " + gone.Name + " was removed", 22, Ui.Text, FontWeights.SemiBold));
             s.Children.Add(Ui.M(Ui.Wrap("The " + Sizes.SoldAs(gone.Size) + " drive you had chosen is no longer connected. DriveSweep has not chosen another drive for you." + (disks.Count > 0 ? " Choose one on the left, or insert it again." : " Insert it again to go on."), 14, Ui.Text2), 0, 8, 0, 0));
             return s;
@@ -433,8 +433,8 @@ namespace Galnevan
             hdr.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var heading = Ui.Label("Drives"); heading.VerticalAlignment = VerticalAlignment.Center;
             hdr.Children.Add(heading);
-            refreshIcon = new TextBlock { Text = "\uE72C", FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"), FontSize = 13,
-                Foreground = loading ? Ui.Accent : Ui.Muted, Padding = new System.Windows.Thickness(6, 4, 6, 4) };
+            refreshIcon = new TextBlock { Text = "\uE72C", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 13,
+                Foreground = loading ? Ui.Accent : Ui.Muted, Padding = new Thickness(6, 4, 6, 4) };
             var refresh = Ui.Key(Ui.Flat(refreshIcon, () => Load(), "Read the drives again"), "refresh");
             Grid.SetColumn(refresh, 1);
             hdr.Children.Add(refresh);
@@ -445,7 +445,7 @@ namespace Galnevan
                     Stroke = Ui.A("#FFFFFF", 0.18), StrokeThickness = 1, RadiusX = 6, RadiusY = 6 };
                 var g = new Grid();
                 g.Children.Add(dash);
-                g.Children.Add(new Border { Padding = new System.Windows.Thickness(10, 9, 10, 9), Child = Ui.T(loading && firstLoad ? "Looking for USB sticks…" : "No USB sticks connected", 12.5, Ui.Muted) });
+                g.Children.Add(new Border { Padding = new Thickness(10, 9, 10, 9), Child = Ui.T(loading && firstLoad ? "Looking for USB sticks…" : "No USB sticks connected", 12.5, Ui.Muted) });
                 sidebar.Children.Add(g);
             }
             foreach (var d in disks) sidebar.Children.Add(DriveRow(d));
@@ -455,8 +455,8 @@ namespace Galnevan
                 bool on = workspace == w;
                 var l = Ui.T(w == "Check" ? "Memory check" : w, 13.5, on ? Ui.OnTint : Ui.Muted, on ? FontWeights.SemiBold : FontWeights.Normal);
                 var c = new Grid();
-                c.Children.Add(new Border { Background = on ? Ui.AccentTint : System.Windows.Media.Brushes.Transparent, CornerRadius = new System.Windows.CornerRadius(6), Padding = new System.Windows.Thickness(10, 8, 10, 8), Child = l });
-                if (on) c.Children.Add(new Border { Width = 3, Background = Ui.Accent, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new System.Windows.CornerRadius(1.5), Margin = new System.Windows.Thickness(0, 4, 0, 4) });
+                c.Children.Add(new Border { Background = on ? Ui.AccentTint : Brushes.Transparent, CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 8, 10, 8), Child = l });
+                if (on) c.Children.Add(new Border { Width = 3, Background = Ui.Accent, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(1.5), Margin = new Thickness(0, 4, 0, 4) });
                 string wc = w; sidebar.Children.Add(Ui.Key(Ui.M(Ui.Flat(c, () => Go(wc)), 0, 0, 0, 3), "ws:" + w));
             }
             if (Disks.Lab) sidebar.Children.Add(Ui.M(Ui.Wrap("Lab mode: virtual disks are listed as sticks.", 11.5, Ui.WarnText), 10, 20, 10, 0));
@@ -475,7 +475,7 @@ namespace Galnevan
             name.MaxHeight = 36;
             Brush subBrush; var sub = Ui.Wrap(SubText(d, on, out subBrush), 11, subBrush);
             var info = Ui.Col(1, name, sub);
-            var eject = new Button { Content = Ui.HA(Ui.T("⏏", 12, Ui.Muted), HorizontalAlignment.Center), Style = (Style)FindResource("Btn"), Width = 26, Height = 26, Padding = new System.Windows.Thickness(0) };
+            var eject = new Button { Content = Ui.HA(Ui.T("⏏", 12, Ui.Muted), HorizontalAlignment.Center), Style = (Style)FindResource("Btn"), Width = 26, Height = 26, Padding = new Thickness(0) };
             // With no reason, the tooltip says the drive can be ejected.
             string why; eject.IsEnabled = CanEject(d, out why); Ui.Tip(eject, why ?? "Eject safely");
             // The click is marked handled so that ejecting does not also select the row
@@ -487,8 +487,8 @@ namespace Galnevan
             var inner = Ui.Grid("30,*,auto", num, Ui.M(info, 4, 0, 6, 0), Ui.VA(eject, VerticalAlignment.Center));
             // Mint accent bar + tint + border for the selected drive.
             var rowG = new Grid();
-            rowG.Children.Add(new Border { Background = on ? Ui.AccentTint : System.Windows.Media.Brushes.Transparent, BorderBrush = on ? Ui.AccentA(0.65) : System.Windows.Media.Brushes.Transparent, BorderThickness = new System.Windows.Thickness(1), CornerRadius = new System.Windows.CornerRadius(6), Padding = new System.Windows.Thickness(10, 8, 7, 8), Child = inner });
-            if (on) rowG.Children.Add(new Border { Width = 4, Background = Ui.Accent, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new System.Windows.CornerRadius(2), Margin = new System.Windows.Thickness(0, 7, 0, 7) });
+            rowG.Children.Add(new Border { Background = on ? Ui.AccentTint : Brushes.Transparent, BorderBrush = on ? Ui.AccentA(0.65) : Brushes.Transparent, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 8, 7, 8), Child = inner });
+            if (on) rowG.Children.Add(new Border { Width = 4, Background = Ui.Accent, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(2), Margin = new Thickness(0, 7, 0, 7) });
             var b = Ui.M(Ui.Flat(rowG, () => Pick(d.Id)), 0, 0, 0, 4);
             return Ui.Key(b, "drive:" + d.Id);
         }

@@ -306,7 +306,7 @@ public partial class MainWindow : Window {
     FrameworkElement SoundSwitch() {
         var sw = Ui.Switch(Settings.Sound, () => { Settings.Sound = !Settings.Sound;
             if (Settings.Sound) Chime.Play(true); Render(); }, false, "Remembered on this PC");
-        return Ui.Row(8, Ui.VA(sw, System.Windows.VerticalAlignment.Center), Ui.T("Play a sound when done", 13, Ui.Text2));
+        return Ui.Row(8, Ui.VA(sw, VerticalAlignment.Center), Ui.T("Play a sound when done", 13, Ui.Text2));
     }
     void JobFinished(Job j) {
         // A job that never started gets no sound, flash or overlay.

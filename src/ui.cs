@@ -347,7 +347,7 @@ static class Ui {
     }
     // .switch — knob on the leading edge when off, trailing edge when on.
     public static FrameworkElement Switch(bool on, Action click, bool disabled = false, string tip = null) {
-        var knob = new System.Windows.Shapes.Ellipse { Width = 18, Height = 18, Fill = Brushes.White,
+        var knob = new Ellipse { Width = 18, Height = 18, Fill = Brushes.White,
             HorizontalAlignment = on ? HorizontalAlignment.Right : HorizontalAlignment.Left,
             Margin = new Thickness(2) };
         var sw = Flat(new Border { Width = 40, Height = 22, CornerRadius = new CornerRadius(11),
