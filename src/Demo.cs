@@ -101,7 +101,7 @@ namespace Galnevan {
                     UniqueId = "demo-own", UsbId = @"USB\VID_0951&PID_1704\0019E06B7A1BF3C1",
                     Size = 256_000_000_000, Style = 1, BusType = 7, MbrSignature = 0x5E11F00D,
                     BootCodeZero = true, IsSystem = false, IsBoot = false, Status = "Online",
-                    Protected = $@"DriveSweep is running from this drive",
+                    Protected = "DriveSweep is running from this drive",
                     Parts = { P(1, "FIELDKIT", "exFAT", 255.9, 3.2, 1, 'D', 131072, files: 214, folders: 31, gpt: "") } }
             };
             // The slow scan counts as done, and every volume gets a serial of its own.
