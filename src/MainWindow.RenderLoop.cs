@@ -141,8 +141,7 @@ namespace Galnevan
             if (demo && demoStale >= 0) return demoStale;
             try
             {
-                double s = (DateTime.Now - w.LastProgress).TotalSeconds;
-                return Math.Max(0, s);
+                return Math.Max(0, (DateTime.Now - w.LastProgress).TotalSeconds);
             }
             catch (Exception) { return 0; }
         }
