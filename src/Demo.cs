@@ -168,7 +168,7 @@ namespace Galnevan {
             // 460x640, and the other mode uses Snap's defaults.
             void Shot(string name, Action setup) {
                 setup(); w.Render();
-                if (w.normalMode) Snap(w, Path.Combine(dir, name + ".png"), 460, 640, exact: true);
+                if (w.normalMode) Snap(w, Path.Combine(dir, name + ".png"), MainWindow.NormalW, MainWindow.NormalH, exact: true);
                 else Snap(w, Path.Combine(dir, name + ".png"));
             }
 
