@@ -184,7 +184,7 @@ namespace Galnevan
                 // The callback can run before pause is assigned, hence the null check. Each edit
                 // pushes the commit 500 ms further out.
                 if (pause != null) { pause.Stop(); pause.Interval = TimeSpan.FromMilliseconds(500); pause.Start();}
-                }, CreditsSpeed, true);
+                }, 80, true);
             box.MaxLength = 7;
             // A period and a comma also count: computers write 0.5, Poles write 0,5
             box.PreviewTextInput += (s, e) =>

@@ -360,8 +360,8 @@ public partial class MainWindow : Window {
         outc.RenderTransform = sc;
         var head = Ui.HA(Ui.T(title, 36, Ui.Text, FontWeights.SemiBold), HorizontalAlignment.Center);
         var note = Ui.HA(Ui.Wrap(sub, 16, Ui.Text2), HorizontalAlignment.Center);
-        // The note's width is capped by NormalH (640) rather than a width constant.
-        note.TextAlignment = TextAlignment.Center; note.MaxWidth = NormalH;
+        // The note is at most 640 px wide.
+        note.TextAlignment = TextAlignment.Center; note.MaxWidth = 640;
         var col = Ui.Col(0, Ui.HA(outc, HorizontalAlignment.Center), Ui.M(head, 0, 24, 0, 0), Ui.M(note, 0, 10, 0, 0),
             Ui.M(Ui.HA(Ui.T("Click or press a key to see the result", 12, Ui.LabelFg), HorizontalAlignment.Center), 0, 28, 0, 0));
         col.VerticalAlignment = VerticalAlignment.Center;
