@@ -35,7 +35,7 @@ namespace Galnevan
             @"\b(p?ssd|nvme|portable|passport|elements|expansion|backup plus|one touch|t[579]|x[569]|xs\d{3,4}|hdd|hard ?drive|hard ?disk)\b",
             RegexOptions.IgnoreCase);
 
-        internal static TextBlock C(string text, double size, Brush fg, double top, FontFamily font = null, FontWeight? w = null, double spacing = 0)
+        internal static TextBlock CenteredText(string text, double size, Brush fg, double top, FontFamily font = null, FontWeight? w = null, double spacing = 0)
         {
             var t = new TextBlock { Text = text, FontSize = size, Foreground = fg, FontFamily = font ?? Brand.Body, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, top, 0, 0) };
             if (w.HasValue) t.FontWeight = w.Value;
