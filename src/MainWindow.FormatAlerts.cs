@@ -252,8 +252,8 @@ namespace Galnevan
             double need = plan.Est * 1.2 / 60, have = pw.SecondsLeft / 60, scale = Math.Max(need, have) * 1.1;
             var meter = new Grid { Height = 12, Margin = new Thickness(0, 4, 0, 0) };
             meter.Children.Add(new Border { Background = Ui.A("#FFFFFF", .08), CornerRadius = new CornerRadius(6) });
-            meter.Children.Add(new Border { Background = Ui.RedIcon, CornerRadius = new CornerRadius(6), HorizontalAlignment = HorizontalAlignment.Left, Width = 0 }.Tag2(have / scale, false));
-            meter.Children.Add(new Border { Width = 3, Background = Brushes.White, HorizontalAlignment = HorizontalAlignment.Left }.Tag2(need / scale, true));
+            meter.Children.Add(new Border { Background = Ui.RedIcon, CornerRadius = new CornerRadius(6), HorizontalAlignment = HorizontalAlignment.Left, Width = 0 }.TagFraction(have / scale, false));
+            meter.Children.Add(new Border { Width = 3, Background = Brushes.White, HorizontalAlignment = HorizontalAlignment.Left }.TagFraction(need / scale, true));
             meter.SizeChanged += (s, e) =>
             {
                 foreach (var b in meter.Children.OfType<Border>())

@@ -14,7 +14,7 @@ namespace Galnevan
         /// <summary>
         /// Stores f in Tag after Ui.Clamp01 and returns the same border, so calls can chain.
         /// </summary>
-        public static Border Tag2(this Border b, double f, bool marker = false) { b.Tag = Ui.Clamp01(f); return b; }
+        public static Border TagFraction(this Border b, double f, bool marker = false) { b.Tag = Ui.Clamp01(f); return b; }
     }
 
     internal static class ShapeExt
