@@ -276,7 +276,7 @@ namespace Galnevan
 		}
 
 		/// <summary>One glide per second: the number drops while it fades in and out again. Without client area animations the number stays still.</summary>
-		private static void Glid(TextBlock t)
+		private static void Glide(TextBlock t)
 		{
 			if (!SystemParameters.ClientAreaAnimation) return;
 			var move = t.RenderTransform as TranslateTransform;
@@ -302,7 +302,7 @@ namespace Galnevan
 			// counting down.
 			jvCount = new TextBlock { Text = (j.CountdownLeft > 0 ? j.CountdownLeft : j.CountdownSeconds).ToString(), FontFamily = Ui.Display, FontSize = 140, FontWeight = FontWeights.Light, Foreground = Ui.Text, HorizontalAlignment = HorizontalAlignment.Center };
 			jvCountText = Ui.Wrap(CountdownText(j), 18, Ui.Text);
-			jvCount.Loaded += (s, e) => Glid(jvCount);
+			jvCount.Loaded += (s, e) => Glide(jvCount);
 			jvCountText.HorizontalAlignment = HorizontalAlignment.Center;
 			jvCountText.TextAlignment = TextAlignment.Center;
 			var cancel = Ui.Btn("Cancel", OnCancelClicked, "primary");
@@ -380,7 +380,7 @@ namespace Galnevan
 				if (jvCount != null && jvCount.Text != j.CountdownLeft.ToString())
 				{
 					jvCount.Text = j.CountdownLeft.ToString();
-					Glid(jvCount);
+					Glide(jvCount);
 				}
 				if (jvCountText != null) jvCountText.Text = CountdownText(j);
 				return;
