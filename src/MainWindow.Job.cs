@@ -156,7 +156,7 @@ namespace Galnevan
 			// Demo mode has no real drive to look up, so the original drive passes unchanged.
 			if (demo) return (d, null);
 			uint number = d.Number;
-			string token = StickName(d);
+			string name = StickName(d);
 			var get = Task.Run(() =>
 			{
 				Disk found = Disks.ListOne(number);
@@ -171,22 +171,22 @@ namespace Galnevan
 				// Listing can hang on a drive that stopped answering; after 20 seconds the start
 				// is refused while the lookup task keeps running in the background.
 				if (await Task.WhenAny(get, Task.Delay(20000)) != get)
-					return (null, "Windows did not answer when DriveSweep checked " + token + " once more. Nothing was erased. Remove the stick, insert it again and try again.");
+					return (null, "Windows did not answer when DriveSweep checked " + name + " once more. Nothing was erased. Remove the stick, insert it again and try again.");
 				latest = await get;
 			}
-			catch (Exception ex) { return (null, "Could not check " + token + " once more (" + ex.Message + "). Nothing was erased."); }
+			catch (Exception ex) { return (null, "Could not check " + name + " once more (" + ex.Message + "). Nothing was erased."); }
 			// Number, device identity, unique id and path must all match; a drive number alone can
 			// be taken by another stick plugged in after removal.
 			if (latest == null || !SameDevice(latest, d) || latest.UniqueId != d.UniqueId || !string.Equals(latest.Path, d.Path, StringComparison.OrdinalIgnoreCase))
-				return (null, token + " is no longer the drive you chose (it was removed, or another one took its place). Nothing was erased.");
+				return (null, name + " is no longer the drive you chose (it was removed, or another one took its place). Nothing was erased.");
 			// Catches a swapped card or repartitioning in the same reader, which the device checks
 			// above would not see.
 			if (!Disks.SameMedia(facts, latest.MediaFacts))
-				return (null, "The card or the partitions in " + token + " changed after you confirmed. Nothing was erased. Look at it again and type the confirmation again.");
+				return (null, "The card or the partitions in " + name + " changed after you confirmed. Nothing was erased. Look at it again and type the confirmation again.");
 			if (latest.Protected != null)
-				return (null, "DriveSweep will not erase " + token + ". " + latest.Protected + ".");
+				return (null, "DriveSweep will not erase " + name + ". " + latest.Protected + ".");
 			if (needEmpty && !latest.KnownEmpty)
-				return (null, token + " was shown as empty, but now " + (latest.Files > 0 ? ("it holds " + ContentsLine(latest)) : "what it holds is not certain") + ". Nothing was erased. Look at it again before you erase it.");
+				return (null, name + " was shown as empty, but now " + (latest.Files > 0 ? ("it holds " + ContentsLine(latest)) : "what it holds is not certain") + ". Nothing was erased. Look at it again before you erase it.");
 			return (latest, null);
 		}
 
