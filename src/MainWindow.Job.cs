@@ -126,13 +126,12 @@ namespace Galnevan
 			// passed. The profile is cloned so later edits in the form cannot change a running
 			// plan.
 			Plan plan = Plan.Build(fmt.Prof.Clone(), d.Number, d.Size, History.SpeedsFor(d), fmt.LimitKey == d.Key ? fmt.Limit : 0);
-			var created = new Job(plan, d, fmt.Modified ? CustomName(fmt.Preset) : fmt.Preset)
+			this.job = new Job(plan, d, fmt.Modified ? CustomName(fmt.Preset) : fmt.Preset)
 			{
 				Counting = true,
 				ExpectedMedia = facts,
 				ContinueOnBattery = fmt.StartAnyway,
 			};
-			this.job = created;
 			jobDisk = d;
 			jobDismissed = false;
 			jobFinalRendered = false;
