@@ -42,7 +42,7 @@ namespace Galnevan
 					null, p.Label == "" ? "-" : p.Label, null, p.FileSystem == "" ? "-" : p.FileSystem,
 					Sizes.Short((long)p.Size), p.Vol != null && p.Vol.Size > 0 ? Sizes.Short((long)p.Used) : "-",
 					p.Vol != null && p.Vol.Cluster > 0 ? Sizes.Cluster(p.Vol.Cluster) : "-",
-					p.Offset >= 1048576 ? (p.Offset >> 20) + " MiB" : (p.Offset >> 10) + " KiB",
+					p.Offset >= Sizes.MiB ? (p.Offset >> 20) + " MiB" : (p.Offset >> 10) + " KiB",
 					p.Letter != 0 ? (p.Letter + ":") : (p.NoDefaultLetter || p.Hidden ? "hidden" : "no"),
 				};
 				var num = Ui.T(row.ToString(), 13, Ui.Text2);
