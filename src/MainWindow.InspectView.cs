@@ -56,7 +56,7 @@ namespace Galnevan {
       // The volume card shows the largest partition that has a mounted volume, so a small EFI or
       // MSR partition is never chosen over the data partition. It is null when no partition has a
       // volume, and then the right card shows the explanation text instead.
-      var part0 = d.Data.Where(p => p.Vol != null).OrderByDescending(p => p.Size).FirstOrDefault();
+      var volumePart = d.Data.Where(p => p.Vol != null).OrderByDescending(p => p.Size).FirstOrDefault();
 
       var left3 = InfoCard("Device",
         Ui.KV("Vendor", d.Vendor != "" ? d.Vendor : "Unknown", d.Vendor == "" ? Ui.Text2 : null, true),
@@ -84,15 +84,15 @@ namespace Galnevan {
       string txt = d.Parts.Count == 0
         ? (Reading(d) ? "No partitions. Reading what the stick holds…" : d.KnownEmpty ? "No partitions: the stick is blank." : Sniff.NotBlank(d.Sniffed) ? "No partitions, but it is not blank: " + d.Sniffed + "." : d.Sniffed != null ? "No partitions, and no partition table or file system found, but not all of it could be read: whether it is blank is not known." : "No partitions. Whether it is blank is not known" + (admin ? "." : " (reading it needs administrator)."))
         : "No volume Windows can read" + (d.Data.Any() ? ": " + string.Join(", ", d.Data.Select(p => p.Kind).Distinct()) + "." : ".");
-      var right = part0 == null
+      var right = volumePart == null
         ? InfoCard("Volume", Ui.M(Ui.Wrap(txt, 13, Ui.Text2), 0, 4, 0, 0))
-        : InfoCard("Volume " + (part0.Letter != 0 ? part0.Letter + ": " : "") + part0.Label,
-            Ui.KV("File system", part0.FileSystem, null, true),
-            Ui.KV("Cluster size", Sizes.Cluster(part0.Vol.Cluster), null, true),
-            Ui.KV("Volume serial", part0.Vol.Serial.HasValue ? part0.Vol.Serial.Value.ToString("X8").Insert(4, "-") : "-", null, true),
-            Ui.KV("Used / free", (Sizes.Short((long)part0.Used) + " / " + Sizes.Short((long)part0.Vol.Free)).Replace(" GB / ", " / "), null, true),
-            Ui.KV("Files", FilesText(part0.Content), part0.Content != null && !part0.Content.Complete ? Ui.WarnText : null, true),
-            Ui.KV("Health", part0.Vol.HealthStatus != "" ? part0.Vol.HealthStatus : "-", null, true));
+        : InfoCard("Volume " + (volumePart.Letter != 0 ? volumePart.Letter + ": " : "") + volumePart.Label,
+            Ui.KV("File system", volumePart.FileSystem, null, true),
+            Ui.KV("Cluster size", Sizes.Cluster(volumePart.Vol.Cluster), null, true),
+            Ui.KV("Volume serial", volumePart.Vol.Serial.HasValue ? volumePart.Vol.Serial.Value.ToString("X8").Insert(4, "-") : "-", null, true),
+            Ui.KV("Used / free", (Sizes.Short((long)volumePart.Used) + " / " + Sizes.Short((long)volumePart.Vol.Free)).Replace(" GB / ", " / "), null, true),
+            Ui.KV("Files", FilesText(volumePart.Content), volumePart.Content != null && !volumePart.Content.Complete ? Ui.WarnText : null, true),
+            Ui.KV("Health", volumePart.Vol.HealthStatus != "" ? volumePart.Vol.HealthStatus : "-", null, true));
 
       Grid.SetColumn(mid, 1);
       Grid.SetColumn(right, 2);
