@@ -66,9 +66,9 @@ namespace Galnevan {
         Ui.KV("Measured", rec != null && rec.WriteBps > 0 ? Sizes.Speed(rec.ReadBps).Replace(" MB/s", "") + " / " + Sizes.Speed(rec.WriteBps) + " r/w" : "not measured", rec != null && rec.WriteBps > 0 ? null : Ui.Text2, true),
         Ui.KV("Real capacity", CapacityWords(rec, d).Replace(" (uncertain: this reader can't tell cards apart)", " (uncertain)"), (rec?.Capacity == "fake" || rec?.Capacity == "suspected") ? Ui.RedFg : rec?.Capacity == "verified" ? Ui.GreenText : (Brush)null, true));
 
-      // 1048576 is 1 MiB. With no partitions, All returns true, so the Alignment row checks the
+      // With no partitions, All returns true, so the Alignment row checks the
       // count first and shows "-" rather than "OK".
-      bool aligned = d.Parts.All(p => p.Offset % 1048576 == 0);
+      bool aligned = d.Parts.All(p => p.Offset % Sizes.MiB == 0);
       var mid = InfoCard("Disk layout",
         Ui.KV("Partition table", d.Style == 2 ? "GPT + protective MBR" : d.Style == 1 ? "MBR" : d.LooksBlank ? "None (blank)" : "None", null, true),
         Ui.KV(d.Style == 2 ? "Disk GUID" : "MBR signature", d.Style == 2 ? ShortGuid(d.DiskGuid) : d.Style == 1 ? d.MbrSignature.ToString("X8") : "-", null, true),
