@@ -42,8 +42,8 @@ namespace Galnevan
                     StrokeThickness = 1.5,
                 };
 
-            bool nat = s.Tool == "DriveSweep";
-            var tool = Ui.Badge(s.Tool, nat ? Ui.A("#DA9E3F", 0.20) : Ui.A("#FFFFFF", 0.08), nat ? Ui.WarnText : Ui.B("#B9BBC2"));
+            bool internalStep = s.Tool == "DriveSweep";
+            var tool = Ui.Badge(s.Tool, internalStep ? Ui.A("#DA9E3F", 0.20) : Ui.A("#FFFFFF", 0.08), internalStep ? Ui.WarnText : Ui.B("#B9BBC2"));
             tool.MinWidth = 86;
 
             string note = s.State == "done"
