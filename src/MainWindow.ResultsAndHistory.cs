@@ -68,7 +68,7 @@ namespace Galnevan
                 string rate = j.StepTotal > 0 ? Sizes.Short(j.StepDone) + " of " + Sizes.Short(j.StepTotal) + (j.Bps > 0 ? " · " + Sizes.Speed(j.Bps) : "") : "";
                 var p = Ui.Col(8,
                     Ui.Grid("*,auto", Ui.T(j.Phase), Ui.T(rate, 12.5, Ui.Text, null, true)),
-                    Ui.Progress(j.StepTotal > 0 ? (double)j.StepDone / (double)j.StepTotal : j.StepFraction, 5, null, null, j.Paused),
+                    Ui.Progress(j.StepTotal > 0 ? (double)j.StepDone / j.StepTotal : j.StepFraction, 5, null, null, j.Paused),
                     Ui.Wrap(s.Explain + (s.Kind == StepKind.CapacityTest ? " " + Sizes.Count(j.BadSectors) + " errors so far." : "")));
                 inner.Children.Add(new Border
                 {
