@@ -244,7 +244,7 @@ namespace Galnevan
             }
             // Free space of 16 MiB or less is left out of the bar: alignment gaps that small would
             // show as a stripe too thin to read.
-            if (d.Unallocated > (ulong)(16 * 1024 * 1024))
+            if (d.Unallocated > 16 * Sizes.MiB)
             {
                 var foot = new Border
                 {
@@ -288,7 +288,7 @@ namespace Galnevan
             pane.Children.Add(Ui.M(Ui.Box(facts, Ui.Card, 8), 0, top: 18));
             pane.Children.Add(Ui.M(Ui.Info("The result is saved in History, so this stick shows as fake the next time it is inserted."
                 + (jobDisk.AmbiguousIdentity ? " This reader can't tell cards apart, so for another card in it the result is marked uncertain." : "")
-                + (j.RealCapacity < 64L * 1024 * 1024 ? " It holds too little to be worth formatting: throw it away." : "")), 0, top: 12));
+                + (j.RealCapacity < 64 * Sizes.MiB ? " It holds too little to be worth formatting: throw it away." : "")), 0, top: 12));
 
             var buttons = Ui.Row(10,
                 Ui.Btn("Copy report", () =>
@@ -302,7 +302,7 @@ namespace Galnevan
                     catch (Exception) { }
                 }),
                 Ui.Btn("Leave erased", () => { jobDismissed = true; workspace = "Inspect"; Load(); }),
-                j.RealCapacity >= 64L * 1024 * 1024 ? Ui.Btn("Format to real size (" + Sizes.Short(j.RealCapacity) + ")", () => FormatToRealSize(j), variant: "primary") : null);
+                j.RealCapacity >= 64 * Sizes.MiB ? Ui.Btn("Format to real size (" + Sizes.Short(j.RealCapacity) + ")", () => FormatToRealSize(j), variant: "primary") : null);
             buttons.HorizontalAlignment = HorizontalAlignment.Right;
             pane.Children.Add(Ui.M(buttons, 0, top: 20));
             return pane;
@@ -320,7 +320,7 @@ namespace Galnevan
             // Two MiB below the measured real size, rounded down to a whole multiple of 1,000,000
             // bytes, but never below 16 MB. For example, 7,990,000,000 real bytes gives
             // 7,987,000,000 after the margin, and that is already a whole multiple.
-            long target = Math.Max(16L * 1000000, (j.RealCapacity - 2L * 1024 * 1024) / 1000000 * 1000000);
+            long target = Math.Max(16 * Sizes.MB, (j.RealCapacity - 2 * Sizes.MiB) / Sizes.MB * Sizes.MB);
             var adapt = Layout.Adapt(prof, target, "the real area");
             // A layout too big for the real area is scaled down proportionally rather than
             // rejected, so the user always lands on a Format screen with something to confirm.
