@@ -219,7 +219,7 @@ namespace Galnevan
             {
                 // The lookup is by Id in the current list, so the returned Disk carries fresh
                 // facts. Null means the drive has left the list.
-                var now = disks.FirstOrDefault(x => x.Id == d.Id) ?? null;
+                var now = disks.FirstOrDefault(x => x.Id == d.Id);
                 // Returns once reading stops, the drive is gone or the time is up. On timeout the
                 // drive may still be reading, and the caller does not check for that.
                 if (now == null || !Reading(now) || DateTime.Now >= until) { return now; }
@@ -360,7 +360,7 @@ namespace Galnevan
         #region The finished window
 
         /// <summary>A finished check or test, in the same window the format uses.</summary>
-        System.Windows.UIElement CheckDoneView(Job j)
+        UIElement CheckDoneView(Job j)
         {
             var root = new StackPanel { Margin = new Thickness(24, 22, 24, 24) };
             // The quick probe and the capacity test are the two check kinds. Which one ran is
@@ -481,7 +481,7 @@ namespace Galnevan
             catch (Exception) { return null; }
         }
 
-        System.Collections.Generic.List<Profile> Profiles()
+        List<Profile> Profiles()
         {
             if (profiles == null)
             {
