@@ -31,13 +31,12 @@ namespace Galnevan
             if (!factsLoading.Add(id)) { return; }     // already being read: one Windows question at a time per stick
             int gen = ++factsCount;
             factsGen[id] = gen;
-            var copy = d;
             Facts f = null;
             try
             {
                 // Any exception from Facts.Read turns into null, so a failed read and a timed-out
                 // one both end in the same "Windows did not answer" facts.
-                var t = Task.Run(() => { try { return Facts.Read(copy); } catch (Exception) { return null; } });
+                var t = Task.Run(() => { try { return Facts.Read(d); } catch (Exception) { return null; } });
                 // After 25 seconds the read is treated as unanswered and the fallback Facts are
                 // stored. The task keeps running in the background, and its result is never used.
                 if (await Task.WhenAny(t, Task.Delay(25000)) == t) { f = t.Result; }
