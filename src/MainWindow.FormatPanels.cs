@@ -17,7 +17,7 @@ namespace Galnevan
             var hint = Ui.T(d == null ? "Insert a stick to format with it."
                 : "Turn off \"Edit profile\" to format " + StickName(d) + ".", 13, Ui.Text2);
             var r = Ui.Row(12, hint, save);
-            r.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            r.HorizontalAlignment = HorizontalAlignment.Right;
             return r;
         }
 
@@ -177,7 +177,7 @@ namespace Galnevan
             {
                 rows.Children.Add(new Border
                 {
-                    Background = c.Changed ? Ui.AccentA(0.1) : System.Windows.Media.Brushes.Transparent,
+                    Background = c.Changed ? Ui.AccentA(0.1) : Brushes.Transparent,
                     CornerRadius = new CornerRadius(4), Padding = new Thickness(8, 3, 8, 3),
                     Child = Ui.Grid("*,auto,auto",
                         Ui.T(c.Name, 13, Ui.Text),
@@ -188,7 +188,7 @@ namespace Galnevan
             col2.Children.Add(rows);
             col2.Children.Add(Ui.M(Ui.HA(Ui.Row(10,
                 Ui.Btn("Edit before formatting", () => { fmt.Adapt = null; Render(); }),
-                Ui.Btn("Use adapted layout", () => { fmt.Adapt = null; Render(); }, "primary")), System.Windows.HorizontalAlignment.Right), 0, 10, 0, 0));
+                Ui.Btn("Use adapted layout", () => { fmt.Adapt = null; Render(); }, "primary")), HorizontalAlignment.Right), 0, 10, 0, 0));
             return new Border
             {
                 Background = Ui.AccentA(0.08), BorderBrush = Ui.AccentA(0.3), BorderThickness = new Thickness(1),
@@ -240,16 +240,16 @@ namespace Galnevan
 
             var dot = new System.Windows.Shapes.Ellipse { Width = 8, Height = 8, Fill = Ui.Accent, Margin = new Thickness(0, 0, 8, 0) };
             var text = Ui.Col(0,
-                Ui.HA(art, System.Windows.HorizontalAlignment.Center),
-                Ui.M(Ui.HA(Ui.T(disks.Count > 0 ? "Choose a drive" : "Insert a USB stick", 26, Ui.Text, FontWeights.SemiBold), System.Windows.HorizontalAlignment.Center), 0, 14, 0, 0),
+                Ui.HA(art, HorizontalAlignment.Center),
+                Ui.M(Ui.HA(Ui.T(disks.Count > 0 ? "Choose a drive" : "Insert a USB stick", 26, Ui.Text, FontWeights.SemiBold), HorizontalAlignment.Center), 0, 14, 0, 0),
                 Ui.M(Centered(Ui.Wrap(disks.Count > 0
                     ? "Pick one of the drives on the left to see everything about it."
                     : "Everything about it shows up here the moment it's connected. Internal and system disks are never listed.", 14, Ui.Text2), 340), 0, 8, 0, 0),
                 Ui.M(Ui.HA(Ui.Row(0, dot,
-                    Ui.T(loading ? "Reading drives…" : disks.Count > 0 ? Sizes.Count(disks.Count) + (disks.Count == 1 ? " drive connected" : " drives connected") : "Waiting for a USB stick…", 13, Ui.Text2)), System.Windows.HorizontalAlignment.Center), 0, 20, 0, 0),
+                    Ui.T(loading ? "Reading drives…" : disks.Count > 0 ? Sizes.Count(disks.Count) + (disks.Count == 1 ? " drive connected" : " drives connected") : "Waiting for a USB stick…", 13, Ui.Text2)), HorizontalAlignment.Center), 0, 20, 0, 0),
                 Ui.M(Ui.HA(Ui.Btn("Edit format profiles without a stick", () =>
-                    { selId = null; removed = null; fmt.TargetId = "none"; fmt.ProfileMode = true; Go("Format"); }), System.Windows.HorizontalAlignment.Center), 0, 16, 0, 0));
-            text.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+                    { selId = null; removed = null; fmt.TargetId = "none"; fmt.ProfileMode = true; Go("Format"); }), HorizontalAlignment.Center), 0, 16, 0, 0));
+            text.VerticalAlignment = VerticalAlignment.Center;
             grid.Children.Add(text);
 
             var side = new StackPanel { Margin = new Thickness(24, 24, 24, 24) };
@@ -273,7 +273,7 @@ namespace Galnevan
                 var tag = CapacityTag(r.Capacity);
                 var info = Ui.Grid("*,auto",
                     Ui.Col(2, name, Ui.Wrap(r.LastAction + " " + History.Ago(r.LastActionAt == DateTime.MinValue ? r.LastSeen : r.LastActionAt), 12.5, Ui.Text2)),
-                    Ui.VA(Ui.M(tag, 12, 0, 0, 0), System.Windows.VerticalAlignment.Center));
+                    Ui.VA(Ui.M(tag, 12, 0, 0, 0), VerticalAlignment.Center));
                 // Every row but the first gets a top divider, so no line appears above the list.
                 list.Children.Add(new Border { Padding = new Thickness(16, 10, 16, 10), BorderBrush = Ui.Divider, BorderThickness = new Thickness(0, i == 0 ? 0 : 1, 0, 0), Child = info });
             }
@@ -289,7 +289,7 @@ namespace Galnevan
         {
             t.TextAlignment = TextAlignment.Center;
             t.MaxWidth = width;
-            t.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            t.HorizontalAlignment = HorizontalAlignment.Center;
             return t;
         }
         // ---------------- history ------------------------------------------------
