@@ -73,7 +73,7 @@ namespace Galnevan
                         Ui.Badge(s.Tool, internalStep ? Ui.A("#DA9E3F", 0.2) : Ui.A("#FFFFFF", 0.08),
                             internalStep ? Ui.WarnText : Ui.B("#B9BBC2")),
                         Ui.T(s.Command, 12.5, Ui.Text, mono: true),
-                        internalStep ? (UIElement)Ui.Tip(Ui.T("DriveSweep does this internally", 12, Ui.Text2), s.Why) : null),
+                        internalStep ? Ui.Tip(Ui.T("DriveSweep does this internally", 12, Ui.Text2), s.Why) : null),
                         0, 4, 0, 4));
                 }
                 body.Children.Add(list);
