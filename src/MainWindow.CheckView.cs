@@ -234,7 +234,7 @@ namespace Galnevan
             var body = new StackPanel { Margin = new Thickness(20, 18, 20, 20) };
             body.Children.Add(Ui.Label(j.StoppedText != null ? "Format stopped" : "Format finished"));
             body.Children.Add(Ui.M(Ui.Row(10,
-                (UIElement)(j.StoppedText != null ? null : Circle(Ui.Green, "✓", Ui.OnPart)),
+                j.StoppedText != null ? null : Circle(Ui.Green, "✓", Ui.OnPart),
                 Ui.Wrap(j.StoppedText != null ? (j.Mode == CancelMode.LeaveBlank ? StickName(jobDisk) + " has no partition table" : where + " is usable")
                                               : where + " is ready", 20, j.StoppedText == null ? Ui.Text : Ui.WarnText, FontWeights.SemiBold)), 0, 4, 0, 0));
             body.Children.Add(Ui.M(Ui.T((j.StoppedText != null ? "Stopped: " : "Formatted as ") + j.ProfileName + " · " + jobDisk.Name, 13, Ui.Text2), 0, 6, 0, 0));
