@@ -19,20 +19,20 @@ namespace Galnevan
         public const bool Drive = true;
         static readonly Brush mint = Ui.B("#5EE6C0"), orange = Ui.B("#FF8C42");
         public static readonly Brush Base = Ui.B("#0B0F14"), Edge = Ui.B("#1E2833"), Text = Ui.B("#D6DEE8"), Dim = Ui.B("#6B7A8C");
-        public static System.Windows.Media.Color MintC
+        public static Color MintC
         {
             // Hex values must match the mint and orange brushes on the lines above.
             get { return Ui.Theme == "orange" ? Ui.Hex("#FF8C42") : Ui.Hex("#5EE6C0"); }
         }
         public static Brush Mint { get { return Ui.Theme == "orange" ? orange : mint; } }
 
-        static readonly System.Uri FontBase = new System.Uri("pack://application:,,,/");
+        static readonly Uri FontBase = new Uri("pack://application:,,,/");
         /// <summary>
         /// Each name in the list is a fallback, tried in order, when the bundled fonts cannot be
         /// loaded.
         /// </summary>
-        public static readonly System.Windows.Media.FontFamily Display = new System.Windows.Media.FontFamily(FontBase, "./Fonts/#Instrument Sans SemiBold, ./Fonts/#Instrument Sans, Segoe UI Variable Display, Segoe UI");
-        public static readonly System.Windows.Media.FontFamily Body = new System.Windows.Media.FontFamily(FontBase, "./Fonts/#Instrument Sans, Segoe UI");
+        public static readonly FontFamily Display = new FontFamily(FontBase, "./Fonts/#Instrument Sans SemiBold, ./Fonts/#Instrument Sans, Segoe UI Variable Display, Segoe UI");
+        public static readonly FontFamily Body = new FontFamily(FontBase, "./Fonts/#Instrument Sans, Segoe UI");
 
         // "Drive" in the text colour, "Sweep" in the accent.
         public static TextBlock Wordmark(double size)
@@ -58,7 +58,7 @@ namespace Galnevan
             c.Children.Add(new Path { Data = new RectangleGeometry(new Rect(10.5, 13, 25, 17), 3, 3),
                 Stroke = Mint, StrokeThickness = 1.8, StrokeLineJoin = PenLineJoin.Round, Opacity = .6 });
             foreach (double x in new[] { 14.5, 18, 21.5, 25, 28.5, 32 })
-                c.Children.Add(new Path { Data = Geometry.Parse($"M{x.ToString(System.Globalization.CultureInfo.InvariantCulture)},16 q-1.4,1.25 0,2.5 t0,2.5 t0,2.5 t0,2.5"),
+                c.Children.Add(new Path { Data = Geometry.Parse($"M{x.ToString(CultureInfo.InvariantCulture)},16 q-1.4,1.25 0,2.5 t0,2.5 t0,2.5 t0,2.5"),
                     Stroke = Mint, StrokeThickness = 1.4, StrokeStartLineCap = PenLineCap.Round,
                     StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round, Opacity = .6 });
             var geo = Geometry.Parse("M5,37 C15,45 30,41 43,23");
@@ -83,7 +83,7 @@ namespace Galnevan
                     // measures dashes in multiples of the thickness; e.g. the beam gives 48 / 4.2
                     // ≈ 11.4.
                     double len = 48 / p.StrokeThickness;
-                    p.StrokeDashArray = new System.Windows.Media.DoubleCollection { len, len };
+                    p.StrokeDashArray = new DoubleCollection { len, len };
                     // Animating the offset from len to 0 slides the dash in, so the stroke appears
                     // to draw itself; HoldEnd keeps it fully drawn afterwards.
                     p.BeginAnimation(Path.StrokeDashOffsetProperty, new DoubleAnimation(len, 0, TimeSpan.FromMilliseconds(650)) { BeginTime = TimeSpan.FromMilliseconds(250), EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }, FillBehavior = FillBehavior.HoldEnd });
