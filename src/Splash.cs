@@ -22,12 +22,12 @@ namespace Galnevan
             Width = 640; Height = 340; Title = "DriveSweep";
 
             var wordmark = Brand.Wordmark(54);
-            var sub = new System.Windows.Controls.TextBlock { Text = "Check, inspect and format USB sticks, memory cards and disks", FontFamily = Brand.Body, FontSize = 15, Foreground = Brand.Dim, Margin = new Thickness(2, 4, 0, 0) };
-            var logo = Ui.Row(22, Brand.Symbol(84, Brand.Base, true), Ui.VA<System.Windows.Controls.StackPanel>(Ui.Col(0, wordmark, sub), VerticalAlignment.Center));
+            var sub = new TextBlock { Text = "Check, inspect and format USB sticks, memory cards and disks", FontFamily = Brand.Body, FontSize = 15, Foreground = Brand.Dim, Margin = new Thickness(2, 4, 0, 0) };
+            var logo = Ui.Row(22, Brand.Symbol(84, Brand.Base, true), Ui.VA<StackPanel>(Ui.Col(0, wordmark, sub), VerticalAlignment.Center));
             logo.HorizontalAlignment = HorizontalAlignment.Center; logo.VerticalAlignment = VerticalAlignment.Center;
             var lt = new TranslateTransform(0, 10); logo.RenderTransform = lt; logo.Opacity = 0;
 
-            var ver = new System.Windows.Controls.TextBlock { Text = "v0.2.20  ·  reading drives", FontFamily = Ui.Mono, FontSize = 12, Foreground = Brand.Dim, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 30) };
+            var ver = new TextBlock { Text = "v0.2.20  ·  reading drives", FontFamily = Ui.Mono, FontSize = 12, Foreground = Brand.Dim, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 30) };
             var sweep = new Border { Height = 2, Width = 180, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 1) };
             var g = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
             g.GradientStops.Add(new GradientStop(Color.FromArgb(0, Brand.MintC.R, Brand.MintC.G, Brand.MintC.B), 0));
@@ -37,7 +37,7 @@ namespace Galnevan
             // runs to 660, past the 640 width, and ClipToBounds hides the overflow.
             sweep.Background = g; var sx = new TranslateTransform(-200, 0); sweep.RenderTransform = sx;
 
-            var root = new System.Windows.Controls.Grid { ClipToBounds = true };
+            var root = new Grid { ClipToBounds = true };
             root.Children.Add(logo);
             root.Children.Add(ver);
             root.Children.Add(sweep);
