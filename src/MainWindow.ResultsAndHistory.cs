@@ -282,7 +282,7 @@ namespace Galnevan
                 pane.Children.Add(Ui.M(Ui.Info("The quick check gives a safe estimate: at least this much works. The full check finds the exact figure."), 0, top: 8));
 
             var facts = Ui.Col(0,
-                Ui.KV("First failing offset", Sizes.Short(j.RealCapacity) + " (" + Sizes.Count(j.RealCapacity / (long)jobDisk.LogicalSector) + " sectors)", null, true),
+                Ui.KV("First failing offset", Sizes.Short(j.RealCapacity) + " (" + Sizes.Count(j.RealCapacity / jobDisk.LogicalSector) + " sectors)", null, true),
                 Ui.KV(failsPast ? "Sectors that failed or came back wrong" : "Sectors that came back wrong", Sizes.Count(j.BadSectors), null, true),
                 Ui.KV("Measured write / read", j.MeasuredWrite > 0 ? Sizes.Speed(j.MeasuredWrite).Replace(" MB/s", "") + " / " + Sizes.Speed(j.MeasuredRead) : "-", null, true));
             pane.Children.Add(Ui.M(Ui.Box(facts, Ui.Card, 8), 0, top: 18));
