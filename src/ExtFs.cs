@@ -220,7 +220,7 @@ namespace Galnevan
                     var ipg = (raw + groups - 1) / groups;
                     if (ipg > bs * 8)
                     {
-                        if (blocksPerGroup >= InodeSize) { blocksPerGroup -= 8; blocks = oldBlocks; continue; }
+                        if (blocksPerGroup >= 256) { blocksPerGroup -= 8; blocks = oldBlocks; continue; }
                         throw new FsError("Too many inodes for this size. Use a higher bytes-per-inode value.");
                     }
                     ipgTry = (int)Math.Min(ipg, maxTable);
