@@ -60,9 +60,9 @@ namespace Galnevan
         static string Sizes(long b)
         {
             var units = new[] { "KiB", "MiB", "GiB", "TiB" };
-            var i = b >= 1024L * 1024 * 1024 * 1024 ? 3 :
-                b >= 1024 * 1024 * 1024 ? 2 : b >= MiB ? 1 : 0;
-            var scale = (long)1024 << (10 * i);
+            var i = b >= 1024 * 1024 * MiB ? 3 :
+                b >= 1024 * MiB ? 2 : b >= MiB ? 1 : 0;
+            var scale = 1024L << (10 * i);
             var hundredths = (long)((decimal)b * 100 / scale);
             var s = (hundredths / 100).ToString(CultureInfo.InvariantCulture);
             if (hundredths % 100 != 0)

@@ -124,9 +124,9 @@ namespace Galnevan {
       // --- make the whole stick empty as FatFs does: the tables and the root cluster, at least
       //     the first meg, and the last meg ---
       long end = t.Length - t.Length % sec;
-      long head = Math.Min(end, Math.Max(((long)L.DataStart + L.Spc) * sec, 1L << 20));
+      long head = Math.Min(end, Math.Max(((long)L.DataStart + L.Spc) * sec, Sizes.MiB));
       FsWrite.Zero(t, 0, head);
-      long tail = Math.Min(1L << 20, end - head);
+      long tail = Math.Min(Sizes.MiB, end - head);
       tail -= tail % sec;
       if (tail > 0) FsWrite.Zero(t, end - tail, tail);
       FsWrite.At(t, 1L * sec, info);

@@ -154,11 +154,11 @@ namespace Galnevan {
       //     may lie, then write what holds the file system ---
       // The first meg, or up to the end of the first cluster if that is further,
       // and the last meg of the partition.
-      long head = Math.Min(t.Length, Math.Max(((long)L.DataStart + L.Spc) * sec, 1L << 20));
+      long head = Math.Min(t.Length, Math.Max(((long)L.DataStart + L.Spc) * sec, Sizes.MiB));
       FsWrite.Zero(t, 0, head);
       // The tail stops at the head, so the two cleared ranges never overlap, and it is cut to
       // whole sectors.
-      long tail = Math.Min(1L << 20, t.Length - head);
+      long tail = Math.Min(Sizes.MiB, t.Length - head);
       tail -= tail % sec;
       if (tail > 0) FsWrite.Zero(t, t.Length - tail, tail);
       FsWrite.At(t, L.Reserved * (long)sec, fat);

@@ -55,7 +55,7 @@ public static class FsGlue
             case "HFS+": HfsPlus.Make(t, Hfs(cluster, label)); return;
         }
         // ExtMake sets done only for ext2, ext3 or ext4, so every other id throws here.
-        bool done = false; ExtMake(id, t, label, cluster, ref done); if (!done) throw new FsError(id + " cannot be created by this version."); return;
+        bool done = false; ExtMake(id, t, label, cluster, ref done); if (!done) throw new FsError(id + " cannot be created by this version.");
     }
 
     /// <summary>Bytes an own build writes. Zero for a system this version does
@@ -67,7 +67,7 @@ public static class FsGlue
             // HFS+ sizes its plan with block size zero, leaving the choice to the planner.
             if (id == "HFS+") return HfsPlus.Plan(bytes, sector, Hfs(0, "")).BytesWritten;
             // A fixed two mebibytes for FAT, not computed from the card size.
-            if (id == "FAT" || id == "FAT12") return 2L * 1024 * 1024;
+            if (id == "FAT" || id == "FAT12") return 2 * Sizes.MiB;
             // Stays zero for FAT32 and any id that is not ext, as the summary promises.
             long n = 0; ExtBytes(id, bytes, sector, ref n); return n;
         }
