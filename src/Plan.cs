@@ -113,7 +113,7 @@ public class Plan
 				bool last = i == p.Parts.Count - 1 && p.Tail == 0 && !(limit > 0);
 				// The size is given in whole MiB after rounding down, so 1,500,000,000 bytes
 				// becomes "-Size 1430MB".
-				string size = last ? "-UseMaximumSize" : "-Size " + (Aligned(s.Size) / 1048576L) + "MB";
+				string size = last ? "-UseMaximumSize" : "-Size " + (Aligned(s.Size) / Sizes.MiB) + "MB";
 
 				// MBR gets a two-digit hex type, so 7 becomes "0x07". On GPT, -GptType is left out
 				// when the kind's type is this one GUID.
@@ -180,7 +180,7 @@ public class Plan
 	/// <summary>
 	/// Rounds down to whole MiB, so 1,048,577 becomes 1,048,576 and anything below 1 MiB becomes 0.
 	/// </summary>
-	public static long Aligned(long bytes) { return bytes / 1048576L * 1048576L; }
+	public static long Aligned(long bytes) { return bytes / Sizes.MiB * Sizes.MiB; }
 	public static string Label(PartSpec x) { return FsKinds.Get(x.Fs).Label(x.Name); }
 
 	/// <summary>
@@ -252,7 +252,7 @@ public class Plan
 		// about 17 MB plus 128 MiB.
 		long need = FsGlue.BytesToWrite(id, Aligned(bytes), 512);
 		if (need <= 0)
-			need = id == "FAT" || id == "FAT12" ? 2 * 1048576L : id == "ext2" ? bytes / 500 : bytes / 500 + 128 * 1048576L;
+			need = id == "FAT" || id == "FAT12" ? 2 * Sizes.MiB : id == "ext2" ? bytes / 500 : bytes / 500 + 128 * Sizes.MiB;
 		// A fixed 3 s is added for each formatter run.
 		return 3 + need / sp.Write;
 	}
