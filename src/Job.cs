@@ -465,7 +465,7 @@ namespace Galnevan
             {
                 var spec = p.Parts[i]; var k = FsKinds.Get(spec.Fs);
                 bool rest = i == parts.Count - 1 && p.Tail == 0 && !(Plan.Limit > 0);
-                if (!rest && Math.Abs((long)parts[i].Size - Plan.Aligned(spec.Size)) > 1048576)
+                if (!rest && Math.Abs((long)parts[i].Size - Plan.Aligned(spec.Size)) > Sizes.MiB)
                     return "Partition " + (i + 1) + " is " + Sizes.Short((long)parts[i].Size) + ", not " + Sizes.Short(Plan.Aligned(spec.Size));
                 if (k.WindowsName != "" && !spec.Hidden && !string.Equals(parts[i].FileSystem, k.WindowsName, StringComparison.OrdinalIgnoreCase))
                     return "Partition " + (i + 1) + " holds " + (parts[i].FileSystem != "" ? parts[i].FileSystem : "no file system Windows reads") + ", not " + k.WindowsName;
