@@ -29,11 +29,11 @@ namespace Galnevan
         public static long Usable(ulong diskSize, string scheme, uint sector = 512)
         {
             if (scheme == "Superfloppy")
-                return (long)diskSize / 1000000 * 1000000;
+                return (long)diskSize / Sizes.MB * Sizes.MB;
             long u = (long)diskSize - 2097152L;
             if (scheme == "MBR")
                 u = Math.Min(u, MbrMax(sector));
-            return Math.Max(0, u / 1000000 * 1000000);
+            return Math.Max(0, u / Sizes.MB * Sizes.MB);
         }
 
         public static long MbrMax(uint sector = 512) => 4294967296L * Math.Max(512u, sector) - 2097152L;
@@ -55,7 +55,7 @@ namespace Galnevan
         private static long EvenStep(long v) => v >= 1000000000 ? (v >= 10000000000 ? (v >= 100000000000 ? 10000000000L : 5000000000L) : 1000000000L) : 100000000L;
         private static long Round(long v, long step) => (long)Math.Round((double)v / step) * step;
 
-        public static long RoundMb(long v) => Math.Max(0L, (long)Math.Round(v / 1e6) * 1_000_000);
+        public static long RoundMb(long v) => Math.Max(0L, (long)Math.Round(v / 1e6) * Sizes.MB);
 
         public static double Weight(long size) => Math.Sqrt(Math.Max(0L, size) / 1e6);
 
@@ -364,7 +364,7 @@ namespace Galnevan
             var fill = p.Parts.FirstOrDefault(x => x.Fill);
             // With a fill partition, up to 1 GB (or half the total if smaller) is held back for it
             // before the fixed sizes are placed.
-            long budget = total - (fill != null ? Math.Min(1_000_000_000L, total / 2) : 0);
+            long budget = total - (fill != null ? Math.Min(Sizes.GB, total / 2) : 0);
             foreach (var x in p.Parts.Where(x => !x.Fill))
             {
                 x.Size = Math.Max(Min, Math.Min(x.Size, budget));
