@@ -620,7 +620,7 @@ namespace Galnevan
             int unreadable = 0;
             using (var h = SHA256.Create())
             {
-                var data = new byte[1048576];
+                var data = new byte[Sizes.MiB];
                 foreach (var P in Vol)
                 {
                     string top = P.Root.TrimEnd('\\') + "\\";
