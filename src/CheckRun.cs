@@ -124,8 +124,8 @@ namespace Galnevan
                     // Phase 2 is bounded by the same SeqCap seconds.
                     case 2: return (r > 0 ? Math.Max(0, Math.Min(SeqCap - Elapsed, (Total - Done) / r)) : Math.Max(0, SeqCap - Elapsed)) + 10 + 1;
                     // Phases 3-4 hold at most 5 seconds of work each.
-                    case 3: return Math.Max(0, 5 - Elapsed) + 5 + 1;
-                    case 4: return Math.Max(0, 5 - Elapsed) + 1;
+                    case 3: return Math.Max(0, IopsSecs - Elapsed) + IopsSecs + 1;
+                    case 4: return Math.Max(0, IopsSecs - Elapsed) + 1;
                     case 5: return r > 0 ? Math.Max(0, Math.Min(SeqCap - Elapsed, (Total - Done) / r)) : Math.Max(0, SeqCap - Elapsed);
                     default: return -1;
                 }
@@ -320,7 +320,7 @@ namespace Galnevan
             if (slots <= 0) return 0;
             var Clock = Stopwatch.StartNew();
             int Done = 0;
-            while (Clock.Elapsed.TotalSeconds < 5)
+            while (Clock.Elapsed.TotalSeconds < IopsSecs)
             {
                 if (Done % 16 == 0) Tick();
                 if (CancelRequested) return 0;
