@@ -93,7 +93,7 @@ namespace Galnevan
                         return Math.Min(SeqCap, size / R) + 2;
                     }
                     double Writing = Math.Min(SeqCap, size / W);
-                    double Reading = Math.Min(SeqCap, Math.Min((double)size, W * Writing) / R);
+                    double Reading = Math.Min(SeqCap, Math.Min(size, W * Writing) / R);
                     max = 73;
                     return Writing + Reading + 10 + 3;
                 case CheckKind.Surface:
@@ -207,7 +207,7 @@ namespace Galnevan
         {
             if (Abandoned) return new AbandonedError();
             string W = trk.Problem();
-            return W != null || IoError.Gone(err) ? StickGoneError.From(err, W, doing, at) : (Exception)new SwError(plain + " at " + Sizes.Short(at) + ": " + Native.ErrorText(err));
+            return W != null || IoError.Gone(err) ? StickGoneError.From(err, W, doing, at) : new SwError(plain + " at " + Sizes.Short(at) + ": " + Native.ErrorText(err));
         }
 
         public static string SpeedClass(double writeBps)
@@ -278,7 +278,7 @@ namespace Galnevan
                     bool ok = Native.WriteFilePtr(h, buf.Ptr, (uint)Block, out Wrote, IntPtr.Zero);
                     if (!ok || Wrote != Block)
                         throw IoFail("writing the test file", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Write failed");
-                    pos += Block; Progress(pos, size * 2, "Writing a " + Sizes.Short(size) + " test file"); Bps = (double)pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                    pos += Block; Progress(pos, size * 2, "Writing a " + Sizes.Short(size) + " test file"); Bps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
                 }
                 Native.FlushFileBuffers(h);
                 long written = pos;
@@ -294,7 +294,7 @@ namespace Galnevan
                     bool ok = Native.ReadFilePtr(h, buf.Ptr, (uint)Block, out Got, IntPtr.Zero);
                     if (!ok || Got != Block)
                         throw IoFail("reading the test file", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Read failed");
-                    pos += Block; Progress(written + pos, written * 2, "Reading it back"); Bps = (double)pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                    pos += Block; Progress(written + pos, written * 2, "Reading it back"); Bps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
                 }
                 ReadBps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
                 int Io = (int)Math.Max(4096u, Target.LogicalSector);
@@ -366,7 +366,7 @@ namespace Galnevan
                     bool ok = Native.ReadFilePtr(h, buf.Ptr, (uint)Block, out n, IntPtr.Zero);
                     if (!ok || n != Block)
                         throw IoFail("reading", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Read failed");
-                    pos += Block; Progress(pos, take, "Reading from the stick"); Bps = (double)pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                    pos += Block; Progress(pos, take, "Reading from the stick"); Bps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
                 }
                 ReadBps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
                 Verdict = Sizes.Speed(ReadBps) + " read"; Level = 0;
@@ -430,7 +430,7 @@ namespace Galnevan
                     }
                     pos += n;
                     Progress(pos, whole, "Reading every sector");
-                    Bps = (double)pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                    Bps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
                 }
                 ReadBps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
                 Row("Read", Sizes.Short(pos) + " of " + Sizes.Short(whole) + (Stopped ? " (stopped)" : ""), 0);
@@ -607,7 +607,7 @@ namespace Galnevan
                         }
                         System.Runtime.InteropServices.Marshal.Copy(buf.Ptr, data, 0, (int)n);
                         FullHash.TransformBlock(data, 0, (int)n, null, 0);
-                        at += n; hashed += n; Progress(hashed, total, "Reading every sector"); Bps = (double)hashed / Math.Max(0.001, clock.Elapsed.TotalSeconds);
+                        at += n; hashed += n; Progress(hashed, total, "Reading every sector"); Bps = hashed / Math.Max(0.001, clock.Elapsed.TotalSeconds);
                     }
                     FullHash.TransformFinalBlock(new byte[0], 0, 0);
                     string whole = Hex(FullHash.Hash);
@@ -638,7 +638,7 @@ namespace Galnevan
                             h.Initialize();
                             using (var f = new FileStream(F.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan))
                             { int got;
-                                while ((got = f.Read(data, 0, data.Length)) > 0) { Tick(); if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; } h.TransformBlock(data, 0, got, null, 0); hashed += got; Progress(hashed, total, "Hashing files"); Bps = (double)hashed / Math.Max(0.001, clock.Elapsed.TotalSeconds); } }
+                                while ((got = f.Read(data, 0, data.Length)) > 0) { Tick(); if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; } h.TransformBlock(data, 0, got, null, 0); hashed += got; Progress(hashed, total, "Hashing files"); Bps = hashed / Math.Max(0.001, clock.Elapsed.TotalSeconds); } }
                             h.TransformFinalBlock(new byte[0], 0, 0);
                             report.AppendLine(Hex(h.Hash) + "\t" + len + "\t" + F.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + rel);
                         }
