@@ -255,8 +255,7 @@ namespace Galnevan
             var Vol = SpeedVolume(Target, out size);
             // With no volume that has room for a test file, the stick is read directly instead (up to 1 GB).
             if (Vol == null) { RawReadSpeed(false); return; }
-            bool tamper = trk.VolumeIsOnDisk(Vol.Root, ulong.MaxValue) == false;
-            if (tamper) throw new GuardError("Drive " + Vol.Root + " is no longer on this stick. Nothing was written. Select the stick again.");
+            if (trk.VolumeIsOnDisk(Vol.Root, ulong.MaxValue) == false) throw new GuardError("Drive " + Vol.Root + " is no longer on this stick. Nothing was written. Select the stick again.");
             spSize = size;
             var path = Vol.Root.TrimEnd('\\') + "\\" + TempName;
             Log("temporary file " + path + " (" + size + " bytes)");
@@ -582,7 +581,7 @@ namespace Galnevan
             long FileBytes = files.Sum(x => { try { return x.F.Length; } catch (Exception) { return 0L; } });
 
             long wholeBytes = Whole ? (long)(Target.Size / Target.LogicalSector) * Target.LogicalSector : 0;
-            long total = wholeBytes + FileBytes, hashed = 0, badFiles = 0;
+            long total = wholeBytes + FileBytes, hashed = 0;
             var clock = Stopwatch.StartNew();
             // Hashing every sector takes long on a large stick, so it is only done when asked for.
             if (Whole)
