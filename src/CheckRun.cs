@@ -490,12 +490,12 @@ namespace Galnevan
                 var root = p.Letter != 0 ? p.Letter + ":" : p.Root.TrimEnd('\\') + "\\";
                 if (trk.VolumeIsOnDisk(p.Root, ulong.MaxValue) == false) { Row(root + " " + p.FileSystem, "Not checked: the volume is no longer on this stick", 2); level = Math.Max(level, 2); continue; }
                 Progress(done++, Fs.Count, "Checking " + root + " (" + p.FileSystem + ")");
-                var Info = new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "chkdsk.exe"), "\"" + root + "\"")
+                var Info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "chkdsk.exe"), "\"" + root + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
                   // chkdsk prints in the OEM code page.
                   StandardOutputEncoding = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage) };
                 var Output = new StringBuilder();
-                using (var P = new System.Diagnostics.Process { StartInfo = Info })
+                using (var P = new Process { StartInfo = Info })
                 {
                     P.OutputDataReceived += (s, e) => { if (e.Data != null) { lock (Output) Output.AppendLine(e.Data); Touch(); } };
                     P.ErrorDataReceived += (s, e) => { if (e.Data != null) { lock (Output) Output.AppendLine(e.Data); Touch(); } };
