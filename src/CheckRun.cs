@@ -43,9 +43,9 @@ namespace Galnevan
         // Writing a test file to a stick whose real size was never checked could overwrite the owner's files.
         public static bool WriteTestRisky(Disk d)
         {
-            StickRecord Rec = null;
-            try { Rec = History.VerdictFor(d); } catch (Exception) { return true; }
-            return WriteTestRisky(d, Rec);
+            StickRecord rec = null;
+            try { rec = History.VerdictFor(d); } catch (Exception) { return true; }
+            return WriteTestRisky(d, rec);
         }
         // The decision itself, for callers that already hold a verdict.
         public static bool WriteTestRisky(Disk d, StickRecord rec)
@@ -69,10 +69,10 @@ namespace Galnevan
         // The volume with the most free space for the test file, or null when none has room; size is how much to test.
         public static Part SpeedVolume(Disk d, out long size)
         {
-            var One = d.Data.Where(p => p.Root != null && p.Vol != null && p.FileSystem != "" && p.Vol.Free >= 96UL << 20)
+            var best = d.Data.Where(p => p.Root != null && p.Vol != null && p.FileSystem != "" && p.Vol.Free >= 96UL << 20)
                 .OrderByDescending(p => p.Vol.Free).FirstOrDefault();
-            size = One == null ? (long)Math.Min(d.Size, 1UL << 30) / Block * Block : Math.Min(512L << 20, (long)One.Vol.Free - (32L << 20)) / Block * Block;
-            return One;
+            size = best == null ? (long)Math.Min(d.Size, 1UL << 30) / Block * Block : Math.Min(512L << 20, (long)best.Vol.Free - (32L << 20)) / Block * Block;
+            return best;
         }
 
         // Roughly how many seconds a check will take from the stick's known speeds; max is the most the speed test can take.
@@ -92,15 +92,15 @@ namespace Galnevan
                         max = 32;
                         return Math.Min(SeqCap, size / R) + 2;
                     }
-                    double Writing = Math.Min(SeqCap, size / W);
-                    double Reading = Math.Min(SeqCap, Math.Min(size, W * Writing) / R);
+                    double writing = Math.Min(SeqCap, size / W);
+                    double reading = Math.Min(SeqCap, Math.Min(size, W * writing) / R);
                     max = 73;
-                    return Writing + Reading + 10 + 3;
+                    return writing + reading + 10 + 3;
                 case CheckKind.Surface:
                     return d.Size / R;
                 case CheckKind.Fingerprint:
-                    double Used = d.Data.Where(p => p.Vol != null).Sum(p => (double)(p.Vol.Size - p.Vol.Free));
-                    return (whole ? d.Size / R : 0) + Used / R + 2;
+                    double used = d.Data.Where(p => p.Vol != null).Sum(p => (double)(p.Vol.Size - p.Vol.Free));
+                    return (whole ? d.Size / R : 0) + used / R + 2;
                 default:
                     return 60;
             }
@@ -109,7 +109,7 @@ namespace Galnevan
         public double SecondsLeft()
         {
             if (Finished_) return 0;
-            double Elapsed = spClock.Elapsed.TotalSeconds, r = Bps;
+            double elapsed = spClock.Elapsed.TotalSeconds, r = Bps;
             switch (Kind)
             {
                 case CheckKind.Speed:
@@ -117,16 +117,16 @@ namespace Galnevan
                 {
                     // Phase 1 runs for at most SeqCap seconds; the read back takes at most as long as the write.
                     case 1: if (r <= 0) return -1;
-                        var More = Math.Max(0, Math.Min(SeqCap - Elapsed, (spSize - Done) / r));
-                        var E = Math.Min(spSize, Done + More * r);
+                        var more = Math.Max(0, Math.Min(SeqCap - elapsed, (spSize - Done) / r));
+                        var E = Math.Min(spSize, Done + more * r);
 
-                        return More + Math.Min(SeqCap, E / (r * 2.5)) + 10 + 1;
+                        return more + Math.Min(SeqCap, E / (r * 2.5)) + 10 + 1;
                     // Phase 2 is bounded by the same SeqCap seconds.
-                    case 2: return (r > 0 ? Math.Max(0, Math.Min(SeqCap - Elapsed, (Total - Done) / r)) : Math.Max(0, SeqCap - Elapsed)) + 10 + 1;
+                    case 2: return (r > 0 ? Math.Max(0, Math.Min(SeqCap - elapsed, (Total - Done) / r)) : Math.Max(0, SeqCap - elapsed)) + 10 + 1;
                     // Phases 3-4 hold at most 5 seconds of work each.
-                    case 3: return Math.Max(0, IopsSecs - Elapsed) + IopsSecs + 1;
-                    case 4: return Math.Max(0, IopsSecs - Elapsed) + 1;
-                    case 5: return r > 0 ? Math.Max(0, Math.Min(SeqCap - Elapsed, (Total - Done) / r)) : Math.Max(0, SeqCap - Elapsed);
+                    case 3: return Math.Max(0, IopsSecs - elapsed) + IopsSecs + 1;
+                    case 4: return Math.Max(0, IopsSecs - elapsed) + 1;
+                    case 5: return r > 0 ? Math.Max(0, Math.Min(SeqCap - elapsed, (Total - Done) / r)) : Math.Max(0, SeqCap - elapsed);
                     default: return -1;
                 }
                 case CheckKind.Surface:
@@ -191,10 +191,10 @@ namespace Galnevan
                 lock (log) History.WriteLog(file, log.Concat(Details.Select(x => "  | " + x)).ToList());
                 History.AddJob(new JobRecord { When = Started, Key = Target.Key, Name = Target.Name, Size = Target.Size,
                     Profile = "Memory check: " + Name(Kind), Result = Verdict, Seconds = Elapsed, Ok = Error == null && Level < 3, Log = file });
-                bool Ok = Error == null && !Stopped && !Abandoned;
+                bool ok = Error == null && !Stopped && !Abandoned;
                 History.Update(Target, r => { r.LastAction = Name(Kind) + ": " + Verdict; r.LastActionAt = DateTime.Now;
-                    if (Ok && WriteBps > 100000) r.WriteBps = WriteBps;
-                    if (Ok && ReadBps > 100000) r.ReadBps = ReadBps; });
+                    if (ok && WriteBps > 100000) r.WriteBps = WriteBps;
+                    if (ok && ReadBps > 100000) r.ReadBps = ReadBps; });
             }
             catch (Exception) { }
         }
@@ -212,11 +212,11 @@ namespace Galnevan
 
         public static string SpeedClass(double writeBps)
         {
-            var MB = writeBps / 1e6;
-            if (MB >= 90) return "V90 level (90 MB/s write)";
-            if (MB >= 60) return "V60 level (60 MB/s write)";
-            if (MB >= 30) return "U3 / V30 level (30 MB/s write)";
-            if (MB >= 10) return "Class 10 / U1 level (10 MB/s write)";
+            var mb = writeBps / 1e6;
+            if (mb >= 90) return "V90 level (90 MB/s write)";
+            if (mb >= 60) return "V60 level (60 MB/s write)";
+            if (mb >= 30) return "U3 / V30 level (30 MB/s write)";
+            if (mb >= 10) return "Class 10 / U1 level (10 MB/s write)";
             return "Below Class 10: slow for video";
         }
 
@@ -252,12 +252,12 @@ namespace Galnevan
             if (ReadOnly) { Log("read-only speed test (writing could be risky on this stick)"); RawReadSpeed(true); return; }
             CleanLeftovers();
             long size;
-            var Vol = SpeedVolume(Target, out size);
+            var vol = SpeedVolume(Target, out size);
             // With no volume that has room for a test file, the stick is read directly instead (up to 1 GB).
-            if (Vol == null) { RawReadSpeed(false); return; }
-            if (trk.VolumeIsOnDisk(Vol.Root, ulong.MaxValue) == false) throw new GuardError("Drive " + Vol.Root + " is no longer on this stick. Nothing was written. Select the stick again.");
+            if (vol == null) { RawReadSpeed(false); return; }
+            if (trk.VolumeIsOnDisk(vol.Root, ulong.MaxValue) == false) throw new GuardError("Drive " + vol.Root + " is no longer on this stick. Nothing was written. Select the stick again.");
             spSize = size;
-            var path = Vol.Root.TrimEnd('\\') + "\\" + TempName;
+            var path = vol.Root.TrimEnd('\\') + "\\" + TempName;
             Log("temporary file " + path + " (" + size + " bytes)");
             using (var h = Native.CreateFile(path, Native.GENERIC_READ | Native.GENERIC_WRITE, 0, IntPtr.Zero, Native.CREATE_ALWAYS, Native.FILE_FLAG_WRITE_THROUGH | Native.FILE_FLAG_NO_BUFFERING | Native.FILE_FLAG_DELETE_ON_CLOSE | Native.FILE_ATTRIBUTE_HIDDEN, IntPtr.Zero))
             using (var buf = new Native.AlignedBuffer(Block))
@@ -266,50 +266,50 @@ namespace Galnevan
                 // A random pattern, so the stick cannot compress it.
                 var rnd = new Random(); var pat = new byte[Block]; rnd.NextBytes(pat);
                 System.Runtime.InteropServices.Marshal.Copy(pat, 0, buf.Ptr, Block);
-                var Clock = Stopwatch.StartNew();
+                var clock = Stopwatch.StartNew();
                 spPhase = 1; spClock.Restart();
                 long pos = 0;
-                while (pos < size && Clock.Elapsed.TotalSeconds < SeqCap)
+                while (pos < size && clock.Elapsed.TotalSeconds < SeqCap)
                 {
                     Tick();
                     if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
-                    uint Wrote;
-                    bool ok = Native.WriteFilePtr(h, buf.Ptr, (uint)Block, out Wrote, IntPtr.Zero);
-                    if (!ok || Wrote != Block)
+                    uint wrote;
+                    bool ok = Native.WriteFilePtr(h, buf.Ptr, (uint)Block, out wrote, IntPtr.Zero);
+                    if (!ok || wrote != Block)
                         throw IoFail("writing the test file", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Write failed");
-                    pos += Block; Progress(pos, size * 2, "Writing a " + Sizes.Short(size) + " test file"); Bps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                    pos += Block; Progress(pos, size * 2, "Writing a " + Sizes.Short(size) + " test file"); Bps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);
                 }
                 Native.FlushFileBuffers(h);
                 long written = pos;
-                WriteBps = written / Math.Max(0.001, Clock.Elapsed.TotalSeconds); // kept to write down on the stick's card
+                WriteBps = written / Math.Max(0.001, clock.Elapsed.TotalSeconds); // kept to write down on the stick's card
                 Native.Seek(h, 0);
-                Clock.Restart(); spPhase = 2; spClock.Restart();
+                clock.Restart(); spPhase = 2; spClock.Restart();
                 pos = 0;
-                while (pos < written && Clock.Elapsed.TotalSeconds < SeqCap)
+                while (pos < written && clock.Elapsed.TotalSeconds < SeqCap)
                 {
                     Tick();
                     if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
-                    uint Got;
-                    bool ok = Native.ReadFilePtr(h, buf.Ptr, (uint)Block, out Got, IntPtr.Zero);
-                    if (!ok || Got != Block)
+                    uint got;
+                    bool ok = Native.ReadFilePtr(h, buf.Ptr, (uint)Block, out got, IntPtr.Zero);
+                    if (!ok || got != Block)
                         throw IoFail("reading the test file", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Read failed");
-                    pos += Block; Progress(written + pos, written * 2, "Reading it back"); Bps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                    pos += Block; Progress(written + pos, written * 2, "Reading it back"); Bps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);
                 }
-                ReadBps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
-                int Io = (int)Math.Max(4096u, Target.LogicalSector);
-                long Slots = written / Io;
+                ReadBps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);
+                int io = (int)Math.Max(4096u, Target.LogicalSector);
+                long slots = written / io;
                 // 5 seconds each.
                 spPhase = 3; spClock.Restart();
-                double ReadIops = Iops(h, buf, Io, Slots, false, rnd);
+                double readIops = Iops(h, buf, io, slots, false, rnd);
                 spPhase = 4; spClock.Restart();
-                double WriteIops = CancelRequested ? 0 : Iops(h, buf, Io, Slots, true, rnd);
+                double writeIops = CancelRequested ? 0 : Iops(h, buf, io, slots, true, rnd);
                 if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
                 Verdict = Sizes.Speed(WriteBps).Replace(" MB/s", "") + " / " + Sizes.Speed(ReadBps) + " write / read";
                 Level = WriteBps >= 10e6 ? 1 : 2;
                 Row("Write", Sizes.Speed(WriteBps), WriteBps >= 10e6 ? 1 : 2);
                 Row("Read", Sizes.Speed(ReadBps));
                 Row("Video class", SpeedClass(WriteBps), WriteBps >= 10e6 ? 1 : 2);
-                Row("Small files (4 KB)", Math.Round(ReadIops) + " read / " + Math.Round(WriteIops) + " write per second · " + AppClass(ReadIops, WriteIops));
+                Row("Small files (4 KB)", Math.Round(readIops) + " read / " + Math.Round(writeIops) + " write per second · " + AppClass(readIops, writeIops));
                 Row("Tested with", Sizes.Short(written) + " temporary file, deleted afterwards");
             }
         }
@@ -317,25 +317,25 @@ namespace Galnevan
         double Iops(Microsoft.Win32.SafeHandles.SafeFileHandle h, Native.AlignedBuffer buf, int io, long slots, bool write, Random rnd)
         {
             if (slots <= 0) return 0;
-            var Clock = Stopwatch.StartNew();
-            int Done = 0;
-            while (Clock.Elapsed.TotalSeconds < IopsSecs)
+            var clock = Stopwatch.StartNew();
+            int done = 0;
+            while (clock.Elapsed.TotalSeconds < IopsSecs)
             {
-                if (Done % 16 == 0) Tick();
+                if (done % 16 == 0) Tick();
                 if (CancelRequested) return 0;
                 long at = (long)(rnd.NextDouble() * slots) * io;
                 Native.Seek(h, at);
-                uint Moved;
-                if (!(write ? Native.WriteFilePtr(h, buf.Ptr, (uint)io, out Moved, IntPtr.Zero) : Native.ReadFilePtr(h, buf.Ptr, (uint)io, out Moved, IntPtr.Zero)))
+                uint moved;
+                if (!(write ? Native.WriteFilePtr(h, buf.Ptr, (uint)io, out moved, IntPtr.Zero) : Native.ReadFilePtr(h, buf.Ptr, (uint)io, out moved, IntPtr.Zero)))
                 {
                     var E = IoFail(write ? "writing" : "reading", at, System.Runtime.InteropServices.Marshal.GetLastWin32Error(), (write ? "Small write" : "Small read") + " failed");
                     if (E.GetType() != typeof(SwError)) throw E; Log(E.Message + "; the rate counts the accesses before it"); break;
                 }
-                Done++;
-                if (Done % 50 == 0) Progress((long)(Clock.Elapsed.TotalSeconds * 10), 50, write ? "Small random writes" : "Small random reads");
+                done++;
+                if (done % 50 == 0) Progress((long)(clock.Elapsed.TotalSeconds * 10), 50, write ? "Small random writes" : "Small random reads");
             }
 
-            return Done / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+            return done / Math.Max(0.001, clock.Elapsed.TotalSeconds);
         }
 
         // The read-only branch of the speed test: up to 1 GB read directly from the stick, nothing written.
@@ -354,10 +354,10 @@ namespace Galnevan
             using (h)
             using (var buf = new Native.AlignedBuffer(Block))
             {
-                var Clock = Stopwatch.StartNew();
+                var clock = Stopwatch.StartNew();
                 spPhase = 5; spSize = take; spClock.Restart();
                 long pos = 0;
-                while (pos < take && Clock.Elapsed.TotalSeconds < SeqCap)
+                while (pos < take && clock.Elapsed.TotalSeconds < SeqCap)
                 {
                     Tick();
                     if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
@@ -365,9 +365,9 @@ namespace Galnevan
                     bool ok = Native.ReadFilePtr(h, buf.Ptr, (uint)Block, out n, IntPtr.Zero);
                     if (!ok || n != Block)
                         throw IoFail("reading", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Read failed");
-                    pos += Block; Progress(pos, take, "Reading from the stick"); Bps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                    pos += Block; Progress(pos, take, "Reading from the stick"); Bps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);
                 }
-                ReadBps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                ReadBps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);
                 Verdict = Sizes.Speed(ReadBps) + " read"; Level = 0;
                 Row("Read", Sizes.Speed(ReadBps));
                 Row("Write", chosen ? "Not measured: writing a test file could overwrite files on a stick whose real size was never checked. Run the quick real size check first, or allow the write test." : "Not measured: the stick has no file system with free space. Format it first, or run the full real size check (it measures both).", 2);
@@ -376,15 +376,15 @@ namespace Galnevan
 
         void Surface()
         {
-            var Sector = Target.LogicalSector;
-            long whole = (long)(Target.Size / Sector) * Sector;
+            var sector = Target.LogicalSector;
+            long whole = (long)(Target.Size / sector) * sector;
             long bad = 0, slow = 0;
             var badAt = new List<long>(); var slowAt = new List<long>();
             double avg = 0;
             using (var h = trk.OpenRaw(false, true))
             using (var buf = new Native.AlignedBuffer(Block))
             {
-                var Clock = Stopwatch.StartNew();
+                var clock = Stopwatch.StartNew();
                 var each = new Stopwatch();
                 long pos = 0;
                 while (pos < whole)
@@ -416,7 +416,7 @@ namespace Galnevan
                             if (!sok || got2 != m)
                             {
                                 var S = IoFail("reading", pos + p2, serr, "Read failed");
-                                if (S.GetType() != typeof(SwError)) throw S; bad += m / Sector; if (badAt.Count < 20) badAt.Add(pos + p2);
+                                if (S.GetType() != typeof(SwError)) throw S; bad += m / sector; if (badAt.Count < 20) badAt.Add(pos + p2);
                             }
                         }
                         Log("unreadable area in " + pos + "-" + (pos + n) + " (" + Native.ErrorText(err) + ")");
@@ -429,9 +429,9 @@ namespace Galnevan
                     }
                     pos += n;
                     Progress(pos, whole, "Reading every sector");
-                    Bps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                    Bps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);
                 }
-                ReadBps = pos / Math.Max(0.001, Clock.Elapsed.TotalSeconds);
+                ReadBps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);
                 Row("Read", Sizes.Short(pos) + " of " + Sizes.Short(whole) + (Stopped ? " (stopped)" : ""), 0);
                 Row("Unreadable sectors", bad == 0 ? "None" : Sizes.Count(bad) + " (first at " + string.Join(", ", badAt.Take(5).Select(x => Sizes.Short(x))) + ")", bad == 0 ? 1 : 3);
                 Row("Slow spots", slow == 0 ? "None" : slow + " (at " + string.Join(", ", slowAt.Take(5).Select(x => Sizes.Short(x))) + ")", slow == 0 ? 1 : 2);
@@ -465,47 +465,47 @@ namespace Galnevan
             string o = output ?? "";
             if (code == 0 || code == 2) return ChkdskResult(code);
             if (code != 3) return ChkdskResult(code);
-            bool Gave = CouldNotRun.Any(k => o.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
-            bool Ran = FoundProblems.Any(k => o.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
-            bool None = FoundNone.Any(k => o.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
+            bool gave = CouldNotRun.Any(k => o.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
+            bool ran = FoundProblems.Any(k => o.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
+            bool none = FoundNone.Any(k => o.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
             // "..KB in bad sectors" is chkdsk describing what it found, not what it could not reach.
-            bool Details = Regex.IsMatch(o, @"\d\s*[kK]B\b") || Ran || None;
-            if (Ran && !Gave) return ("Errors found", 3);
-            if (None && !Gave) return ("No errors found", 1);
-            if (Details && !Gave) return ("Errors found", 3);
-            string Last = (o.Split('\n').Select(x => x.Trim()).LastOrDefault(x => x != "") ?? "");
-            if (Last.Length > 140) Last = Last.Substring(0, 140) + "…";
-            return ("Could not run" + (Last != "" ? ": " + Last : ""), 2);
+            bool details = Regex.IsMatch(o, @"\d\s*[kK]B\b") || ran || none;
+            if (ran && !gave) return ("Errors found", 3);
+            if (none && !gave) return ("No errors found", 1);
+            if (details && !gave) return ("Errors found", 3);
+            string last = (o.Split('\n').Select(x => x.Trim()).LastOrDefault(x => x != "") ?? "");
+            if (last.Length > 140) last = last.Substring(0, 140) + "…";
+            return ("Could not run" + (last != "" ? ": " + last : ""), 2);
         }
 
         void FileSystem()
         {
-            var Fs = Target.Data.Where(p => p.Root != null && (p.FileSystem == "FAT32" || p.FileSystem == "exFAT" || p.FileSystem == "NTFS" || p.FileSystem == "FAT")).ToList();
-            if (Fs.Count == 0) { Verdict = "No file system Windows can check"; Level = 2; Row("File systems", "None that Windows can read", 2); return; }
+            var fs = Target.Data.Where(p => p.Root != null && (p.FileSystem == "FAT32" || p.FileSystem == "exFAT" || p.FileSystem == "NTFS" || p.FileSystem == "FAT")).ToList();
+            if (fs.Count == 0) { Verdict = "No file system Windows can check"; Level = 2; Row("File systems", "None that Windows can read", 2); return; }
             int level = 1, done = 0;
-            foreach (var p in Fs)
+            foreach (var p in fs)
             {
                 Tick();
                 if (CancelRequested) { Stopped = true; break; }
                 var root = p.Letter != 0 ? p.Letter + ":" : p.Root.TrimEnd('\\') + "\\";
                 if (trk.VolumeIsOnDisk(p.Root, ulong.MaxValue) == false) { Row(root + " " + p.FileSystem, "Not checked: the volume is no longer on this stick", 2); level = Math.Max(level, 2); continue; }
-                Progress(done++, Fs.Count, "Checking " + root + " (" + p.FileSystem + ")");
-                var Info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "chkdsk.exe"), "\"" + root + "\"")
+                Progress(done++, fs.Count, "Checking " + root + " (" + p.FileSystem + ")");
+                var info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "chkdsk.exe"), "\"" + root + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
                   // chkdsk prints in the OEM code page.
                   StandardOutputEncoding = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage) };
-                var Output = new StringBuilder();
-                using (var P = new Process { StartInfo = Info })
+                var output = new StringBuilder();
+                using (var P = new Process { StartInfo = info })
                 {
-                    P.OutputDataReceived += (s, e) => { if (e.Data != null) { lock (Output) Output.AppendLine(e.Data); Touch(); } };
-                    P.ErrorDataReceived += (s, e) => { if (e.Data != null) { lock (Output) Output.AppendLine(e.Data); Touch(); } };
+                    P.OutputDataReceived += (s, e) => { if (e.Data != null) { lock (output) output.AppendLine(e.Data); Touch(); } };
+                    P.ErrorDataReceived += (s, e) => { if (e.Data != null) { lock (output) output.AppendLine(e.Data); Touch(); } };
                     P.Start();
                     P.BeginOutputReadLine(); P.BeginErrorReadLine();
                     while (!P.WaitForExit(250))
                         if (CancelRequested || Abandoned) { try { P.Kill(); } catch (Exception) { } Stopped = true; break; }
                     if (Stopped) break;
                     P.WaitForExit();
-                    string text; lock (Output) text = Output.ToString();
+                    string text; lock (output) text = output.ToString();
                     var K = ChkdskResult(P.ExitCode, text);
                     level = Math.Max(level, K.Level);
                     Row(root + " " + p.FileSystem, K.Text, K.Level);
@@ -514,12 +514,12 @@ namespace Galnevan
                         Details.Add(L);
                 }
             }
-            Progress(Fs.Count, Fs.Count, "");
+            Progress(fs.Count, fs.Count, "");
             Level = Stopped ? 2 : level;
-            bool Unchecked = Rows.Any(r => r.Value.StartsWith("Could not run") || r.Value.StartsWith("Not checked"));
-            Verdict = Stopped ? "Stopped" : level >= 3 ? "Errors found" : Unchecked ? "Could not check everything" : level == 2 ? "Check the details" : "No errors found";
+            bool someUnchecked = Rows.Any(r => r.Value.StartsWith("Could not run") || r.Value.StartsWith("Not checked"));
+            Verdict = Stopped ? "Stopped" : level >= 3 ? "Errors found" : someUnchecked ? "Could not check everything" : level == 2 ? "Check the details" : "No errors found";
             if (level >= 3) Row("Repair", "Windows can repair it: right-click the drive in Explorer, Properties, Tools, Check. Copy anything important first.", 2);
-            if (Unchecked) Row("Could not run", "chkdsk needs administrator rights, and a file system Windows can open. Start DiskSweep as administrator and close programs using the stick.", 2);
+            if (someUnchecked) Row("Could not run", "chkdsk needs administrator rights, and a file system Windows can open. Start DiskSweep as administrator and close programs using the stick.", 2);
         }
 
         static string Hex(byte[] h) => BitConverter.ToString(h).Replace("-", "").ToLowerInvariant();
@@ -548,44 +548,44 @@ namespace Galnevan
             report.AppendLine();
 
             // Volumes the fingerprint can include: every partition Windows can read that is still on this stick.
-            var Vol = new List<Part>();
-            var Excluded = new List<string>();
+            var volumes = new List<Part>();
+            var excluded = new List<string>();
             foreach (var P in Target.Data)
             {
                 string what = "Partition " + P.Number + " (" + P.Kind + ", " + Sizes.Short((long)P.Size) + ")";
-                if (P.Root == null || P.FileSystem == "") { Excluded.Add(what + ": Windows cannot read its files"); continue; }
-                if (trk.VolumeIsOnDisk(P.Root, ulong.MaxValue) == false) { Excluded.Add(what + ": no longer on this stick"); continue; }
-                Vol.Add(P);
+                if (P.Root == null || P.FileSystem == "") { excluded.Add(what + ": Windows cannot read its files"); continue; }
+                if (trk.VolumeIsOnDisk(P.Root, ulong.MaxValue) == false) { excluded.Add(what + ": no longer on this stick"); continue; }
+                volumes.Add(P);
             }
 
             // Serial of every included volume, up front, so that a swap during the run is visible afterwards.
-            var Serials = new Dictionary<Part, uint?>();
-            foreach (var p in Vol) Serials[p] = SerialOf(p.Root);
+            var serials = new Dictionary<Part, uint?>();
+            foreach (var p in volumes) serials[p] = SerialOf(p.Root);
 
             // What is to be hashed: every regular file, in path order, plus everything the reading skipped and why.
             var files = new List<(Part P, FileInfo F)>();
-            int SkippedFolders = 0;
-            bool Capped = false;
-            var SkippedFolderNames = new List<string>();
-            var SkippedVolumeInfo = new List<string>();
-            foreach (var P in Vol)
+            int skippedFolders = 0;
+            bool capped = false;
+            var skippedFolderNames = new List<string>();
+            var skippedVolumeInfo = new List<string>();
+            foreach (var P in volumes)
             {
                 if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
-                var Got = Collect(P, files, FingerprintMaxFiles - files.Count);
-                SkippedFolders += Got.Skipped;
-                Capped |= Got.Capped;
-                SkippedFolderNames.AddRange(Got.SkippedNames.Select(x => (P.Letter != 0 ? P.Letter + ":" : "Partition " + P.Number) + "\\" + x));
-                if (Got.SystemVolumeInformation) SkippedVolumeInfo.Add("System Volume Information on " + (P.Letter != 0 ? P.Letter + ":" : "partition " + P.Number) + " (Windows' own files there: restore points, search index, settings; Windows changes them by itself)");
+                var collected = Collect(P, files, FingerprintMaxFiles - files.Count);
+                skippedFolders += collected.Skipped;
+                capped |= collected.Capped;
+                skippedFolderNames.AddRange(collected.SkippedNames.Select(x => (P.Letter != 0 ? P.Letter + ":" : "Partition " + P.Number) + "\\" + x));
+                if (collected.SystemVolumeInformation) skippedVolumeInfo.Add("System Volume Information on " + (P.Letter != 0 ? P.Letter + ":" : "partition " + P.Number) + " (Windows' own files there: restore points, search index, settings; Windows changes them by itself)");
                 if (Stopped) { Verdict = "Stopped"; return; }
             }
-            long FileBytes = files.Sum(x => { try { return x.F.Length; } catch (Exception) { return 0L; } });
+            long fileBytes = files.Sum(x => { try { return x.F.Length; } catch (Exception) { return 0L; } });
 
             long wholeBytes = Whole ? (long)(Target.Size / Target.LogicalSector) * Target.LogicalSector : 0;
-            long total = wholeBytes + FileBytes, hashed = 0;
+            long total = wholeBytes + fileBytes, hashed = 0;
             var clock = Stopwatch.StartNew();
             // Hashing every sector takes long on a large stick, so it is only done when asked for.
             if (Whole)
-                using (var FullHash = SHA256.Create())
+                using (var fullHash = SHA256.Create())
                 using (var h = trk.OpenRaw(false, true))
                 using (var buf = new Native.AlignedBuffer(Block))
                 {
@@ -605,11 +605,11 @@ namespace Galnevan
                             throw new SwError("Unreadable at " + Sizes.Short(at) + ": the whole-stick fingerprint can't be made. Run the surface scan.");
                         }
                         System.Runtime.InteropServices.Marshal.Copy(buf.Ptr, data, 0, (int)n);
-                        FullHash.TransformBlock(data, 0, (int)n, null, 0);
+                        fullHash.TransformBlock(data, 0, (int)n, null, 0);
                         at += n; hashed += n; Progress(hashed, total, "Reading every sector"); Bps = hashed / Math.Max(0.001, clock.Elapsed.TotalSeconds);
                     }
-                    FullHash.TransformFinalBlock(new byte[0], 0, 0);
-                    string whole = Hex(FullHash.Hash);
+                    fullHash.TransformFinalBlock(new byte[0], 0, 0);
+                    string whole = Hex(fullHash.Hash);
                     report.AppendLine("Whole stick: " + whole);
                     report.AppendLine();
                     Row("Whole stick", whole.Substring(0, 16) + "…", 1, whole);
@@ -620,10 +620,10 @@ namespace Galnevan
             using (var h = SHA256.Create())
             {
                 var data = new byte[Sizes.MiB];
-                foreach (var P in Vol)
+                foreach (var P in volumes)
                 {
                     string top = P.Root.TrimEnd('\\') + "\\";
-                    report.AppendLine("Volume " + (P.Letter != 0 ? P.Letter + ": " : "") + (P.Label != "" ? "\"" + P.Label + "\" " : "") + P.FileSystem + " · serial " + SerialText(Serials[P]));
+                    report.AppendLine("Volume " + (P.Letter != 0 ? P.Letter + ": " : "") + (P.Label != "" ? "\"" + P.Label + "\" " : "") + P.FileSystem + " · serial " + SerialText(serials[P]));
                     report.AppendLine("sha256	bytes	modified (UTC)	path");
                     foreach (var (P2, F) in files.Where(x => x.P == P))
                     {
@@ -651,44 +651,44 @@ namespace Galnevan
             }
 
             // Compare the same volume serials again.
-            var Changed = new List<string>();
-            foreach (var p in Vol)
+            var changed = new List<string>();
+            foreach (var p in volumes)
             {
-                var Now = SerialOf(p.Root);
-                if (Now != Serials[p]) Changed.Add((p.Letter != 0 ? p.Letter + ":" : "Partition " + p.Number) + " serial " + SerialText(Serials[p]) + " -> " + SerialText(Now));
+                var now = SerialOf(p.Root);
+                if (now != serials[p]) changed.Add((p.Letter != 0 ? p.Letter + ":" : "Partition " + p.Number) + " serial " + SerialText(serials[p]) + " -> " + SerialText(now));
             }
             trk.Check();
 
-            bool NotComplete = Excluded.Count > 0 || SkippedFolders > 0 || Capped || Changed.Count > 0;
-            if (NotComplete)
+            bool notComplete = excluded.Count > 0 || skippedFolders > 0 || capped || changed.Count > 0;
+            if (notComplete)
             {
                 report.AppendLine("NOT COMPLETE");
-                foreach (var x in Excluded) report.AppendLine("Not included: " + x);
-                if (SkippedFolders > 0)
+                foreach (var x in excluded) report.AppendLine("Not included: " + x);
+                if (skippedFolders > 0)
                 {
-                    report.AppendLine("Not included: " + SkippedFolders + " folders that could not be listed");
-                    foreach (var x in SkippedFolderNames.Take(20)) report.AppendLine("  " + x);
-                    if (SkippedFolderNames.Count > 20) report.AppendLine("  and " + (SkippedFolderNames.Count - 20) + " more");
+                    report.AppendLine("Not included: " + skippedFolders + " folders that could not be listed");
+                    foreach (var x in skippedFolderNames.Take(20)) report.AppendLine("  " + x);
+                    if (skippedFolderNames.Count > 20) report.AppendLine("  and " + (skippedFolderNames.Count - 20) + " more");
                 }
-                if (Capped) report.AppendLine("Not included: files after the first " + Sizes.Count(FingerprintMaxFiles));
-                foreach (var x in Changed) report.AppendLine("CHANGED DURING THE RUN: " + x);
+                if (capped) report.AppendLine("Not included: files after the first " + Sizes.Count(FingerprintMaxFiles));
+                foreach (var x in changed) report.AppendLine("CHANGED DURING THE RUN: " + x);
             }
-            foreach (var x in SkippedVolumeInfo) report.AppendLine("Not included: " + x);
+            foreach (var x in skippedVolumeInfo) report.AppendLine("Not included: " + x);
             report.AppendLine("Included: $RECYCLE.BIN (deleted files), where it could be read.");
             Directory.CreateDirectory(Reports);
             ReportPath = Path.Combine(Reports, DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Safe(Target.Serial != "" ? Target.Serial : "disk" + Target.Number) + "-fingerprint.txt");
             File.WriteAllText(ReportPath, report.ToString(), new UTF8Encoding(false));
-            Row("Files", Sizes.Count(files.Count) + " files · " + Sizes.Short(FileBytes) + (unreadable > 0 ? " · " + unreadable + " unreadable" : ""), unreadable > 0 ? 3 : 1);
-            foreach (var x in Excluded) Row("Not included", x + (Whole ? " (its sectors are in the whole-stick hash)" : ""), 2);
-            if (SkippedFolders > 0) Row("Not included", SkippedFolders + " folders could not be listed" + (SkippedFolderNames.Count > 0 ? " (" + string.Join(", ", SkippedFolderNames.Take(3)) + (SkippedFolderNames.Count > 3 ? ", …" : "") + ")" : ""), 2);
-            foreach (var x in SkippedVolumeInfo) Row("Not included", x + (Whole ? " (its sectors are in the whole-stick hash)" : ""));
-            if (Capped) Row("Not included", "Files after the first " + Sizes.Count(FingerprintMaxFiles), 2);
-            foreach (var x in Changed) Row("Changed during the run", x + ": the stick was swapped or written to. Make the fingerprint again.", 3);
+            Row("Files", Sizes.Count(files.Count) + " files · " + Sizes.Short(fileBytes) + (unreadable > 0 ? " · " + unreadable + " unreadable" : ""), unreadable > 0 ? 3 : 1);
+            foreach (var x in excluded) Row("Not included", x + (Whole ? " (its sectors are in the whole-stick hash)" : ""), 2);
+            if (skippedFolders > 0) Row("Not included", skippedFolders + " folders could not be listed" + (skippedFolderNames.Count > 0 ? " (" + string.Join(", ", skippedFolderNames.Take(3)) + (skippedFolderNames.Count > 3 ? ", …" : "") + ")" : ""), 2);
+            foreach (var x in skippedVolumeInfo) Row("Not included", x + (Whole ? " (its sectors are in the whole-stick hash)" : ""));
+            if (capped) Row("Not included", "Files after the first " + Sizes.Count(FingerprintMaxFiles), 2);
+            foreach (var x in changed) Row("Changed during the run", x + ": the stick was swapped or written to. Make the fingerprint again.", 3);
             if (!Whole) Row("Whole stick", "Not hashed (choose \"Whole stick + files\" for a sector-level fingerprint)");
             Row("Report", ReportPath, 0, ReportPath);
-            bool Incomplete = Excluded.Count > 0 || SkippedFolders > 0 || Capped;
-            Verdict = Changed.Count > 0 ? "The stick changed during the run: not a valid fingerprint" : (Whole ? "Whole stick + " : "") + Sizes.Count(files.Count) + " files hashed" + (unreadable > 0 ? ", " + unreadable + " unreadable" : "") + (Incomplete ? ", not complete" : "");
-            Level = Changed.Count > 0 || unreadable > 0 ? 3 : Incomplete ? 2 : 1;
+            bool incomplete = excluded.Count > 0 || skippedFolders > 0 || capped;
+            Verdict = changed.Count > 0 ? "The stick changed during the run: not a valid fingerprint" : (Whole ? "Whole stick + " : "") + Sizes.Count(files.Count) + " files hashed" + (unreadable > 0 ? ", " + unreadable + " unreadable" : "") + (incomplete ? ", not complete" : "");
+            Level = changed.Count > 0 || unreadable > 0 ? 3 : incomplete ? 2 : 1;
         }
 
         // The volume's own serial number, or null when Windows cannot say within 5 seconds, so the report still gets written.
