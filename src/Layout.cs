@@ -80,15 +80,15 @@ namespace Galnevan
             long lo = Min;
             // A non-tail pair must leave Min for the successor; the tail may shrink to zero, so A
             // can take the whole sum.
-            long clpA = sum - (isTail ? 0 : Min);
+            long maxA = sum - (isTail ? 0 : Min);
             // When the pair has no room beyond the minimum, A stays at Min rather than bisecting
             // an empty range.
-            if (clpA <= lo)
+            if (maxA <= lo)
                 return lo;
             // Divider position for size a: sqrt(a)/(sqrt(a)+sqrt(sum-a)). It rises monotonically
             // from 0 at a=0 to 1 at a=sum, which the bisection below relies on.
             Func<double, double> kp = (a) => { double s = Math.Sqrt(a); return s / (s + Math.Sqrt(Math.Max(0, sum - a))); };
-            double lo2 = lo, hi2 = clpA;
+            double lo2 = lo, hi2 = maxA;
             // Fifty halvings shrink the interval by 2^50, far below one byte for any disk size, so
             // the result is exact before Fine rounds it.
             for (int i = 0; i < 50; i++)
@@ -99,8 +99,8 @@ namespace Galnevan
             long a2 = Fine((long)((lo2 + hi2) / 2));
             // For the tail, a divider less than 12 px from the end, or a size within one fine step
             // of the span, returns the whole span so the tail collapses to zero.
-            if (isTail && ((1 - frac) * variablePx < 12 || clpA - a2 >= 0 && clpA - a2 < FineStep(a2)))
-                return clpA;
+            if (isTail && ((1 - frac) * variablePx < 12 || maxA - a2 >= 0 && maxA - a2 < FineStep(a2)))
+                return maxA;
             if (snap)
             {
                 long snapA = Round(a2, EvenStep(a2));
@@ -114,7 +114,7 @@ namespace Galnevan
                 foreach (long m in Magnets)
                     foreach (long ca in isTail ? new[] { m } : new[] { m, sum - m })
                     {
-                        if (ca < lo || ca > clpA) continue;
+                        if (ca < lo || ca > maxA) continue;
                         double d = Math.Abs(kp(ca) - frac) * variablePx;
                         if (d < magnetDist) { magnetDist = d; magnet = ca; }
                     }
@@ -125,7 +125,7 @@ namespace Galnevan
                     magnetDist = double.MaxValue;
                     foreach (long ca in isTail ? new[] { snapA } : new[] { snapA, snapB })
                     {
-                        if (ca < lo || ca > clpA) continue;
+                        if (ca < lo || ca > maxA) continue;
                         double d = Math.Abs(kp(ca) - frac) * variablePx;
                         if (d < magnetDist) { magnetDist = d; magnet = ca; }
                     }
@@ -133,8 +133,8 @@ namespace Galnevan
                 if (magnet >= 0)
                     a2 = magnet;
             }
-            // Snapped values may round past the bounds; this clamp keeps A within [Min, clpA].
-            return Math.Max(lo, Math.Min(clpA, a2));
+            // Snapped values may round past the bounds; this clamp keeps A within [Min, maxA].
+            return Math.Max(lo, Math.Min(maxA, a2));
         }
 
         // ---- editing operations ----
