@@ -87,14 +87,14 @@ namespace Galnevan
                 return lo;
             // Divider position for size a: sqrt(a)/(sqrt(a)+sqrt(sum-a)). It rises monotonically
             // from 0 at a=0 to 1 at a=sum, which the bisection below relies on.
-            Func<double, double> kp = (a) => { double s = Math.Sqrt(a); return s / (s + Math.Sqrt(Math.Max(0, sum - a))); };
+            Func<double, double> dividerAt = (a) => { double s = Math.Sqrt(a); return s / (s + Math.Sqrt(Math.Max(0, sum - a))); };
             double lo2 = lo, hi2 = maxA;
             // Fifty halvings shrink the interval by 2^50, far below one byte for any disk size, so
             // the result is exact before Fine rounds it.
             for (int i = 0; i < 50; i++)
             {
                 double mid = (lo2 + hi2) / 2;
-                if (kp(mid) < frac) lo2 = mid; else hi2 = mid;
+                if (dividerAt(mid) < frac) lo2 = mid; else hi2 = mid;
             }
             long a2 = Fine((long)((lo2 + hi2) / 2));
             // For the tail, a divider less than 12 px from the end, or a size within one fine step
@@ -115,7 +115,7 @@ namespace Galnevan
                     foreach (long ca in isTail ? new[] { m } : new[] { m, sum - m })
                     {
                         if (ca < lo || ca > maxA) continue;
-                        double d = Math.Abs(kp(ca) - frac) * variablePx;
+                        double d = Math.Abs(dividerAt(ca) - frac) * variablePx;
                         if (d < magnetDist) { magnetDist = d; magnet = ca; }
                     }
                 // Without a magnet, the nearer of the even-step sizes for A and for its neighbour
@@ -126,7 +126,7 @@ namespace Galnevan
                     foreach (long ca in isTail ? new[] { snapA } : new[] { snapA, snapB })
                     {
                         if (ca < lo || ca > maxA) continue;
-                        double d = Math.Abs(kp(ca) - frac) * variablePx;
+                        double d = Math.Abs(dividerAt(ca) - frac) * variablePx;
                         if (d < magnetDist) { magnetDist = d; magnet = ca; }
                     }
                 }
