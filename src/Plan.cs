@@ -29,7 +29,7 @@ public class Plan
 	public static Plan Check(StepKind kind, uint diskNumber, ulong diskSize, Speeds sp)
 	{
 		// Cloned so that setting Verify and Erase below leaves the built-in profile unchanged.
-		Profile p = Galnevan.Profile.BuiltIns()[0].Clone();  // any profile will do
+		Profile p = Profile.BuiltIns()[0].Clone();  // any profile will do
 		p.Verify = "None";  p.Erase = "Quick";
 		Plan plan = new Plan { Profile = p, DiskNumber = diskNumber, DiskSize = diskSize, CheckOnly = true };
 
