@@ -42,7 +42,7 @@ namespace Galnevan
 
         // cache is what this process believes the file holds. It is reloaded when the file's stamp shows that another writer has saved.
         static readonly object Gate = new object(); static HistoryFile cache; static (DateTime, long) stamp;
-        static readonly List<System.Action<HistoryFile>> pending = new List<System.Action<HistoryFile>>(); // Changes made while a save is running; applied again at the next save, not lost.
+        static readonly List<Action<HistoryFile>> pending = new List<Action<HistoryFile>>(); // Changes made while a save is running; applied again at the next save, not lost.
         static bool saving, readOnly;
 
         static HistoryFile Current()
@@ -143,7 +143,7 @@ namespace Galnevan
             int attempts = 0;
             while (true)
             {
-                List<System.Action<HistoryFile>> batch;
+                List<Action<HistoryFile>> batch;
                 // Only a snapshot of pending is taken; RemoveRange later drops exactly that many
                 // from the front, since new changes are only ever appended.
                 lock (Gate) { if (pending.Count == 0 || readOnly) { saving = false; System.Threading.Monitor.PulseAll(Gate); break; } batch = pending.ToList(); }
