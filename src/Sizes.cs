@@ -41,7 +41,7 @@ public static class Sizes {
     /// <summary>
     /// Below 100 GB one decimal is kept: 61,865,984,000 bytes is "61.9"; above, whole GB.
     /// </summary>
-    public static string ExactNumber(ulong bytes) { double gb = bytes / 1e9; return gb.ToString(bytes / 1e9 < 100 ? "0.0" : "0", Inv); }
+    public static string ExactNumber(ulong bytes) { double gb = bytes / 1e9; return gb.ToString(gb < 100 ? "0.0" : "0", Inv); }
 
     /// <summary>An exact byte count as a short number of MB, GB or TB: 10240 MB becomes 10.24 GB.</summary>
     public static string Exact(ulong bytes) { return Short((long)bytes); }
@@ -61,7 +61,7 @@ public static class Sizes {
         double mb = bytes / 1e6;
         // Under 10 TB two decimals are kept, then trailing zeros trimmed: 1.50 TB becomes "1.5
         // TB".
-        if (mb >= 1e6) { double tb = mb / 1e6; return Trim(tb.ToString(mb / 1e6 >= 10 ? "0.0" : "0.00", Inv)) + " TB"; }
+        if (mb >= 1e6) { double tb = mb / 1e6; return Trim(tb.ToString(tb >= 10 ? "0.0" : "0.00", Inv)) + " TB"; }
         if (mb >= 1000) { double gb = mb / 1000; return Trim(gb.ToString(gb >= 10 ? "0.0" : "0.00", Inv)) + " GB"; }
         // Below 1 MB counts go to KB; 0 is written as "0 MB", not "0 KB".
         if (mb >= 1) return Math.Round(mb).ToString("0", Inv) + " MB";
