@@ -53,7 +53,7 @@ namespace Galnevan
 	public static class QuickProbe
 	{
 		public const int BlockSize = 131072;   // 256 sectors
-		public const int High = 64;
+		public const int SpreadSpots = 64;
 		const long MiB = 1048576;
 
 		// 64 spots crossing the whole stick, plus each of them folded into
@@ -68,10 +68,10 @@ namespace Galnevan
 			if (size < BlockSize) return new List<long>();
 
 			List<long> step = new List<long>();
-			for (int k = 1; k <= High; k++)
+			for (int k = 1; k <= SpreadSpots; k++)
 			{
 				// k starts at 1, so the 64th spot is lastSpot itself.
-				long o = (long)((double)lastSpot * k / High) / BlockSize * BlockSize;
+				long o = (long)((double)lastSpot * k / SpreadSpots) / BlockSize * BlockSize;
 				step.Add(o); all.Add(o);
 			}
 			foreach (long o in step)
