@@ -56,7 +56,7 @@ namespace Galnevan
 			byte[] buf = new byte[block];
 			HashSet<long> writeFailed = new HashSet<long>();
 			long failRun = -1;
-			Action<string> log2 = log ?? (x => { });
+			Action<string> safeLog = log ?? (x => { });
 			Stopwatch sw = Stopwatch.StartNew();
 
 			long pos = 0;
@@ -76,7 +76,7 @@ namespace Galnevan
 				}
 				if (!ok)
 				{
-					log2("write failed at " + pos + ": " + Native.ErrorText(disk.LastError));
+					safeLog("write failed at " + pos + ": " + Native.ErrorText(disk.LastError));
 					writeFailed.Add(pos);
 					r.WriteFailed += n / sec;
 					if (failRun < 0) failRun = pos;
@@ -93,7 +93,7 @@ namespace Galnevan
 			if (failRun >= 0 && r.WriteFailFrom < 0) r.WriteFailFrom = failRun;
 
 			// A false return means cancelled, so the read-back is skipped.
-			if (r.WriteFailFrom >= 0 && !AfterWriteFailures(disk, r, size, sec, seed, block, buf, cancel, tick, log2))
+			if (r.WriteFailFrom >= 0 && !AfterWriteFailures(disk, r, size, sec, seed, block, buf, cancel, tick, safeLog))
 				return r;
 
 			disk.Flush();
@@ -113,7 +113,7 @@ namespace Galnevan
 					{
 						RawIo.AfterFailure(disk, "reading", pos);
 						r.Unreadable += n / sec;
-						if (r.FirstUnreadable < 0) { r.FirstUnreadable = pos; log2("first unreadable block at " + pos + ": " + Native.ErrorText(disk.LastError)); }
+						if (r.FirstUnreadable < 0) { r.FirstUnreadable = pos; safeLog("first unreadable block at " + pos + ": " + Native.ErrorText(disk.LastError)); }
 					}
 					else
 					{
@@ -133,7 +133,7 @@ namespace Galnevan
 								if (r.FirstMismatch < 0)
 								{
 									r.FirstMismatch = pos + s;
-									log2("first mismatch at " + r.FirstMismatch + " (found LBA " + got + (fill == seed ? "" : ", other data") + ")");
+									safeLog("first mismatch at " + r.FirstMismatch + " (found LBA " + got + (fill == seed ? "" : ", other data") + ")");
 								}
 							}
 						}
