@@ -14,7 +14,7 @@ namespace Galnevan
         public readonly CheckKind Kind;
         public readonly Disk Target;
         public readonly bool Whole;
-        public volatile bool CancelRequested, Finished_;
+        public volatile bool CancelRequested, IsFinished;
         // Speed test details.
         public bool ReadOnly;
         // The media facts to open the stick with; the disk's own when not set.
@@ -108,7 +108,7 @@ namespace Galnevan
 
         public double SecondsLeft()
         {
-            if (Finished_) return 0;
+            if (IsFinished) return 0;
             double elapsed = spClock.Elapsed.TotalSeconds, r = Bps;
             switch (Kind)
             {
@@ -144,7 +144,7 @@ namespace Galnevan
         public List<CheckRow> Rows = new List<CheckRow>();
         public List<string> Details = new List<string>();
 
-        public double Elapsed { get { return ((Finished_ ? Finished : DateTime.Now) - Started).TotalSeconds; } }
+        public double Elapsed { get { return ((IsFinished ? Finished : DateTime.Now) - Started).TotalSeconds; } }
 
         readonly List<string> log = new List<string>();
         void Log(string s) { lock (log) log.Add(DateTime.Now.ToString("HH:mm:ss") + "  " + s); }
@@ -177,7 +177,7 @@ namespace Galnevan
                 Native.SetThreadExecutionState(Native.ES_CONTINUOUS);
                 Finished = DateTime.Now;
                 Record();
-                Finished_ = true;
+                IsFinished = true;
             }
         }
 

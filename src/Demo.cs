@@ -212,7 +212,7 @@ namespace Galnevan {
             Shot("3b", () => {
                 var job = DemoJob(w, all[0], "Tools + data", "Full", "Real size check");
                 foreach (var s in job.Plan.Steps) { s.State = "done"; s.Seconds = 2; }
-                job.Started = DateTime.Now.AddMinutes(-46.2); job.Finished = DateTime.Now; job.Finished_ = true;
+                job.Started = DateTime.Now.AddMinutes(-46.2); job.Finished = DateTime.Now; job.IsFinished = true;
                 job.CapacityTested = true;
                 job.RealCapacity = 62_700_000_000; job.MeasuredWrite = 47.6e6; job.MeasuredRead = 412e6;
                 // The disk as it looks after formatting.
@@ -236,7 +236,7 @@ namespace Galnevan {
                 // the job.
                 foreach (var s in job.Plan.Steps) s.State = "skipped";
                 job.Plan.Steps[0].State = "done"; job.Plan.Steps[1].State = "done";
-                job.Started = DateTime.Now.AddMinutes(-31); job.Finished = DateTime.Now; job.Finished_ = true;
+                job.Started = DateTime.Now.AddMinutes(-31); job.Finished = DateTime.Now; job.IsFinished = true;
                 job.CapacityTested = true; job.FakeDetected = true;
                 job.RealCapacity = 15_900_000_000; job.BadSectors = 91_601_562;
                 job.MeasuredWrite = 9.8e6; job.MeasuredRead = 21.4e6;
@@ -335,7 +335,7 @@ namespace Galnevan {
             Shot("n13-done", () => {
                 var j = NJob("FAT32");
                 foreach (var s in j.Plan.Steps) { s.State = "done"; s.Seconds = 1; }
-                j.Started = DateTime.Now.AddSeconds(-6); j.Finished = DateTime.Now; j.Finished_ = true;
+                j.Started = DateTime.Now.AddSeconds(-6); j.Finished = DateTime.Now; j.IsFinished = true;
                 var after = Disks()[1]; after.Parts = new List<Part> { P(1, "FAT32", "FAT32", 15.5, 0, 1, 'F', 32768, 0, 0, BasicData) };
                 j.After = after;
                 w.job = j; w.jobDisk = all[1]; w.jobDismissed = false; });
@@ -345,7 +345,7 @@ namespace Galnevan {
                 // disk was already wiped.
                 j.Plan.Steps[0].State = "done"; j.Plan.Steps[1].State = "done";
                 j.Plan.Steps[2].State = "failed"; j.Error = "Windows could not create the partition: The device is not ready.";
-                j.Started = DateTime.Now.AddSeconds(-3); j.Finished = DateTime.Now; j.Finished_ = true; j.Erased = true;
+                j.Started = DateTime.Now.AddSeconds(-3); j.Finished = DateTime.Now; j.IsFinished = true; j.Erased = true;
                 w.job = j; w.jobDisk = all[1]; w.jobDismissed = false; });
             w.job = null; w.jobDismissed = true;
             // 0.83 places the credits at one fixed point for this shot.

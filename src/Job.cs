@@ -27,7 +27,7 @@ namespace Galnevan
         public bool Counting;
         public readonly int CountdownSeconds = 10;
         public int CountdownLeft;
-        public volatile bool CancelRequested, Finished_, SkipVerify, ContinueOnBattery, Paused;
+        public volatile bool CancelRequested, IsFinished, SkipVerify, ContinueOnBattery, Paused;
         public CancelMode Mode;
         public volatile int Current = -1;
         public DateTime Started, Finished;
@@ -64,7 +64,7 @@ namespace Galnevan
             PowerShell = RunPowerShell;
         }
 
-        public double Elapsed { get { return ((Finished_ ? Finished : DateTime.Now) - Started).TotalSeconds; } }
+        public double Elapsed { get { return ((IsFinished ? Finished : DateTime.Now) - Started).TotalSeconds; } }
 
         static double Weight(Step s) { return Math.Max(s.Est, 0.5); }
         double Fraction(Step s)
@@ -77,7 +77,7 @@ namespace Galnevan
             get
             {
                 int c = Current;
-                if (Finished_) return 1;
+                if (IsFinished) return 1;
                 if (c < 0) return 0;
                 var st = Plan.Steps;
                 return (st.Take(c).Sum(Weight) + Weight(st[c]) * Fraction(st[c])) / st.Sum(Weight);
@@ -88,7 +88,7 @@ namespace Galnevan
             get
             {
                 int c = Current;
-                if (Finished_) return 0;
+                if (IsFinished) return 0;
                 double rest = Plan.Steps.Skip(c + 1).Where(x => x.State != "skipped").Sum(x => x.Est) + (Counting ? CountdownLeft : 0);
                 if (c < 0) return rest;
                 double f = Fraction(Plan.Steps[c]), t = stepClock.Elapsed.TotalSeconds;
@@ -152,7 +152,7 @@ namespace Galnevan
                 Native.SetThreadExecutionState(Native.ES_CONTINUOUS);
                 Finished = DateTime.Now;
                 if (!CancelledBeforeStart) Record();
-                Finished_ = true;
+                IsFinished = true;
             }
         }
 

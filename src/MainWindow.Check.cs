@@ -65,7 +65,7 @@ namespace Galnevan
         {
             // The live view is chosen only for an unfinished check of this kind on this device. A
             // finished check falls through and is shown through Last like any stored result.
-            bool thisCheck = check != null && !check.Finished_ && check.Kind == kind && SameDevice(check.Target, d);
+            bool thisCheck = check != null && !check.IsFinished && check.Kind == kind && SameDevice(check.Target, d);
             var last = thisCheck ? null : Last(d, kind);
             var head = Ui.Col(3,
                 Ui.T(title, 15, Ui.Text, FontWeights.SemiBold),
@@ -259,7 +259,7 @@ namespace Galnevan
             try { r = await Recheck(d, facts, known); } finally { starting = false; }
             if (r.notice != null) { Notice(r.notice, true); this.Render(); return; }
             // The job is checked again after the await, so two erase jobs never run at once.
-            if (Busy || (job != null && !job.Finished_)) { this.Render(); return; }
+            if (Busy || (job != null && !job.IsFinished)) { this.Render(); return; }
             var plan = Plan.Check(kind, d.Number, d.Size, History.SpeedsFor(d));
             job = new Job(plan, d, plan.CheckName) { Counting = true, ExpectedMedia = facts };
             jobDisk = d; jobDismissed = false; jobFinalRendered = false; jvMode = null;
@@ -318,13 +318,13 @@ namespace Galnevan
         void OnGiveUpCheck()
         {
             var c = check;
-            if (c == null || c.Finished_ || c.Abandoned) { return; }
+            if (c == null || c.IsFinished || c.Abandoned) { return; }
             if (!Dialogs.Confirm(this, "Give up on the " + CheckRun.Name(c.Kind).ToLowerInvariant() + "?",
                 "DriveSweep stops waiting for Windows. The check only reads, so the stick is as it was. "
                 + "Unplug the stick; you can close DriveSweep afterwards.", "Give up")) { return; }
             // The dialog is modal and the check runs on its own thread, so it may have finished
             // while the user was deciding.
-            if (c.Finished_) { return; }    // it finished while the dialog was up
+            if (c.IsFinished) { return; }    // it finished while the dialog was up
             c.Abandon();
             Render();
         }
@@ -336,7 +336,7 @@ namespace Galnevan
             if (c == null) { return; }
             // checkShown makes the finish handling run once per finished check, even though the
             // tick keeps firing.
-            if (c.Finished_ && !checkShown)
+            if (c.IsFinished && !checkShown)
             {
                 checkShown = true;
                 // Stored against the device and the media fact, so the result is shown for what the drive is now.
@@ -347,7 +347,7 @@ namespace Galnevan
                 if (workspace == "Check") { Render(); } else { RenderSoon(); }
                 return;
             }
-            if (!c.Finished_)
+            if (!c.IsFinished)
             {
                 // This is reset while running, so the next finish is handled even if the flag was
                 // left set.

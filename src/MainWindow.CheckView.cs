@@ -19,26 +19,26 @@ namespace Galnevan
             // The order matters: abandoned and counting down are checked before the plain
             // in-progress case, and a job cancelled before it started is shown before any result
             // view.
-            if (!j.Finished_ && j.Abandoned)
+            if (!j.IsFinished && j.Abandoned)
             {
                 jvMode = "abandoned";
                 nFooter = null;
                 return AbandonedView(j);
             }
-            if (!j.Finished_ && j.Counting)
+            if (!j.IsFinished && j.Counting)
             {
                 jvMode = "countdown";
                 nFooter = null;
                 return CountdownView(j);
             }
-            if (j.Finished_ && j.CancelledBeforeStart)
+            if (j.IsFinished && j.CancelledBeforeStart)
             {
                 jvMode = "done";
                 nFooter = Bottom(Wide(Ui.Btn("Back", () => { jobDismissed = true; Render(); }, "primary")));
                 return Titled("Cancelled", "Nothing was written to " + name,
                     Ui.Wrap(j.StoppedText, 13.5, Ui.Text2));
             }
-            if (!j.Finished_)
+            if (!j.IsFinished)
             {
                 jvMode = "progress";
                 jvCancel = Ui.Btn(j.Plan.CheckOnly ? "Stop…" : "Cancel…", OnCancelClicked, "danger-outline");

@@ -68,8 +68,8 @@ namespace Galnevan
 		internal async Task StartJob()
 		{
 			var d = Selected;
-			if (d == null || fmt.Prof == null || starting || (job != null && !job.Finished_)) return;
-			if (check != null && !check.Finished_)
+			if (d == null || fmt.Prof == null || starting || (job != null && !job.IsFinished)) return;
+			if (check != null && !check.IsFinished)
 			{
 				Notice("A memory check is running on " + StickName(check.Target) + ". Wait for it, or stop it under Memory check.", true);
 				Render();
@@ -199,28 +199,28 @@ namespace Galnevan
 			Job j = job;
 			string name = StickName(jobDisk) + " " + jobDisk.Name;
 			right = null;
-			if (!j.Finished_ && j.Abandoned)
+			if (!j.IsFinished && j.Abandoned)
 			{
 				jvMode = "abandoned";
 				label = "Given up";
 				title = "Waiting for Windows to let go of " + StickName(jobDisk);
 				return AbandonedView(j);
 			}
-			if (!j.Finished_ && j.Counting)
+			if (!j.IsFinished && j.Counting)
 			{
 				jvMode = "countdown";
 				label = j.Plan.CheckOnly ? "Memory check" : "Formatting";
 				title = j.ProfileName + " → " + name;
 				return CountdownView(j);
 			}
-			if (j.Finished_ && j.CancelledBeforeStart)
+			if (j.IsFinished && j.CancelledBeforeStart)
 			{
 				jvMode = "done";
 				label = "Cancelled";
 				title = "Nothing was written to " + StickName(jobDisk);
 				return CancelledView(j);
 			}
-			if (!j.Finished_)
+			if (!j.IsFinished)
 			{
 				jvMode = "progress";
 				label = j.Plan.CheckOnly ? "Memory check" : "Formatting";
@@ -373,7 +373,7 @@ namespace Galnevan
 			if (j == null || jvMode == null) return;
 			if (jvMode == "countdown")
 			{
-				if (!j.Counting || j.Finished_ || j.Abandoned) { Render(); return; }
+				if (!j.Counting || j.IsFinished || j.Abandoned) { Render(); return; }
 				// Restarts the glide only when the number changes, so repeated ticks within one
 				// second do not restart it.
 				if (jvCount != null && jvCount.Text != j.CountdownLeft.ToString())
@@ -386,10 +386,10 @@ namespace Galnevan
 			}
 			if (jvMode == "abandoned")
 			{
-				if (j.Finished_) Render();
+				if (j.IsFinished) Render();
 				return;
 			}
-			if ((j.Finished_ || j.Abandoned) && jvMode == "progress") { Render(); return; }
+			if ((j.IsFinished || j.Abandoned) && jvMode == "progress") { Render(); return; }
 			if (jvMode != "progress" || jvPct == null) return;
 			// Floor keeps 100% from appearing before the job is complete; for example 0.996 shows
 			// 99.
@@ -440,7 +440,7 @@ namespace Galnevan
 			Job j = job;
 			// The battery prompt is pointless once the job finished or resumed; the flag is set
 			// only after confirmation.
-			if (j == null || j.Finished_ || !j.Paused) return;
+			if (j == null || j.IsFinished || !j.Paused) return;
 			if (!Dialogs.Confirm(this, "Continue on battery?", "If the battery runs out before the " + (j.Plan.CheckOnly ? "check" : "format") + " is done, the stick can be left unusable. It is safer to plug in the charger.", "Continue on battery")) return;
 			j.ContinueOnBattery = true;
 			RenderJobLive();
@@ -449,13 +449,13 @@ namespace Galnevan
 		private void OnGiveUp()
 		{
 			Job j = job;
-			if (j == null || j.Finished_ || j.Abandoned) return;
+			if (j == null || j.IsFinished || j.Abandoned) return;
 			string what = j.Plan.CheckOnly ? "check" : "format";
 			if (!Dialogs.Confirm(this, "Give up on the " + what + "?",
 				"DriveSweep stops waiting for Windows and writes nothing more to the stick. " + (j.Erased ? "The stick was already partly erased: it is probably unusable until it is formatted again. " : "") + "Unplug the stick before you use it again. You can close DriveSweep afterwards.", "Give up")) return;
 			// The job can finish while the modal dialog is open, so the state is checked again
 			// before giving up.
-			if (j.Finished_) return;
+			if (j.IsFinished) return;
 			j.Abandon();
 			Render();
 		}

@@ -99,11 +99,11 @@ public partial class MainWindow : Window
         {
             // Windows is already signing out or shutting down: a running check
             // is asked to stop and the window is let go.
-            if (check != null && !check.Finished_) check.CancelRequested = true;
+            if (check != null && !check.IsFinished) check.CancelRequested = true;
             exitApproved = true;
             return;
         }
-        if (job != null && !job.Finished_)
+        if (job != null && !job.IsFinished)
         {
             // An abandoned job no longer guards the stick, so nothing is left to wait for.
             if (job.Abandoned) { exitApproved = true; return; }   // already given up on this run
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
                 Dialogs.Message(this, "Formatting is still running", "Keep this window open until it is done, and don't remove the stick. Stopping now could leave it unusable. Use Cancel… if you need to stop.");
             return;
         }
-        if (check != null && !check.Finished_)
+        if (check != null && !check.IsFinished)
         {
             if (check.Abandoned) { exitApproved = true; return; }
             e.Cancel = true;
@@ -160,8 +160,8 @@ public partial class MainWindow : Window
             UpdateShutdownBlock();
             // Only a live job or check blocks the session; a finished or abandoned one lets
             // Windows go on.
-            if ((job != null && !job.Finished_ && !job.Abandoned)
-                || (check != null && !check.Finished_ && !check.Abandoned))
+            if ((job != null && !job.IsFinished && !job.Abandoned)
+                || (check != null && !check.IsFinished && !check.Abandoned))
             {
                 e.Cancel = true;
                 Notice("Windows wants to " + (e.ReasonSessionEnding == ReasonSessionEnding.Logoff ? "sign out" : "shut down") + ". DriveSweep asked it to wait: " + (blockReason ?? "a job is running") + ".", true);
@@ -175,9 +175,9 @@ public partial class MainWindow : Window
     {
         if (demo) return;
         string r = null;
-        if (job != null && !job.Finished_ && !job.Abandoned)
+        if (job != null && !job.IsFinished && !job.Abandoned)
             r = (job.Plan.CheckOnly ? job.Plan.CheckName + " on " : "Formatting ") + StickName(jobDisk) + " - do not shut down";
-        else if (check != null && !check.Finished_ && !check.Abandoned)
+        else if (check != null && !check.IsFinished && !check.Abandoned)
             r = CheckRun.Name(check.Kind) + " on " + StickName(check.Target) + " - do not shut down";
         // The block is created or destroyed only when the reason text changes, so repeated calls
         // cost nothing.

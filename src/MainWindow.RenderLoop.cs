@@ -75,7 +75,7 @@ namespace Galnevan
         }
 
         // ---- state ----
-        bool Busy { get { return job != null && !job.Finished_ || check != null && !check.Finished_; } }
+        bool Busy { get { return job != null && !job.IsFinished || check != null && !check.IsFinished; } }
 
         internal static bool SameDevice(Disk a, Disk b)
         {
@@ -84,8 +84,8 @@ namespace Galnevan
             return a != null && b != null && a.Number == b.Number && a.Serial == b.Serial && a.Size == b.Size;
         }
 
-        bool IsJobDisk(Disk d) { return job != null && !job.Finished_ && SameDevice(d, jobDisk); }
-        bool IsCheckDisk(Disk d) { return check != null && !check.Finished_ && SameDevice(d, check.Target); }
+        bool IsJobDisk(Disk d) { return job != null && !job.IsFinished && SameDevice(d, jobDisk); }
+        bool IsCheckDisk(Disk d) { return check != null && !check.IsFinished && SameDevice(d, check.Target); }
         bool IsBusyDisk(Disk d) { return IsJobDisk(d) || IsCheckDisk(d) || !demo && Disks.IsBusy(d.Number); }
         static bool SameUsb(Disk a, Disk b) { return a != null && b != null && a.UsbId != "" && string.Equals(a.UsbId, b.UsbId, StringComparison.OrdinalIgnoreCase); }
 
@@ -105,7 +105,7 @@ namespace Galnevan
             // A UsbId of "" never counts as shared. The job and check targets are tested directly
             // as well, because jobDisk or check.Target may no longer be in disks after the drive
             // was pulled.
-            if (disks.Any(x => x != d && IsBusyDisk(x) && SameUsb(x, d)) || job != null && !job.Finished_ && SameUsb(jobDisk, d) || check != null && !check.Finished_ && SameUsb(check.Target, d))
+            if (disks.Any(x => x != d && IsBusyDisk(x) && SameUsb(x, d)) || job != null && !job.IsFinished && SameUsb(jobDisk, d) || check != null && !check.IsFinished && SameUsb(check.Target, d))
             { why = "Can't eject now: it is in the same card reader or USB device as a drive that is being worked on"; return false; }
             // Protected drives are refused only after the busy tests, so a protected drive that is
             // being worked on shows the busy reason instead.
@@ -126,7 +126,7 @@ namespace Galnevan
             {
                 (Watched w, uint number) = marks[i];
                 // Anything that is not a finished Job or CheckRun counts as not done.
-                bool done = w is Job j ? j.Finished_ : (w is CheckRun z && z.Finished_);
+                bool done = w is Job j ? j.IsFinished : (w is CheckRun z && z.IsFinished);
                 if (!done) continue;
                 Disks.SetBusy(number, false);
                 marks.RemoveAt(i);
@@ -161,8 +161,8 @@ namespace Galnevan
                 if (workspace == "Format" || workspace == "Check" || normalMode)
                     RenderJobLive();
                 // jobFinalRendered makes JobFinished and the reload run once per job, even though
-                // Finished_ stays true on every later tick.
-                if (job.Finished_ && !jobFinalRendered) { jobFinalRendered = true; JobFinished(job); Load(); }
+                // IsFinished stays true on every later tick.
+                if (job.IsFinished && !jobFinalRendered) { jobFinalRendered = true; JobFinished(job); Load(); }
             }
             TickCheck();
             UpdateRowsLive();
@@ -175,10 +175,10 @@ namespace Galnevan
                 // Closing waits for both the job and the check to finish, but no longer than 5
                 // seconds after closeWhenStopped was set. A check that is still running by then is
                 // abandoned before the window closes.
-                bool finished = (job == null || job.Finished_) && (check == null || check.Finished_);
+                bool finished = (job == null || job.IsFinished) && (check == null || check.IsFinished);
                 if (finished || (DateTime.Now - (DateTime)closeWhenStopped).TotalSeconds >= 5)
                 {
-                    if (check != null && !check.Finished_) check.Abandon();
+                    if (check != null && !check.IsFinished) check.Abandon();
                     closeWhenStopped = null;
                     exitApproved = true;
                     Close();

@@ -99,7 +99,7 @@ namespace Galnevan
             var j = job;
             // Ignored once the job has finished or a cancel is already pending, so a second click
             // can't replace the mode chosen the first time.
-            if (j == null || j.Finished_ || j.CancelRequested) return;
+            if (j == null || j.IsFinished || j.CancelRequested) return;
             // While the job is still counting, no step has started writing, so it is stopped at
             // once without asking.
             if (j.Counting)
@@ -130,7 +130,7 @@ namespace Galnevan
                 // Checked again after the dialog: the job may have completed while the question
                 // was open, and setting a cancel mode on a finished job would only leave a
                 // misleading stopped state.
-                if (j.Finished_) return; // it completed while the question was open: nothing to stop
+                if (j.IsFinished) return; // it completed while the question was open: nothing to stop
                 j.Mode = CancelMode.LeaveBlank;
                 j.CancelRequested = true;
                 RenderJobLive();
@@ -144,7 +144,7 @@ namespace Galnevan
             // Re-read the current step after the dialog closes: the job kept running while it was
             // open, so the step seen before it may be over. A stop is only honoured while a long
             // step is still running.
-            if (j.Finished_ || cur == null || !cur.Long)
+            if (j.IsFinished || cur == null || !cur.Long)
             {
                 Dialogs.Message(this, "Too late to stop", "The long step had already finished, and the partitions are being written. DriveSweep finishes them so the stick is usable.");
                 return;

@@ -44,7 +44,7 @@ static class SelfTest {
             await w.StartJob();
             if (w.job == null) { log.AppendLine("Job did not start."); return; }
             var t0 = DateTime.Now; int shots = 0; var next = DateTime.Now.AddSeconds(1.5);
-            while (!w.job.Finished_) {
+            while (!w.job.IsFinished) {
                 await Task.Delay(250);
                 if (cancelAt > 0 && !w.job.CancelRequested) {
                     var el = (DateTime.Now - t0).TotalSeconds;
@@ -79,7 +79,7 @@ static class SelfTest {
                 w.Render(); Demo.Snap(w, Path.Combine(dir, "st-5-realsize-format.png"), 1320, 860);
                 w.SelfConfirm();
                 await w.StartJob();
-                while (w.job != null && !w.job.Finished_) await Task.Delay(250);
+                while (w.job != null && !w.job.IsFinished) await Task.Delay(250);
                 await Task.Delay(2500);
                 w.Render();
                 Demo.Snap(w, Path.Combine(dir, "st-6-realsize-end.png"), 1320, 860);
