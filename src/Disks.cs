@@ -941,7 +941,7 @@ namespace Galnevan
                         }
                         if (first == null || last == null) complete = false;
                         string kind = Sniff.Identify(first, last, len);
-                        if (kind != "zeros") return kind;
+                        if (kind != Sniff.Zeros) return kind;
                         var middle = Sniff.MiddleSpotsOf(off, len, sec);
                         return Sniff.Middle(kind, middle.Select(p => rd(p, 65536)).ToList(), middle.Count);
                     };
@@ -975,9 +975,9 @@ namespace Galnevan
                         var spots = GapSpots(size, extents, sec);
                         if (spots.Count > 0)
                         {
-                            string verdict = Sniff.Middle("zeros", spots.Select(p => rd(p, 65536)).ToList(), spots.Count);
+                            string verdict = Sniff.Middle(Sniff.Zeros, spots.Select(p => rd(p, 65536)).ToList(), spots.Count);
                             // A mixed or unclear verdict gives null, not false.
-                            lock (res) res.GapsZero = verdict == "zeros" ? true : verdict == "data without a file system" ? false : (bool?)null;
+                            lock (res) res.GapsZero = verdict == Sniff.Zeros ? true : verdict == Sniff.DataNoFs ? false : (bool?)null;
                         }
                     }
                     lock (res) res.RawComplete = complete;

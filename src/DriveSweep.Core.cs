@@ -59,12 +59,12 @@ namespace Galnevan
                 // and the type name is only the last resort.
                 if (IsMsr) return "Microsoft reserved";
                 if (FileSystem != "") return IsEsp ? "EFI system (" + FileSystem + ")" : FileSystem;
-                if (Sniffed == "zeros") return "Unformatted (blank)";
-                if (Sniffed == "data without a file system") return "No file system (holds data)";
+                if (Sniffed == Sniff.Zeros) return "Unformatted (blank)";
+                if (Sniffed == Sniff.DataNoFs) return "No file system (holds data)";
                 // Sniffed results that say nothing definite fall through, so the partition type
                 // can name the partition instead.
-                if (Sniffed != null && Sniffed != "unknown data" && Sniffed != "zeros at the start (end not readable)"
-                    && Sniffed != "0xFF (erased flash)" && Sniffed != "no partition table or file system found") return Sniffed;
+                if (Sniffed != null && Sniffed != Sniff.Unknown && Sniffed != Sniff.ZerosAtStart
+                    && Sniffed != Sniff.Erased && Sniffed != Sniff.NotFound) return Sniffed;
                 if (IsEsp) return "EFI system";
                 string named = TypeName(GptType, MbrType);
                 return named != null ? named : "Unknown (type " + TypeText + ")";

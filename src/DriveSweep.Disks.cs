@@ -112,7 +112,7 @@ namespace Galnevan
         /// </summary>
         public bool Incomplete { get { return Parts.Any(p => p.Content != null && !p.Content.Complete); } }
         // A disk that reads as zeros and whose partitions hold nothing we know of.
-        public bool LooksBlank { get { return Sniffed == "zeros" && Parts.All(p => p.FileSystem == "" && p.Sniffed == "zeros"); } }
+        public bool LooksBlank { get { return Sniffed == Sniff.Zeros && Parts.All(p => p.FileSystem == "" && p.Sniffed == Sniff.Zeros); } }
         // True when no note was raised and every data partition was read and holds nothing,
         // with no unchecked space left outside the partitions.
         public bool KnownEmpty
@@ -123,7 +123,7 @@ namespace Galnevan
                 // when it looks blank.
                 return Note == null && (Parts.Count > 0
                     ? Data.All(p => p.FileSystem != "" ? p.Content != null && p.Content.Empty
-                                                        : p.Sniffed == "zeros")
+                                                        : p.Sniffed == Sniff.Zeros)
                       && (Unallocated < GapLimit || (GapsZero ?? false))
                     : LooksBlank);
             }
