@@ -79,8 +79,8 @@ namespace Galnevan
             // switch.
             switch (gpt ?? "")
             {
-                case "c12a7328-f81f-11d2-ba4b-00a0c93ec93b": return "EFI system";
-                case "e3c9e316-0b5c-4db8-817d-f92df00215ae": return "Microsoft reserved";
+                case Esp: return "EFI system";
+                case Msr: return "Microsoft reserved";
                 // A basic-data partition with no readable file system: BitLocker or damage.
                 case BasicData: return "Unreadable (BitLocker? damaged?)";
                 case "7c3457ef-0000-11aa-aa11-00306543ecac": return "APFS (Mac)";
