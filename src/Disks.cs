@@ -588,7 +588,7 @@ namespace Galnevan
         {
             // The "v1|" prefix is required by ParseFacts. Changing field names or order changes
             // every fingerprint and breaks comparisons with stored facts.
-            var s = new System.Text.StringBuilder("v1|size=" + d.Size + "|style=" + d.Style + "|id=");
+            var s = new StringBuilder("v1|size=" + d.Size + "|style=" + d.Style + "|id=");
             s.Append(d.Style == StyleGpt ? (d.DiskGuid ?? "").ToLowerInvariant()
                 : d.Style == StyleMbr ? d.MbrSignature.ToString("X8") : "");
             foreach (var p in d.Parts.OrderBy(p => p.Offset))
