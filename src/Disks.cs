@@ -769,7 +769,7 @@ namespace Galnevan
 
             var extents = parts.Select(p => (p.Item4, p.Item5)).ToList();
             // Gaps are sampled only on a partitioned disk with at least 16 MiB unallocated.
-            bool gaps = style != StyleNone && d.Unallocated >= 16UL * 1024 * 1024;
+            bool gaps = style != StyleNone && d.Unallocated >= Disk.GapLimit;
             // Raw partitions are those without a file system that are not MSR and have a nonzero
             // size.
             var rawParts = parts.Where(p => p.Item3 == "" && !p.Item6 && p.Item5 > 0).Select(p => (p.Item1, p.Item4, p.Item5)).ToList();
@@ -904,7 +904,7 @@ namespace Galnevan
             try
             {
                 // Read access, shared for reading and writing, open existing.
-                var h = Native.CreateFile(@"\\.\PhysicalDrive" + number, 0x80000000u, 3u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
+                var h = Native.CreateFile(@"\\.\PhysicalDrive" + number, Native.GENERIC_READ, Native.FILE_SHARE_READ | Native.FILE_SHARE_WRITE, IntPtr.Zero, Native.OPEN_EXISTING, 0u, IntPtr.Zero);
                 using (h)
                 {
                     if (h.IsInvalid) return;
