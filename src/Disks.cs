@@ -477,7 +477,7 @@ namespace Galnevan
                 uint number = d.Number;
                 var h = Timed.Start<uint?>("quick:" + d.Number + ":" + d.Path, delegate
                 {
-                    uint? uid = null;
+                    uint? changeCount = null;
                     try
                     {
                         using (Microsoft.Win32.SafeHandles.SafeFileHandle h2 = Native.OpenQuery(number))
@@ -486,7 +486,7 @@ namespace Galnevan
                             // The count is kept only when CheckVerify both succeeds and says the
                             // value is valid. Otherwise MediaChangeCount stays null.
                             if (!h2.IsInvalid && Native.CheckVerify(h2, out v, out cv, out ce) && cv)
-                                uid = v;
+                                changeCount = v;
                         }
                     }
                     catch (Exception) { }
@@ -497,7 +497,7 @@ namespace Galnevan
                         // to serials and the read in the wait loop share this lock.
                         if (sn != null) lock (serials) serials[path] = sn.Value;
                     }
-                    return uid;
+                    return changeCount;
                 });
                 jobs.Add(Tuple.Create(d, h, serials));
             }
