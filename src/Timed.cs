@@ -36,7 +36,7 @@ namespace Galnevan
             /// <summary>The call has returned or thrown.</summary>
             public bool Finished { get { return done.IsSet; } }
 
-            internal static Handle NotStarted() { var h = new Handle { Skipped = true }; return h; }
+            internal static Handle NotStarted() { return new Handle { Skipped = true }; }
 
             internal void Go(Func<object> f, string name)
             {
