@@ -602,8 +602,8 @@ namespace Galnevan
         private volatile bool abandoned;
         private readonly object tg = new object();
         private nint threadHandle;
-        private System.Threading.Thread thread;
-        private System.Threading.Timer canceller;
+        private Thread thread;
+        private Timer canceller;
         protected abstract void OnAbandon();
         public void Abandon()
         {
@@ -634,7 +634,7 @@ namespace Galnevan
         {
             lock (tg)
             {
-                thread = System.Threading.Thread.CurrentThread;
+                thread = Thread.CurrentThread;
                 // OpenThread gives a real handle other threads can pass to CancelSynchronousIo; a
                 // failed open leaves zero, and then no cancelling is done.
                 try { threadHandle = Native.OpenThread(Native.THREAD_TERMINATE, false, Native.GetCurrentThreadId()); }
