@@ -600,7 +600,7 @@ namespace Galnevan
         public bool Abandoned { get { return abandoned; } }
         bool IWatch.Abandoned { get { return abandoned; } }
         private volatile bool abandoned;
-        private readonly object tg = new object();
+        private readonly object threadLock = new object();
         private nint threadHandle;
         private Thread thread;
         private Timer canceller;
@@ -610,7 +610,7 @@ namespace Galnevan
             // Set first so the worker's ThrowIfAbandoned sees it before cleanup starts.
             abandoned = true;
             OnAbandon();
-            lock (tg)
+            lock (threadLock)
             {
                 // A background thread won't keep the process alive if it stays stuck in I/O.
                 try { if (thread != null) thread.IsBackground = true; } catch (Exception) { }   // the thread may be gone
@@ -622,8 +622,8 @@ namespace Galnevan
         }
         private void CancelIo()
         {
-            // Under tg, so the handle cannot be closed by Unbind while it is in use here.
-            lock (tg) { try { if (threadHandle != IntPtr.Zero) Native.CancelSynchronousIo(threadHandle); } catch (Exception) { } }
+            // Under threadLock, so the handle cannot be closed by Unbind while it is in use here.
+            lock (threadLock) { try { if (threadHandle != IntPtr.Zero) Native.CancelSynchronousIo(threadHandle); } catch (Exception) { } }
         }
         protected void ThrowIfAbandoned()
         {
@@ -632,7 +632,7 @@ namespace Galnevan
         /// <summary>Bind to the calling thread and capture its real (non-pseudo) handle for cancelling its I/O.</summary>
         protected void Bind()
         {
-            lock (tg)
+            lock (threadLock)
             {
                 thread = Thread.CurrentThread;
                 // OpenThread gives a real handle other threads can pass to CancelSynchronousIo; a
@@ -649,7 +649,7 @@ namespace Galnevan
             // Cleared before the lock, so Timed has stopped reporting waits here before the handle
             // is closed.
             Timed.Watch = null;
-            lock (tg)
+            lock (threadLock)
             {
                 canceller?.Dispose(); canceller = null;    // one disposer, no double-dispose
                 try { if (threadHandle != IntPtr.Zero) Native.CloseHandle(threadHandle); }
