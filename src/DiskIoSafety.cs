@@ -74,10 +74,10 @@ namespace Galnevan
             {
                 // These codes count as disk-gone; any other failure is not treated as removal.
                 case 6:    // ERROR_INVALID_HANDLE
-                case 21:   // ERROR_NOT_READY
+                case Native.ERROR_NOT_READY:
                 case 55:   // ERROR_DEV_NOT_EXIST
                 case 433:  // ERROR_NO_SUCH_DEVICE
-                case 1110: // ERROR_MEDIA_CHANGED
+                case Native.ERROR_MEDIA_CHANGED:
                 case 1112: // ERROR_NO_MEDIA_IN_DRIVE
                 case 1167: // ERROR_DEVICE_NOT_CONNECTED
                 case 1617: // ERROR_DEVICE_REMOVED
