@@ -163,14 +163,14 @@ namespace Galnevan
                 a.Add(Ui.Alert(tok + " contains " + what + ". Everything on it will be erased.", true));
             }
             // Partitions whose sectors were sniffed as all zeros are not reported as holding data.
-            var unreadable = d.Data.Where(x => x.FileSystem == "" && x.Sniffed != "zeros").ToList();
+            var unreadable = d.Data.Where(x => x.FileSystem == "" && x.Sniffed != Sniff.Zeros).ToList();
             if (unreadable.Count > 0)
                 a.Add(Ui.Alert(tok + " has " + (unreadable.Count == 1 ? "a partition" : unreadable.Count + " partitions") + " Windows can't read (" + string.Join(", ", unreadable.Select(x => x.Kind).Distinct()) + "). Everything on " + (unreadable.Count == 1 ? "it" : "them") + " will be erased.", true));
             if (d.Parts.Count == 0 && Sniff.NotBlank(d.Sniffed))
                 a.Add(Ui.Alert(tok + " has no partition table Windows knows, but it is not blank: " + d.Sniffed + ". That will be erased.", true));
             else if (d.Parts.Count == 0 && d.Sniffed == null)
                 a.Add(Ui.Alert(tok + " shows no partitions, but its sectors could not be read" + (admin ? "" : " (that needs administrator)") + ". Assume it holds data.", false));
-            else if (d.Parts.Count == 0 && d.Sniffed != "zeros")
+            else if (d.Parts.Count == 0 && d.Sniffed != Sniff.Zeros)
                 a.Add(Ui.Alert(tok + " shows no partitions, but not all of its sectors could be read. Assume it holds data.", false));
             // Only an explicit false counts here. A null GapsZero, meaning unknown, gives no
             // alert.

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         if (d.Protected != null) b.AppendLine("Protected: " + d.Protected);
         if (d.Note != null) b.AppendLine("Note: " + d.Note);
         // A sniff of all zeros adds nothing to the report and is left out.
-        if (d.Sniffed != null && d.Sniffed != "zeros") b.AppendLine("Raw sectors: " + d.Sniffed);
+        if (d.Sniffed != null && d.Sniffed != Sniff.Zeros) b.AppendLine("Raw sectors: " + d.Sniffed);
         int i = 0;
         foreach (var pp in d.Parts)
             b.AppendLine("  " + (++i) + ". " + (pp.Letter != '\0' ? pp.Letter + ": " : "")
