@@ -181,7 +181,7 @@ namespace Galnevan
                 var blocks = bytes / 4096 * (4096 / bs);
                 if (blocks > uint.MaxValue)
                     throw new FsError("The partition is too large for " + kindName + " with " + bs
-                        + "-byte blocks (at most " + Sizes((long)uint.MaxValue * bs) + ").");
+                        + "-byte blocks (at most " + Sizes(uint.MaxValue * bs) + ").");
                 var fsSize = blocks * bs;
 
                 // The inode ratio, and so the number of inodes.

@@ -132,9 +132,9 @@ namespace Galnevan {
       FsWrite.At(t, 1L * sec, info);
       FsWrite.At(t, 7L * sec, info);
       FsWrite.At(t, 6L * sec, boot);
-      FsWrite.At(t, (long)Reserved * sec, fat);
+      FsWrite.At(t, Reserved * sec, fat);
       FsWrite.At(t, ((long)Reserved + L.FatSectors) * sec, fat);
-      FsWrite.At(t, (long)L.DataStart * sec, root);
+      FsWrite.At(t, L.DataStart * sec, root);
       // The boot sector goes last, after everything it describes is already on disk.
       FsWrite.At(t, 0, boot);
       t.Flush();

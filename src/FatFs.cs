@@ -161,9 +161,9 @@ namespace Galnevan {
       long tail = Math.Min(Sizes.MiB, t.Length - head);
       tail -= tail % sec;
       if (tail > 0) FsWrite.Zero(t, t.Length - tail, tail);
-      FsWrite.At(t, L.Reserved * (long)sec, fat);
-      FsWrite.At(t, (L.Reserved + L.FatSectors) * (long)sec, fat);
-      FsWrite.At(t, (L.Reserved + 2L * L.FatSectors) * (long)sec, root);
+      FsWrite.At(t, L.Reserved * sec, fat);
+      FsWrite.At(t, (L.Reserved + L.FatSectors) * sec, fat);
+      FsWrite.At(t, (L.Reserved + 2L * L.FatSectors) * sec, root);
       // The boot sector goes last, after everything it describes is already on disk.
       FsWrite.At(t, 0, boot);
       t.Flush();

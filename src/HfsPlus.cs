@@ -118,8 +118,8 @@ namespace Galnevan {
       if (tail > 0) w.Add((vol - tail, tail, null));
 
       // --- the allocation bitmap: every block up to NextAllocation is in use, and the last ---
-      long bmAt = (long)L.BitmapStart * bs;
-      w.Add((bmAt, (long)L.BitmapBlocks * bs, null));
+      long bmAt = L.BitmapStart * bs;
+      w.Add((bmAt, L.BitmapBlocks * bs, null));
       var first = new byte[((L.NextAllocation + 7L) / 8 + bs - 1) / bs * bs];      // whole blocks
       for (uint b = 0; b < L.NextAllocation; b++) first[b >> 3] |= (byte)(0x80 >> (int)(b & 7));
       uint last = L.TotalBlocks - 1;
@@ -139,9 +139,9 @@ namespace Galnevan {
       if (L.Journaled) {
         var jib = new byte[bs];
         B32(jib, 0, 1);                                     // the journal lies in this file system
-        B64(jib, 36, (ulong)L.JournalStart * (ulong)bs);
+        B64(jib, 36, L.JournalStart * (ulong)bs);
         B64(jib, 44, (ulong)L.JournalBytes);
-        w.Add(((long)L.JournalInfoBlock * bs, bs, jib));
+        w.Add((L.JournalInfoBlock * bs, bs, jib));
         var jh = new byte[bs];
         B32(jh, 0, 0x4A4E4C78);                             // "JNLx"
         B32(jh, 4, 0x12345678);                             // the byte order the journal is written in
@@ -150,7 +150,7 @@ namespace Galnevan {
         B32(jh, 32, 16384);                                 // block list header size
         B32(jh, 40, (uint)sec);                             // header size
         B32(jh, 36, Checksum(jh, 44));
-        w.Add(((long)L.JournalStart * bs, bs, jh));
+        w.Add((L.JournalStart * bs, bs, jh));
       }
 
       // --- the three B-trees: zeroed, then their header nodes, and the catalog's one leaf ---
@@ -175,7 +175,7 @@ namespace Galnevan {
     // written in whole blocks.
     static void Tree(List<(long Off, long Len, byte[] Data)> w, uint start, uint blocks, int bs,
                      int nodeSize, int maxKey, uint attributes, int compare, byte[] leaf) {
-      long at = (long)start * bs, size = (long)blocks * bs;
+      long at = start * bs, size = blocks * bs;
       uint nodes = (uint)(size / nodeSize);
       w.Add((at, size, null));
       int wr = Math.Max(nodeSize, bs);
@@ -265,7 +265,7 @@ namespace Galnevan {
 
     // A fork: logical size, clump size (its size), block count and its one extent.
     static void Fork(byte[] v, int p, uint start, uint blocks, int bs) {
-      ulong size = (ulong)blocks * (ulong)bs;
+      ulong size = blocks * (ulong)bs;
       B64(v, p, size);
       B32(v, p + 8, (uint)size);
       B32(v, p + 12, blocks);
