@@ -274,7 +274,7 @@ namespace Galnevan
                     Tick();
                     if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
                     uint wrote;
-                    bool ok = Native.WriteFilePtr(h, buf.Ptr, (uint)Block, out wrote, IntPtr.Zero);
+                    bool ok = Native.WriteFilePtr(h, buf.Ptr, Block, out wrote, IntPtr.Zero);
                     if (!ok || wrote != Block)
                         throw IoFail("writing the test file", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Write failed");
                     pos += Block; Progress(pos, size * 2, "Writing a " + Sizes.Short(size) + " test file"); Bps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);
@@ -290,7 +290,7 @@ namespace Galnevan
                     Tick();
                     if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
                     uint got;
-                    bool ok = Native.ReadFilePtr(h, buf.Ptr, (uint)Block, out got, IntPtr.Zero);
+                    bool ok = Native.ReadFilePtr(h, buf.Ptr, Block, out got, IntPtr.Zero);
                     if (!ok || got != Block)
                         throw IoFail("reading the test file", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Read failed");
                     pos += Block; Progress(written + pos, written * 2, "Reading it back"); Bps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);
@@ -362,7 +362,7 @@ namespace Galnevan
                     Tick();
                     if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
                     uint n;
-                    bool ok = Native.ReadFilePtr(h, buf.Ptr, (uint)Block, out n, IntPtr.Zero);
+                    bool ok = Native.ReadFilePtr(h, buf.Ptr, Block, out n, IntPtr.Zero);
                     if (!ok || n != Block)
                         throw IoFail("reading", pos, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Read failed");
                     pos += Block; Progress(pos, take, "Reading from the stick"); Bps = pos / Math.Max(0.001, clock.Elapsed.TotalSeconds);

@@ -590,7 +590,7 @@ namespace Galnevan
         private long waitTicks;   // timed separately from the silence clock: each wait changes it
         private volatile string waitingFor;
         public string WaitingFor { get { return waitingFor; } }
-        public DateTime? WaitingSince { get { long t = Interlocked.Read(ref waitTicks); return waitingFor == null || t <= 0 ? (DateTime?)null : new DateTime(t); } }
+        public DateTime? WaitingSince { get { long t = Interlocked.Read(ref waitTicks); return waitingFor == null || t <= 0 ? null : new DateTime(t); } }
         void IWatch.Waiting(string what)
         {
             if (what != null) Interlocked.Exchange(ref waitTicks, DateTime.Now.Ticks);

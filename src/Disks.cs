@@ -977,7 +977,7 @@ namespace Galnevan
                         {
                             string verdict = Sniff.Middle(Sniff.Zeros, spots.Select(p => rd(p, 65536)).ToList(), spots.Count);
                             // A mixed or unclear verdict gives null, not false.
-                            lock (res) res.GapsZero = verdict == Sniff.Zeros ? true : verdict == Sniff.DataNoFs ? false : (bool?)null;
+                            lock (res) res.GapsZero = verdict == Sniff.Zeros ? true : verdict == Sniff.DataNoFs ? false : null;
                         }
                     }
                     lock (res) res.RawComplete = complete;

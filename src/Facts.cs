@@ -166,15 +166,15 @@ namespace Galnevan
             h.Media = mt == 4 ? "SSD" : mt == 3 ? "HDD" : "";
             foreach (ManagementObject rc in pd.GetRelated(@"MSFT_StorageReliabilityCounter"))
             {
-                int? I(string n) { var v = Wmi.Prop(rc, n); return v == null ? (int?)null : Convert.ToInt32(v); }
-                ulong? L(string n) { var v = Wmi.Prop(rc, n); return v == null ? (ulong?)null : Convert.ToUInt64(v); }
+                int? I(string n) { var v = Wmi.Prop(rc, n); return v == null ? null : Convert.ToInt32(v); }
+                ulong? L(string n) { var v = Wmi.Prop(rc, n); return v == null ? null : Convert.ToUInt64(v); }
                 h.Temperature = I("Temperature");
                 h.TemperatureMax = I("TemperatureMax");
                 h.Wear = I("Wear");
                 h.ReadErrors = L("ReadErrorsUncorrected");
                 h.WriteErrors = L("WriteErrorsUncorrected");
                 var ph = Wmi.Prop(rc, "PowerOnHours");
-                h.PowerOnHours = ph == null ? (uint?)null : Convert.ToUInt32(ph);
+                h.PowerOnHours = ph == null ? null : Convert.ToUInt32(ph);
                 // A null or zero temperature alone does not count as an answer.
                 h.Reported = h.Temperature > 0 || h.Wear.HasValue || h.PowerOnHours.HasValue || h.ReadErrors.HasValue;
                 break;   // one counter object per medium

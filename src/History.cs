@@ -218,7 +218,7 @@ namespace Galnevan
 
         public static List<StickRecord> Sticks() => Read(h => h.Sticks.OrderByDescending(s => s.LastSeen).Select(s => s.Copy()).ToList(), new List<StickRecord>());
         public static List<JobRecord> Jobs() => Read(h => h.Jobs.OrderByDescending(j => j.When).Select(j => j.Copy()).ToList(), new List<JobRecord>());
-        public static StickRecord Get(string key) => Read(h => h.Sticks.FirstOrDefault(s => s.Key == key)?.Copy(), (StickRecord)null);
+        public static StickRecord Get(string key) => Read(h => h.Sticks.FirstOrDefault(s => s.Key == key)?.Copy(), null);
 
         // A remembered verdict belongs to the disk it was measured on. Every reader asks this, never Get directly.
         public static StickRecord VerdictFor(Disk d) => d == null ? null : Trust(Get(d.Key), d);

@@ -169,7 +169,7 @@ public class Profile {
                 // the attributes Explorer puts on a drive the user has hidden; they live
                 // on the partition, so they belong to the partition
                 Hidden = k.WindowsMounts && (x.Hidden || x.NoDefaultLetter),
-                Cluster = x.Vol != null && x.Vol.Cluster > 0 && k.Maker == FsMaker.Windows ? (long)x.Vol.Cluster : 0
+                Cluster = x.Vol != null && x.Vol.Cluster > 0 && k.Maker == FsMaker.Windows ? x.Vol.Cluster : 0
             });
         }
         long usable = Layout.Usable(d.Size, p.Scheme, d.LogicalSector);

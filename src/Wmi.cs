@@ -50,7 +50,7 @@ namespace Galnevan
 
         public static bool? Bn(object v)
         {
-            try { return v == null ? (bool?)null : Convert.ToBoolean(v, CultureInfo.InvariantCulture); }
+            try { return v == null ? null : Convert.ToBoolean(v, CultureInfo.InvariantCulture); }
             catch (Exception) { return null; }
         }
 
