@@ -64,7 +64,7 @@ namespace Galnevan {
         Ui.KV("Interface", d.Interface + (d.Vid != "" ? " (" + d.Vid + ":" + d.Pid + ")" : ""), null, true),
         Ui.KV("Firmware", d.Firmware != "" ? d.Firmware : "-", null, true),
         Ui.KV("Measured", rec != null && rec.WriteBps > 0 ? Sizes.Speed(rec.ReadBps).Replace(" MB/s", "") + " / " + Sizes.Speed(rec.WriteBps) + " r/w" : "not measured", rec != null && rec.WriteBps > 0 ? null : Ui.Text2, true),
-        Ui.KV("Real capacity", CapacityWords(rec, d).Replace(" (uncertain: this reader can't tell cards apart)", " (uncertain)"), (rec?.Capacity == "fake" || rec?.Capacity == "suspected") ? Ui.RedFg : rec?.Capacity == "verified" ? Ui.GreenText : (Brush)null, true));
+        Ui.KV("Real capacity", CapacityWords(rec, d).Replace(" (uncertain: this reader can't tell cards apart)", " (uncertain)"), (rec?.Capacity == "fake" || rec?.Capacity == "suspected") ? Ui.RedFg : rec?.Capacity == "verified" ? Ui.GreenText : null, true));
 
       // With no partitions, All returns true, so the Alignment row checks the
       // count first and shows "-" rather than "OK".

@@ -82,7 +82,7 @@ namespace Galnevan
                 string id = x.Id;
                 // Choosing the drive that is already selected keeps its removed state and pending
                 // confirmation. Only a different drive resets them.
-                panel.Children.Add(MenuItem(item, d != null && x.Id == d.Id, problem != null ? (Action)null : () => { close(); if (selId != id) { selId = id; removed = null; nConfirmId = null; } Render(); }, problem));
+                panel.Children.Add(MenuItem(item, d != null && x.Id == d.Id, problem != null ? null : () => { close(); if (selId != id) { selId = id; removed = null; nConfirmId = null; } Render(); }, problem));
             }
             return panel;
         }
@@ -113,7 +113,7 @@ namespace Galnevan
                 string id = fs;
                 // The chosen file system stays clickable even when it has a problem, so it is
                 // never stuck greyed out and unselectable.
-                var button = NoRing(Ui.Flat(piece, why == null || chosen ? () => { nFs = id; Render(); } : (Action)null, why ?? NormalText[fs]));
+                var button = NoRing(Ui.Flat(piece, why == null || chosen ? () => { nFs = id; Render(); } : null, why ?? NormalText[fs]));
                 if (why != null && !chosen) button.Opacity = 0.35;
                 button.Margin = new Thickness(1, 0, 1, 0);
                 row.Children.Add(Ui.Key(button, "nfs:" + id));

@@ -122,7 +122,7 @@ public partial class MainWindow : Window
                     "The " + (job.Plan.CheckOnly ? "check" : "format") + " has not moved on for " + Ui.Dur(Stale(job)) +
                     ". You can give up and close DriveSweep: nothing more is written to the stick, and it is probably unusable until it is formatted again. Unplug it before you use it.",
                     "Give up and close"))
-                { job.Abandon(); exitApproved = true; Dispatcher.BeginInvoke((Action)Close); }
+                { job.Abandon(); exitApproved = true; Dispatcher.BeginInvoke(Close); }
                 return;
             }
             if (job.Plan.CheckOnly)

@@ -244,7 +244,7 @@ namespace Galnevan
         {
             Button b = Ui.Flat(new Border { Width = 24, Height = 24, CornerRadius = new CornerRadius(4),
                 Background = Ui.A("#FFFFFF", 0.07),
-                Child = Ui.HA(Ui.T(glyph, 12, red ? Ui.RedFg : Ui.Text), HA.Center) }, enabled ? a : (Action)null, tip);
+                Child = Ui.HA(Ui.T(glyph, 12, red ? Ui.RedFg : Ui.Text), HA.Center) }, enabled ? a : null, tip);
             // The button stays in the layout but is faded to 0.3 when disabled, so the tool row
             // keeps its shape.
             b.Opacity = enabled ? 1 : 0.3; return b;
