@@ -326,8 +326,7 @@ namespace Galnevan
             u.Offline = Wmi.B(Wmi.Prop(d, "IsOffline"));
             u.OfflineReason = Wmi.U16(Wmi.Prop(d, "OfflineReason"));
             u.Status = StatusText(status);
-            var sys = Wmi.Prop(d, "IsSystem");
-            u.IsSystem = Wmi.Bn(sys);
+            u.IsSystem = Wmi.Bn(Wmi.Prop(d, "IsSystem"));
             u.IsBoot = Wmi.Bn(Wmi.Prop(d, "IsBoot"));
             // A null IsSystem or IsBoot counts as protection too: a disk Windows says nothing
             // about is treated like one it depends on.
@@ -843,7 +842,6 @@ namespace Galnevan
         public static bool EndSlow(SlowRun run, int ms)
         {
             var d = run.Disk;
-            var r = run.Handle;
             if (run.Skipped)
             {
                 d.SlowSkipped = true;
@@ -855,7 +853,7 @@ namespace Galnevan
                 bool done;
                 // The worker's own result is not used. Clean means it finished within the wait. A
                 // throw counts as clean, so whatever the worker stored is still applied.
-                clean = r.Wait(ms, out done);
+                clean = run.Handle.Wait(ms, out done);
             }
             catch (Exception) { clean = true; }
             var res = run.Result;
