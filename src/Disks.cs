@@ -143,10 +143,10 @@ namespace Galnevan
                 // Every disk's slow reads start at once; each then gets what is left
                 // of the budget.
                 var runs = disks.Select(d => BeginSlow(d, readContent, readBootCode, slowMs)).ToList();
-                var along = Stopwatch.StartNew();
+                var clock = Stopwatch.StartNew();
                 foreach (var r in runs)
                 {
-                    EndSlow(r, Math.Max(0, slowMs - (int)along.ElapsedMilliseconds));
+                    EndSlow(r, Math.Max(0, slowMs - (int)clock.ElapsedMilliseconds));
                 }
             }
             return disks;
@@ -481,10 +481,10 @@ namespace Galnevan
                     {
                         using (Microsoft.Win32.SafeHandles.SafeFileHandle h2 = Native.OpenQuery(number))
                         {
-                            uint v; bool cv = false; int ce;
+                            uint v; bool hasCount = false; int code;
                             // The count is kept only when CheckVerify both succeeds and says the
                             // value is valid. Otherwise MediaChangeCount stays null.
-                            if (!h2.IsInvalid && Native.CheckVerify(h2, out v, out cv, out ce) && cv)
+                            if (!h2.IsInvalid && Native.CheckVerify(h2, out v, out hasCount, out code) && hasCount)
                                 changeCount = v;
                         }
                     }
@@ -906,8 +906,8 @@ namespace Galnevan
                 using (h)
                 {
                     if (h.IsInvalid) return;
-                    int got;
-                    uint? dn = Native.DeviceNumber(h, out got);
+                    int code;
+                    uint? dn = Native.DeviceNumber(h, out code);
                     // A handle is trusted only when the device number reported through it matches
                     // the disk number asked for. A mismatch or unknown number reads nothing.
                     if (dn != number) return;
@@ -1076,10 +1076,10 @@ namespace Galnevan
                             if (top && d.Name.Equals("System Volume Information", StringComparison.OrdinalIgnoreCase)) continue;
                             // Everything under the recycle bin at the root counts as recycled,
                             // however deep it lies.
-                            bool de = recycled || top && d.Name.Equals("$RECYCLE.BIN", StringComparison.OrdinalIgnoreCase);
-                            if (!de) c.Folders++;
+                            bool inRecycleBin = recycled || top && d.Name.Equals("$RECYCLE.BIN", StringComparison.OrdinalIgnoreCase);
+                            if (!inRecycleBin) c.Folders++;
                             // A reparse point (a mount point, junction or symlink) leads elsewhere: it is not walked.
-                            if ((d.Attributes & FileAttributes.ReparsePoint) == 0) pending.Push(Tuple.Create(d.FullName, de));
+                            if ((d.Attributes & FileAttributes.ReparsePoint) == 0) pending.Push(Tuple.Create(d.FullName, inRecycleBin));
                         }
                         else
                         {
