@@ -930,7 +930,7 @@ namespace Galnevan
                         // as head and tail, while large stretches read 256 KiB at the front and 1
                         // MiB at the end.
                         int head = (int)Math.Min(262144L, Align(len, sec));
-                        int tail = (int)Math.Min(1048576L, Align(len, sec));
+                        int tail = (int)Math.Min(Sizes.MiB, Align(len, sec));
                         byte[] first = null, last = null;
                         if (head > 0)
                         {
