@@ -394,10 +394,10 @@ namespace Galnevan
             string id = Wmi.S(Wmi.Prop(d, "UniqueId"));
             if (id != uniqueId)
             {
-                string gone; uint c;
+                string reason; uint c;
                 // A new unique id is adopted only after the lock, on the same path, with the disk
                 // not gone; otherwise it is a mismatch.
-                if (!beforeLock && samePath && lk != null && lk.Look(out gone, out c) != DiskState.Gone)
+                if (!beforeLock && samePath && lk != null && lk.Look(out reason, out c) != DiskState.Gone)
                 {
                     log("unique id changed after a partition table change: " + uniqueId + " -> " + id);
                     uniqueId = id;
