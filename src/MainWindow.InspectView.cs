@@ -219,9 +219,9 @@ namespace Galnevan {
         // and 40 for unallocated space, so that small partitions stay visible.
         MapPanel.Set(blkb, Layout.Weight((long)p.Size), 140); canvas.Children.Add(blkb);
       }
-      // Unallocated space of 16 MiB (16777216 bytes) or less is not drawn. This keeps the usual
+      // Unallocated space of Disk.GapLimit (16 MiB) or less is not drawn. This keeps the usual
       // alignment gaps out of the map, and the legend uses the same threshold.
-      if (d.Unallocated > 16777216UL) {
+      if (d.Unallocated > Disk.GapLimit) {
         var blkb = Ui.Tip(new Border { Background = Ui.Stripes(), CornerRadius = new CornerRadius(3) }, "Unallocated · " + Sizes.Short((long)d.Unallocated));
         MapPanel.Set(blkb, Layout.Weight((long)d.Unallocated), 40); canvas.Children.Add(blkb);
       }
@@ -236,7 +236,7 @@ namespace Galnevan {
           new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(2), Background = Ui.Part(i) },
           Ui.T(name + " - " + (p.FileSystem != "" ? p.FileSystem + ", " : "") + Sizes.Short((long)p.Size), 13, Ui.Text2)), 0, 0, 22, 0));
       }
-      if (d.Unallocated > 16777216UL) lg.Children.Add(Ui.Row(6, new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(2), Background = Ui.B("#3A3B40") }, Ui.T("Unallocated · " + Sizes.Short((long)d.Unallocated), 13, Ui.Text2)));
+      if (d.Unallocated > Disk.GapLimit) lg.Children.Add(Ui.Row(6, new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(2), Background = Ui.B("#3A3B40") }, Ui.T("Unallocated · " + Sizes.Short((long)d.Unallocated), 13, Ui.Text2)));
       return lg;
     }
     static List<string> FakeSigns(Disk d) {
