@@ -468,7 +468,7 @@ namespace Galnevan
                 // Caps the usable size at the stored limit less 2097152 bytes, rounded down to
                 // whole millions and never below 16000000. Worked numbers: a limit of 8000000000
                 // gives 7997902848, which rounds down to 7997000000.
-                usable = Math.Min(usable, Math.Max(16000000L, (fmt.Limit - 2097152L) / Sizes.MB * Sizes.MB));
+                usable = Math.Min(usable, Math.Max(16 * Sizes.MB, (fmt.Limit - 2 * Sizes.MiB) / Sizes.MB * Sizes.MB));
             }
             return usable;
         }
