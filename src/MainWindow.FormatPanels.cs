@@ -142,14 +142,14 @@ namespace Galnevan
             // True only when the source ends in a fill partition and every change is either that
             // fill partition or unchanged, so the one-line banner can say that no fixed partition
             // moved. With an empty Changes list, All returns true.
-            var fillChanged = src.TailFill && a.Changes.All(c => c.IsTail || !c.Changed);
+            var onlyFillChanged = src.TailFill && a.Changes.All(c => c.IsTail || !c.Changed);
             // A one-partition profile also takes the short form, because there is only one size to
             // report whatever kind of partition it is.
-            if (a.Kind == Layout.AdaptKind.Fits && (fillChanged || src.Parts.Count == 1))
+            if (a.Kind == Layout.AdaptKind.Fits && (onlyFillChanged || src.Parts.Count == 1))
             {
                 // Only the fill partition (or nothing) moved: one line says it all.
                 var r = a.Changes.FirstOrDefault(c => c.Changed) ?? a.Changes[0];
-                var what = fillChanged ? "only the empty space at the end changes: " + Sizes.Short(r.Before) + " → " + Sizes.Short(r.After) + ". All partitions keep their size."
+                var what = onlyFillChanged ? "only the empty space at the end changes: " + Sizes.Short(r.Before) + " → " + Sizes.Short(r.After) + ". All partitions keep their size."
                     : r.Name + " is " + Sizes.Short(r.After) + " instead of " + Sizes.Short(r.Before) + ".";
                 var one = Ui.Wrap("Made for a " + designS + " stick. On " + StickName(d) + " (" + stickS + ") " + what, 13, Ui.OnTint);
                 var x = Ui.Flat(Ui.M(Ui.T("✕", 12, Ui.Text2), 8, 0, 0, 0), () => { fmt.Adapt = null; Render(); }, "Hide");
