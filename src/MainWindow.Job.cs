@@ -87,13 +87,13 @@ namespace Galnevan
 			// Facts captured at confirmation time are used only when they belong to this same
 			// drive; otherwise the drive's current media facts stand in, so the recheck always
 			// compares against something.
-			bool confirmedEmpty = fmt.ConfirmId == d.Id && fmt.ConfirmFacts != null;
-			string facts = confirmedEmpty ? (fmt.ConfirmFacts ?? "") : d.MediaFacts;
-			bool needEmpty = confirmedEmpty && fmt.ConfirmEmpty || d.KnownEmpty;
+			bool confirmedThisDrive = fmt.ConfirmId == d.Id && fmt.ConfirmFacts != null;
+			string facts = confirmedThisDrive ? (fmt.ConfirmFacts ?? "") : d.MediaFacts;
+			bool needEmpty = confirmedThisDrive && fmt.ConfirmEmpty || d.KnownEmpty;
 			// The drive was empty when the confirmation was typed but is not known to be empty
 			// now; erasing would risk data the user never saw, so the confirmation is cleared and
 			// the user must look again.
-			if (confirmedEmpty && fmt.ConfirmEmpty && !d.KnownEmpty)
+			if (confirmedThisDrive && fmt.ConfirmEmpty && !d.KnownEmpty)
 			{
 				fmt.Confirm = "";
 				Notice(StickName(d) + " was shown as empty when you typed the confirmation, but that is no longer certain. Nothing was erased. Look at it again before you erase it.", true);
