@@ -281,13 +281,13 @@ namespace Galnevan
 			var move = t.RenderTransform as TranslateTransform;
 			if (move == null) t.RenderTransform = move = new TranslateTransform();
 			// Slightly under 1000 ms so each glide ends before the next second's number arrives.
-			const double second = 960;
+			const double glideMs = 960;
 			move.BeginAnimation(TranslateTransform.YProperty,
-				new System.Windows.Media.Animation.DoubleAnimation(-16, 30, TimeSpan.FromMilliseconds(second))
+				new System.Windows.Media.Animation.DoubleAnimation(-16, 30, TimeSpan.FromMilliseconds(glideMs))
 				{
 					EasingFunction = new System.Windows.Media.Animation.SineEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn },
 				});
-			var fade = new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(second) };
+			var fade = new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(glideMs) };
 			// Fades in within 160 ms, holds until 520 ms, and is fully faded at 940 ms, 20 ms
 			// before the 960 ms run ends.
 			foreach (var kv in new[] { new { t = 0, v = 0.0 }, new { t = 160, v = 1.0 }, new { t = 520, v = 1.0 }, new { t = 940, v = 0.0 } })
