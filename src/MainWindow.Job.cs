@@ -88,7 +88,7 @@ namespace Galnevan
 			// drive; otherwise the drive's current media facts stand in, so the recheck always
 			// compares against something.
 			bool confirmedThisDrive = fmt.ConfirmId == d.Id && fmt.ConfirmFacts != null;
-			string facts = confirmedThisDrive ? (fmt.ConfirmFacts ?? "") : d.MediaFacts;
+			string facts = confirmedThisDrive ? fmt.ConfirmFacts : d.MediaFacts;
 			bool needEmpty = confirmedThisDrive && fmt.ConfirmEmpty || d.KnownEmpty;
 			// The drive was empty when the confirmation was typed but is not known to be empty
 			// now; erasing would risk data the user never saw, so the confirmation is cleared and
