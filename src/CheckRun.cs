@@ -78,9 +78,9 @@ namespace Galnevan
         // Roughly how many seconds a check will take from the stick's known speeds; max is the most the speed test can take.
         public static double Estimate(CheckKind kind, Disk d, Speeds sp, bool usb2, out double max, bool whole = true, bool readOnly = false)
         {
-            double W = sp.Write, R = sp.Read;
-            if (!sp.Measured && usb2) { W = Math.Min(W, 8e6); R = Math.Min(R, 22e6); }
-            W = Math.Max(W, 100000); R = Math.Max(R, 100000);
+            double writeBps = sp.Write, readBps = sp.Read;
+            if (!sp.Measured && usb2) { writeBps = Math.Min(writeBps, 8e6); readBps = Math.Min(readBps, 22e6); }
+            writeBps = Math.Max(writeBps, 100000); readBps = Math.Max(readBps, 100000);
             max = 0;
             switch (kind)
             {
@@ -90,17 +90,17 @@ namespace Galnevan
                     {
                         size = (long)Math.Min(d.Size, 1UL << 30) / Block * Block;
                         max = 32;
-                        return Math.Min(SeqCap, size / R) + 2;
+                        return Math.Min(SeqCap, size / readBps) + 2;
                     }
-                    double writing = Math.Min(SeqCap, size / W);
-                    double reading = Math.Min(SeqCap, Math.Min(size, W * writing) / R);
+                    double writing = Math.Min(SeqCap, size / writeBps);
+                    double reading = Math.Min(SeqCap, Math.Min(size, writeBps * writing) / readBps);
                     max = 73;
                     return writing + reading + 10 + 3;
                 case CheckKind.Surface:
-                    return d.Size / R;
+                    return d.Size / readBps;
                 case CheckKind.Fingerprint:
                     double used = d.Data.Where(p => p.Vol != null).Sum(p => (double)(p.Vol.Size - p.Vol.Free));
-                    return (whole ? d.Size / R : 0) + used / R + 2;
+                    return (whole ? d.Size / readBps : 0) + used / readBps + 2;
                 default:
                     return 60;
             }
@@ -118,9 +118,9 @@ namespace Galnevan
                     // Phase 1 runs for at most SeqCap seconds; the read back takes at most as long as the write.
                     case 1: if (r <= 0) return -1;
                         var more = Math.Max(0, Math.Min(SeqCap - elapsed, (spSize - Done) / r));
-                        var E = Math.Min(spSize, Done + more * r);
+                        var written = Math.Min(spSize, Done + more * r);
 
-                        return more + Math.Min(SeqCap, E / (r * 2.5)) + 10 + 1;
+                        return more + Math.Min(SeqCap, written / (r * 2.5)) + 10 + 1;
                     // Phase 2 is bounded by the same SeqCap seconds.
                     case 2: return (r > 0 ? Math.Max(0, Math.Min(SeqCap - elapsed, (Total - Done) / r)) : Math.Max(0, SeqCap - elapsed)) + 10 + 1;
                     // Phases 3-4 hold at most 5 seconds of work each.
@@ -186,7 +186,7 @@ namespace Galnevan
             try
             {
                 Log("result: " + Verdict);
-                foreach (var R in Rows) Log("  " + R.Key + ": " + (R.Copy ?? R.Value));
+                foreach (var row in Rows) Log("  " + row.Key + ": " + (row.Copy ?? row.Value));
                 var file = DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-disk" + Target.Number + "-" + Kind.ToString().ToLowerInvariant() + ".log";
                 lock (log) History.WriteLog(file, log.Concat(Details.Select(x => "  | " + x)).ToList());
                 History.AddJob(new JobRecord { When = Started, Key = Target.Key, Name = Target.Name, Size = Target.Size,
@@ -206,8 +206,8 @@ namespace Galnevan
         Exception IoFail(string doing, long at, int err, string plain)
         {
             if (Abandoned) return new AbandonedError();
-            string W = trk.Problem();
-            return W != null || IoError.Gone(err) ? StickGoneError.From(err, W, doing, at) : new SwError(plain + " at " + Sizes.Short(at) + ": " + Native.ErrorText(err));
+            string problem = trk.Problem();
+            return problem != null || IoError.Gone(err) ? StickGoneError.From(err, problem, doing, at) : new SwError(plain + " at " + Sizes.Short(at) + ": " + Native.ErrorText(err));
         }
 
         public static string SpeedClass(double writeBps)
@@ -230,9 +230,9 @@ namespace Galnevan
         // Test files left behind by an earlier run that did not finish.
         void CleanLeftovers()
         {
-            foreach (var P in Target.Data.Where(x => x.Root != null && x.FileSystem != ""))
+            foreach (var part in Target.Data.Where(x => x.Root != null && x.FileSystem != ""))
             {
-                string root = P.Root;
+                string root = part.Root;
                 try
                 {
                     if (trk.VolumeIsOnDisk(root, ulong.MaxValue) == false) continue;
@@ -328,8 +328,8 @@ namespace Galnevan
                 uint moved;
                 if (!(write ? Native.WriteFilePtr(h, buf.Ptr, (uint)io, out moved, IntPtr.Zero) : Native.ReadFilePtr(h, buf.Ptr, (uint)io, out moved, IntPtr.Zero)))
                 {
-                    var E = IoFail(write ? "writing" : "reading", at, System.Runtime.InteropServices.Marshal.GetLastWin32Error(), (write ? "Small write" : "Small read") + " failed");
-                    if (E.GetType() != typeof(SwError)) throw E; Log(E.Message + "; the rate counts the accesses before it"); break;
+                    var error = IoFail(write ? "writing" : "reading", at, System.Runtime.InteropServices.Marshal.GetLastWin32Error(), (write ? "Small write" : "Small read") + " failed");
+                    if (error.GetType() != typeof(SwError)) throw error; Log(error.Message + "; the rate counts the accesses before it"); break;
                 }
                 done++;
                 if (done % 50 == 0) Progress((long)(clock.Elapsed.TotalSeconds * 10), 50, write ? "Small random writes" : "Small random reads");
@@ -401,22 +401,22 @@ namespace Galnevan
                     double ms = each.Elapsed.TotalSeconds;
                     if (!good)
                     {
-                        var E = IoFail("reading", pos, err, "Read failed");
-                        if (E.GetType() != typeof(SwError)) throw E;
+                        var error = IoFail("reading", pos, err, "Read failed");
+                        if (error.GetType() != typeof(SwError)) throw error;
                         // The block is unreadable as a whole: read it in 64 KB pieces to count individual sectors.
-                        for (long p2 = 0; p2 < n; p2 += 65536)
+                        for (long pieceAt = 0; pieceAt < n; pieceAt += 65536)
                         {
                             Tick();
                             if (CancelRequested) { Stopped = true; break; }
-                            uint m = (uint)Math.Min(65536, n - p2);
-                            Native.Seek(h, pos + p2);
+                            uint m = (uint)Math.Min(65536, n - pieceAt);
+                            Native.Seek(h, pos + pieceAt);
                             uint got2;
                             bool sok = Native.ReadFilePtr(h, buf.Ptr, m, out got2, IntPtr.Zero);
                             int serr = sok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                             if (!sok || got2 != m)
                             {
-                                var S = IoFail("reading", pos + p2, serr, "Read failed");
-                                if (S.GetType() != typeof(SwError)) throw S; bad += m / sector; if (badAt.Count < 20) badAt.Add(pos + p2);
+                                var pieceError = IoFail("reading", pos + pieceAt, serr, "Read failed");
+                                if (pieceError.GetType() != typeof(SwError)) throw pieceError; bad += m / sector; if (badAt.Count < 20) badAt.Add(pos + pieceAt);
                             }
                         }
                         Log("unreadable area in " + pos + "-" + (pos + n) + " (" + Native.ErrorText(err) + ")");
@@ -495,23 +495,23 @@ namespace Galnevan
                   // chkdsk prints in the OEM code page.
                   StandardOutputEncoding = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage) };
                 var output = new StringBuilder();
-                using (var P = new Process { StartInfo = info })
+                using (var process = new Process { StartInfo = info })
                 {
-                    P.OutputDataReceived += (s, e) => { if (e.Data != null) { lock (output) output.AppendLine(e.Data); Touch(); } };
-                    P.ErrorDataReceived += (s, e) => { if (e.Data != null) { lock (output) output.AppendLine(e.Data); Touch(); } };
-                    P.Start();
-                    P.BeginOutputReadLine(); P.BeginErrorReadLine();
-                    while (!P.WaitForExit(250))
-                        if (CancelRequested || Abandoned) { try { P.Kill(); } catch (Exception) { } Stopped = true; break; }
+                    process.OutputDataReceived += (s, e) => { if (e.Data != null) { lock (output) output.AppendLine(e.Data); Touch(); } };
+                    process.ErrorDataReceived += (s, e) => { if (e.Data != null) { lock (output) output.AppendLine(e.Data); Touch(); } };
+                    process.Start();
+                    process.BeginOutputReadLine(); process.BeginErrorReadLine();
+                    while (!process.WaitForExit(250))
+                        if (CancelRequested || Abandoned) { try { process.Kill(); } catch (Exception) { } Stopped = true; break; }
                     if (Stopped) break;
-                    P.WaitForExit();
+                    process.WaitForExit();
                     string text; lock (output) text = output.ToString();
-                    var K = ChkdskResult(P.ExitCode, text);
-                    level = Math.Max(level, K.Level);
-                    Row(root + " " + p.FileSystem, K.Text, K.Level);
-                    Details.Add("chkdsk " + root + " (exit " + P.ExitCode + ")");
-                    foreach (var L in text.Split('\n').Select(x => x.Split('\r').Last().TrimEnd()).Where(x => x.Trim() != "").Reverse().Take(30).Reverse())
-                        Details.Add(L);
+                    var result = ChkdskResult(process.ExitCode, text);
+                    level = Math.Max(level, result.Level);
+                    Row(root + " " + p.FileSystem, result.Text, result.Level);
+                    Details.Add("chkdsk " + root + " (exit " + process.ExitCode + ")");
+                    foreach (var line in text.Split('\n').Select(x => x.Split('\r').Last().TrimEnd()).Where(x => x.Trim() != "").Reverse().Take(30).Reverse())
+                        Details.Add(line);
                 }
             }
             Progress(fs.Count, fs.Count, "");
@@ -550,12 +550,12 @@ namespace Galnevan
             // Volumes the fingerprint can include: every partition Windows can read that is still on this stick.
             var volumes = new List<Part>();
             var excluded = new List<string>();
-            foreach (var P in Target.Data)
+            foreach (var part in Target.Data)
             {
-                string what = "Partition " + P.Number + " (" + P.Kind + ", " + Sizes.Short((long)P.Size) + ")";
-                if (P.Root == null || P.FileSystem == "") { excluded.Add(what + ": Windows cannot read its files"); continue; }
-                if (trk.VolumeIsOnDisk(P.Root, ulong.MaxValue) == false) { excluded.Add(what + ": no longer on this stick"); continue; }
-                volumes.Add(P);
+                string what = "Partition " + part.Number + " (" + part.Kind + ", " + Sizes.Short((long)part.Size) + ")";
+                if (part.Root == null || part.FileSystem == "") { excluded.Add(what + ": Windows cannot read its files"); continue; }
+                if (trk.VolumeIsOnDisk(part.Root, ulong.MaxValue) == false) { excluded.Add(what + ": no longer on this stick"); continue; }
+                volumes.Add(part);
             }
 
             // Serial of every included volume, up front, so that a swap during the run is visible afterwards.
@@ -568,14 +568,14 @@ namespace Galnevan
             bool capped = false;
             var skippedFolderNames = new List<string>();
             var skippedVolumeInfo = new List<string>();
-            foreach (var P in volumes)
+            foreach (var part in volumes)
             {
                 if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
-                var collected = Collect(P, files, FingerprintMaxFiles - files.Count);
+                var collected = Collect(part, files, FingerprintMaxFiles - files.Count);
                 skippedFolders += collected.Skipped;
                 capped |= collected.Capped;
-                skippedFolderNames.AddRange(collected.SkippedNames.Select(x => (P.Letter != 0 ? P.Letter + ":" : "Partition " + P.Number) + "\\" + x));
-                if (collected.SystemVolumeInformation) skippedVolumeInfo.Add("System Volume Information on " + (P.Letter != 0 ? P.Letter + ":" : "partition " + P.Number) + " (Windows' own files there: restore points, search index, settings; Windows changes them by itself)");
+                skippedFolderNames.AddRange(collected.SkippedNames.Select(x => (part.Letter != 0 ? part.Letter + ":" : "Partition " + part.Number) + "\\" + x));
+                if (collected.SystemVolumeInformation) skippedVolumeInfo.Add("System Volume Information on " + (part.Letter != 0 ? part.Letter + ":" : "partition " + part.Number) + " (Windows' own files there: restore points, search index, settings; Windows changes them by itself)");
                 if (Stopped) { Verdict = "Stopped"; return; }
             }
             long fileBytes = files.Sum(x => { try { return x.F.Length; } catch (Exception) { return 0L; } });
@@ -600,8 +600,8 @@ namespace Galnevan
                         bool ok = Native.ReadFilePtr(h, buf.Ptr, n, out got, IntPtr.Zero);
                         if (!ok || got != n)
                         {
-                            var E = IoFail("reading", at, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Unreadable");
-                            if (E.GetType() != typeof(SwError)) throw E;
+                            var error = IoFail("reading", at, ok ? 0 : System.Runtime.InteropServices.Marshal.GetLastWin32Error(), "Unreadable");
+                            if (error.GetType() != typeof(SwError)) throw error;
                             throw new SwError("Unreadable at " + Sizes.Short(at) + ": the whole-stick fingerprint can't be made. Run the surface scan.");
                         }
                         System.Runtime.InteropServices.Marshal.Copy(buf.Ptr, data, 0, (int)n);
@@ -620,26 +620,26 @@ namespace Galnevan
             using (var h = SHA256.Create())
             {
                 var data = new byte[Sizes.MiB];
-                foreach (var P in volumes)
+                foreach (var part in volumes)
                 {
-                    string top = P.Root.TrimEnd('\\') + "\\";
-                    report.AppendLine("Volume " + (P.Letter != 0 ? P.Letter + ": " : "") + (P.Label != "" ? "\"" + P.Label + "\" " : "") + P.FileSystem + " · serial " + SerialText(serials[P]));
+                    string top = part.Root.TrimEnd('\\') + "\\";
+                    report.AppendLine("Volume " + (part.Letter != 0 ? part.Letter + ": " : "") + (part.Label != "" ? "\"" + part.Label + "\" " : "") + part.FileSystem + " · serial " + SerialText(serials[part]));
                     report.AppendLine("sha256	bytes	modified (UTC)	path");
-                    foreach (var (P2, F) in files.Where(x => x.P == P))
+                    foreach (var (_, file) in files.Where(x => x.P == part))
                     {
                         Tick();
                         if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; }
-                        string rel = F.FullName.StartsWith(top, StringComparison.OrdinalIgnoreCase) ? F.FullName.Substring(top.Length) : F.FullName;
+                        string rel = file.FullName.StartsWith(top, StringComparison.OrdinalIgnoreCase) ? file.FullName.Substring(top.Length) : file.FullName;
                         long len = 0;
                         try
                         {
-                            len = F.Length;
+                            len = file.Length;
                             h.Initialize();
-                            using (var f = new FileStream(F.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan))
+                            using (var f = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan))
                             { int got;
                                 while ((got = f.Read(data, 0, data.Length)) > 0) { Tick(); if (CancelRequested) { Stopped = true; Verdict = "Stopped"; return; } h.TransformBlock(data, 0, got, null, 0); hashed += got; Progress(hashed, total, "Hashing files"); Bps = hashed / Math.Max(0.001, clock.Elapsed.TotalSeconds); } }
                             h.TransformFinalBlock(new byte[0], 0, 0);
-                            report.AppendLine(Hex(h.Hash) + "\t" + len + "\t" + F.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + rel);
+                            report.AppendLine(Hex(h.Hash) + "\t" + len + "\t" + file.LastWriteTimeUtc.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + rel);
                         }
                         catch (Exception e) when (!(e is SwError))
                         {
