@@ -96,18 +96,18 @@ namespace Galnevan
                 double mid = (lo2 + hi2) / 2;
                 if (dividerAt(mid) < frac) lo2 = mid; else hi2 = mid;
             }
-            long a2 = Fine((long)((lo2 + hi2) / 2));
+            long sizeA = Fine((long)((lo2 + hi2) / 2));
             // For the tail, a divider less than 12 px from the end, or a size within one fine step
             // of the span, returns the whole span so the tail collapses to zero.
-            if (isTail && ((1 - frac) * variablePx < 12 || maxA - a2 >= 0 && maxA - a2 < FineStep(a2)))
+            if (isTail && ((1 - frac) * variablePx < 12 || maxA - sizeA >= 0 && maxA - sizeA < FineStep(sizeA)))
                 return maxA;
             if (snap)
             {
-                long snapA = Round(a2, EvenStep(a2));
-                long bA = sum - a2;
+                long snapA = Round(sizeA, EvenStep(sizeA));
+                long sizeB = sum - sizeA;
                 // snapB rounds the neighbour's size to its own even step, so the grid follows
                 // whichever side is being read.
-                long snapB = sum - Round(bA, EvenStep(bA));
+                long snapB = sum - Round(sizeB, EvenStep(sizeB));
                 long magnet = -1;
                 // Magnets only count within 18 px of the pointer; the nearest one wins.
                 double magnetDist = 18;
@@ -131,10 +131,10 @@ namespace Galnevan
                     }
                 }
                 if (magnet >= 0)
-                    a2 = magnet;
+                    sizeA = magnet;
             }
             // Snapped values may round past the bounds; this clamp keeps A within [Min, maxA].
-            return Math.Max(lo, Math.Min(maxA, a2));
+            return Math.Max(lo, Math.Min(maxA, sizeA));
         }
 
         // ---- editing operations ----
