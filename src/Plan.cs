@@ -116,9 +116,9 @@ public class Plan
 				string size = last ? "-UseMaximumSize" : "-Size " + (Aligned(s.Size) / Sizes.MiB) + "MB";
 
 				// MBR gets a two-digit hex type, so 7 becomes "0x07". On GPT, -GptType is left out
-				// when the kind's type is this one GUID.
+				// when the kind's type is the basic data GUID.
 				string typeArg = p.Scheme == "MBR" ? " -MbrType 0x" + k.Mbr.ToString("X2")
-					: k.Gpt != "ebd0a0a2-b9e5-4433-87c0-68b6b72699c7" ? " -GptType \"{" + k.Gpt + "}\"" : "";
+					: k.Gpt != FsKinds.BasicData ? " -GptType \"{" + k.Gpt + "}\"" : "";
 
 				Add(StepKind.CreatePartition, "New-Partition -DiskNumber " + dn + " " + size + typeArg, 2,
 					"Creates partition " + (i + 1) + " (" + s.Name + ").", i);
