@@ -148,9 +148,8 @@ public class Plan
 				{
 					if (s.Hidden)
 					{
-						byte b = HiddenMbr(s.Fs);
 						Add(StepKind.Hide, p.Scheme == "GPT" ? "Set-Partition -NoDefaultDriveLetter $true"
-							: "Set-Partition -MbrType 0x" + b.ToString("X2"), 1,
+							: "Set-Partition -MbrType 0x" + HiddenMbr(s.Fs).ToString("X2"), 1,
 							"Stored on the stick: no drive letter on any PC.", i);
 					}
 					else if (s.Fs != "Raw")
