@@ -737,28 +737,28 @@ namespace Galnevan
                 var sDindBlocks = 12L + p;
                 var sTindBlocks = 12L + p + p * p;
                 var goal2 = InodeGoal(8);                               // the journal inode
-                long[] iind = null, diind = null; long[] tind = null;
+                long[] ind = null, dind = null; long[] tind = null;
                 for (var b = 0L; b < g.JournalBlocks; b++)
                 {
-                    if (b == 12) { jIndBlock = goal2 = NewBlock(goal2); iind = NewInd(jIndBlock); }
-                    else if (b == sDindBlocks) { jDindBlock = goal2 = NewBlock(goal2); diind = NewInd(jDindBlock); }
+                    if (b == 12) { jIndBlock = goal2 = NewBlock(goal2); ind = NewInd(jIndBlock); }
+                    else if (b == sDindBlocks) { jDindBlock = goal2 = NewBlock(goal2); dind = NewInd(jDindBlock); }
                     else if (b == sTindBlocks) { jTindBlock = goal2 = NewBlock(goal2); tind = NewInd(jTindBlock); }
                     if (b >= sTindBlocks)
                     {
-                        var dind = b - sTindBlocks;
-                        if (dind % (p * p) == 0) { tind[dind / (p * p)] = goal2 = NewBlock(goal2); diind = NewInd(tind[dind / (p * p)]); }
-                        if (dind % p == 0) { diind[dind / p % p] = goal2 = NewBlock(goal2); iind = NewInd(diind[dind / p % p]); }
+                        var tindIndex = b - sTindBlocks;
+                        if (tindIndex % (p * p) == 0) { tind[tindIndex / (p * p)] = goal2 = NewBlock(goal2); dind = NewInd(tind[tindIndex / (p * p)]); }
+                        if (tindIndex % p == 0) { dind[tindIndex / p % p] = goal2 = NewBlock(goal2); ind = NewInd(dind[tindIndex / p % p]); }
                     }
                     else if (b >= sDindBlocks && (b - sDindBlocks) % p == 0)
                     {
-                        diind[(b - sDindBlocks) / p] = goal2 = NewBlock(goal2);
-                        iind = NewInd(diind[(b - sDindBlocks) / p]);
+                        dind[(b - sDindBlocks) / p] = goal2 = NewBlock(goal2);
+                        ind = NewInd(dind[(b - sDindBlocks) / p]);
                     }
                     var block = goal2 = NewBlock(goal2);
                     jData.Add(block);
-                    if (b >= sTindBlocks) iind[(b - sTindBlocks) % p] = block;
-                    else if (b >= sDindBlocks) iind[(b - sDindBlocks) % p] = block;
-                    else if (b >= 12) iind[b - 12] = block;
+                    if (b >= sTindBlocks) ind[(b - sTindBlocks) % p] = block;
+                    else if (b >= sDindBlocks) ind[(b - sDindBlocks) % p] = block;
+                    else if (b >= 12) ind[b - 12] = block;
                 }
             }
 
