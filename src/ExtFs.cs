@@ -865,9 +865,9 @@ namespace Galnevan
                     return ExtentRoot(ex);
                 }
                 if (blocks.Count > 12) throw new FsError("Internal error: a directory is too large.");
-                var ind = new byte[60];
-                for (var i = 0; i < blocks.Count; i++) P32(ind, 4 * i, blocks[i]);
-                return ind;
+                var iblock = new byte[60];
+                for (var i = 0; i < blocks.Count; i++) P32(iblock, 4 * i, blocks[i]);
+                return iblock;
             }
 
             static void Dirent(byte[] b, int o, long ino, int recLen, string name, int type)
