@@ -968,7 +968,7 @@ namespace Galnevan
             // for every indirect block or extent leaf needed to map it.
             byte[] JournalInode()
             {
-                long ind;
+                long mapBlocks;
                 if (g.Extents)
                 {
                     if (jEtb < 0) journalIblock = ExtentRoot(jExt);
@@ -982,7 +982,7 @@ namespace Galnevan
                         P16(journalIblock, 20, jEtb >> 32);
                         P16(journalIblock, 22, 0);
                     }
-                    ind = jEtb >= 0 ? 1 : 0;
+                    mapBlocks = jEtb >= 0 ? 1 : 0;
                 }
                 else
                 {
@@ -991,9 +991,9 @@ namespace Galnevan
                     P32(journalIblock, 48, jIndBlock);
                     P32(journalIblock, 52, jDindBlock);
                     P32(journalIblock, 56, jTindBlock);
-                    ind = jInd.Count;
+                    mapBlocks = jInd.Count;
                 }
-                return NewInode(0x8000 | 0x180, 0, 0, g.JournalBlocks * g.Bs, 1, g.JournalBlocks + ind,
+                return NewInode(0x8000 | 0x180, 0, 0, g.JournalBlocks * g.Bs, 1, g.JournalBlocks + mapBlocks,
                                 g.Extents ? 0x80000u : 0, journalIblock);
             }
 
