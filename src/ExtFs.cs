@@ -1236,9 +1236,9 @@ namespace Galnevan
                     var gf = g.GroupFirst(i);
                     if (i != 0)
                     {
-                        var sector0 = new byte[g.Bs];
-                        Buffer.BlockCopy(Superblock(freeTotal, kbytes, i), 0, sector0, 0, 1024);
-                        Put(gf, sector0);
+                        var backup = new byte[g.Bs];
+                        Buffer.BlockCopy(Superblock(freeTotal, kbytes, i), 0, backup, 0, 1024);
+                        Put(gf, backup);
                     }
                     Put(gf + 1, desc);
                 }
