@@ -1182,8 +1182,8 @@ namespace Galnevan
 
                 if (g.Journal)
                 {
-                    var first0 = g.Extents ? jExt[0].P : jData[0];
-                    Put(first0, JournalSuper());
+                    var journalFirst = g.Extents ? jExt[0].P : jData[0];
+                    Put(journalFirst, JournalSuper());
                     if (g.Extents)
                     {
                         // The rest of the journal is zeroed.
