@@ -54,7 +54,7 @@ namespace Galnevan {
         trySpc = new[] { o.ClusterBytes / (uint)sector };
       } else {                                            // the smallest one that fits
         var l = new System.Collections.Generic.List<uint>();
-        for (uint spc = (uint)sector; spc <= maxBytes; spc *= 2) l.Add(spc / (uint)sector);
+        for (uint clusterBytes = (uint)sector; clusterBytes <= maxBytes; clusterBytes *= 2) l.Add(clusterBytes / (uint)sector);
         trySpc = l.ToArray();
       }
       // Small FAT12 volumes get 224 root entries, everything else 512.
