@@ -25,9 +25,8 @@ namespace Galnevan {
     // The cluster Format uses when none is asked for; the cut points are decimal, as in the
     // window's table (MainWindow.DefaultCluster).
     public static uint DefaultCluster(long bytes) {
-      const long k = 1000000, m = 1000000000;
-      return bytes <= 64 * k ? 512U : bytes <= 128 * k ? 1024U : bytes <= 256 * k ? 2048U :
-             bytes <= 8 * m ? 4096U : bytes <= 16 * m ? 8192U : bytes <= 32 * m ? 16384U : 32768U;
+      return bytes <= 64 * Sizes.MB ? 512U : bytes <= 128 * Sizes.MB ? 1024U : bytes <= 256 * Sizes.MB ? 2048U :
+             bytes <= 8 * Sizes.GB ? 4096U : bytes <= 16 * Sizes.GB ? 8192U : bytes <= 32 * Sizes.GB ? 16384U : 32768U;
     }
 
     // The layout for `bytes` bytes in `sector`-byte sectors: the cluster size and the table size.
