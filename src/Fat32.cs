@@ -75,7 +75,7 @@ namespace Galnevan {
     public static Layout Make(IBlockTarget t, FatOptions o) {
       Layout L = Plan(t.Length, t.SectorSize, o);
       int sec = (int)L.Sector;
-      string label = FatFs.Label11(o.Label);
+      string label = Label11(o.Label);
       DateTime now = o.Now ?? DateTime.Now;
       uint serial = o.Serial ?? ((uint)now.Ticks ^ (uint)(now.Ticks >> 32) ^ (uint)Environment.TickCount);
 
