@@ -39,7 +39,7 @@ namespace Galnevan {
       long total = bytes / sector;
       if (total > uint.MaxValue) throw new FsError("The partition is too large for FAT.");
       // Auto picks FAT12 below 16 MB and FAT16 from there.
-      var kind = o.Kind == FatKind.Auto ? (bytes < 16L << 20 ? FatKind.Fat12 : FatKind.Fat16) : o.Kind;
+      var kind = o.Kind == FatKind.Auto ? (bytes < 16 * Sizes.MiB ? FatKind.Fat12 : FatKind.Fat16) : o.Kind;
       // With 64 KB clusters FAT16 can address no more, whatever the options say.
       if (kind == FatKind.Fat16 && bytes > Fat16Limit(sector, 65536))
         throw new FsError("FAT (FAT16) holds at most 4 GB. Make the partition smaller, or choose FAT32 or exFAT.");
@@ -58,7 +58,7 @@ namespace Galnevan {
         trySpc = l.ToArray();
       }
       // Small FAT12 volumes get 224 root entries, everything else 512.
-      uint rootEntries = (uint)(kind == FatKind.Fat12 && bytes <= 4L << 20 ? 224 : 512);
+      uint rootEntries = (uint)(kind == FatKind.Fat12 && bytes <= 4 * Sizes.MiB ? 224 : 512);
       uint rootSectors = (uint)(((long)rootEntries * 32 + sector - 1) / sector);
       // Rounds the entry count to fill whole sectors, e.g. 224 entries in 4096-byte sectors take 1
       // sector, which holds 128 entries.

@@ -91,7 +91,7 @@ namespace Galnevan
                 Long = "FAT16, for old equipment that cannot read FAT32. At most 2 GB." },
             // The largest whole-MiB size FatFs takes as FAT12 at every sector size.
             new FsKind { Id = "FAT12", Mbr = 0x01, Maker = FsMaker.Own, WindowsMounts = true, WindowsName = "FAT",
-                LabelAnyCase = false, LabelMax = 11, Max = 127L << 20,
+                LabelAnyCase = false, LabelMax = 11, Max = 127 * Sizes.MiB,
                 Long = "For very small media and the oldest devices." },
             new FsKind { Id = "ext2", Mbr = 0x83, Gpt = Linux, Maker = FsMaker.Own, LabelMax = 16,
                 Max = ExtFs.MaxBytes(ExtKind.Ext2), Long = "Linux without a journal, so fewer writes to the flash. Windows cannot read it." },
@@ -139,7 +139,7 @@ namespace Galnevan
             if (k.Max > 0 && bytes > k.Max) return id + " holds at most " + Sizes.Short(k.Max) + ".";
             if (k.Maker == FsMaker.Windows && cluster > 0)
             {
-                long most = id == "FAT32" ? 65536 : id == "exFAT" ? 32L << 20 : id == "NTFS" ? 2L << 20 : 65536;
+                long most = id == "FAT32" ? 65536 : id == "exFAT" ? 32 * Sizes.MiB : id == "NTFS" ? 2 * Sizes.MiB : 65536;
                 if ((cluster & (cluster - 1)) != 0 || cluster < sector || cluster > most)
                     return id + " needs a cluster size that is a power of two, at least one sector and at most " + Sizes.Cluster(most) + ".";
             }

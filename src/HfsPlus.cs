@@ -66,7 +66,7 @@ namespace Galnevan {
       uint next = L.BitmapStart + L.BitmapBlocks;
       if (o.Journaled) {
         // 8 MB and 8 MB more for every 100 GB, up to 512 MB, as newfs_hfs sizes it.
-        L.JournalBytes = 8 * MiB * (1 + Math.Min(64, bytes / (100L << 30)));
+        L.JournalBytes = 8 * MiB * (1 + Math.Min(64, bytes / (100 * Sizes.GiB)));
         L.JournalInfoBlock = next;
         L.JournalStart = next + 1;
         L.JournalBlocks = Blocks(L.JournalBytes, bs);
