@@ -128,7 +128,7 @@ namespace Galnevan
                 CancelMode cancel = args.Contains("--blank") ? CancelMode.LeaveBlank : CancelMode.QuickFormat;
                 int sf = Array.IndexOf(args, "--simulate-fake");
                 if (sf >= 0 && sf + 1 < args.Length)
-                    Job.SimulateFakeAt = (long)(double.Parse(args[sf + 1], CultureInfo.InvariantCulture) * 1000000) / 4194304L * 4194304L;
+                    Job.SimulateFakeAt = (long)(double.Parse(args[sf + 1], CultureInfo.InvariantCulture) * Sizes.MB) / 4194304L * 4194304L;
                 SelfTest.Run(args[i + 1], uint.Parse(args[i + 2]), args[i + 3],
                     i + 4 < args.Length && !args[i + 4].StartsWith("--") ? args[i + 4] : "Quick",
                     i + 5 < args.Length && !args[i + 5].StartsWith("--") ? args[i + 5] : "None",
