@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         foreach (var pp in d.Parts)
             b.AppendLine("  " + (++i) + ". " + (pp.Letter != '\0' ? pp.Letter + ": " : "")
                 + (pp.Label != "" ? pp.Label + " · " : "") + pp.Kind + " · " + Sizes.Short((long)pp.Size)
-                + " · offset " + (pp.Offset / (1024UL * 1024)) + " MiB · type " + pp.TypeText
+                + " · offset " + (pp.Offset / Sizes.MiB) + " MiB · type " + pp.TypeText
                 + (pp.Content != null ? " · " + (pp.Content.Complete ? "" : "at least ")
                     + Sizes.Count(pp.Content.Files) + " files"
                     + (pp.Content.Recycled > 0 ? " + " + Sizes.Count(pp.Content.Recycled) + " deleted" : "") : "")
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         // Comma or dot both mean the decimal point, on any machine; zero and
         // negative numbers are invalid.
         if (double.TryParse(txt.Replace(',', '.'), NumberStyles.Float, NumberFormatInfo.InvariantInfo, out g))
-            return g <= 0 ? -1 : (long)(g * 1000000000.0);   // decimal gigabytes, like Explorer
+            return g <= 0 ? -1 : (long)(g * Sizes.GB);   // decimal gigabytes, like Explorer
         // Text that is not a plain number, such as one with a unit, falls to Sizes.Parse; zero or
         // a failed parse is still invalid.
         var parsed = Sizes.Parse(txt);
