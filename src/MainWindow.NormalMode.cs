@@ -412,17 +412,17 @@ public partial class MainWindow : Window
         }
         if (!double.IsNaN(cx))
         {
-            double NewLeft = cx - Width / 2, NewTop = cy - Height / 2;
+            double newLeft = cx - Width / 2, newTop = cy - Height / 2;
             // Clamping happens only when the old centre was on this work area; a window on another
             // screen keeps its position and EnsureOnScreen handles it.
             if (cx >= wa.Left && cx <= wa.Right
                 && cy >= wa.Top && cy <= wa.Bottom)
             {
-                NewLeft = Math.Max(wa.Left, Math.Min(NewLeft, wa.Right - Width));
-                NewTop = Math.Max(wa.Top, Math.Min(NewTop, wa.Bottom - Height));
+                newLeft = Math.Max(wa.Left, Math.Min(newLeft, wa.Right - Width));
+                newTop = Math.Max(wa.Top, Math.Min(newTop, wa.Bottom - Height));
             }
-            Left = NewLeft;
-            Top = NewTop;
+            Left = newLeft;
+            Top = newTop;
             EnsureOnScreen();
         }
         // Small screens, under 1200 by 760, get Nerd Mode maximized. Demo mode is never maximized.
