@@ -519,18 +519,18 @@ public partial class MainWindow : Window
     {
         var oneClick = Settings.OneClick;
         var dl = new List<Disk>(disks);
-        var d0 = Selected;
+        var chosen = Selected;
         // A blocked or missing choice is replaced only when no stick was just removed; then the
         // notice about the removed stick stays visible.
-        if (d0 == null || NormalBlock(d0) != null)
+        if (chosen == null || NormalBlock(chosen) != null)
             if (removed == null)   // nothing to hold up: follow the first stick that is there
             {
                 var pick = dl.FirstOrDefault(x => NormalBlock(x) == null);
-                if (pick != null && pick.Id != selId) { selId = pick.Id; d0 = pick; }
+                if (pick != null && pick.Id != selId) { selId = pick.Id; chosen = pick; }
             }
         // The confirm step exists only without one-click, while idle, and for a drive Normal Mode
         // may format.
-        var confirming = d0 != null && nConfirmId == d0.Id && !oneClick && !Busy && NormalBlock(d0) == null;
+        var confirming = chosen != null && nConfirmId == chosen.Id && !oneClick && !Busy && NormalBlock(chosen) == null;
         var col = new StackPanel { Margin = new Thickness(20, 16, 20, 18) };
         var toggle = Ui.Switch(oneClick, () => { Settings.OneClick = !Settings.OneClick; nConfirmId = null; Render(); },
             false, "One-click: every file system gets a Format! button that erases and formats at once, without asking. Remembered on this PC.");
@@ -545,35 +545,35 @@ public partial class MainWindow : Window
             nFooter = null;
             return col;
         }
-        col.Children.Add(DrivePicker(d0, dl));
+        col.Children.Add(DrivePicker(chosen, dl));
         nFooter = null;
-        if (d0 == null || NormalBlock(d0) != null)
+        if (chosen == null || NormalBlock(chosen) != null)
         {
-            col.Children.Add(Ui.M(Ui.Wrap(removed != null && d0 == null
+            col.Children.Add(Ui.M(Ui.Wrap(removed != null && chosen == null
                     ? StickName(removed) + " was removed. Choose a drive above."
                     : "Choose a drive above. Hard disks, SSDs and drives above 256 GB are formatted in Nerd Mode.", 12.5, Ui.Text2), 0, 12, 0, 0));
             return col;
         }
 
         // Remember when this stick (and the media in it) was first seen.
-        var key = d0.Id + "|" + d0.MediaFacts;
+        var key = chosen.Id + "|" + chosen.MediaFacts;
         if (key != nSeenKey) { nSeenKey = key; nSeenAt = DateTime.Now; }
         if (!oneClick)
         {
             col.Children.Add(Ui.M(Section("Format as"), 0, 18, 0, 8));
-            col.Children.Add(FormatSegments(d0));
-            col.Children.Add(FormatAbout(d0));
-            col.Children.Add(Ui.M(SizeRow(d0), 0, 16, 0, 0));
-            var warn = Warnings(d0, false); if (warn != null) col.Children.Add(Ui.M(warn, 0, 14, 0, 0));
-            nFooter = confirming ? NormalConfirmBar(d0) : FormatBar(d0);
+            col.Children.Add(FormatSegments(chosen));
+            col.Children.Add(FormatAbout(chosen));
+            col.Children.Add(Ui.M(SizeRow(chosen), 0, 16, 0, 0));
+            var warn = Warnings(chosen, false); if (warn != null) col.Children.Add(Ui.M(warn, 0, 14, 0, 0));
+            nFooter = confirming ? NormalConfirmBar(chosen) : FormatBar(chosen);
         }
         else
         {
-            col.Children.Add(Ui.M(SizeRow(d0), 0, 14, 0, 0));
-            var warn = Warnings(d0, true); if (warn != null) col.Children.Add(Ui.M(warn, 0, 14, 0, 0));
+            col.Children.Add(Ui.M(SizeRow(chosen), 0, 14, 0, 0));
+            var warn = Warnings(chosen, true); if (warn != null) col.Children.Add(Ui.M(warn, 0, 14, 0, 0));
             col.Children.Add(Ui.M(Section("Format at once"), 0, 18, 0, 8));
             foreach (var fs in NormalFs)
-                col.Children.Add(Ui.M(OneClickRow(d0, fs), 0, 0, 0, 8));
+                col.Children.Add(Ui.M(OneClickRow(chosen, fs), 0, 0, 0, 8));
             nFooter = null;
         }
         // While confirming, the choices above are frozen so the confirmed plan cannot change
