@@ -40,15 +40,15 @@ public partial class MainWindow : Window
         // The id is copied out so the background task does not read the Disk object while the UI
         // may reload it.
         var pnp = d.PnpId;
-        string why2;
+        string failure;
         // The native eject runs off the UI thread; a null result means success, any text is the
         // reason it failed.
-        try { why2 = await Task.Run(() => Native.Eject(pnp)); }
-        catch (Exception ex) { why2 = ex.Message; }
-        if (why2 == null)
+        try { failure = await Task.Run(() => Native.Eject(pnp)); }
+        catch (Exception ex) { failure = ex.Message; }
+        if (failure == null)
             Notice((d.Letter != '\0' ? d.Letter + ": " : "") + d.Name + " can be removed now.", false);
         else
-            Notice("Could not eject " + d.Name + ": " + why2 +
+            Notice("Could not eject " + d.Name + ": " + failure +
                 " Close any windows or programs using it and try again.", true);
         // The drive list is reloaded either way, since an ejected stick leaves it and a failed one
         // may have changed state.
