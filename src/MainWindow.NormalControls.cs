@@ -177,9 +177,8 @@ namespace Galnevan
         {
             string id = d.Id;
             string typed;
-            TextBox box = null;
             DispatcherTimer pause = null;
-            box = Ui.Input(nSize.TryGetValue(id, out typed) ? typed : "", text => {
+            TextBox box = Ui.Input(nSize.TryGetValue(id, out typed) ? typed : "", text => {
                 nSize[id] = text;
                 // The callback can run before pause is assigned, hence the null check. Each edit
                 // pushes the commit 500 ms further out.
