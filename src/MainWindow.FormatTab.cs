@@ -209,7 +209,7 @@ namespace Galnevan
                     // Reset first drops edits. Without edits it reloads the stick's own layout:
                     // the one recorded in Prov when Prov targets this stick, else the current one.
                     if (fmt.Modified) { ResetEdits(d); return; }
-                    if (fmt.Prov is { } pv0 && pv0.Target == d.Id) LoadCurrent(d, pv0.Profile == "Personal", first: true);
+                    if (fmt.Prov is { } prov && prov.Target == d.Id) LoadCurrent(d, prov.Profile == "Personal", first: true);
                     else if (d.Data.Any()) LoadCurrent(d);
                     else LoadPreset(Profiles().Last().Name, d);
                     Render();
