@@ -219,12 +219,11 @@ namespace Galnevan
                     long? b = Sizes.Parse(v);
                     if (b.HasValue && b.Value != fmt.Prof.Tail) { Layout.SetTail(fmt.Prof, b.Value); Edited(); }
                 }, 96, true);
-                const string tg = "16,24,*,58,104,50,112";
                 Border tFill = p.TailFill && pm ? new Border
                 { Child = Ui.T("grows", 11, Ui.Text2, null, true), Background = Ui.A("#FFFFFF", 0.06),
                   CornerRadius = new CornerRadius(3), Padding = new Thickness(6, 1, 6, 2),
                   HorizontalAlignment = HA.Left } : null;
-                Grid trow = NameMin(Ui.Grid(tg, null, hatch,
+                Grid trow = NameMin(Ui.Grid("16,24,*,58,104,50,112", null, hatch,
                     Ui.M(Ui.T("Empty space at end", 13.5, Ui.Text), left: 8), null,
                     Ui.M(Ui.HA(tSize, HA.Right), right: 8), null, tFill));
                 rows.Children.Add(Ui.Tip(new Border { BorderBrush = Ui.Divider, BorderThickness = new Thickness(0, 1, 0, 0),
