@@ -319,13 +319,13 @@ namespace Galnevan
 
             panel.Children.Add(Ui.M(Ui.T("File system", 13, Ui.Muted), top: 16, bottom: 8));
             WrapPanel fsRow = new WrapPanel();
-            foreach (FsKind k2 in FsKinds.All)
+            foreach (FsKind kind in FsKinds.All)
             {
-                string f = k2.Id;
+                string f = kind.Id;
                 // Superfloppy offers FAT32 only.
                 bool dis = p.Superfloppy && f != "FAT32";
                 fsRow.Children.Add(PChip(f, sp.Fs == f, () => ChooseFs(p, k, f, sector), dis,
-                    dis ? "Superfloppy supports FAT32 in this version" : k2.Long, bd));
+                    dis ? "Superfloppy supports FAT32 in this version" : kind.Long, bd));
             }
             panel.Children.Add(fsRow);
             panel.Children.Add(Ui.M(Ui.Wrap(filesystem.Long, 12, Ui.Text2), top: 2));
