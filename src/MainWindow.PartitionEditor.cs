@@ -270,12 +270,12 @@ namespace Galnevan
             PartSpec sp = p.Parts[Math.Min(fmt.Sel, p.Parts.Count - 1)];
             int k = p.Parts.IndexOf(sp);
             int sector = TargetSector();
-            Brush bd = Ui.Part(sp.Id);
+            Brush partBrush = Ui.Part(sp.Id);
 
             StackPanel panel = new StackPanel();
-            panel.Children.Add(new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = bd,
+            panel.Children.Add(new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = partBrush,
                 Margin = new Thickness(0, -4, 0, 12) });
-            panel.Children.Add(Ui.M(Ui.Row(10, Ui.Num((k + 1).ToString(), bd, size: 18),
+            panel.Children.Add(Ui.M(Ui.Row(10, Ui.Num((k + 1).ToString(), partBrush, size: 18),
                 Ui.Label("Partition " + (k + 1) + " settings")), bottom: 14));
 
             FsKind filesystem = FsKinds.Get(sp.Fs);
@@ -325,7 +325,7 @@ namespace Galnevan
                 // Superfloppy offers FAT32 only.
                 bool dis = p.Superfloppy && f != "FAT32";
                 fsRow.Children.Add(PChip(f, sp.Fs == f, () => ChooseFs(p, k, f, sector), dis,
-                    dis ? "Superfloppy supports FAT32 in this version" : kind.Long, bd));
+                    dis ? "Superfloppy supports FAT32 in this version" : kind.Long, partBrush));
             }
             panel.Children.Add(fsRow);
             panel.Children.Add(Ui.M(Ui.Wrap(filesystem.Long, 12, Ui.Text2), top: 2));
@@ -362,7 +362,7 @@ namespace Galnevan
                           : (sp.Fs == "FAT" || sp.Fs == "FAT12") ? "FAT allows at most 32 KB clusters on most devices"
                           : sp.Fs == "Raw" ? "No file system" : sp.Fs + ": the size is chosen for you";
                 csBox.Children.Add(PChip(t, sp.Cluster == v,
-                    () => { sp.Cluster = v; Edited(); }, clash, clash ? clashTip : say, bd));
+                    () => { sp.Cluster = v; Edited(); }, clash, clash ? clashTip : say, partBrush));
             }
             csBox.MaxWidth = 340;
             TextBlock csHint = Ui.Wrap("The smallest piece of the stick a file can take. Leave it on Default unless a device asks for a size.",
@@ -376,9 +376,9 @@ namespace Galnevan
             detailRow.Children.Add(Ui.M(Ui.Col(8, Ui.T("Visible in Windows", 13, Ui.Muted),
                 Ui.Row(0,
                     PChip("Visible", !forcedHidden && !sp.Hidden, () => { sp.Hidden = false; Edited(); }, forcedHidden,
-                          forcedHidden ? cant : "Windows assigns the next free letter", bd),
+                          forcedHidden ? cant : "Windows assigns the next free letter", partBrush),
                     PChip("Hidden", forcedHidden || sp.Hidden, () => { sp.Hidden = true; Edited(); }, forcedHidden || p.Superfloppy,
-                          forcedHidden ? cant : "Stored on the stick: no drive letter on any Windows PC", bd))), right: 28));
+                          forcedHidden ? cant : "Stored on the stick: no drive letter on any Windows PC", partBrush))), right: 28));
             panel.Children.Add(detailRow);
             return panel;
         }
