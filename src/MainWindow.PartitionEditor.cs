@@ -413,7 +413,6 @@ namespace Galnevan
         /// <summary>What the cluster chips show for the selection by default (0): what Format will actually use.</summary>
         static long DefaultCluster(string fs, long bytes, int sector)
         {
-            const long k = 1000000, m = 1000000000;      // the field's decimal MB/GB
             try
             {
                 switch (fs)
@@ -422,12 +421,12 @@ namespace Galnevan
                         // Cut points are decimal, matching the size field: at most 64 MB gives 512
                         // B clusters, 8 GB gives 4 KB, 16 GB gives 8 KB, and anything above 32 GB
                         // gives 32 KB.
-                        return bytes <= 64 * k ? 512 : bytes <= 128 * k ? 1024 : bytes <= 256 * k ? 2048 :
-                               bytes <= 8 * m ? 4096 : bytes <= 16 * m ? 8192 : bytes <= 32 * m ? 16384 : 32768;
+                        return bytes <= 64 * Sizes.MB ? 512 : bytes <= 128 * Sizes.MB ? 1024 : bytes <= 256 * Sizes.MB ? 2048 :
+                               bytes <= 8 * Sizes.GB ? 4096 : bytes <= 16 * Sizes.GB ? 8192 : bytes <= 32 * Sizes.GB ? 16384 : 32768;
                     case "exFAT":
                         // For exFAT, 256 MB or less gets 4 KB clusters, up to 32 GB gets 32 KB,
                         // and anything larger gets 128 KB.
-                        return bytes <= 256 * k ? 4096 : bytes <= 32 * m ? 32768 : 131072;
+                        return bytes <= 256 * Sizes.MB ? 4096 : bytes <= 32 * Sizes.GB ? 32768 : 131072;
                     case "NTFS": case "ReFS": return 4096;            // clusters at 4 KiB
                     case "FAT12": case "FAT":
                         // FAT12 and FAT16 take their cluster size from a full layout plan, so the
