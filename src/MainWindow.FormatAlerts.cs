@@ -76,10 +76,10 @@ namespace Galnevan
             var a = new List<FrameworkElement>();
             // With no disk there are no alerts, and blocked is left untouched.
             if (d == null) return a;
-            var tok = StickName(d);
-            if (d.Protected != null) { a.Add(Ui.Alert("DriveSweep will not format " + tok + ". " + d.Protected + ".", true)); blocked = true; }
+            var stickName = StickName(d);
+            if (d.Protected != null) { a.Add(Ui.Alert("DriveSweep will not format " + stickName + ". " + d.Protected + ".", true)); blocked = true; }
             if (d.LooksExternal) a.Add(Ui.Alert(ExternalText, false));
-            a.AddRange(ContentAlerts(d, tok));
+            a.AddRange(ContentAlerts(d, stickName));
             if (d.Offline) a.Add(Ui.Alert(d.OfflineText, false));
             var state = StatusProblem(d);
             if (state != null) a.Add(Ui.Alert(state, false));
@@ -96,7 +96,7 @@ namespace Galnevan
                 else a.Add(Ui.Alert("This stick is fake: only " + Sizes.Short(fmt.Limit) + " of " + Sizes.Exact(d.Size) + " works" + unsure + ". The layout stays inside the real capacity, with MBR.", false));
             }
             if (!admin) { a.Add(Ui.Alert("DriveSweep is not running as administrator, so it can't format. Close it and start it again with \"Run as administrator\".", true)); blocked = true; }
-            if (d.ReadOnly) { a.Add(Ui.Alert(tok + " is write-protected. If it has a lock switch, slide it to unlocked and reinsert it.", true)); blocked = true; }
+            if (d.ReadOnly) { a.Add(Ui.Alert(stickName + " is write-protected. If it has a lock switch, slide it to unlocked and reinsert it.", true)); blocked = true; }
             var record = demo ? null : History.VerdictFor(d);
             // Past verdicts are skipped when the profile already runs a real size check. A "fake"
             // verdict is also skipped while Limited already shows its own alert.
@@ -141,14 +141,14 @@ namespace Galnevan
             return bad.Count == 0 ? null : "Windows reports " + StickName(d) + " as " + string.Join(", ", bad) + ".";
         }
 
-        internal List<FrameworkElement> ContentAlerts(Disk d, string tok)
+        internal List<FrameworkElement> ContentAlerts(Disk d, string stickName)
         {
             var a = new List<FrameworkElement>();
             // While the contents are still being read, only this alert is returned. That keeps the
             // "is empty" confirmation from showing early.
             if (Reading(d))
             {
-                a.Add(Ui.Alert("Reading what " + tok + " holds… Until that is done, assume it holds data.", false));
+                a.Add(Ui.Alert("Reading what " + stickName + " holds… Until that is done, assume it holds data.", false));
                 return a;
             }
             long files = d.Files, folders = d.Folders;
@@ -160,22 +160,22 @@ namespace Galnevan
                     ? (d.Incomplete ? "at least " : "") + Sizes.Count(files) + (files == 1 ? " file" : " files") + " (" + Sizes.Short(d.Bytes) + ")" + (holding > 1 ? " in " + holding + " partitions" : "")
                     : folders > 0 ? (d.Incomplete ? "at least " : "") + Sizes.Count(folders) + (folders == 1 ? " folder" : " folders") : "";
                 if (recycled > 0) what += (what != "" ? ", and " : "") + Sizes.Count(recycled) + " deleted " + (recycled == 1 ? "file" : "files") + " in the Recycle Bin";
-                a.Add(Ui.Alert(tok + " contains " + what + ". Everything on it will be erased.", true));
+                a.Add(Ui.Alert(stickName + " contains " + what + ". Everything on it will be erased.", true));
             }
             // Partitions whose sectors were sniffed as all zeros are not reported as holding data.
             var unreadable = d.Data.Where(x => x.FileSystem == "" && x.Sniffed != Sniff.Zeros).ToList();
             if (unreadable.Count > 0)
-                a.Add(Ui.Alert(tok + " has " + (unreadable.Count == 1 ? "a partition" : unreadable.Count + " partitions") + " Windows can't read (" + string.Join(", ", unreadable.Select(x => x.Kind).Distinct()) + "). Everything on " + (unreadable.Count == 1 ? "it" : "them") + " will be erased.", true));
+                a.Add(Ui.Alert(stickName + " has " + (unreadable.Count == 1 ? "a partition" : unreadable.Count + " partitions") + " Windows can't read (" + string.Join(", ", unreadable.Select(x => x.Kind).Distinct()) + "). Everything on " + (unreadable.Count == 1 ? "it" : "them") + " will be erased.", true));
             if (d.Parts.Count == 0 && Sniff.NotBlank(d.Sniffed))
-                a.Add(Ui.Alert(tok + " has no partition table Windows knows, but it is not blank: " + d.Sniffed + ". That will be erased.", true));
+                a.Add(Ui.Alert(stickName + " has no partition table Windows knows, but it is not blank: " + d.Sniffed + ". That will be erased.", true));
             else if (d.Parts.Count == 0 && d.Sniffed == null)
-                a.Add(Ui.Alert(tok + " shows no partitions, but its sectors could not be read" + (admin ? "" : " (that needs administrator)") + ". Assume it holds data.", false));
+                a.Add(Ui.Alert(stickName + " shows no partitions, but its sectors could not be read" + (admin ? "" : " (that needs administrator)") + ". Assume it holds data.", false));
             else if (d.Parts.Count == 0 && d.Sniffed != Sniff.Zeros)
-                a.Add(Ui.Alert(tok + " shows no partitions, but not all of its sectors could be read. Assume it holds data.", false));
+                a.Add(Ui.Alert(stickName + " shows no partitions, but not all of its sectors could be read. Assume it holds data.", false));
             // Only an explicit false counts here. A null GapsZero, meaning unknown, gives no
             // alert.
             if (d.Parts.Count > 0 && d.GapsZero == false)
-                a.Add(Ui.Alert(tok + " holds data outside its partitions. That will be erased.", true));
+                a.Add(Ui.Alert(stickName + " holds data outside its partitions. That will be erased.", true));
             var unread = d.Parts.Where(x => x.FileSystem != "" && (x.Content == null || !x.Content.Complete)).ToList();
             if (unread.Count > 0)
             {
@@ -188,8 +188,8 @@ namespace Galnevan
             foreach (var x in notes) a.Add(Ui.Alert("Partition " + x.Number + ": " + x.Note, false));
             // The "empty" confirmation appears only when no other alert was added, notes included.
             // Otherwise, without KnownEmpty, the contents are treated as unknown.
-            if (a.Count == 0) a.Add(d.KnownEmpty ? Ui.Ok(tok + " is empty: nothing will be lost.")
-                : Ui.Alert("What " + tok + " holds is not fully known: assume it holds data.", false));
+            if (a.Count == 0) a.Add(d.KnownEmpty ? Ui.Ok(stickName + " is empty: nothing will be lost.")
+                : Ui.Alert("What " + stickName + " holds is not fully known: assume it holds data.", false));
             return a;
         }
 
