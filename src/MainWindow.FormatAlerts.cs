@@ -322,12 +322,12 @@ namespace Galnevan
             box.KeyDown += (s, e) => { if (e.Key == Key.Return && fmtGo.IsEnabled) StartJobClick(); };
             var typing = Ui.Row(10, Dialogs.TypeLabel(tok), Dialogs.TokenBox(box, tok), fmtGo);
             typing.HorizontalAlignment = HorizontalAlignment.Right;
-            var id = Identity(d);
+            var identity = Identity(d);
             UIElement content;
             if (!Narrow)
-                content = Ui.Grid("*,auto", Ui.VA(id, VerticalAlignment.Center), Ui.M(Ui.VA(typing, VerticalAlignment.Center), 16, 0, 0, 0));
+                content = Ui.Grid("*,auto", Ui.VA(identity, VerticalAlignment.Center), Ui.M(Ui.VA(typing, VerticalAlignment.Center), 16, 0, 0, 0));
             else
-                content = Ui.Col(10, id, typing);
+                content = Ui.Col(10, identity, typing);
             return Ui.Box(content, Ui.Card, 8, new Thickness(16, 12, 16, 12), d.LooksExternal ? Ui.Warn : null);
         }
 
