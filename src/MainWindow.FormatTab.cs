@@ -395,11 +395,11 @@ namespace Galnevan
                 int idx = i;
                 var name = Ui.T(string.IsNullOrEmpty(s.Name) ? "(no name)" : s.Name, 15, Ui.OnPart, FontWeights.Bold);
                 var size = Ui.T(Sizes.Short(s.Size), 12.5, Ui.OnPart, mono: true);
-                var row1 = new WrapPanel();
-                row1.Children.Add(Ui.M(s.Fs == "Raw" ? Ui.Badge("Raw", Ui.A("#0D1420", 0.15), Ui.OnPart)
+                var fsAndSize = new WrapPanel();
+                fsAndSize.Children.Add(Ui.M(s.Fs == "Raw" ? Ui.Badge("Raw", Ui.A("#0D1420", 0.15), Ui.OnPart)
                     : Ui.FsChip(s.Fs, Ui.OnPart, Ui.A("#0D1420", 0.45)), 0, 0, 8, 4));
-                row1.Children.Add(size);
-                var pad = Ui.Col(9, Ui.Row(8, Ui.Num((i + 1).ToString(), Ui.B("#1C1D20"), Ui.Text, 18), name), row1);
+                fsAndSize.Children.Add(size);
+                var pad = Ui.Col(9, Ui.Row(8, Ui.Num((i + 1).ToString(), Ui.B("#1C1D20"), Ui.Text, 18), name), fsAndSize);
                 pad.Margin = new Thickness(12, 12, 14, 0);
                 var seg = new Border { Background = sel ? Ui.Part(s.Id, 0.8, 0.14) : Ui.Part(s.Id, 0.6, 0.07), Child = pad,
                     CornerRadius = new CornerRadius(3), ClipToBounds = true };
