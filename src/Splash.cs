@@ -27,7 +27,7 @@ namespace Galnevan
             logo.HorizontalAlignment = HorizontalAlignment.Center; logo.VerticalAlignment = VerticalAlignment.Center;
             var lt = new TranslateTransform(0, 10); logo.RenderTransform = lt; logo.Opacity = 0;
 
-            var ver = new TextBlock { Text = "v0.2.20  ·  reading drives", FontFamily = Ui.Mono, FontSize = 12, Foreground = Brand.Dim, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 30) };
+            var ver = new TextBlock { Text = "v" + MainWindow.Version + "  ·  reading drives", FontFamily = Ui.Mono, FontSize = 12, Foreground = Brand.Dim, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 30) };
             var sweep = new Border { Height = 2, Width = 180, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 1) };
             var g = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
             g.GradientStops.Add(new GradientStop(Color.FromArgb(0, Brand.MintC.R, Brand.MintC.G, Brand.MintC.B), 0));
